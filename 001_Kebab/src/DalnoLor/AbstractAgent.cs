@@ -269,7 +269,7 @@ public abstract class AbstractAgent
     /// <summary>
     /// Looked up again on every access, not cached.
     /// </summary>
-    private I18N.DocumentAttribute? Doc => I18N.GetDocument(GetType());
+    private I18N.DocumentAttribute? Doc => GetType().GetCustomAttribute<I18N.DocumentAttribute>(inherit: false);
 
     /// <summary>
     /// A whitespace-only document name counts as absent, so DisplayName falls back to the class

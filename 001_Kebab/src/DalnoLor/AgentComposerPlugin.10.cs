@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using static KebabHttp;
+using static Kebab.DalnoLor.KebabHttp;
 using Kebab.Shared.Json;
 
 namespace Kebab.DalnoLor;

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using System.Text.Json.Serialization;
 using System.Linq;
 using Kebab.DalnoLor;
-using KebabHttp;
+using static Kebab.DalnoLor.KebabHttp;
 
 namespace Kebab.DalnoLor;
 

@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Jint;
 using Kebab.Shared.Json;
-using static KebabHttp;
+using static Kebab.DalnoLor.KebabHttp;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Jpeg;
 using SixLabors.ImageSharp.PixelFormats;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
-using static KebabHttp;
+using static Kebab.DalnoLor.KebabHttp;
 using Kebab.Shared.Control;
 using Kebab.Shared.Json;
 

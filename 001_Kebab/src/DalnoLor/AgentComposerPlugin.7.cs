@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 using Jint;
 using Jint.Native;
 using Jint.Native.Function;
-using KebabHttp;
+using static Kebab.DalnoLor.KebabHttp;
 using Kebab.PluginContracts;
 using Kebab.Shared.AgentTui;
 using Kebab.Shared.Instances;

@@ -11,7 +11,7 @@ using Kebab.Shared;
 using Kebab.Shared.AgentComposer;
 using Kebab.Shared.Json;
 using Kebab.Shared.Models;
-using KebabHttp;
+using static Kebab.DalnoLor.KebabHttp;
 
 namespace Kebab.DalnoLor;
 

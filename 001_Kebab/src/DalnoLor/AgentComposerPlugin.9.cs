@@ -7,7 +7,7 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using KebabHttp;
+using static Kebab.DalnoLor.KebabHttp;
 using DetectDotnet;
 using DetectPy;
 using PluginOSC;

@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 using Kebab.Shared.Cockpits.Browser;
-using static KebabHttp;
+using static Kebab.DalnoLor.KebabHttp;
 
 namespace Kebab.DalnoLor;
 

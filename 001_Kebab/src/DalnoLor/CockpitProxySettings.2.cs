@@ -1,6 +1,6 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using static KebabHttp;
+using static Kebab.DalnoLor.KebabHttp;
 
 namespace Kebab.DalnoLor;
 

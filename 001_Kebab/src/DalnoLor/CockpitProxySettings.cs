@@ -1,5 +1,5 @@
 using Kebab.Shared.Cockpits.Browser;
-using static KebabHttp;
+using static Kebab.DalnoLor.KebabHttp;
 
 namespace Kebab.DalnoLor;
 

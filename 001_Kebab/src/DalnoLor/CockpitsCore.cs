@@ -4,7 +4,7 @@ using System.Text;
 using System.Text.Json;
 using Kebab.Shared.Json;
 using Kebab.Shared.Cockpits;
-using KebabHttp;
+using static Kebab.DalnoLor.KebabHttp;
 
 namespace Kebab.DalnoLor {
 

@@ -1,6 +1,6 @@
 using System.Text;
 using System.Text.Json;
-using static KebabHttp;
+using static Kebab.DalnoLor.KebabHttp;
 using Microsoft.AspNetCore.Http;
 
 namespace Kebab.DalnoLor;

@@ -10,7 +10,7 @@ using Microsoft.Extensions.Primitives;
 using Kebab.DalnoLor.Plugins;
 using Kebab.Shared.Streaming;
 using Kebab.Shared.VolumeStore;
-using KebabHttp;
+using static Kebab.DalnoLor.KebabHttp;
 
 namespace Kebab.DalnoLor
 {

@@ -1,4 +1,4 @@
-using KebabHttp;
+using static Kebab.DalnoLor.KebabHttp;
 using System.Buffers;
 using System.Security.Cryptography.X509Certificates;
 using Kebab.DalnoLor.Model;
