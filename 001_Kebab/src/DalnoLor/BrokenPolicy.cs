@@ -1,5 +1,4 @@
 using System;
-using Decaf;
 namespace Kebab.DalnoLor;
 
 /// <summary>
