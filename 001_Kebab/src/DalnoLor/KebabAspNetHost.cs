@@ -439,9 +439,9 @@ namespace Kebab.DalnoLor
                 app.MapGet("/api/plugins/{id}/help", gw);
                 app.MapGet("/api/plugins/{id}/ui", gw);
                 app.MapGet("/api/plugins/{id}/ui/{**asset}", gw);
-                app.MapGet("/api/plugins/delivery/reports/state", gw);
-                app.MapGet("/api/plugins/delivery/reports/{id}", gw);
-                app.MapGet("/api/plugins/delivery/reverse-proxy/state", gw);
+                app.MapGet("/api/plugins/reports/state", gw);
+                app.MapGet("/api/plugins/reports/reports/{id}", gw);
+                app.MapGet("/api/plugins/reverse-proxy/state", gw);
                 app.MapGet("/api/plugins/agent-api/state", gw);
                 app.MapGet("/api/plugins/agent-api/scripts/{id}", gw);
                 Func<HttpContext, Task> taskCenterCore = ctx => NativeTaskCenterCoreReadToResponse(ctx);
