@@ -52,5 +52,6 @@ public sealed class KebabPluginDocAttribute : Attribute
     public string Id { get; }
     public string Name { get; }
     public string Description { get; }
-    public string[] Aliases { get; set; } = Array.Empty<string>();
+    /// <summary>Other ids the plugin answers under, comma-separated.</summary>
+    public string Aliases { get; set; } = "";
 }
