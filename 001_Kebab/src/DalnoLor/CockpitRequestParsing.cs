@@ -26,7 +26,7 @@ internal static class CockpitRequestParsing
     /// Percent escapes are decoded as UTF-8, and '+' stays a literal plus.
     /// </summary>
     public static Dictionary<string, string> ParseQuery(string q) =>
-        KebabHttp.ParseQuery(q, percentDecodeUtf8: true, plusAsSpace: false);
+        KebabHttp.ParseQuery(q);
 
     public static int ReadInt(Dictionary<string, string> q, string key, int fallback) =>
         q != null && q.TryGetValue(key, out var raw) && int.TryParse(raw, out var value) ? value : fallback;

@@ -90,7 +90,7 @@ namespace Kebab.DalnoLor
 
         public static void HandleRemoteSessionWebSocket(string requestText, Stream stream, object _socket)
         {
-            var path = CockpitRequestParsing.ReadRequestPath(requestText, forCockpit: false);
+            var path = CockpitRequestParsing.ReadRequestPath(requestText);
             var raw = path.StartsWith("/ws/cockpit-stream/remote/", StringComparison.OrdinalIgnoreCase) ? path.Substring("/ws/cockpit-stream/remote/".Length) : "";
             var id = raw.Split('?', 2)[0].Trim('/');
             RemoteStreamSession session;

@@ -9,7 +9,7 @@ using System.Threading;
 using Microsoft.Extensions.Primitives;
 using Kebab.DalnoLor.Plugins;
 using Kebab.Shared.Streaming;
-using Kebab.Shared.VolumeStore;
+using HTTPServer = Kebab.DalnoLor.KebabHttp;
 using static Kebab.DalnoLor.KebabHttp;
 
 namespace Kebab.DalnoLor
@@ -170,7 +170,7 @@ namespace Kebab.DalnoLor
             }
             // Defaults are 15 fps, quality 80 and png. The stream metadata reports req.ClampedFps
             // and ClampedQuality, not the raw query values.
-            var q = HTTPServer.ParseQuery(CockpitRequestParsing.ReadRequestQuery(requestText), urlDecode: true);
+            var q = HTTPServer.ParseQuery(CockpitRequestParsing.ReadRequestQuery(requestText));
             var req = new FrameRequest
             {
                 Fps = ReadInt(q, "fps", 15),

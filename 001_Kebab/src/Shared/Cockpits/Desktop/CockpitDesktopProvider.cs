@@ -1,4 +1,3 @@
-using Kebab.Shared.Image;
 using Kebab.Shared.Streaming;
 using System.Text.Json;
 
