@@ -114,7 +114,7 @@ public sealed class Overseer
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(tui ?? ""))).ToLowerInvariant();
 
     // Strip reasoning traces: tolerant handling of <think> blocks, handling missing opening tags (common for local models).
-    private static string StripThink(string? text)
+    internal static string StripThink(string? text)
     {
         var t = text ?? "";
         var idx = t.LastIndexOf("</think>", StringComparison.OrdinalIgnoreCase);
@@ -949,8 +949,8 @@ public sealed class Overseer
         var minutes = Math.Max(1, Config.AutoDecideTimeoutSeconds / 60);
         if (kind == "permission")
         {
-            var result = Config.AutoActions ? ExecuteDeterministicClaudePermissionAction(agentName, terminalId, "esc") : "suppressed (autoActions off)";
-            AppendEvent($"overseer: decide to choose for user — `{agentName}`: no response in {minutes} min on an ambiguous Claude permission prompt ({note}); defaulting to cancel (esc). {result}");
+            var keyResult = Config.AutoActions ? ExecuteDeterministicClaudePermissionAction(agentName, terminalId, "esc") : "suppressed (autoActions off)";
+            AppendEvent($"overseer: decide to choose for user — `{agentName}`: no response in {minutes} min on an ambiguous Claude permission prompt ({note}); defaulting to cancel (esc). {keyResult}");
             Journal(agentName, "decision", $"auto-decided: cancelled unanswered permission prompt after {minutes} min", "escalate-timeout");
             return;
         }
@@ -1381,7 +1381,7 @@ public sealed class Overseer
 
             try
             {
-                var result = AgentComposerPlugin.LaunchAgentForOverseer(st.Name, st.Kind, st.Workdir, st.Command);
+                var result = AgentComposerPlugin.LaunchAgentForOverseer(st.Name, st.Kind, st.Workdir, st.Command, 120, 30, 15000);
                 Journal(st.Name, "resume", $"relaunched after restart ({st.Kind} @ {st.Workdir})", "resume");
                 AppendEvent($"↻ resumed dalnolor agent `{st.Name}` ({st.Kind}) after restart: {Cut(result, 160)}");
                 if (!string.IsNullOrWhiteSpace(st.LastNote))
@@ -1556,7 +1556,7 @@ public sealed class Overseer
                 var workdir = a.GetPropertyOrDefault("workdir").GetStringOrDefault("")!;
                 if (string.IsNullOrWhiteSpace(kind) || string.IsNullOrWhiteSpace(name)) return "[kind and name required]";
                 if (Agents().Any(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase))) return "[agent '" + name + "' already exists]";
-                var result = AgentComposerPlugin.LaunchAgentForOverseer(name, kind, workdir);
+                var result = AgentComposerPlugin.LaunchAgentForOverseer(name, kind, workdir, Array.Empty<string>(), 120, 30, 15000);
                 Journal(name, "created", $"overseer created {kind} agent", "create_agent");
                 AppendEvent($"＋ created agent `{name}` ({kind})");
                 return result;

@@ -8,7 +8,7 @@ using System.Text.Json.Nodes;
 namespace Kebab.DalnoLor;
 
 /// <summary>
-/// Re-resolve every <c>.chua.json</c> sidecar link from its <c>ownerFilepath</c> +
+/// Re-resolve every <c>.&lt;name&gt;.chua</c> sidecar link from its owner file (the <c>name</c> beside it) +
 /// <c>linkedwords</c>, update <c>ownerLine-End</c> to the current resolution, and
 /// rewrite the sidecar when anything changed. <c>linkedwords</c> is
 /// never modified — it is immutable once a link is created.
