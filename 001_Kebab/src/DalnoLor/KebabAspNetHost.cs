@@ -52,6 +52,8 @@ namespace Kebab.DalnoLor
 
         /// <summary>SignalR event name for narrow terminal-list refresh.</summary>
         private const string TerminalListChangedEventName = "TerminalListChanged";
+        /// <summary>Cookie holding the app token for the Blazor circuit's requests.</summary>
+        private const string AppTokenCookie = "kebab_token";
 
         /// <summary>Optional terminal POST proxy. Args: path, query, body, contentType. Returns the broker envelope for the client.</summary>
         private static Func<string, string, byte[], string, BrokerProxyResult> _brokerPostProxy;
@@ -162,6 +164,9 @@ namespace Kebab.DalnoLor
         private static void Run()
         {
             var builder = WebApplication.CreateBuilder();
+            // blazor.web.js is a static web asset of the framework package; outside Development
+            // the build's manifest is only read when asked for.
+            builder.WebHost.UseStaticWebAssets();
             builder.WebHost.ConfigureKestrel(o =>
             {
                 KebabHttp.ConfigureListen(o, _aspNetPort);
@@ -218,12 +223,27 @@ namespace Kebab.DalnoLor
                 {
                     provided = ctx.Request.Query["access_token"].ToString();
                 }
+                if (string.IsNullOrEmpty(provided))
+                {
+                    // The Blazor circuit (negotiate and its WebSocket) sends no header or query
+                    // token; it carries the cookie set when its page was loaded with the token.
+                    provided = ctx.Request.Cookies[AppTokenCookie] ?? "";
+                }
                 if (provided != _appToken)
                 {
                     ctx.Response.StatusCode = 401;
                     ctx.Response.ContentType = "application/json; charset=utf-8";
                     await ctx.Response.WriteAsync("{\"error\":\"Unauthorized\"}");
                     return;
+                }
+                if (ctx.Request.Cookies[AppTokenCookie] != _appToken)
+                {
+                    ctx.Response.Cookies.Append(AppTokenCookie, _appToken, new CookieOptions
+                    {
+                        HttpOnly = true,
+                        SameSite = SameSiteMode.Strict,
+                        Path = "/"
+                    });
                 }
 
                 await next();
@@ -299,10 +319,13 @@ namespace Kebab.DalnoLor
             {
                 try
                 {
-                    // Serve the Blazor client script from the Endpoints assembly's manifest resources.
-                    Assembly sharedFx = Assembly.Load("Microsoft.AspNetCore.Components.Endpoints");
-                    Stream stream = sharedFx.GetManifestResourceStream(
-                        "_framework/blazor.web.js");
+                    // Serve the Blazor client script from the static web assets (the build's
+                    // manifest), or from wwwroot beside the program once published.
+                    var file = app.Environment.WebRootFileProvider.GetFileInfo("_framework/blazor.web.js");
+                    var published = Path.Combine(AppContext.BaseDirectory, "wwwroot", "_framework", "blazor.web.js");
+                    Stream stream = file.Exists
+                        ? file.CreateReadStream()
+                        : File.Exists(published) ? File.OpenRead(published) : null;
                     return stream is null
                         ? Results.NotFound()
                         : Results.Stream(stream, "text/javascript; charset=utf-8");
@@ -1625,7 +1648,10 @@ namespace Kebab.DalnoLor
                 var lines    = new List<string>();
                 int? already = null;
                 int? columns = null;
-                if (root.TryGetProperty("screen", out var screen) && screen.ValueKind == JsonValueKind.Object)
+                // The broker's /tui answer carries lines and cursor at the top level.
+                var screen = root.TryGetProperty("screen", out var nested) && nested.ValueKind == JsonValueKind.Object
+                    ? nested
+                    : root;
                 {
                     if (screen.TryGetProperty("lines", out var ls) && ls.ValueKind == JsonValueKind.Array)
                     {
