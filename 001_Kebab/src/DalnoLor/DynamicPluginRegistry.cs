@@ -310,6 +310,11 @@ internal static class DynamicPluginRegistry
     private static void LoadPluginFolder(string dir, HashSet<string> taken, Dictionary<string, LoadedPlugin> loaded, List<PluginManifest> manifests)
     {
         string folderName = Path.GetFileName(dir);
+        // A folder whose manifest.json names its assembly is PluginRuntime's; loading it here as
+        // well would run the plugin twice.
+        if (PluginRegistry.All().Any(m => !string.IsNullOrWhiteSpace(m.Assembly)
+                && string.Equals(Path.GetFullPath(m.PluginDir), Path.GetFullPath(dir), StringComparison.OrdinalIgnoreCase)))
+            return;
         // Host and contract DLLs are skipped so a copy placed in a plugin folder is never loaded
         // as a second identity. Sorting fixes which DLL comes first.
         var dlls = Directory.EnumerateFiles(dir, "*.dll", SearchOption.TopDirectoryOnly)

@@ -733,6 +733,109 @@ public static class KebabHttp
         app.Run();
     }
 
+    private static IServiceProvider? _dispatchServices;
+
+    /// <summary>
+    /// Runs one request in process through the same handlers as the port: the GET and POST
+    /// registrations, then the fallback, else 404. The guard, WebSocket prefixes and static mounts
+    /// are left out, so the caller checks the token itself (the ASP.NET host's gateway does).
+    /// Mutating /api/* requests are audited as on the port. The query comes without '?'.
+    /// </summary>
+    public static BrokerProxyResult Dispatch(string method, string path, string? query, byte[]? body = null, string? contentType = null)
+    {
+        var httpCtx = new DefaultHttpContext
+        {
+            RequestServices = _dispatchServices ??= new ServiceCollection().AddLogging().AddOptions().BuildServiceProvider()
+        };
+        httpCtx.Request.Method = string.IsNullOrEmpty(method) ? "GET" : method.ToUpperInvariant();
+        httpCtx.Request.Path = string.IsNullOrEmpty(path) ? "/" : path;
+        if (!string.IsNullOrEmpty(query)) httpCtx.Request.QueryString = new QueryString("?" + query.TrimStart('?'));
+        httpCtx.Request.Body = new MemoryStream(body ?? Array.Empty<byte>());
+        httpCtx.Request.ContentLength = body?.Length ?? 0;
+        if (!string.IsNullOrEmpty(contentType)) httpCtx.Request.ContentType = contentType;
+        var output = new MemoryStream();
+        httpCtx.Response.Body = output;
+
+        using (BeginRequestContext(httpCtx))
+        {
+            var timer = Stopwatch.StartNew();
+            Exception? failure = null;
+            try { DispatchAsync(httpCtx).GetAwaiter().GetResult(); }
+            catch (Exception ex) { failure = ex; httpCtx.Response.StatusCode = 500; }
+            finally
+            {
+                try { OperationAudit.RecordHttp(httpCtx, timer.ElapsedMilliseconds, failure); } catch { }
+            }
+            if (failure != null)
+                return JsonResult(500, new { ok = false, error = failure.Message, route = path });
+        }
+
+        var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var h in httpCtx.Response.Headers) headers[h.Key] = h.Value.ToString();
+        return new BrokerProxyResult
+        {
+            StatusCode = httpCtx.Response.StatusCode,
+            ContentType = httpCtx.Response.ContentType,
+            ContentDisposition = httpCtx.Response.Headers.ContentDisposition.ToString(),
+            Headers = headers,
+            Body = output.ToArray()
+        };
+    }
+
+    private static async Task DispatchAsync(HttpContext httpCtx)
+    {
+        var method = httpCtx.Request.Method;
+        var path = httpCtx.Request.Path;
+        if (method == "GET")
+        {
+            foreach (var registration in _getHandlers)
+                if (MatchRoute(registration.Path, path, httpCtx))
+                {
+                    await RenderGetResult(httpCtx, registration.Handler).ExecuteAsync(httpCtx);
+                    return;
+                }
+        }
+        if (method == "POST")
+        {
+            foreach (var registration in _postTextHandlers)
+                if (MatchRoute(registration.Path, path, httpCtx))
+                {
+                    WriteBCResult(httpCtx, registration.Handler(new HTTPCtx(httpCtx).Request.BodyText()));
+                    return;
+                }
+            foreach (var registration in _postTextContextHandlers)
+                if (MatchRoute(registration.Path, path, httpCtx))
+                {
+                    var ctx = new HTTPCtx(httpCtx);
+                    WriteBCResult(httpCtx, registration.Handler(ctx, ctx.Request.BodyText()));
+                    return;
+                }
+            foreach (var registration in _postByteContextHandlers)
+                if (MatchRoute(registration.Path, path, httpCtx))
+                {
+                    var ctx = new HTTPCtx(httpCtx);
+                    WriteBCResult(httpCtx, registration.Handler(ctx, ctx.Request.Body));
+                    return;
+                }
+        }
+        if (_fallbackHandler != null && _fallbackHandler(new HTTPCtx(httpCtx)))
+            return;
+        httpCtx.Response.StatusCode = 404;
+        httpCtx.Response.ContentType = "text/plain";
+        await httpCtx.Response.WriteAsync("Not found!");
+    }
+
+    /// <summary>Matches a registration's route template (as MapGet/MapPost take it) and sets the route values.</summary>
+    private static bool MatchRoute(string template, PathString path, HttpContext httpCtx)
+    {
+        var values = new RouteValueDictionary();
+        var matcher = new Microsoft.AspNetCore.Routing.Template.TemplateMatcher(
+            Microsoft.AspNetCore.Routing.Template.TemplateParser.Parse(template.TrimStart('/')), new RouteValueDictionary());
+        if (!matcher.TryMatch(path, values)) return false;
+        httpCtx.Request.RouteValues = values;
+        return true;
+    }
+
     private sealed record GetRegistration(string Path, Func<object> Handler, KebabRouteDoc Doc);
     private sealed record PostTextRegistration(string Path, Func<string, BCType> Handler, KebabRouteDoc Doc);
     private sealed record PostTextContextRegistration(string Path, Func<HTTPCtx, string, BCType> Handler, KebabRouteDoc Doc);
@@ -1037,7 +1140,7 @@ public static class KebabHttp
         return true;
     }
 
-    private static string GuessContentType(string path)
+    internal static string GuessContentType(string path)
     {
         // The extension is matched case-insensitively, and anything unlisted is served as
         // octet-stream.
@@ -1105,5 +1208,26 @@ public static class KebabHttp
         {
             return JsonSerializer.Deserialize<JsonElement>("{}");
         }
+    }
+}
+
+/// <summary>The older name of KebabHttp's JSON and query helpers, still used by plugin cockpits.</summary>
+public static class HTTPServer
+{
+    public static void WriteJson(KebabHttp.HTTPResponse res, int status, object payload) => KebabHttp.WriteJson(res, status, payload);
+
+    public static Dictionary<string, string> ParseQuery(string raw) => KebabHttp.ParseQuery(raw);
+
+    /// <summary>Without urlDecode, keys and values are kept as they arrive.</summary>
+    public static Dictionary<string, string> ParseQuery(string raw, bool urlDecode)
+    {
+        if (urlDecode) return KebabHttp.ParseQuery(raw);
+        var query = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var part in (raw ?? "").Split('&', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var kv = part.Split('=', 2);
+            query[kv[0]] = kv.Length == 2 ? kv[1] : "";
+        }
+        return query;
     }
 }

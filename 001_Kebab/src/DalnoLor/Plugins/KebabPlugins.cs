@@ -1,29 +1,14 @@
 using static Kebab.DalnoLor.KebabHttp;
 using System.Buffers;
 using System.Security.Cryptography.X509Certificates;
-using Kebab.DalnoLor.Model;
 using Kebab.Shared.AgentComposer;
 using Kebab.Shared.Cockpits;
 using Kebab.Shared.Cockpits.Browser;
 using Kebab.Shared.Cockpits.Desktop;
-using Kebab.Shared.TaskTiles;
-using Kebab.Shared.History;
 
-using Kebab.DalnoLor.Aggregator;
-using Kebab.DalnoLor.Contracts;
-using Kebab.DalnoLor.Hosting;
-using Kebab.DalnoLor.Message;
-using Kebab.DalnoLor.Ring;
 using Kebab.Shared.AgentTui;
 using Kebab.Shared.Clipboard;
 using Kebab.Shared.Ipc;
-using Kebab.Shared.Logging;
-using Kebab.Shared.Messaging;
-using Kebab.Shared.Native;
-using Kebab.Shared.Notifications;
-using Kebab.Shared.Runtime;
-using Kebab.Shared.Streaming.Transport;
-using Kebab.Shared.Watchdog;
 using Microsoft.Net.Http.Headers;
 using System;
 using System.Buffers.Binary;
@@ -110,6 +95,45 @@ namespace Kebab.DalnoLor.Plugins
     public static class KebabPlugins
     {
         public const int CurrentApiVersion = 1;
+    }
+
+    /// <summary>What an external plugin says about itself; the host fills a blank Id, Name and Ui.</summary>
+    public sealed class KebabPluginDescriptor
+    {
+        public string Id { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string Description { get; set; } = "";
+        public List<string> Aliases { get; set; } = new();
+        public bool Hidden { get; set; }
+        public KebabPluginIconDescriptor? Icon { get; set; }
+        public KebabPluginUiDescriptor? Ui { get; set; }
+        public int ApiVersion { get; set; } = KebabPlugins.CurrentApiVersion;
+        public string MinimumKebabVersion { get; set; } = "";
+    }
+
+    public sealed class KebabPluginUiDescriptor
+    {
+        public string Entry { get; set; } = "";
+        public string TabTitle { get; set; } = "";
+        public string Summary { get; set; } = "";
+    }
+
+    public sealed class KebabPluginIconDescriptor
+    {
+        public string Symbol { get; set; } = "";
+        public string Asset { get; set; } = "";
+        public string Label { get; set; } = "";
+    }
+
+    /// <summary>Handed to a cockpit contribution when an instance of its kind is created.</summary>
+    public sealed class CockpitCreateOptions
+    {
+        public string PluginId { get; set; } = "";
+        public string InstanceId { get; set; } = "";
+        public string Kind { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string DataDirectory { get; set; } = "";
+        public Dictionary<string, string> Parameters { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     }
 
     public sealed class KebabPluginRequest
