@@ -11,7 +11,7 @@ public sealed class Routes : ComponentBase
     {
         builder.OpenComponent<Router>(0);
         builder.AddComponentParameter(1, nameof(Router.AppAssembly), typeof(App).Assembly);
-        builder.AddComponentParameter(2, nameof(Router.Found), (RenderFragment<RouteData>)(routeData => page =>
+        builder.AddComponentParameter(2, nameof(Router.Found), (RenderFragment<Microsoft.AspNetCore.Components.RouteData>)(routeData => page =>
         {
             page.OpenComponent<RouteView>(0);
             page.AddComponentParameter(1, nameof(RouteView.RouteData), routeData);
