@@ -25,7 +25,7 @@ public static partial class Program
     };
 
     /// <summary>The request handlers, tried in this order until one answers.</summary>
-    private static readonly Func<KebabHttp.HTTPCtx, bool>[] Handlers =
+    private static readonly Func<KebabHttp.HTTPCtx, bool>[] PluginHandlers =
     {
         AgentHooks.TryHandle,
         OperationAudit.TryHandle,
@@ -117,12 +117,12 @@ public static partial class Program
         KebabHttp.AddPostTextHandler("/api/auth/refresh", _ => AuthRefresh());
         KebabHttp.AddPostTextHandler("/api/auth/credentials", AuthCredentials);
 
-        KebabHttp.AddGetHandler("/api/skills", () => Markdown(SkillsMarkdown()));
-        KebabHttp.AddGetHandler("/api/skills/terminal", () => Markdown(TerminalSkillsMarkdown()));
-        KebabHttp.AddGetHandler("/api/skills/http-guide", () => Markdown(HttpGuideMarkdown()));
-        KebabHttp.AddGetHandler("/api/skills/cockpits", () => Markdown(CockpitsSkillsMarkdown()));
+        KebabHttp.AddGetHandler("/api/skills", () => MarkdownReply(SkillsMarkdown()));
+        KebabHttp.AddGetHandler("/api/skills/terminal", () => MarkdownReply(TerminalSkillsMarkdown()));
+        KebabHttp.AddGetHandler("/api/skills/http-guide", () => MarkdownReply(HttpGuideMarkdown()));
+        KebabHttp.AddGetHandler("/api/skills/cockpits", () => MarkdownReply(CockpitsSkillsMarkdown()));
 
-        KebabHttp.SetFallbackHandler(Dispatch);
+        KebabHttp.SetFallbackHandler(DispatchPluginRequest);
     }
 
     static partial void AllowScopedToken(string path, string token, ref bool allowed)
@@ -138,10 +138,10 @@ public static partial class Program
     }
 
     /// <summary>KebabHttp's fallback: the plugin list and pages, then the handlers in order.</summary>
-    private static bool Dispatch(KebabHttp.HTTPCtx ctx)
+    private static bool DispatchPluginRequest(KebabHttp.HTTPCtx ctx)
     {
         if (TryHandlePluginPages(ctx)) return true;
-        foreach (var handler in Handlers)
+        foreach (var handler in PluginHandlers)
             if (handler(ctx)) return true;
         return false;
     }
@@ -222,14 +222,14 @@ public static partial class Program
         string.Equals(m.Id, idOrAlias, StringComparison.OrdinalIgnoreCase)
         || m.Aliases.Any(a => string.Equals(a, idOrAlias, StringComparison.OrdinalIgnoreCase)));
 
-    private static object Describe(BuiltInPlugin p) => new
+    private static object DescribePlugin(BuiltInPlugin p) => new
     {
         id = p.Id, name = p.Name, description = p.Description, aliases = p.Aliases,
         builtIn = true, status = "loaded", enabled = PluginRegistry.IsEnabled(p.Id), hidden = false,
         skills = "/api/plugins/" + p.Id + "/skills", help = "/api/plugins/" + p.Id + "/help",
     };
 
-    private static object Describe(PluginManifest m) => new
+    private static object DescribePlugin(PluginManifest m) => new
     {
         id = m.Id, name = m.Name, description = m.Description, aliases = m.Aliases,
         builtIn = false, status = string.IsNullOrEmpty(m.Status) ? "registered" : m.Status, failure = m.Failure,
@@ -245,15 +245,17 @@ public static partial class Program
     private static bool TryHandlePluginPages(KebabHttp.HTTPCtx ctx)
     {
         if (ctx.Request.Method != "GET") return false;
-        var path = ctx.Request.LocalPath.TrimEnd('/');
-        if (string.Equals(path, "/api/plugins", StringComparison.OrdinalIgnoreCase))
+        var path = ctx.Request.LocalPath;
+        if (string.Equals(path.TrimEnd('/'), "/api/plugins", StringComparison.OrdinalIgnoreCase))
         {
-            var plugins = BuiltInPlugins.Select(Describe).Concat(ExternalPlugins().Select(Describe)).ToList();
+            var plugins = BuiltInPlugins.Select(DescribePlugin).Concat(ExternalPlugins().Select(DescribePlugin)).ToList();
             KebabHttp.WriteJson(ctx.Response, 200, new { ok = true, count = plugins.Count, plugins });
             return true;
         }
         var (id, sub) = SplitPluginPath(path);
-        if (id.Length == 0 || sub is not ("" or "skills" or "help") && sub != "ui" && !sub.StartsWith("ui/", StringComparison.Ordinal))
+        // "/api/plugins/{id}/" (with the slash) is the plugin's own root route, not its description.
+        if (id.Length == 0 || path.EndsWith('/') && sub != "ui/"
+            || sub is not ("" or "skills" or "help") && sub != "ui" && !sub.StartsWith("ui/", StringComparison.Ordinal))
             return false;
 
         var builtIn = FindBuiltIn(id);
@@ -274,13 +276,14 @@ public static partial class Program
         }
         if (builtIn == null && external == null)
         {
+            if (UndocumentedBuiltInIds.Contains(id, StringComparer.OrdinalIgnoreCase)) return false;
             KebabHttp.WriteJson(ctx.Response, 404, new { ok = false, error = "plugin not found", id });
             return true;
         }
         switch (sub)
         {
             case "":
-                KebabHttp.WriteJson(ctx.Response, 200, builtIn != null ? Describe(builtIn) : Describe(external!));
+                KebabHttp.WriteJson(ctx.Response, 200, builtIn != null ? DescribePlugin(builtIn) : DescribePlugin(external!));
                 break;
             case "skills":
                 KebabHttp.Bytes(ctx.Response, 200, "text/markdown; charset=utf-8", Encoding.UTF8.GetBytes(
@@ -307,10 +310,10 @@ public static partial class Program
 
     // ── Skills: markdown built from the doc attributes and the registered routes ─────────────
 
-    private static KebabHttp.BCType Markdown(string text) =>
+    private static KebabHttp.BCType MarkdownReply(string text) =>
         new() { contentType = "text/markdown; charset=utf-8", bytes = Encoding.UTF8.GetBytes(text) };
 
-    private static void AppendRoutes(StringBuilder sb, IEnumerable<KebabSkillDocAttribute> docs)
+    private static void AppendSkillRoutes(StringBuilder sb, IEnumerable<KebabSkillDocAttribute> docs)
     {
         foreach (var d in docs)
         {
@@ -326,7 +329,7 @@ public static partial class Program
         sb.Append("# ").Append(p.Name).Append(" (`").Append(p.Id).Append("`)\n\n").Append(p.Description).Append("\n\n");
         if (p.Aliases.Length > 0) sb.Append("Also answers under: ").Append(string.Join(", ", p.Aliases.Select(a => "`/api/plugins/" + a + "/`"))).Append("\n\n");
         sb.Append("## Routes\n");
-        AppendRoutes(sb, p.Skills);
+        AppendSkillRoutes(sb, p.Skills);
         return sb.ToString();
     }
 
@@ -355,7 +358,7 @@ public static partial class Program
     public static string TerminalSkillsMarkdown()
     {
         var sb = new StringBuilder("# Terminal\n\n");
-        AppendRoutes(sb, typeof(Program).Assembly.GetTypes()
+        AppendSkillRoutes(sb, typeof(Program).Assembly.GetTypes()
             .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.DeclaredOnly))
             .SelectMany(m => m.GetCustomAttributes<KebabSkillDocAttribute>())
             .Where(d => d.Topic == "terminal"));
@@ -385,14 +388,14 @@ public static partial class Program
 
     // ── Auth ─────────────────────────────────────────────────────────────────────────────────
 
-    private static KebabHttp.BCType JsonReply(int status, object payload) => new()
+    private static KebabHttp.BCType AuthJson(int status, object payload) => new()
     {
         statusCode = status,
         contentType = "application/json; charset=utf-8",
         bytes = JsonSerializer.SerializeToUtf8Bytes(payload),
     };
 
-    private static JsonElement ParseBody(string body)
+    private static JsonElement ParseAuthBody(string body)
     {
         try { return string.IsNullOrWhiteSpace(body) ? default : JsonSerializer.Deserialize<JsonElement>(body); }
         catch (JsonException) { return default; }
@@ -414,9 +417,9 @@ public static partial class Program
     /// <summary>{token?}: sets the given token, or a new random one; both ports take it at once.</summary>
     private static KebabHttp.BCType AuthResetToken(string body)
     {
-        var token = Auth.ResetToken(KebabHttp.JsonString(ParseBody(body), "token"));
+        var token = Auth.ResetToken(KebabHttp.JsonString(ParseAuthBody(body), "token"));
         KebabAspNetHost.UpdateAppToken(token);
-        return JsonReply(200, new { ok = true, token });
+        return AuthJson(200, new { ok = true, token });
     }
 
     /// <summary>Hands the token stored in auth.json (e.g. edited by hand) to the ASP.NET port.</summary>
@@ -424,56 +427,56 @@ public static partial class Program
     {
         var token = Auth.CurrentToken();
         KebabAspNetHost.UpdateAppToken(token);
-        return JsonReply(200, new { ok = true, token });
+        return AuthJson(200, new { ok = true, token });
     }
 
     /// <summary>{username?, password}: replaces the login credentials.</summary>
     private static KebabHttp.BCType AuthCredentials(string body)
     {
-        var json = ParseBody(body);
+        var json = ParseAuthBody(body);
         var password = KebabHttp.JsonString(json, "password");
-        if (password.Length == 0) return JsonReply(400, new { ok = false, error = "password is required" });
+        if (password.Length == 0) return AuthJson(400, new { ok = false, error = "password is required" });
         var username = KebabHttp.JsonString(json, "username");
         if (username.Length == 0) username = Auth.LoadAuth()?.Creds?.Username ?? Config.DefaultUser;
         Auth.SetCredentials(username, password);
-        return JsonReply(200, new { ok = true, user = username });
+        return AuthJson(200, new { ok = true, user = username });
     }
 
     // ── MCP file tools ───────────────────────────────────────────────────────────────────────
 
-    private static (int StatusCode, string Body) FileReply(int status, object payload) => (status, JsonSerializer.Serialize(payload));
+    private static (int StatusCode, string Body) McpFileReply(int status, object payload) => (status, JsonSerializer.Serialize(payload));
 
     private static (int StatusCode, string Body) McpFileRead(string path)
     {
-        if (string.IsNullOrWhiteSpace(path)) return FileReply(400, new { ok = false, error = "path is required" });
+        if (string.IsNullOrWhiteSpace(path)) return McpFileReply(400, new { ok = false, error = "path is required" });
         try
         {
             var full = Path.GetFullPath(path);
-            if (!File.Exists(full)) return FileReply(404, new { ok = false, error = "file not found", path = full });
+            if (!File.Exists(full)) return McpFileReply(404, new { ok = false, error = "file not found", path = full });
             var size = new FileInfo(full).Length;
-            if (size > McpFileReadLimit) return FileReply(413, new { ok = false, error = "file is larger than 5 MB", path = full, size });
-            return FileReply(200, new { ok = true, path = full, size, content = File.ReadAllText(full) });
+            if (size > McpFileReadLimit) return McpFileReply(413, new { ok = false, error = "file is larger than 5 MB", path = full, size });
+            return McpFileReply(200, new { ok = true, path = full, size, content = File.ReadAllText(full) });
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
-            return FileReply(500, new { ok = false, error = ex.Message, path });
+            return McpFileReply(500, new { ok = false, error = ex.Message, path });
         }
     }
 
     private static (int StatusCode, string Body) McpFileWrite(string path, string content)
     {
-        if (string.IsNullOrWhiteSpace(path)) return FileReply(400, new { ok = false, error = "path is required" });
+        if (string.IsNullOrWhiteSpace(path)) return McpFileReply(400, new { ok = false, error = "path is required" });
         try
         {
             var full = Path.GetFullPath(path);
             Directory.CreateDirectory(Path.GetDirectoryName(full)!);
             var bytes = new UTF8Encoding(false).GetBytes(content ?? "");
             File.WriteAllBytes(full, bytes);
-            return FileReply(200, new { ok = true, path = full, size = bytes.Length });
+            return McpFileReply(200, new { ok = true, path = full, size = bytes.Length });
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
-            return FileReply(500, new { ok = false, error = ex.Message, path });
+            return McpFileReply(500, new { ok = false, error = ex.Message, path });
         }
     }
 
@@ -485,21 +488,21 @@ public static partial class Program
             if (string.IsNullOrWhiteSpace(path) && OperatingSystem.IsWindows())
             {
                 var drives = DriveInfo.GetDrives().Select(d => new { name = d.Name, path = d.Name, isDir = true }).ToList();
-                return FileReply(200, new { ok = true, path = "", entries = drives });
+                return McpFileReply(200, new { ok = true, path = "", entries = drives });
             }
             var full = Path.GetFullPath(string.IsNullOrWhiteSpace(path) ? "/" : path);
-            if (!Directory.Exists(full)) return FileReply(404, new { ok = false, error = "directory not found", path = full });
+            if (!Directory.Exists(full)) return McpFileReply(404, new { ok = false, error = "directory not found", path = full });
             var dir = new DirectoryInfo(full);
             var entries = dir.EnumerateDirectories().Select(d => new { name = d.Name, path = d.FullName, isDir = true, size = 0L, modifiedAt = d.LastWriteTimeUtc.ToString("O") })
                 .OrderBy(e => e.name, StringComparer.OrdinalIgnoreCase)
                 .Concat(dir.EnumerateFiles().Select(f => new { name = f.Name, path = f.FullName, isDir = false, size = f.Length, modifiedAt = f.LastWriteTimeUtc.ToString("O") })
                     .OrderBy(e => e.name, StringComparer.OrdinalIgnoreCase))
                 .ToList();
-            return FileReply(200, new { ok = true, path = full, entries });
+            return McpFileReply(200, new { ok = true, path = full, entries });
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
-            return FileReply(500, new { ok = false, error = ex.Message, path });
+            return McpFileReply(500, new { ok = false, error = ex.Message, path });
         }
     }
 }
