@@ -14,14 +14,14 @@ public sealed class AgentAttachment
     /// <summary>
     /// With no kind given, an attachment counts as a file.
     /// </summary>
-    public string Kind = "file";
-    public string Name = "";
-    public string Path = "";
-    public string Url = "";
-    public string Id = "";
-    public string MimeType = "";
-    public string Base64 = "";
-    public long? Size;
+    [JsonPropertyName("kind")] public string Kind { get; set; } = "file";
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("path")] public string Path { get; set; } = "";
+    [JsonPropertyName("url")] public string Url { get; set; } = "";
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("mimeType")] public string MimeType { get; set; } = "";
+    [JsonPropertyName("base64")] public string Base64 { get; set; } = "";
+    [JsonPropertyName("size")] public long? Size { get; set; }
 }
 
 /// <summary>
@@ -54,11 +54,15 @@ public sealed class AgentAction
 /// </summary>
 public sealed class AgentSendResult
 {
-    public bool Success { get; set; }
-    public string Verdict { get; set; } = "";
-    public string Truth { get; set; } = "";
-    public string Response { get; set; } = "";
-    public object? Debug { get; set; }
+    [JsonPropertyName("success")] public bool Success { get; set; }
+    [JsonPropertyName("verdict")] public string Verdict { get; set; } = "";
+    [JsonPropertyName("truth")] public string Truth { get; set; } = "";
+    [JsonPropertyName("response")] public string Response { get; set; } = "";
+    [JsonPropertyName("sourcePlugin")] public string SourcePlugin { get; set; } = "";
+    [JsonPropertyName("sourceFunction")] public string SourceFunction { get; set; } = "";
+    [JsonPropertyName("agentName")] public string AgentName { get; set; } = "";
+    [JsonPropertyName("contactAgentName")] public string ContactAgentName { get; set; } = "";
+    [JsonPropertyName("debug")] public object? Debug { get; set; }
 }
 
 /// <summary>

@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;
-using Decaf;
 using static Kebab.DalnoLor.AbstractTUIAgent;
 namespace Kebab.DalnoLor;
 

@@ -11,7 +11,7 @@ namespace Kebab.DalnoLor;
 
 static partial class AgentComposerPlugin
 {
-    internal static AgentDelivery DeliverFromOverseer(string agentName, string sender, string reason, string message, string mode, string terminalId = "")
+    internal static AgentSendResult DeliverFromOverseer(string agentName, string sender, string reason, string message, string mode, string terminalId = "")
     {
         // A reason mentioning "conversation", in any case, is tagged as conversation.send_message.
         // Everything else is tagged as patrol.

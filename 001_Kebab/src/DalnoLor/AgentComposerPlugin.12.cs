@@ -8,10 +8,6 @@ using System.Text.Json;
 using Jint;
 using Kebab.Shared.Json;
 using static Kebab.DalnoLor.KebabHttp;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Formats.Jpeg;
-using SixLabors.ImageSharp.PixelFormats;
-using SixLabors.ImageSharp.Processing;
 
 namespace Kebab.DalnoLor;
 

@@ -2,14 +2,10 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Kebab.Shared.AgentComposer;
-using Kebab.Shared.Constants;
 using Jint;
-using Kebab.Jint;
 using Kebab.Shared.Json;
 using Kebab.Shared;
 using Kebab.Shared.Models;
-using Kebab.Jint.Ipc;
-using Kebab.Jint.Services;
 
 namespace Kebab.DalnoLor;
 
@@ -139,7 +135,7 @@ internal static partial class AgentComposerPlugin
             if (!text.TrimStart().StartsWith(tag, StringComparison.OrdinalIgnoreCase))
                 text = tag + " " + text;
             AgentChatMessage? message = DeliverChannelMessageToAgent(_agentName, "automata:" + _pluginName,
-                "automata " + _bindingId, text, new List<AgentChatAttachment>(), "automata",
+                "automata " + _bindingId, text, new List<AgentAttachment>(), "automata",
                 "chat:" + _pluginName + ":" + _bindingId);
             // True only when the delivery reports success; a null message counts as failure.
             return message?.Delivery?.Success == true;

@@ -27,14 +27,14 @@ namespace Kebab.DalnoLor
         private readonly object _gate;
         private readonly Func<AgentComposerPlugin.Config> _load;
         private readonly Action<AgentComposerPlugin.Config> _save;
-        private readonly Func<AgentComposerPlugin.AwaitingDelivery, AgentComposerPlugin.AgentDelivery> _deliver;
+        private readonly Func<AgentComposerPlugin.AwaitingDelivery, AgentSendResult> _deliver;
         private int _active;
 
         internal AgentDeliveryPump(
             object gate,
             Func<AgentComposerPlugin.Config> load,
             Action<AgentComposerPlugin.Config> save,
-            Func<AgentComposerPlugin.AwaitingDelivery, AgentComposerPlugin.AgentDelivery> deliver)
+            Func<AgentComposerPlugin.AwaitingDelivery, AgentSendResult> deliver)
         {
             // With a null gate, locking only serializes this pump's own Claim and Complete calls.
             _gate = gate ?? new object();
@@ -59,10 +59,10 @@ namespace Kebab.DalnoLor
                 var claims = Claim(nowUtc, Math.Clamp(maxBatch, 1, 16), result);
                 foreach (var claim in claims)
                 {
-                    AgentComposerPlugin.AgentDelivery delivery;
+                    AgentSendResult delivery;
                     try
                     {
-                        delivery = _deliver(claim) ?? new AgentComposerPlugin.AgentDelivery
+                        delivery = _deliver(claim) ?? new AgentSendResult
                         {
                             Success = false,
                             Verdict = "delivery_unavailable"
@@ -70,7 +70,7 @@ namespace Kebab.DalnoLor
                     }
                     catch (Exception ex)
                     {
-                        delivery = new AgentComposerPlugin.AgentDelivery
+                        delivery = new AgentSendResult
                         {
                             Success = false,
                             Verdict = "delivery_exception",
@@ -219,7 +219,7 @@ namespace Kebab.DalnoLor
 
         private void Complete(
             AgentComposerPlugin.AwaitingDelivery claim,
-            AgentComposerPlugin.AgentDelivery delivery,
+            AgentSendResult delivery,
             DateTime nowUtc,
             AgentDeliveryPumpResult result)
         {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using static Kebab.DalnoLor.KebabHttp;
-using Kebab.Shared.Control;
 using Kebab.Shared.Json;
 
 namespace Kebab.DalnoLor
@@ -85,7 +84,7 @@ namespace Kebab.DalnoLor
                 if (!string.IsNullOrWhiteSpace(saved.Delivery.Response))
                 {
                     var answer = AppendChatMessage(cfg, agentName, "assistant", agentName, saved.Delivery.Response,
-                        saved.Delivery.Response, new List<string>(), new List<AgentChatAttachment>(), reason: "agent response", mode: "reply");
+                        saved.Delivery.Response, new List<string>(), new List<AgentAttachment>(), reason: "agent response", mode: "reply");
                     // Listener exceptions are swallowed, so the reply stays stored and the request
                     // still answers 200.
                     try { OnAssistantReply?.Invoke(agentName, answer); } catch { }
@@ -115,9 +114,9 @@ namespace Kebab.DalnoLor
         /// treated as an AI sender, and always buffers on failure.
         /// </summary>
         internal static AgentChatMessage DeliverChannelMessageToAgent(string agentName, string senderName, string reason,
-            string text, List<AgentChatAttachment>? attachments, string sourcePlugin, string sourceFunction)
+            string text, List<AgentAttachment>? attachments, string sourcePlugin, string sourceFunction)
         {
-            attachments ??= new List<AgentChatAttachment>();
+            attachments ??= new List<AgentAttachment>();
             AgentChatMessage saved;
             Config cfg;
             lock (Sync)
@@ -143,7 +142,7 @@ namespace Kebab.DalnoLor
                 if (!string.IsNullOrWhiteSpace(saved.Delivery.Response))
                 {
                     var answer = AppendChatMessage(cfg, agentName, "assistant", agentName, saved.Delivery.Response,
-                        saved.Delivery.Response, new List<string>(), new List<AgentChatAttachment>(), reason: "agent response", mode: "reply");
+                        saved.Delivery.Response, new List<string>(), new List<AgentAttachment>(), reason: "agent response", mode: "reply");
                     try { OnAssistantReply?.Invoke(agentName, answer); } catch { }
                 }
                 SaveConfig(cfg);

@@ -12,11 +12,8 @@ using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
 using Kebab.Shared;
 using Kebab.Shared.AgentComposer;
-using Kebab.Shared.DataServices;
 using Kebab.Shared.Json;
 using Kebab.Shared.Models;
-using Kebab.Shared.Mpc;
-using Kebab.Shared.Plugins;
 
 namespace Kebab.DalnoLor;
 
@@ -88,7 +85,7 @@ internal static partial class AgentComposerPlugin
     }
 
     /// <summary>Use the configured adapter transport (SDK/HTTP or TUI/PTY).</summary>
-    private static AgentComposerPlugin.AgentDelivery DeliverAgentMessage(
+    private static AgentSendResult DeliverAgentMessage(
         AgentComposerPlugin.Config c,
         string agentName,
         string sender,
@@ -96,7 +93,7 @@ internal static partial class AgentComposerPlugin
         string message,
         string mode,
         bool ai,
-        List<AgentComposerPlugin.AgentChatAttachment> attachments,
+        List<AgentAttachment> attachments,
         bool bufferOnFailure = true,
         string targetTerminalId = "",
         IReadOnlyList<JsonElement> terminalOverride = null,
@@ -120,7 +117,7 @@ internal static partial class AgentComposerPlugin
             sourceFunction = "human-send";
         }
         if (!ValidMessageSource(sourcePlugin, sourceFunction))
-            return new AgentComposerPlugin.AgentDelivery
+            return new AgentSendResult
             {
                 Success = false,
                 Verdict = "source_required",
@@ -129,7 +126,7 @@ internal static partial class AgentComposerPlugin
                 SourceFunction = sourceFunction
             };
         if (!IsMessageSourceEnabled(sourcePlugin, out var sourceGate))
-            return new AgentComposerPlugin.AgentDelivery
+            return new AgentSendResult
             {
                 Success = false,
                 Verdict = "source_paused",
@@ -144,7 +141,7 @@ internal static partial class AgentComposerPlugin
         // Blocked results return without being buffered.
         var focusVerdict = FocusGate.Decide(focusMap, agentName, sender);
         if (focusVerdict.Blocked)
-            return new AgentComposerPlugin.AgentDelivery
+            return new AgentSendResult
             {
                 Success = false,
                 Verdict = "blocked_focus",
@@ -163,7 +160,7 @@ internal static partial class AgentComposerPlugin
                 Sender = sender,
                 Reason = reason,
                 Message = message,
-                Attachments = (attachments ?? new List<AgentComposerPlugin.AgentChatAttachment>()).Select(a => new SdkInvocationAttachment
+                Attachments = (attachments ?? new List<AgentAttachment>()).Select(a => new SdkInvocationAttachment
                 {
                     Kind = FirstNonEmpty(a.Kind, "file"),
                     Name = a.Name ?? "",
@@ -182,7 +179,7 @@ internal static partial class AgentComposerPlugin
             // returned.
             RecordDeliveryEvent(agentName, sdkMeta.Sdk.Kind, sdkResult.Verdict,
                 AgentAdapterContract.RedactSensitiveText(sdkResult.Error, sdkMeta.Sdk), sdkResult.Ok);
-            return new AgentComposerPlugin.AgentDelivery
+            return new AgentSendResult
             {
                 Success = sdkResult.Ok,
                 Verdict = sdkResult.Verdict,
@@ -219,7 +216,7 @@ internal static partial class AgentComposerPlugin
             if (ai_t.ValueKind != JsonValueKind.Object)
             {
                 BufferUndelivered(agentName, "", targetTerminalId, sender, reason, message, mode, "terminal_not_found", "bound terminal not found", bufferOnFailure, bufferedFailureConfigOverride, sourcePlugin, sourceFunction);
-                return new AgentComposerPlugin.AgentDelivery { Success = false, Verdict = "terminal_not_found", AgentName = agentName };
+                return new AgentSendResult { Success = false, Verdict = "terminal_not_found", AgentName = agentName };
             }
             var liveName = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(ai_t, "name"), "");
             // A forced TUI send with no explicit expected name expects the agent's own name. This
@@ -228,7 +225,7 @@ internal static partial class AgentComposerPlugin
             if (!string.IsNullOrWhiteSpace(expectedName) && !string.Equals(liveName, expectedName, StringComparison.OrdinalIgnoreCase))
             {
                 BufferUndelivered(agentName, "", targetTerminalId, sender, reason, message, mode, "terminal_binding_mismatch", $"terminal is now bound to '{liveName}' instead of '{expectedName}'", bufferOnFailure, bufferedFailureConfigOverride, sourcePlugin, sourceFunction);
-                return new AgentComposerPlugin.AgentDelivery
+                return new AgentSendResult
                 {
                     Success = false,
                     Verdict = "terminal_binding_mismatch",
@@ -245,7 +242,7 @@ internal static partial class AgentComposerPlugin
             if (candidates.Count > 1)
             {
                 BufferUndelivered(agentName, "", "", sender, reason, message, mode, "ambiguous_target", $"{candidates.Count} terminals share this name", bufferOnFailure, bufferedFailureConfigOverride, sourcePlugin, sourceFunction);
-                return new AgentComposerPlugin.AgentDelivery
+                return new AgentSendResult
                 {
                     Success = false,
                     Verdict = "ambiguous_target",
@@ -261,21 +258,21 @@ internal static partial class AgentComposerPlugin
         if (ai_t.ValueKind != JsonValueKind.Object)
         {
             BufferUndelivered(agentName, "", "", sender, reason, message, mode, "not_found", "agent terminal not found", bufferOnFailure, bufferedFailureConfigOverride, sourcePlugin, sourceFunction);
-            return new AgentComposerPlugin.AgentDelivery { Success = false, Verdict = "not_found", AgentName = agentName };
+            return new AgentSendResult { Success = false, Verdict = "not_found", AgentName = agentName };
         }
         // The id must be a JSON string; a numeric or null id is treated as missing.
         string Id = ai_t.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.String ? idEl.GetString() : null;
         if (string.IsNullOrEmpty(Id))
         {
             BufferUndelivered(agentName, "", "", sender, reason, message, mode, "no_terminal_id", "agent terminal has no id", bufferOnFailure, bufferedFailureConfigOverride, sourcePlugin, sourceFunction);
-            return new AgentComposerPlugin.AgentDelivery { Success = false, Verdict = "no_terminal_id" };
+            return new AgentSendResult { Success = false, Verdict = "no_terminal_id" };
         }
         // An empty kind means no agent was detected in the terminal, so nothing is typed.
         var liveKind = ResolveLiveTerminalAgentKind(ai_t);
         if (string.IsNullOrWhiteSpace(liveKind))
         {
             BufferUndelivered(agentName, "", Id, sender, reason, message, mode, "agent_not_ready", "no live agent process or TUI signature", bufferOnFailure, bufferedFailureConfigOverride, sourcePlugin, sourceFunction);
-            return new AgentComposerPlugin.AgentDelivery { Success = false, Verdict = "agent_not_ready", AgentName = agentName, Debug = new { agent = agentName, terminalId = Id, reason = "no live agent process or TUI signature" } };
+            return new AgentSendResult { Success = false, Verdict = "agent_not_ready", AgentName = agentName, Debug = new { agent = agentName, terminalId = Id, reason = "no live agent process or TUI signature" } };
         }
 
         // Stage start times are milliseconds since this stopwatch started, so all stages of one
@@ -295,7 +292,7 @@ internal static partial class AgentComposerPlugin
             stages.Add(new { stage = "final_delivery_decision", start_ms = sw.ElapsedMilliseconds, success = false, verdict = readiness.Verdict, debug = readiness.Debug });
             LogPtyDelivery(agentName, Id, sender, reason, message, mode, ai, 409, screenBefore, screenBefore, stages, sourcePlugin, sourceFunction);
             BufferUndelivered(agentName, readiness.AgentKind, Id, sender, reason, message, mode, readiness.Verdict, FirstNonEmpty(readiness.Reason, readiness.RawReason), bufferOnFailure, bufferedFailureConfigOverride, sourcePlugin, sourceFunction);
-            return new AgentComposerPlugin.AgentDelivery
+            return new AgentSendResult
             {
                 Success = false,
                 Verdict = readiness.Verdict,
@@ -409,7 +406,7 @@ internal static partial class AgentComposerPlugin
             BufferUndelivered(agentName, liveKind, Id, sender, reason, message, mode, verdict,
                 inputAccepted ? $"text was typed but the submit key returned {finalExitCode}" : $"input returned {r.ExitCode}",
                 bufferOnFailure, bufferedFailureConfigOverride, sourcePlugin, sourceFunction);
-        return new AgentComposerPlugin.AgentDelivery
+        return new AgentSendResult
         {
             Success = ok,
             Verdict = verdict,
@@ -457,7 +454,7 @@ internal static partial class AgentComposerPlugin
     /// Buffered failures go into the passed config instead of stored state. The interrupt delay
     /// stays 150 ms, so interrupt tests still sleep.
     /// </summary>
-    internal static AgentComposerPlugin.AgentDelivery InternalDeliverAgentMessageForTest(
+    internal static AgentSendResult InternalDeliverAgentMessageForTest(
         AgentComposerPlugin.Config c,
         string agentName,
         string terminalId,
@@ -489,7 +486,7 @@ internal static partial class AgentComposerPlugin
             message,
             mode,
             false,
-            new List<AgentComposerPlugin.AgentChatAttachment>(),
+            new List<AgentAttachment>(),
             bufferOnFailure,
             targetTerminalId: terminalId,
             terminalOverride: terminals,

@@ -1,8 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using System.Net.Sockets;
-using static Kebab.DalnoLor.DebugManagerPlugin;
-using Kebab.Shared.Adapters.TerminalAdapter;
 using Kebab.Shared.AgentComposer;
 
 namespace Kebab.DalnoLor;
@@ -229,7 +227,7 @@ internal static partial class AgentComposerPlugin
     }
 
     private static AgentChatMessage AppendChatMessage(Config c, string agentName, string role, string sender, string text,
-        string formatted, List<string> skills, List<AgentChatAttachment> attachments, AgentDelivery? delivery,
+        string formatted, List<string> skills, List<AgentAttachment> attachments, AgentSendResult? delivery,
         string reason = "", string mode = "", string clientMessageId = "", string sourcePlugin = "", string sourceFunction = "")
     {
         var thread = EnsureThread(c, agentName);
@@ -256,7 +254,7 @@ internal static partial class AgentComposerPlugin
     }
 
     private static string FormatAgentMessage(Config c, string agentName, string sender, string reason, string text, List<string>? skills,
-        List<AgentChatAttachment>? attachments, string sourcePlugin = "", string sourceFunction = "")
+        List<AgentAttachment>? attachments, string sourcePlugin = "", string sourceFunction = "")
     {
         var template = CurrentMessageTemplate(c);
         if (!ValidMessageSource(sourcePlugin, sourceFunction))
@@ -320,7 +318,7 @@ internal static partial class AgentComposerPlugin
         return new[] { "${senderName}", "${reason}", "${agentName}", "${skills}", "${message}", "${attachments}", "${skillsUrl}", "${agentComposerSkillsUrl}", "${agentComposerReplyUrl}", "${agentComposerProgressUrl}", "${agentComposerChatSkillsUrl}", "${skillsUrlsBlock}" };
     }
 
-    private static string AttachmentBlock(List<AgentChatAttachment>? attachments)
+    private static string AttachmentBlock(List<AgentAttachment>? attachments)
     {
         if (attachments == null || attachments.Count == 0) return "";
         var lines = new List<string> { "Attachments:" };
@@ -363,16 +361,16 @@ internal static partial class AgentComposerPlugin
             .ToList()!;
     }
 
-    private static List<AgentChatAttachment> ReadAttachments(JsonElement body)
+    private static List<AgentAttachment> ReadAttachments(JsonElement body)
     {
-        var result = new List<AgentChatAttachment>();
+        var result = new List<AgentAttachment>();
         ReadAttachmentArray(Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(body, "attachments"), "", result);
         ReadAttachmentArray(Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(body, "images"), "image", result);
         ReadAttachmentArray(Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(body, "files"), "file", result);
         return result;
     }
 
-    private static void ReadAttachmentArray(JsonElement arr, string defaultKind, List<AgentChatAttachment> result)
+    private static void ReadAttachmentArray(JsonElement arr, string defaultKind, List<AgentAttachment> result)
     {
         if (arr.ValueKind != JsonValueKind.Array) return;
         foreach (var a in arr.EnumerateArray())
@@ -381,7 +379,7 @@ internal static partial class AgentComposerPlugin
             {
                 var value = a.GetString() ?? "";
                 if (string.IsNullOrWhiteSpace(value)) continue;
-                var parsed = new AgentChatAttachment
+                var parsed = new AgentAttachment
                 {
                     Kind = FirstNonEmpty(defaultKind, "file"),
                     Path = value
@@ -394,7 +392,7 @@ internal static partial class AgentComposerPlugin
             long? size = null;
             var sizeEl = Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(a, "size");
             if (sizeEl.ValueKind == JsonValueKind.Number && sizeEl.TryGetInt64(out var s)) size = s;
-            var parsedObj = new AgentChatAttachment
+            var parsedObj = new AgentAttachment
             {
                 Kind = FirstNonEmpty(Kebab.Shared.Json.JsonHelper.GetStringOrDefault(Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(a, "kind"), ""), defaultKind, "file"),
                 Name = Kebab.Shared.Json.JsonHelper.GetStringOrDefault(Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(a, "name"), ""),
@@ -411,7 +409,7 @@ internal static partial class AgentComposerPlugin
         }
     }
 
-    private static void MaterializeAttachment(AgentChatAttachment a)
+    private static void MaterializeAttachment(AgentAttachment a)
     {
         if (a == null) return;
         if (!string.IsNullOrWhiteSpace(a.Path) && File.Exists(a.Path))

@@ -20,7 +20,7 @@ internal static partial class AgentComposerPlugin
     /// Any one signal is enough: the declared kind, the MIME prefix, or the file extension. A null
     /// attachment gives false.
     /// </summary>
-    private static bool IsImageAttachment(AgentChatAttachment a) =>
+    private static bool IsImageAttachment(AgentAttachment a) =>
         string.Equals(a?.Kind, "image", StringComparison.OrdinalIgnoreCase)
         || (a?.MimeType ?? "").StartsWith("image/", StringComparison.OrdinalIgnoreCase)
         || new[] { ".png", ".jpg", ".jpeg", ".gif", ".webp", ".bmp" }.Contains(Path.GetExtension(a?.Name ?? ""), StringComparer.OrdinalIgnoreCase);
@@ -177,7 +177,7 @@ internal static partial class AgentComposerPlugin
     /// The Internal…ForTest members below give tests access to private logic without an HTTP
     /// context.
     /// </summary>
-    internal static string InternalFormatAgentMessageForTest(Config c, string agentName, string sender, string reason, string text, List<string> skills, List<AgentChatAttachment> attachments) =>
+    internal static string InternalFormatAgentMessageForTest(Config c, string agentName, string sender, string reason, string text, List<string> skills, List<AgentAttachment> attachments) =>
         FormatAgentMessage(c, agentName, sender, reason, text, skills, attachments, "", "");
 
     /// <summary>

@@ -15,12 +15,8 @@ using Jint;
 using Jint.Native;
 using Jint.Native.Function;
 using static Kebab.DalnoLor.KebabHttp;
-using Kebab.PluginContracts;
 using Kebab.Shared.AgentTui;
-using Kebab.Shared.Instances;
 using Kebab.Shared.Json;
-using Kebab.Shared.Paths;
-using Kebab.Shared.Transport;
 
 namespace Kebab.DalnoLor;
 

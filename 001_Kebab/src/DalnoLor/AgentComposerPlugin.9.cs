@@ -8,12 +8,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using static Kebab.DalnoLor.KebabHttp;
-using DetectDotnet;
-using DetectPy;
-using PluginOSC;
-using PluginMarketplace;
-using GalnelinShell;
-using WebSocketDto;
 using Kebab.Shared.Json;
 
 namespace Kebab.DalnoLor
@@ -109,7 +103,7 @@ static partial class AgentComposerPlugin
         {
             // Stored sender and reason are used only when the request's values are empty. AI
             // callers must send both, and human callers get non-empty defaults.
-            var delivery=DeliverAgentMessage(cfg,agentName,FirstNonEmpty(sender,message.SenderName),FirstNonEmpty(reason,message.Reason),FirstNonEmpty(message.Message,message.Prompt),FirstNonEmpty(message.Mode,"queue"),ai,new List<AgentChatAttachment>(),false,message.TerminalId,null,null,null,1500,message.Transport,message.ExpectedAgentName,null,150,message.SourcePlugin,message.SourceFunction);
+            var delivery=DeliverAgentMessage(cfg,agentName,FirstNonEmpty(sender,message.SenderName),FirstNonEmpty(reason,message.Reason),FirstNonEmpty(message.Message,message.Prompt),FirstNonEmpty(message.Mode,"queue"),ai,new List<AgentAttachment>(),false,message.TerminalId,null,null,null,1500,message.Transport,message.ExpectedAgentName,null,150,message.SourcePlugin,message.SourceFunction);
             if(delivery.Success)delivered.Add(message.Id);
             skipped.Add(new{id=message.Id,delivered=delivery.Success,verdict=delivery.Verdict});
             // The update reloads config and matches on both Id and ClaimId. A result for a row
@@ -173,7 +167,7 @@ static partial class AgentComposerPlugin
         });
     }
 
-    static void UpdateAwaitingEntryAfterFlush(string agentName,string id,string claimId,AgentDelivery delivery,bool delivered)
+    static void UpdateAwaitingEntryAfterFlush(string agentName,string id,string claimId,AgentSendResult delivery,bool delivered)
     {
         lock(Sync)
         {

@@ -137,4 +137,18 @@ namespace Kebab.Shared.Models
         /// </summary>
         public string AdapterStatusReason { get; set; } = "";
     }
+
+    /// <summary>One option offered in the launch dialog of an agent (for example its workspace folder).</summary>
+    public sealed class AgentLaunchOption
+    {
+        public string Key { get; set; } = "";
+        public string Label { get; set; } = "";
+        /// <summary>Input kind: text, folder, toggle or select.</summary>
+        public string Type { get; set; } = "text";
+        public string Placeholder { get; set; } = "";
+        public string Description { get; set; } = "";
+        public string DefaultValue { get; set; } = "";
+        public bool Required { get; set; }
+        public string[] Options { get; set; } = Array.Empty<string>();
+    }
 }
