@@ -641,8 +641,8 @@ internal static class ArtifactPlugin
 
     internal static TopicInput ResolveTopicInput(JsonElement body, bool isAi)
     {
-        var title = CleanOneLine(GetStringOrDefault(GetPropertyOrDefault(body, "title"), ""));
-        var md = (GetStringOrDefault(GetPropertyOrDefault(body, "md"), GetStringOrDefault(GetPropertyOrDefault(body, "markdown"), GetStringOrDefault(GetPropertyOrDefault(body, "text"), ""))) ?? "").Trim();
+        var title = CleanOneLine(JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "title"), ""));
+        var md = (JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "md"), JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "markdown"), JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "text"), ""))) ?? "").Trim();
         var (fallbackKind, fallbackFrom) = ResolveAuthor(body, isAi);
         return new TopicInput { Title = title, Markdown = md, FromKind = fallbackKind, From = fallbackFrom };
     }
@@ -651,11 +651,11 @@ internal static class ArtifactPlugin
     {
         var topic = ResolveTopicInput(body, isAi);
         var normalizedKind = string.Equals(kind, "webpage", StringComparison.OrdinalIgnoreCase) ? "webpage" : "md";
-        var fileName = CleanOneLine(GetStringOrDefault(GetPropertyOrDefault(body, "fileName"), GetStringOrDefault(GetPropertyOrDefault(body, "filename"), "")));
-        var port = GetInt32OrDefault(GetPropertyOrDefault(body, "port"), 0);
-        var stopCommand = CleanOneLine(GetStringOrDefault(GetPropertyOrDefault(body, "stopCommand"), ""));
-        var startCommand = CleanOneLine(GetStringOrDefault(GetPropertyOrDefault(body, "startCommand"), ""));
-        var requestedType = CleanOneLine(GetStringOrDefault(GetPropertyOrDefault(body, "type"), ""));
+        var fileName = CleanOneLine(JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "fileName"), JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "filename"), "")));
+        var port = JsonHelper.GetInt32OrDefault(JsonHelper.GetPropertyOrDefault(body, "port"), 0);
+        var stopCommand = CleanOneLine(JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "stopCommand"), ""));
+        var startCommand = CleanOneLine(JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "startCommand"), ""));
+        var requestedType = CleanOneLine(JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "type"), ""));
         if (string.IsNullOrWhiteSpace(requestedType)) requestedType = string.IsNullOrWhiteSpace(stopCommand) ? "page" : "app";
         var isApp = string.Equals(requestedType, "app", StringComparison.OrdinalIgnoreCase);
         return new RegisterInput
@@ -675,18 +675,18 @@ internal static class ArtifactPlugin
 
     internal static ReplyInput ResolveReplyInput(JsonElement body, bool isAi)
     {
-        var parentId = CleanId(GetStringOrDefault(GetPropertyOrDefault(body, "parentId"), ""));
-        var md = (GetStringOrDefault(GetPropertyOrDefault(body, "md"), GetStringOrDefault(GetPropertyOrDefault(body, "markdown"), GetStringOrDefault(GetPropertyOrDefault(body, "text"), ""))) ?? "").Trim();
+        var parentId = CleanId(JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "parentId"), ""));
+        var md = (JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "md"), JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "markdown"), JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "text"), ""))) ?? "").Trim();
         var (fallbackKind, fallbackFrom) = ResolveAuthor(body, isAi);
         return new ReplyInput { ParentId = parentId, Markdown = md, FromKind = fallbackKind, From = fallbackFrom };
     }
 
     private static (string Kind, string From) ResolveAuthor(JsonElement body, bool isAi)
     {
-        var explicitSender = CleanOneLine(GetStringOrDefault(GetPropertyOrDefault(body, "senderName"), ""));
-        var explicitAgent = CleanOneLine(GetStringOrDefault(GetPropertyOrDefault(body, "agentName"), ""));
-        var explicitFrom = CleanOneLine(GetStringOrDefault(GetPropertyOrDefault(body, "from"), ""));
-        var explicitKind = CleanOneLine(GetStringOrDefault(GetPropertyOrDefault(body, "fromKind"), GetStringOrDefault(GetPropertyOrDefault(body, "kind"), "")));
+        var explicitSender = CleanOneLine(JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "senderName"), ""));
+        var explicitAgent = CleanOneLine(JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "agentName"), ""));
+        var explicitFrom = CleanOneLine(JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "from"), ""));
+        var explicitKind = CleanOneLine(JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "fromKind"), JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "kind"), "")));
         // Tolerate `fromKind: "agent"` even on the bare endpoint, so agents
         // that post outside the /ai/ namespace are still attributed as agents.
         if (isAi || !string.IsNullOrEmpty(explicitSender) || !string.IsNullOrEmpty(explicitAgent)

@@ -1,4 +1,3 @@
-using Kebab.DalnoLor.Sqlite;
 using Kebab.Shared.Json;
 using System;
 using System.Text;
@@ -98,11 +97,11 @@ internal static class OverseerNotifications
             var cfg = LoadConfig();
             // Only JSON true or false changes Enabled; a missing field, null or string leaves it
             // as saved.
-            if (GetPropertyOrDefault(body, "enabled").ValueKind == JsonValueKind.True) cfg.Enabled = true;
-            if (GetPropertyOrDefault(body, "enabled").ValueKind == JsonValueKind.False) cfg.Enabled = false;
-            var chatIdEl = GetPropertyOrDefault(body, "chatId");
+            if (JsonHelper.GetPropertyOrDefault(body, "enabled").ValueKind == JsonValueKind.True) cfg.Enabled = true;
+            if (JsonHelper.GetPropertyOrDefault(body, "enabled").ValueKind == JsonValueKind.False) cfg.Enabled = false;
+            var chatIdEl = JsonHelper.GetPropertyOrDefault(body, "chatId");
             if (chatIdEl.ValueKind == JsonValueKind.String) cfg.ChatId = chatIdEl.GetString() ?? "";
-            var tokenEl = GetPropertyOrDefault(body, "botToken");
+            var tokenEl = JsonHelper.GetPropertyOrDefault(body, "botToken");
             // A blank or whitespace token is ignored rather than stored, so a client that echoes
             // the redacted state (which never returns the token) keeps the saved token. Chat id,
             // by contrast, is cleared by an empty string.

@@ -111,7 +111,7 @@ internal static class ReceptionPlugin
         PluginConfig.Load<ReceptionConfig>("reception");
 
     private static void SaveConfig(ReceptionConfig c) =>
-        PluginConfig.Save("reception", c, pretty: true);
+        PluginConfig.Save("reception", c);
 
     /// <summary>Load-mutate-save atomically against a single channel entry.</summary>
     private static void UpdateChannel(string channelId, Action<ReceptionChannel> mutate)
@@ -419,7 +419,7 @@ internal static class ReceptionPlugin
         }
     }
 
-    private static bool IsImagePath(AgentComposerPlugin.AgentChatAttachment? a) =>
+    private static bool IsImagePath(AgentAttachment? a) =>
         string.Equals(a?.Kind, "image", StringComparison.OrdinalIgnoreCase) &&
         !string.IsNullOrWhiteSpace(a?.Path);
 
@@ -512,7 +512,7 @@ internal static class ReceptionPlugin
 
         var text = msg.GetPropertyOrDefault("text").GetStringOrDefault("");
         if (string.IsNullOrWhiteSpace(text)) text = msg.GetPropertyOrDefault("caption").GetStringOrDefault("");
-        var attachments = new List<AgentComposerPlugin.AgentChatAttachment>();
+        var attachments = new List<AgentAttachment>();
 
         // Photo: payload is an array of sizes; take the largest rendition.
         var photos = msg.GetPropertyOrDefault("photo");
@@ -521,7 +521,7 @@ internal static class ReceptionPlugin
             var photoEl = photos.EnumerateArray().Last();
             var photo = photoEl.GetPropertyOrDefault("file_id").GetStringOrDefault("");
             var file = await TelegramDownloadFileAsync(ch.BotToken, photo, chatId, "photo.jpg");
-            if (file.HasValue) attachments.Add(new AgentComposerPlugin.AgentChatAttachment
+            if (file.HasValue) attachments.Add(new AgentAttachment
             {
                 Kind = "image", Name = file.Value.name, Path = file.Value.path, MimeType = file.Value.mime
             });
@@ -534,7 +534,7 @@ internal static class ReceptionPlugin
             var fileId = voice.GetPropertyOrDefault("file_id").GetStringOrDefault("");
             var mime = voice.GetPropertyOrDefault("mime_type").GetStringOrDefault("audio/ogg");
             var file = await TelegramDownloadFileAsync(ch.BotToken, fileId, chatId, "voice.ogg");
-            if (file.HasValue) attachments.Add(new AgentComposerPlugin.AgentChatAttachment
+            if (file.HasValue) attachments.Add(new AgentAttachment
             {
                 Kind = "file", Name = file.Value.name, Path = file.Value.path, MimeType = mime
             });
@@ -548,7 +548,7 @@ internal static class ReceptionPlugin
             var mime = document.GetPropertyOrDefault("file_name").GetStringOrDefault("file");
             var docMime = document.GetPropertyOrDefault("mime_type").GetStringOrDefault("");
             var file = await TelegramDownloadFileAsync(ch.BotToken, fileId, chatId, mime);
-            if (file.HasValue) attachments.Add(new AgentComposerPlugin.AgentChatAttachment
+            if (file.HasValue) attachments.Add(new AgentAttachment
             {
                 Kind = "file", Name = file.Value.name, Path = file.Value.path, MimeType = docMime
             });

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Kebab.DalnoLor;
 using Kebab.Shared.Json;
-using Kebab.Shared.Services;
 
 namespace Kebab.DalnoLor;
 
@@ -151,7 +150,7 @@ internal static class TaskCenterChat
                 return KebabHttp.JsonResult(400, new { ok = false, error = "list not found" });
 
             var groupId = EnsureGroupAndSync(listName);
-            var q = KebabHttp.ParseQuery(query ?? "", decode: false);
+            var q = HTTPServer.ParseQuery(query ?? "", urlDecode: false);
             var limit = TaskCenterHelpers.ToPositiveInt(q.TryGetValue("limit", out var limitRaw) ? limitRaw : "", DefaultMessageLimit);
             var fromRaw = NormalizeTimeValue(q.TryGetValue("from", out var fromValue) ? fromValue : "");
             var toRaw = NormalizeTimeValue(q.TryGetValue("to", out var toValue) ? toValue : "");
@@ -255,7 +254,7 @@ internal static class TaskCenterChat
             }
 
             var groupId = EnsureGroupAndSync(listName);
-            var q = KebabHttp.ParseQuery(ctx.Request.Query, decode: false);
+            var q = HTTPServer.ParseQuery(ctx.Request.Query, urlDecode: false);
             var limit = TaskCenterHelpers.ToPositiveInt(q.TryGetValue("limit", out var limitRaw) ? limitRaw : "", DefaultMessageLimit);
             var fromRaw = NormalizeTimeValue(q.TryGetValue("from", out var fromValue) ? fromValue : "");
             var toRaw = NormalizeTimeValue(q.TryGetValue("to", out var toValue) ? toValue : "");
@@ -425,7 +424,7 @@ internal static class TaskCenterChat
             if (string.IsNullOrEmpty(composedText))
                 return KebabHttp.JsonResult(400, new { ok = false, error = "text is required" });
 
-            sourceText = PersistenceTextSafety.Sanitize(composedText, allowNewlines: true);
+            sourceText = PersistenceTextSafety.Sanitize(composedText, preserveLineBreaks: true);
 
             var groupId = EnsureGroupAndSync(listName);
             Message? added = null;

@@ -183,10 +183,10 @@ internal static partial class TaskCenterPlugin {
     var safeName = EnsureExistingContentListName(name);
     // Line endings are unified to "\n" before trimming and sanitizing. Protocol records are
     // allowed in the text but not in the creator name.
-    var normalizedText = PersistenceTextSafety.Sanitize((text ?? "").Replace("\r\n", "\n").Replace("\r", "\n").Trim(), allowProtocolRecord: true);
+    var normalizedText = PersistenceTextSafety.Sanitize((text ?? "").Replace("\r\n", "\n").Replace("\r", "\n").Trim(), preserveLineBreaks: true);
     if (string.IsNullOrEmpty(normalizedText)) throw new Exception("text is required");
     var now = DateTime.UtcNow.ToString("O");
-    var descriptor = string.IsNullOrWhiteSpace(createdBy) ? "human" : PersistenceTextSafety.Sanitize(createdBy.Trim(), allowProtocolRecord: false);
+    var descriptor = string.IsNullOrWhiteSpace(createdBy) ? "human" : PersistenceTextSafety.Sanitize(createdBy.Trim(), preserveLineBreaks: false);
     lock (Sync) {
       var list = LoadList(safeName);
       var entry = new WorkLogEntry { Id = NewId(), CreatedAt = now, CreatedBy = descriptor, Text = normalizedText };
@@ -292,6 +292,9 @@ internal static partial class TaskCenterPlugin {
     if (l.WorkLog == null) l.WorkLog = new List<WorkLogEntry>();
     // The count is only backfilled when it is not positive. A stored positive count is kept as is.
     if (l.WorkLogEntryCount <= 0 && l.WorkLog.Count > 0) l.WorkLogEntryCount = l.WorkLog.Count;
+    l.DeliveryQueue = NormalizeLogEntries(l.DeliveryQueue);
+    l.IssueLog = NormalizeLogEntries(l.IssueLog);
+    l.AutoLog = NormalizeLogEntries(l.AutoLog);
   }
 
   static void NormalizeChecklistItem(Item item) {
@@ -318,7 +321,7 @@ internal static partial class TaskCenterPlugin {
   static string NormalizeChecklistItemName(string value) {
     // Names are flattened to one line. Line breaks become spaces and whitespace runs collapse, so
     // "a\r\n  b" becomes "a b".
-    var name = PersistenceTextSafety.Sanitize((value ?? "").Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ').Trim(), allowProtocolRecord: false);
+    var name = PersistenceTextSafety.Sanitize((value ?? "").Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ').Trim(), preserveLineBreaks: false);
     return Regex.Replace(name, @"\s+", " ").Trim();
   }
 
@@ -375,7 +378,7 @@ internal static partial class TaskCenterPlugin {
     var seen = new HashSet<string>(StringComparer.Ordinal);
     var normalized = new List<string>();
     foreach (var raw in values ?? Enumerable.Empty<string>()) {
-      var value = PersistenceTextSafety.Sanitize((raw ?? "").Trim(), allowProtocolRecord: false);
+      var value = PersistenceTextSafety.Sanitize((raw ?? "").Trim(), preserveLineBreaks: false);
       if (string.IsNullOrWhiteSpace(value) || seen.Contains(value)) continue;
       seen.Add(value);
       normalized.Add(value);
@@ -396,7 +399,7 @@ internal static partial class TaskCenterPlugin {
     foreach (var raw in values ?? Enumerable.Empty<string>()) {
       // A leading '#' is removed, whitespace runs become hyphens, and the result is lowercased, so
       // "#Needs Review" becomes "needs-review". Duplicates are compared after this rewrite.
-      var value = PersistenceTextSafety.Sanitize((raw ?? "").Trim(), allowProtocolRecord: false).TrimStart('#');
+      var value = PersistenceTextSafety.Sanitize((raw ?? "").Trim(), preserveLineBreaks: false).TrimStart('#');
       value = Regex.Replace(value, @"\s+", "-").ToLowerInvariant();
       if (string.IsNullOrWhiteSpace(value) || seen.Contains(value)) continue;
       seen.Add(value);

@@ -3,13 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Kebab.DalnoLor;
 using Kebab.Shared.Json;
-using Kebab.Shared.Parsing;
-using Kebab.Server.Diagnostics;
-using Kebab.Server.Tools;
-using KebabHttp = Kebab.Server.Http.Server;
 using JsonHelper = Kebab.Shared.Json.JsonHelper;
-using PersistenceTextSafety = Kebab.Server.Diagnostics.PersistenceTextSafety;
-using BrokerProxyResult = Kebab.Server.Http.Server.ProxyResult;
 
 namespace Kebab.DalnoLor;
 
@@ -41,11 +35,6 @@ internal static partial class TaskCenterPlugin
     /// 3 × 60 × 1000 = 180,000 ms, which is 3 minutes.
     /// </summary>
     private const long TaskLoopTransientProviderRateLimitRecheckMs = 3L * 60L * 1000L;
-    /// <summary>
-    /// Guards list saves and loop evaluation. Plain loads (InternalLoad, BuildStatePayload) read
-    /// without taking it.
-    /// </summary>
-    static readonly object Sync = new();
     internal static TaskList InternalLoad(string name) => LoadList(name);
     internal static void InternalSave(TaskList l) { lock (Sync) SaveList(l); }
     internal static bool InternalExists(string name) => File.Exists(ListPath(name));
@@ -398,14 +387,14 @@ internal static partial class TaskCenterPlugin
                 var text = PersistenceTextSafety.Sanitize(FirstNonEmpty(
                     JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "text"), ""),
                     JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "message"), ""),
-                    JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "entry"), "")), preserveCarriageReturns: true);
+                    JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "entry"), "")), preserveLineBreaks: true);
                 // Sender precedence: body senderName, query senderName, body updatedBy, then
                 // "human".
                 var sender = PersistenceTextSafety.Sanitize(FirstNonEmpty(
                     JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "senderName"), ""),
                     q.TryGetValue("senderName", out var qsenderName) ? qsenderName : "",
                     JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "updatedBy"), ""),
-                    "human"), preserveCarriageReturns: false);
+                    "human"), preserveLineBreaks: false);
                 var result = AppendTaskWorkLogCore(key, text, sender);
                 return KebabHttp.JsonResult(200, new { ok = true, task = BuildTaskClientShape(result.Task), entry = result.Entry, fullText = result.FullText });
             }

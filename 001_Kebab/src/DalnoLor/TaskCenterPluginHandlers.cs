@@ -146,7 +146,7 @@ internal static partial class TaskCenterPlugin
         // "finished" without evidence gets the evidence error, not this one.
         if (!isAi && status != "running")
             return KebabHttp.JsonResult(400, new { ok = false, error = "human status changes are limited to resuming the task; use stopTask for manual stop" });
-        var senderRaw = PersistenceTextSafety.Sanitize(JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "senderName"), ""), allowNewlines: false);
+        var senderRaw = PersistenceTextSafety.Sanitize(JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "senderName"), ""), preserveLineBreaks: false);
         var by = (senderRaw ?? "").Trim();
         if (string.IsNullOrEmpty(by)) by = "human";
         // An AI caller must name itself, and the literal "human" is refused so an AI update cannot
