@@ -175,10 +175,10 @@ internal static partial class AgentComposerPlugin
             var b = ParseBody(ctx);
             var binding = new AutomataBinding
             {
-                Id = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(b, "id")),
-                AgentName = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(b, "agentName")),
-                Plugin = SafePathSegment(JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(b, "plugin"))),
-                Func = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(b, "func")),
+                Id = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(b, "id"), ""),
+                AgentName = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(b, "agentName"), ""),
+                Plugin = SafePathSegment(JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(b, "plugin"), "")),
+                Func = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(b, "func"), ""),
                 Enabled = JsonHelper.GetPropertyOrDefault(b, "enabled").ValueKind != JsonValueKind.False,
                 IntervalSeconds = JsonHelper.GetInt32OrDefault(JsonHelper.GetPropertyOrDefault(b, "intervalSeconds"), 30),
                 Config = CloneAutomataConfig(JsonHelper.GetPropertyOrDefault(b, "config")),
@@ -261,9 +261,9 @@ internal static partial class AgentComposerPlugin
         if (sub == "automata/run" && method == "POST")
         {
             var b = ParseBody(ctx);
-            var plugin = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(b, "plugin"));
-            var func = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(b, "func"));
-            var address = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(b, "address"));
+            var plugin = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(b, "plugin"), "");
+            var func = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(b, "func"), "");
+            var address = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(b, "address"), "");
             if (!string.IsNullOrWhiteSpace(address))
             {
                 // "#/plugins/x/y/" trims to plugins, x, y. An address of any other shape is
@@ -271,7 +271,7 @@ internal static partial class AgentComposerPlugin
                 var seg = address.Trim('#', '/').Split('/');
                 if (seg.Length == 3 && seg[0].Equals("plugins", StringComparison.OrdinalIgnoreCase)) { plugin = seg[1]; func = seg[2]; }
             }
-            var agentName = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(b, "agentName"));
+            var agentName = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(b, "agentName"), "");
             JsonElement? config = CloneAutomataConfig(JsonHelper.GetPropertyOrDefault(b, "config"));
             if (string.IsNullOrWhiteSpace(plugin) || string.IsNullOrWhiteSpace(func)) { Err400(ctx, "plugin and func required (or address plugins/<plugin>/<func>)"); return true; }
             try
@@ -309,8 +309,8 @@ internal static partial class AgentComposerPlugin
                 try { if (!string.IsNullOrWhiteSpace(manifestText)) manifest = JsonDocument.Parse(manifestText).RootElement.Clone(); } catch { }
                 object[] funcs = [];
                 if (manifest.ValueKind == JsonValueKind.Object && manifest.TryGetProperty("funcs", out var fx) && fx.ValueKind == JsonValueKind.Array)
-                    funcs = fx.EnumerateArray().Select(f => (object)new { name = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(f, "name")), description = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(f, "description")) }).ToArray();
-                Json(ctx.Response, 200, new { ok = true, name, dir = pluginDir, official = OfficialAutomataNames.Contains(name), hasHtdocs = File.Exists(Path.Combine(pluginDir, "htdocs", "index.html")), displayName = manifest.ValueKind == JsonValueKind.Object ? JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(manifest, "displayName"), name) : name, description = manifest.ValueKind == JsonValueKind.Object ? JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(manifest, "description")) : "", funcs, manifestText, mainJs = Read("main.js") });
+                    funcs = fx.EnumerateArray().Select(f => (object)new { name = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(f, "name"), ""), description = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(f, "description"), "") }).ToArray();
+                Json(ctx.Response, 200, new { ok = true, name, dir = pluginDir, official = OfficialAutomataNames.Contains(name), hasHtdocs = File.Exists(Path.Combine(pluginDir, "htdocs", "index.html")), displayName = manifest.ValueKind == JsonValueKind.Object ? JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(manifest, "displayName"), name) : name, description = manifest.ValueKind == JsonValueKind.Object ? JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(manifest, "description"), "") : "", funcs, manifestText, mainJs = Read("main.js") });
                 return true;
             }
 

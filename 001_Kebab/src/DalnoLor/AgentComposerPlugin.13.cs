@@ -488,7 +488,7 @@ the wrong answer for a context overflow, an Opus-only limit, or an expired login
     /// through it.
     /// </summary>
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
-    static readonly (string Name, string Title, string Description)[] ProcessorDescriptors =
+    static readonly (string Id, string Name, string Summary)[] ProcessorDescriptors =
     {
         ("claude-transport-recovery", "Claude Transport Recovery", "Sends a reset/resume prompt when a Claude transport error is visible, or after a Claude provider temporary rate-limit prompt has waited."),
         ("claude-usage-limit-options", "Claude Usage Limit Options", "Handles Claude usage-limit option screens when the wait/reset option is visible."),

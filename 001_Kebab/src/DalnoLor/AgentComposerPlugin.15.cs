@@ -405,11 +405,11 @@ namespace Kebab.DalnoLor
                 if (eventName.Length == 0 || sessionId.Length == 0) throw new InvalidDataException("Missing hook_event_name/session_id");
                 var envelope = JsonSerializer.Serialize(new
                 {
-                    event_name = eventName,
-                    session_id = sessionId,
-                    tool_name = input?["tool_name"]?.GetValue<string>() ?? "",
-                    observed_at = DateTime.UtcNow.ToString("O"),
-                    proof_ancestors = Program.HookAncestors()
+                    eventName,
+                    sessionId,
+                    toolName = input?["tool_name"]?.GetValue<string>() ?? "",
+                    sourceAt = DateTime.UtcNow.ToString("O"),
+                    ancestors = Program.HookAncestors()
                 });
                 // The 2-second timeout applies to each post, which bounds how long the hook blocks
                 // the agent.

@@ -415,8 +415,8 @@ change deserves one line.
             var launch = CreateTerminal(name, workdir, command, cols, rows);
             // Any 2xx from the create hook counts as launched. The generation id stays ""
             // otherwise.
-            var launched = launch.HttpCode is >= 200 and < 300;
-            var generation = launched ? ExtractLaunchTerminalId(launch.Body) : "";
+            var launched = launch.status is >= 200 and < 300;
+            var generation = launched ? ExtractLaunchTerminalId(launch.body) : "";
             // Every successful launch records a transport binding for the new terminal.
             var recordedBinding = launched ? PersistTuiLaunchBinding(name, kind, generation, workdir, command) : null;
             string? hookApply = null;
@@ -430,7 +430,7 @@ change deserves one line.
             var readiness = launched && waitReady ? WaitForTuiLaunchReadiness(name, kind, generation, waitReadyMs) : null;
             // The response status mirrors the create hook's status, so a failed create is passed
             // through with its own code.
-            Json(ctx.Response, launch.HttpCode, new { ok = launched, name, kind, command, id = generation, terminal = JsonOrText(launch.Body), transport = launched ? "tui" : null,
+            Json(ctx.Response, launch.status, new { ok = launched, name, kind, command, id = generation, terminal = JsonOrText(launch.body), transport = launched ? "tui" : null,
                 transportBinding = recordedBinding, hookApplied = launched && applyHook && hookApply == null, hookApplyError = hookApply,
                 awaitingOrder = readiness?.AwaitingOrder,
                 readiness });
@@ -452,8 +452,8 @@ change deserves one line.
             // The terminal size is raised to at least 40 columns by 10 rows. There is no upper
             // limit.
             var launch = CreateTerminal(name, workdir, command, Math.Max(40, cols), Math.Max(10, rows));
-            var launched = launch.HttpCode is >= 200 and < 300;
-            var generation = launched ? ExtractLaunchTerminalId(launch.Body) : "";
+            var launched = launch.status is >= 200 and < 300;
+            var generation = launched ? ExtractLaunchTerminalId(launch.body) : "";
             if (launched) PersistTuiLaunchBinding(name, kind, generation, workdir, command);
             // The wait is always clamped to 1000..60000 ms, so a zero wait still waits one second.
             var readiness = launched
@@ -467,7 +467,7 @@ change deserves one line.
                 name, kind, command, id = generation, workdir,
                 awaitingOrder = readiness?.AwaitingOrder,
                 readiness = readiness == null ? null : new { verdict = readiness.Verdict, state = readiness.State, reason = readiness.Reason },
-                error = launched ? null : Cut(launch.Body, 300),
+                error = launched ? null : Cut(launch.body, 300),
             });
         }
 

@@ -318,7 +318,7 @@ internal static partial class AgentComposerPlugin
         (int ExitCode, string Text) SendInput(string text) =>
             sendInputOverride != null
                 ? sendInputOverride(Id, text, sender, reason)
-                : KebabAspNetHost.InputTuiText(Id, text);
+                : (SendAiInput?.Invoke(Id, text, sender, reason, sourcePlugin, sourceFunction) ?? (503, "send-input unavailable"));
 
         var t1 = sw.ElapsedMilliseconds;
         // A null message is sent as empty text.

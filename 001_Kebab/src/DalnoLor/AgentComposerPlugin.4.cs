@@ -80,7 +80,7 @@ internal static partial class AgentComposerPlugin
             thread = new AgentChatThread { AgentName = agentName ?? "" };
         var md = BuildChatMarkdown(agentName, thread);
         var bytes = Encoding.UTF8.GetBytes(md);
-        KebabHttp.Bytes(ctx.Response, 200, "text/markdown; charset=utf-8", bytes, new()
+        KebabHttp.Bytes(ctx.Response, 200, "text/markdown; charset=utf-8", bytes, new Dictionary<string, string>
         {
             ["Content-Disposition"] = $"attachment; filename=\"agent-chat-{SafePathSegment(agentName)}-{DateTime.UtcNow:yyyyMMdd-HHmmss}.md\"",
             ["Content-Length"] = bytes.Length.ToString()
@@ -227,7 +227,7 @@ internal static partial class AgentComposerPlugin
     }
 
     private static AgentChatMessage AppendChatMessage(Config c, string agentName, string role, string sender, string text,
-        string formatted, List<string> skills, List<AgentAttachment> attachments, AgentSendResult? delivery,
+        string formatted, List<string> skills, List<AgentAttachment> attachments, AgentSendResult? delivery = null,
         string reason = "", string mode = "", string clientMessageId = "", string sourcePlugin = "", string sourceFunction = "")
     {
         var thread = EnsureThread(c, agentName);

@@ -242,12 +242,12 @@ internal static partial class AgentComposerPlugin
         };
     }
 
-    private static (bool, string, string) DetectInputBuffer(string agentKind, TuiSnapshot tui)
+    private static (bool Occupied, string Reason, string Text) DetectInputBuffer(string agentKind, TuiSnapshot tui)
     {
         return (false, "", "");
     }
 
-    private static string ApplyHumanOrBufferState(OutputState? output, (bool, string, string) buffer, string humanInputState, int humanInputLength, out string reason)
+    private static string ApplyHumanOrBufferState(OutputState? output, (bool Occupied, string Reason, string Text) buffer, string humanInputState, int humanInputLength, out string reason)
     {
         reason = output?.Reason ?? "";
         return output?.State ?? "unknown";

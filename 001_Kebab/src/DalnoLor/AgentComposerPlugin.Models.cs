@@ -370,3 +370,26 @@ internal static partial class AgentComposerPlugin
         }
     }
 }
+
+internal static partial class AgentComposerPlugin
+{
+    private sealed partial class AutomataRunRecord
+    {
+        [JsonPropertyName("ok")] public bool Ok { get; set; }
+        [JsonPropertyName("durationMs")] public long DurationMs { get; set; }
+    }
+
+    sealed partial record ApiResponse
+    {
+        public object Payload => Text;
+    }
+
+    private static string GetName(JsonElement terminal) => JsonString(terminal, "name");
+    private static string GetId(JsonElement terminal) => JsonString(terminal, "id");
+}
+
+internal static partial class AgentComposerPlugin
+{
+    /// <summary>The parent of a process, 0 when it is unknown.</summary>
+    internal static int ParentPid(int pid) => TryGetParent(pid);
+}

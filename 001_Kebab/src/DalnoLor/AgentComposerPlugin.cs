@@ -35,10 +35,10 @@ namespace Kebab.DalnoLor
         public static Func<List<JsonElement>> AiTerminalsProvider;
         public static Func<string, JsonElement?> AiTerminalTuiProvider;
         public static Func<string, int, JsonElement?> AiTerminalRawOutputProvider;
-        public static Func<string, string, string, string, string, string, (int, string)> SendAiInput;
-        public static Func<string, string, string, string, (int, string)> SendAiKey;
-        public static Func<string, string, string, string, string, (int, string)> SendAiKeyIfTuiHash;
-        public static Func<string, string, string[], int, int, (int, string)> CreateTerminal;
+        public static Func<string, string, string, string, string, string, (int status, string body)> SendAiInput;
+        public static Func<string, string, string, string, (int status, string body)> SendAiKey;
+        public static Func<string, string, string, string, string, (int status, string body)> SendAiKeyIfTuiHash;
+        public static Func<string, string, string[], int, int, (int status, string body)> CreateTerminal;
         public static Func<string> SkillsDirectoryUrlProvider;
         internal const int MaxActiveAwaitingPerAgent = 128;
         internal const int MaxDeadLetterAwaitingPerAgent = 128;
