@@ -275,6 +275,7 @@ static partial class Program
                             var snap = sess.GetScreenSnapshot(n);
                             var curRow = snap.Cursor?.Rowfromtail ?? 0;
                             var curCol = snap.Cursor?.Col ?? 0;
+                            var cursor = new { row = curRow, rowfromtail = curRow, col = curCol };
                             // The two numbers are millisecond windows passed to the human input
                             // tracker: 15000 ms and 60000 ms.
                             var human = sess.HumanInput.Snapshot(NowMs(), 15000L, 60000L);
@@ -293,8 +294,9 @@ static partial class Program
                                 ["humanInputLength"] = human.Length,
                                 ["humanInputLastChangedAt"] = human.LastChangedAt,
                                 ["humanInputLastChar"] = null,
-                                ["cursor"] = new { row = curRow, col = curCol },
+                                ["cursor"] = cursor,
                                 ["lines"] = snap.Lines,
+                                ["screen"] = new { lines = snap.Lines, cursor },
                                 ["lineCount"] = snap.LineCount,
                                 ["tui"] = PtySession.FormatTuiSnapshot(snap)
                             };

@@ -56,7 +56,7 @@ internal static partial class Program
     private static string ActivityLogPath = "";
     /// <summary>Log directory layout. FLAT (<c>logs/</c>): one broker process owns the data dir.
     /// PER_RUN (<c>logs/&lt;runId&gt;/</c>): per-run data dirs; see Kebab.Shared.Models.BrokerLogLayout.</summary>
-    private static BrokerLogLayout LogLayout = BrokerLogLayout.Flat;
+    private static BrokerLogLayout? LogLayout;
     /// <summary>Serializes broker-state.json writes — the periodic flusher and shutdown
     /// may race, and concurrent writers must not interleave one temp file.</summary>
     private static readonly object StatePersistLock = new();
@@ -78,17 +78,17 @@ internal static partial class Program
 
     /// <summary>Browser broker: true when an HTTP/HTTPS upstream proxy is configured
     /// (KEBAB_COCKPIT_PROXY_*, written by dalnolor); false means the proxy env vars are absent (legacy/non-browser).</summary>
-    private static readonly bool BrowserProxyEnabled = BrowserProxyEnv("ENABLED") == "1" && BrowserProxyEnv("HOST").Length > 0;
+    private static readonly bool BrowserProxyEnabled;
 
     /// <summary>Browser broker: upstream proxy protocol — http or https.
     /// Only consulted when <see cref="BrowserProxyEnabled"/> is true.</summary>
-    private static readonly string BrowserProxyScheme = BrowserProxyEnv("SCHEME") is { Length: > 0 } scheme ? scheme : "http";
+    private static readonly string BrowserProxyScheme;
 
     /// <summary>Browser broker: optional upstream proxy username (may be empty = no auth).</summary>
-    private static readonly string BrowserProxyUsername = BrowserProxyEnv("USERNAME");
+    private static readonly string BrowserProxyUsername;
 
     /// <summary>Browser broker: optional upstream proxy password (may be empty = no auth).</summary>
-    private static readonly string BrowserProxyPassword = BrowserProxyEnv("PASSWORD");
+    private static readonly string BrowserProxyPassword;
 
     /// <summary>Browser broker: root (non-session) CDP connection, used for the
     /// Target and Browser domains.</summary>
