@@ -16,6 +16,7 @@ internal static partial class Program
     /// <summary>Chrome's own user agent (Browser.getVersion), the base of the display overrides.</summary>
     private static string _browserUserAgent = "";
     private static readonly CancellationTokenSource BrowserLoopsCts = new();
+    private static bool _browserStartFailed;
 
     private static string BrowserProxyEnv(string suffix) =>
         Environment.GetEnvironmentVariable("KEBAB_COCKPIT_PROXY_" + suffix) ?? "";
@@ -57,6 +58,22 @@ internal static partial class Program
                 ProxyBypassList = BrowserProxyEnv("BYPASS"),
             }, ct);
             Log($"[browser] chrome pid {_browserLaunch.Process.Id} at {_browserLaunch.WebSocketDebuggerUrl}");
+            // Chrome is not a job object child: a broker told to exit (SIGTERM) takes it along.
+            AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+            {
+                try
+                {
+                    if (!_browserLaunch.Process.HasExited && !CloseBrowserGracefully().Wait(TimeSpan.FromSeconds(5)))
+                        _browserLaunch.Process.Kill(entireProcessTree: true);
+                }
+                catch
+                {
+                    try { _browserLaunch.Process.Kill(entireProcessTree: true); } catch { }
+                }
+                DisposeBrowserChannels();
+                if (!_browserStartFailed)
+                    try { File.Delete(IpcChannels.BrowserStatusPath(pid)); } catch { }
+            };
 
             _cdpRoot = await CdpSession.ConnectAsync(new Uri(_browserLaunch.WebSocketDebuggerUrl), ct);
             var version = await _cdpRoot.SendAsync("Browser.getVersion", null, ct);
@@ -93,6 +110,7 @@ internal static partial class Program
         {
             Log("[browser] start failed: " + ex.Message);
             // The status file stays behind so the spawner can read why; it removes it.
+            _browserStartFailed = true;
             WriteBrowserStatus("chrome_devtools_unreachable", error: ex.Message);
             try { _browserLaunch?.Process.Kill(entireProcessTree: true); } catch { }
             DisposeBrowserChannels();
@@ -513,7 +531,8 @@ internal static partial class Program
         try
         {
             var result = await ExecuteCockpitCommand(command.Method, command.Params);
-            reply = new JsonObject { ["result"] = result ?? new JsonObject() };
+            // CDP results are still children of their reply frame; the answer gets its own copy.
+            reply = new JsonObject { ["result"] = result?.DeepClone() ?? new JsonObject() };
         }
         catch (Exception ex)
         {
