@@ -33,6 +33,7 @@ public static partial class Program
         CockpitsCore.TryHandle,
         PluginCockpitCore.TryHandle,
         CockpitStreamsCore.TryHandle,
+        BrowserCockpitRoutes.TryHandle,
         CockpitProxySettings.TryHandle,
         LlmOverseerApi.TryHandle,
         DeliveryPlugin.TryHandleStaticServe,
