@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
@@ -29,6 +30,32 @@ internal static partial class TaskCenterPlugin
     private static readonly Regex TaskLoopTransientRateLimitRegex = new(
         @"provider[-_ ]rate[-_ ]limit|\brate_limited\b|temporar\w*\s+(?:provider\s+)?rate[- ]?limit|temporarily limiting requests|not your usage limit|too many requests|\b429\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, long> LastTaskLoopRunMs = new(StringComparer.Ordinal);
+
+    /// <summary>
+    /// The periodic task loop: evaluates each running list once its loop interval (default
+    /// DefaultTaskLoopIntervalSeconds) has passed since its last evaluation.
+    /// </summary>
+    internal static void RunDueTaskLoops()
+    {
+        if (string.IsNullOrEmpty(Root) || !Directory.Exists(Root)) return;
+        foreach (var path in Directory.EnumerateFiles(Root, "*.json"))
+        {
+            var name = Path.GetFileNameWithoutExtension(path);
+            if (name.StartsWith('_')) continue;
+            try
+            {
+                var l = LoadList(name);
+                if (l.Status != "running" || !l.LoopEnabled) { LastTaskLoopRunMs.TryRemove(name, out _); continue; }
+                var now = NowMs();
+                if (LastTaskLoopRunMs.TryGetValue(name, out var last) && now - last < TaskLoopIntervalSeconds(l) * 1000L) continue;
+                LastTaskLoopRunMs[name] = now;
+                InternalCheckTaskLoopNow(name);
+            }
+            catch (Exception ex) { Console.Error.WriteLine($"[task-center] loop {name}: {ex.Message}"); }
+        }
+    }
 
     // ---------- time and delivery maps ----------
 

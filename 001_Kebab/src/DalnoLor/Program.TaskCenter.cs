@@ -1,0 +1,57 @@
+using System.Text.Json;
+
+namespace Kebab.DalnoLor;
+
+/// <summary>
+/// Task center hooks: prompt delivery through the agent composer, the skills links its prompts
+/// carry, the task chat's reminder instructions and shared images, and the periodic task loop.
+/// </summary>
+public static partial class Program
+{
+    private static Timer? _taskLoopTimer;
+    private static int _taskLoopRunning;
+
+    static partial void InitTaskCenter()
+    {
+        TaskCenterPrompts.AgentDeliveryHandler = DeliverTaskCenterMessage;
+        TaskCenterPrompts.KebabSkillsUrlProvider = AgentRuntime.SkillsDirectoryUrl;
+        TaskCenterPrompts.TaskCenterSkillsUrlProvider = () => $"http://127.0.0.1:{Config.Port}/api/plugins/task-center/skills";
+        TaskCenterChat.CurrentTaskChatInstructions = TaskCenterPlugin.InternalCurrentTaskChatInstructions;
+        // ClipboardImages is created by InitCockpits, after this init; it is read at call time.
+        TaskCenterChat.ImportSharedImage = source =>
+        {
+            var image = ClipboardImages.ImportSharedImage(source.Path, source.Url, source.MimeType).GetAwaiter().GetResult();
+            return new TaskCenterChat.SharedImageRecord { Id = image.Id, Path = image.Path, Size = image.Size, MimeType = image.MimeType };
+        };
+
+        // Ticks every second; each list is evaluated at its own loop interval.
+        _taskLoopTimer = new Timer(_ =>
+        {
+            if (Interlocked.Exchange(ref _taskLoopRunning, 1) == 1) return;
+            try { TaskCenterPlugin.RunDueTaskLoops(); }
+            finally { Volatile.Write(ref _taskLoopRunning, 0); }
+        }, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+    }
+
+    /// <summary>Delivers a task center prompt as a channel message of the agent's chat.</summary>
+    private static TaskCenterPrompts.DeliveryResult DeliverTaskCenterMessage(string agentName, string terminalId, string message,
+        string senderName, string reason, string sourceFunction, bool requireCompletedBeforeQueue)
+    {
+        var saved = AgentComposerPlugin.DeliverChannelMessageToAgent(agentName, senderName, reason, message,
+            null, "task-center", sourceFunction);
+        var sent = saved?.Delivery;
+        if (sent == null)
+            return new TaskCenterPrompts.DeliveryResult { Success = false, Verdict = "delivery_unavailable", Reason = "no delivery result" };
+        var result = new TaskCenterPrompts.DeliveryResult
+        {
+            Success = sent.Success,
+            Verdict = sent.Verdict ?? "",
+            Reason = string.IsNullOrWhiteSpace(sent.Truth) ? sent.Verdict ?? "" : sent.Truth,
+            Debug = sent.Debug == null ? "" : JsonSerializer.Serialize(sent.Debug),
+        };
+        result.Extra["agentName"] = sent.AgentName ?? agentName;
+        if (!string.IsNullOrEmpty(sent.Response)) result.Extra["response"] = sent.Response;
+        if (!string.IsNullOrEmpty(saved!.Id)) result.Extra["chatMessageId"] = saved.Id;
+        return result;
+    }
+}
