@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Kebab.Shared.Json;
 
 namespace Kebab.DalnoLor;
 
@@ -13,8 +14,13 @@ public static partial class Program
 
     static partial void InitTaskCenter()
     {
+        // The task center's agents are the live terminals plus the agent composer's agents that
+        // have no terminal (SDK agents), which it delivers to as well.
+        var terminals = TaskCenterPlugin.AiTerminalsProvider ?? AgentRuntime.TerminalSnapshots;
+        TaskCenterPlugin.AiTerminalsProvider = () => WithComposerAgents(terminals());
         TaskCenterPrompts.AgentDeliveryHandler = DeliverTaskCenterMessage;
-        TaskCenterPrompts.KebabSkillsUrlProvider = AgentRuntime.SkillsDirectoryUrl;
+        // The prompts read the agent's API token from the skills link.
+        TaskCenterPrompts.KebabSkillsUrlProvider = () => AgentRuntime.SkillsDirectoryUrl() + "?token=" + Uri.EscapeDataString(Auth.CurrentToken());
         TaskCenterPrompts.TaskCenterSkillsUrlProvider = () => $"http://127.0.0.1:{Config.Port}/api/plugins/task-center/skills";
         TaskCenterChat.CurrentTaskChatInstructions = TaskCenterPlugin.InternalCurrentTaskChatInstructions;
         // ClipboardImages is created by InitCockpits, after this init; it is read at call time.
@@ -33,6 +39,24 @@ public static partial class Program
         }, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
     }
 
+    private static List<JsonElement> WithComposerAgents(List<JsonElement> rows)
+    {
+        var names = new HashSet<string>(rows.Select(r => JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(r, "name"), "") ?? ""), StringComparer.Ordinal);
+        List<OverseerAgentSnapshot> agents;
+        try { agents = AgentComposerPlugin.SnapshotForOverseer(); } catch { return rows; }
+        foreach (var a in agents.Where(a => !string.IsNullOrEmpty(a.Name) && names.Add(a.Name)))
+            rows.Add(JsonSerializer.SerializeToElement(new
+            {
+                name = a.Name,
+                id = a.TerminalId,
+                agentKind = a.Kind,
+                state = a.State,
+                reason = a.Reason,
+                recentLines = (a.Recent ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries),
+            }));
+        return rows;
+    }
+
     /// <summary>Delivers a task center prompt as a channel message of the agent's chat.</summary>
     private static TaskCenterPrompts.DeliveryResult DeliverTaskCenterMessage(string agentName, string terminalId, string message,
         string senderName, string reason, string sourceFunction, bool requireCompletedBeforeQueue)
@@ -49,7 +73,7 @@ public static partial class Program
             Reason = string.IsNullOrWhiteSpace(sent.Truth) ? sent.Verdict ?? "" : sent.Truth,
             Debug = sent.Debug == null ? "" : JsonSerializer.Serialize(sent.Debug),
         };
-        result.Extra["agentName"] = sent.AgentName ?? agentName;
+        result.Extra["agentName"] = string.IsNullOrEmpty(sent.AgentName) ? agentName : sent.AgentName;
         if (!string.IsNullOrEmpty(sent.Response)) result.Extra["response"] = sent.Response;
         if (!string.IsNullOrEmpty(saved!.Id)) result.Extra["chatMessageId"] = saved.Id;
         return result;

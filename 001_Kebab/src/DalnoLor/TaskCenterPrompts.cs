@@ -641,12 +641,12 @@ Continue the remaining checklist work, and update Task Center when you have prog
   }
 
   /// <summary>
-  /// Snapshot of the live Kebab terminal set that LookupAgent resolves
-  /// assignees against, provided by AgentRuntime.TerminalSnapshots().
+  /// Snapshot of the live Kebab agent set that LookupAgent resolves assignees against: the task
+  /// loop's agents (TaskCenterPlugin.AiTerminalsProvider), else AgentRuntime.TerminalSnapshots().
   /// </summary>
   public static System.Collections.Generic.List<System.Text.Json.JsonElement> CaptureAgentsSnapshot()
   {
-    return AgentRuntime.TerminalSnapshots();
+    return TaskCenterPlugin.AiTerminalsProvider?.Invoke() ?? AgentRuntime.TerminalSnapshots();
   }
 
   private static (bool known, string terminalId) LookupAgent(string name,
