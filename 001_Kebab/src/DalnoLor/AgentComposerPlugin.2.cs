@@ -178,18 +178,18 @@ namespace Kebab.DalnoLor
 
         internal static object LiveAgentStatus(string agentName)
         {
-            if (string.IsNullOrWhiteSpace(agentName)) return new { exists = false };
+            if (string.IsNullOrWhiteSpace(agentName)) return new { found = false };
             var terminals = AiTerminalsProvider?.Invoke() ?? new List<JsonElement>();
             // Terminal names are matched case-insensitively. The first match wins.
             var t = terminals.FirstOrDefault(t => string.Equals(JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(t, "name"), ""), agentName, StringComparison.OrdinalIgnoreCase));
             // FirstOrDefault on a JsonElement list yields a default element whose ValueKind is
             // Undefined, and that is how "no such terminal" is detected.
-            if (t.ValueKind != JsonValueKind.Object) return new { exists = false };
+            if (t.ValueKind != JsonValueKind.Object) return new { found = false };
             var ap = JsonHelper.GetPropertyOrDefault(t, "activeProgram");
             return new
             {
-                exists = true,
-                id = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(t, "id"), ""),
+                found = true,
+                terminalId = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(t, "id"), ""),
                 status = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(t, "status"), ""),
                 agentKind = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(ap, "agentKind"), ""),
                 agentState = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(ap, "agentState"), ""),

@@ -251,7 +251,7 @@ var module = { exports: exports };";
                 agentBridgeActive = true,
                 autoRetryDeliveries = cfg.AutoRetryDeliveries,
                 messageTemplate = CurrentMessageTemplate(cfg),
-                chats = BuildChatSummaries(cfg),
+                chatSummaries = BuildChatSummaries(cfg),
                 generatedAt = DateTime.UtcNow.ToString("O"),
                 agents = agentRows.ToArray(),
                 agentInfo = AgentRuntime.LoadAgentInfo(),
@@ -412,8 +412,8 @@ var module = { exports: exports };";
                 agentKind = agent.Kind,
                 transport = binding.Type,
                 binding,
-                agentState = readiness?.State ?? "",
-                agentReason = readiness?.Reason ?? "",
+                state = readiness?.State ?? "",
+                reason = readiness?.Reason ?? "",
                 status = readiness?.Ready == true ? "idle" : "blocked",
                 readiness,
                 terminalId,
@@ -425,7 +425,7 @@ var module = { exports: exports };";
                 deadLettersPruned = metrics.DeadLettersPruned,
                 oldestQueuedAt = metrics.OldestQueuedAt,
                 terminalIds = metrics.TerminalIds,
-                jumpHref = string.IsNullOrWhiteSpace(terminalId) ? null : "/?terminalId=" + Uri.EscapeDataString(terminalId)
+                href = string.IsNullOrWhiteSpace(terminalId) ? null : "/?terminalId=" + Uri.EscapeDataString(terminalId)
             };
         }
 
