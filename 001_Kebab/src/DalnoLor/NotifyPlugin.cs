@@ -299,7 +299,7 @@ internal static class NotifyPlugin
         var json = JsonSerializer.Serialize(new { chat_id = chatId, text });
         using var content = new StringContent(json, Encoding.UTF8, "application/json");
         // The bot token is part of the request path.
-        using var resp = await Http.PostAsync($"https://api.telegram.org/bot{token}/sendMessage", content);
+        using var resp = await Http.PostAsync($"{TelegramBotApi.BaseUrl}/bot{token}/sendMessage", content);
         if (!resp.IsSuccessStatusCode)
             throw new Exception($"telegram sendMessage {(int)resp.StatusCode}: {Short(await resp.Content.ReadAsStringAsync())}");
     }

@@ -60,7 +60,7 @@ internal static class OverseerNotifications
     {
         var payload = JsonSerializer.Serialize(new { chat_id = chatId, text, parse_mode = "Markdown" });
         using var content = new StringContent(payload, Encoding.UTF8, "application/json");
-        using var resp = await Http.PostAsync($"https://api.telegram.org/bot{token}/sendMessage", content);
+        using var resp = await Http.PostAsync($"{TelegramBotApi.BaseUrl}/bot{token}/sendMessage", content);
         if (!resp.IsSuccessStatusCode)
         {
             var detail = await resp.Content.ReadAsStringAsync();

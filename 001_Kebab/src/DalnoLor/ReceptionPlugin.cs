@@ -429,7 +429,7 @@ internal static class ReceptionPlugin
 
     private static async Task<(string username, long id)> TelegramGetMeAsync(string token)
     {
-        using var res = await Http.GetAsync($"https://api.telegram.org/bot{token}/getMe");
+        using var res = await Http.GetAsync($"{TelegramBotApi.BaseUrl}/bot{token}/getMe");
         var body = await res.Content.ReadAsStringAsync();
         using var doc = JsonDocument.Parse(body);
         if (!res.IsSuccessStatusCode || !doc.RootElement.GetPropertyOrDefault("ok").GetBoolOrDefault(false))
@@ -453,7 +453,7 @@ internal static class ReceptionPlugin
                     var me = await TelegramGetMeAsync(ch.BotToken);
                     UpdateChannel(channelId, x => { x.BotUsername = me.username; x.Status = "connected"; x.LastError = ""; });
                 }
-                var url = $"https://api.telegram.org/bot{ch.BotToken}/getUpdates?offset={ch.LastUpdateId + 1}&timeout=25&allowed_updates=%5B%22message%22%5D";
+                var url = $"{TelegramBotApi.BaseUrl}/bot{ch.BotToken}/getUpdates?offset={ch.LastUpdateId + 1}&timeout=25&allowed_updates=%5B%22message%22%5D";
                 using var req = new HttpRequestMessage(HttpMethod.Get, url);
                 using var res = await Http.SendAsync(req, ct);
                 var body = await res.Content.ReadAsStringAsync(ct);
@@ -585,7 +585,7 @@ internal static class ReceptionPlugin
         string token, string? fileId, long chatId, string fallbackName)
     {
         if (string.IsNullOrWhiteSpace(fileId)) return null;
-        using var info = await Http.GetAsync($"https://api.telegram.org/bot{token}/getFile?file_id={Uri.EscapeDataString(fileId)}");
+        using var info = await Http.GetAsync($"{TelegramBotApi.BaseUrl}/bot{token}/getFile?file_id={Uri.EscapeDataString(fileId)}");
         var infoBody = await info.Content.ReadAsStringAsync();
         using var doc = JsonDocument.Parse(infoBody);
         if (!doc.RootElement.GetPropertyOrDefault("ok").GetBoolOrDefault(false)) return null;
@@ -597,7 +597,7 @@ internal static class ReceptionPlugin
         Directory.CreateDirectory(dir);
         var safeName = $"{DateTime.UtcNow:yyyyMMddHHmmssfff}-{SafeFileName(name)}";
         var localPath = Path.Combine(dir, safeName);
-        var bytes = await Http.GetByteArrayAsync($"https://api.telegram.org/file/bot{token}/{filePath}");
+        var bytes = await Http.GetByteArrayAsync($"{TelegramBotApi.BaseUrl}/file/bot{token}/{filePath}");
         await File.WriteAllBytesAsync(localPath, bytes);
         var mime = GuessMime(name);
         return (localPath, name, mime);
@@ -607,7 +607,7 @@ internal static class ReceptionPlugin
     {
         var json = JsonSerializer.Serialize(new { chat_id = chatId, text });
         using var content = new StringContent(json, Encoding.UTF8, "application/json");
-        using var res = await Http.PostAsync($"https://api.telegram.org/bot{token}/sendMessage", content);
+        using var res = await Http.PostAsync($"{TelegramBotApi.BaseUrl}/bot{token}/sendMessage", content);
         if (!res.IsSuccessStatusCode)
             throw new Exception($"telegram sendMessage {(int)res.StatusCode}: {await res.Content.ReadAsStringAsync()}");
     }
@@ -621,7 +621,7 @@ internal static class ReceptionPlugin
         var part = new ByteArrayContent(bytes);
         part.Headers.ContentType = new MediaTypeHeaderValue(GuessMime(localPath));
         form.Add(part, "photo", Path.GetFileName(localPath));
-        using var res = await Http.PostAsync($"https://api.telegram.org/bot{token}/sendPhoto", form);
+        using var res = await Http.PostAsync($"{TelegramBotApi.BaseUrl}/bot{token}/sendPhoto", form);
         if (!res.IsSuccessStatusCode)
             throw new Exception($"telegram sendPhoto {(int)res.StatusCode}: {await res.Content.ReadAsStringAsync()}");
     }
