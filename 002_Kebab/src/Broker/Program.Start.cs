@@ -194,13 +194,14 @@ internal static partial class Program
         }
     }
 
-    /// <summary>Leaves broker-state.json as it stood, ends the terminals, and removes the
-    /// descriptor, the output ring and the sidecar file.</summary>
+    /// <summary>Leaves its sessions in broker-state.json as they stood (or takes its slice out
+    /// when it has none), ends the terminals, and removes the descriptor, the output ring and the
+    /// sidecar file.</summary>
     private static void Shutdown()
     {
         if (Interlocked.Exchange(ref _shutDown, 1) != 0) return;
         _heartbeatTimer?.Dispose();
-        PersistRunningTerminalsState("shutdown");
+        PersistRunningTerminalsState("shutdown", leaving: Sessions.IsEmpty);
         try { _listener?.Stop(); } catch { }
         foreach (var session in Sessions.Values)
         {

@@ -183,21 +183,39 @@ internal static partial class Program
             ExitAt = s.ExitAt,
         }, TemporaryTiming, ExitedSessionRetentionMs, DateTime.UtcNow);
 
-    /// <summary>Writes broker-state.json: this broker and its sessions.</summary>
-    internal static void PersistRunningTerminalsState(string reason)
+    /// <summary>
+    /// Writes this broker's slice of broker-state.json: the brokers of one data folder share the
+    /// file, and each replaces only its own broker and sessions. <paramref name="leaving"/>
+    /// takes the slice out.
+    /// </summary>
+    internal static void PersistRunningTerminalsState(string reason, bool leaving = false)
     {
         if (string.IsNullOrEmpty(StateFile)) return;
         try
         {
             lock (StatePersistLock)
             {
-                RunningTerminalsState.Build(CurrentBrokerSnapshot(), Sessions.Values.Select(SnapshotPtySession).ToList())
+                using var fileLock = LockStateFile();
+                var mine = CurrentBrokerSnapshot();
+                var sessions = leaving ? new List<SessionSnapshot>() : Sessions.Values.Select(SnapshotPtySession).ToList();
+                RunningTerminalsState.Merge(RunningTerminalsState.ReadFromFile(StateFile), mine, leaving ? null : mine, sessions)
                     .WriteAtomic(StateFile);
             }
         }
         catch (Exception ex)
         {
             Log($"[state] persist ({reason}) failed: {ex.Message}");
+        }
+    }
+
+    /// <summary>Holds broker-state.json.lock exclusively, so brokers sharing the file write it in turn.</summary>
+    private static FileStream LockStateFile()
+    {
+        var deadline = Environment.TickCount64 + 2000;
+        while (true)
+        {
+            try { return new FileStream(StateFile + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            catch (IOException) when (Environment.TickCount64 < deadline) { Thread.Sleep(10); }
         }
     }
 

@@ -226,6 +226,28 @@ public sealed class BrokerLifetimeTests
     }
 
     [Fact]
+    public void BrokersSharingADataFolderEachKeepTheirSliceOfTheStateFile()
+    {
+        using var first = new BrokerProgram(new Dictionary<string, string> { ["KEBAB_BROKER_EMPTY_EXIT_MS"] = "600000" });
+        using var second = new BrokerProgram(new Dictionary<string, string>
+        {
+            ["KEBAB_DATA_DIR"] = first.DataDir, ["KEBAB_BROKER_EMPTY_EXIT_MS"] = "1000", ["KEBAB_SWEEP_MS"] = "250",
+        });
+        BrokerTests.CreateBash(first, "one");
+        BrokerTests.CreateBash(second, "two");
+        var file = Path.Combine(first.DataDir, "broker-state.json");
+        string[] Ids() => JsonDocument.Parse(File.ReadAllText(file)).RootElement.GetProperty("sessions").EnumerateArray()
+            .Select(s => s.GetProperty("id").GetString()!).OrderBy(i => i).ToArray();
+        Assert.Equal(new[] { "one", "two" }, Ids());
+
+        BrokerTests.Ok(second.Post("/api/terminal/two/delete", new { }));
+        Assert.True(second.Process.WaitForExit(5000));
+        Assert.Equal(new[] { "one" }, Ids());
+        using var doc = JsonDocument.Parse(File.ReadAllText(file));
+        Assert.Equal(first.Process.Id, doc.RootElement.GetProperty("broker").GetProperty("pid").GetInt32());
+    }
+
+    [Fact]
     public void IdleTemporaryTerminalIsReapedAndAPermanentOneStays()
     {
         using var broker = new BrokerProgram(new Dictionary<string, string>
