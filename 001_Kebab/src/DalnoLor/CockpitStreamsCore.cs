@@ -209,10 +209,10 @@ namespace Kebab.DalnoLor
                 if (string.IsNullOrEmpty(token)) token = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(root, "token"), "").Trim();
                 var source = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(root, "source"), "desktop").Trim().ToLowerInvariant();
                 var codec = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(root, "codec"), "avif").Trim().ToLowerInvariant();
-                var quality = JsonHelper.GetPropertyOrDefault(root, "quality").TryGetInt32(out var q) ? q : 80;
-                var fps = JsonHelper.GetPropertyOrDefault(root, "fps").TryGetInt32(out var f) ? f : 15;
-                var width = JsonHelper.GetPropertyOrDefault(root, "width").TryGetInt32(out var w) ? w : 0;
-                var height = JsonHelper.GetPropertyOrDefault(root, "height").TryGetInt32(out var h) ? h : 0;
+                var quality = JsonHelper.GetInt32OrDefault(JsonHelper.GetPropertyOrDefault(root, "quality"), 80);
+                var fps = JsonHelper.GetInt32OrDefault(JsonHelper.GetPropertyOrDefault(root, "fps"), 15);
+                var width = JsonHelper.GetInt32OrDefault(JsonHelper.GetPropertyOrDefault(root, "width"), 0);
+                var height = JsonHelper.GetInt32OrDefault(JsonHelper.GetPropertyOrDefault(root, "height"), 0);
                 if (!Uri.TryCreate(baseUrl, UriKind.Absolute, out var uri) || (uri.Scheme != "http" && uri.Scheme != "https"))
                 {
                     WriteJson(ctx.Response, 400, new { ok = false, error = "baseUrl must be an absolute http/https URL" });

@@ -27,7 +27,7 @@ public class CockpitStreamTests
         var sequences = clip.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("metadata").GetProperty("sequence").GetInt64()).ToArray();
         Assert.Equal(new long[] { 0, 1, 2 }, sequences);
 
-        var created = server.Post("/api/core/streams/remote-sessions", new { baseUrl = server.Url("/"), remoteToken = server.Token, source = "diagnostic", codec = "svg-diagnostic" });
+        var created = server.Post("/api/core/streams/remote-sessions", new { baseUrl = server.Url("/"), remoteToken = server.Token, source = "diagnostic" });
         var session = RunningProgram.Json(created).GetProperty("session");
         Assert.True(session.GetProperty("hasToken").GetBoolean());
         Assert.DoesNotContain(server.Token, created.Content.ReadAsStringAsync().Result);
