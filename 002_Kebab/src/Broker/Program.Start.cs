@@ -70,7 +70,16 @@ internal static partial class Program
 
         var code = 0;
         if (BrokerKind == "browser")
-            code = await Task.WhenAny(RunBrowserAsync(), ExitRequested.Task) is Task<int> done ? await done : 0;
+        {
+            var browser = RunBrowserAsync();
+            if (await Task.WhenAny(browser, ExitRequested.Task) == browser) code = await browser;
+            else
+            {
+                // Asked to stop: Chrome closes its profile cleanly before the broker goes.
+                try { await CloseBrowserGracefully().WaitAsync(TimeSpan.FromSeconds(15)); }
+                catch (Exception ex) { Log("[broker] browser close on stop: " + ex.Message); }
+            }
+        }
         else
             await RunTerminalSweepsAsync();
         Shutdown();

@@ -54,8 +54,8 @@ internal static partial class Program
     private static string StateFile = "";
     /// <summary>Closed-session history path (JSONL) under the data dir's logs/ folder.</summary>
     private static string ActivityLogPath = "";
-    /// <summary>Log directory layout. FLAT (<c>logs/</c>): one broker process owns the data dir.
-    /// PER_RUN (<c>logs/&lt;runId&gt;/</c>): per-run data dirs; see Kebab.Shared.Models.BrokerLogLayout.</summary>
+    /// <summary>Log directory layout: <c>log/brokers/broker_&lt;pid&gt;/</c> beside broker-state.json,
+    /// one folder per broker process; see Kebab.Shared.Models.BrokerLogLayout. Null without one.</summary>
     private static BrokerLogLayout? LogLayout;
     /// <summary>Serializes broker-state.json writes — the periodic flusher and shutdown
     /// may race, and concurrent writers must not interleave one temp file.</summary>
