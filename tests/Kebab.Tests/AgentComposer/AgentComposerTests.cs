@@ -1,0 +1,284 @@
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using Kebab.Tests.Support;
+using Xunit;
+
+namespace Kebab.Tests.AgentComposer;
+
+/// <summary>One dalnolor with the ASP.NET port on, shared by the agent composer tests.</summary>
+public sealed class AgentComposerHost : IDisposable
+{
+    public DalnolorProgram Dalnolor { get; }
+    public int AspNetPort { get; }
+    public HttpClient AspNet { get; }
+
+    public AgentComposerHost()
+    {
+        AspNetPort = TestPaths.FreePort();
+        Dalnolor = new DalnolorProgram(new Dictionary<string, object>
+        {
+            ["aspNetEnabled"] = true,
+            ["aspNetPort"] = AspNetPort,
+            ["brokerEmptyExitMs"] = 1000,
+        });
+        AspNet = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{AspNetPort}"), Timeout = TimeSpan.FromSeconds(30) };
+        AspNet.DefaultRequestHeaders.Add("X-Kebab-Token", Dalnolor.Token);
+        Assert.True(AgentComposerTests.WaitUntil(() => AspNet.GetAsync("/app/health").Result.IsSuccessStatusCode, 30000),
+            "no ASP.NET port: " + Dalnolor.Output);
+    }
+
+    public void Dispose()
+    {
+        AspNet.Dispose();
+        Dalnolor.Dispose();
+    }
+}
+
+public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
+{
+    private const string Api = "/api/plugins/agent-composer/";
+    private readonly AgentComposerHost _host;
+    private DalnolorProgram D => _host.Dalnolor;
+
+    public AgentComposerTests(AgentComposerHost host) => _host = host;
+
+    internal static bool WaitUntil(Func<bool> done, int timeoutMs = 15000)
+    {
+        var deadline = Environment.TickCount64 + timeoutMs;
+        while (Environment.TickCount64 < deadline)
+        {
+            try { if (done()) return true; } catch (AggregateException) { } catch (HttpRequestException) { }
+            Thread.Sleep(100);
+        }
+        return false;
+    }
+
+    private static JsonElement Ok(HttpResponseMessage res)
+    {
+        var text = res.Content.ReadAsStringAsync().Result;
+        Assert.True(res.IsSuccessStatusCode, $"{(int)res.StatusCode}: {text}");
+        return JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    private JsonElement AspGet(string path) => Ok(_host.AspNet.GetAsync(path).Result);
+
+    private HttpResponseMessage AspPost(string path, object body) =>
+        _host.AspNet.PostAsync(path, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")).Result;
+
+    private void UseEcho(string agent) =>
+        Ok(D.Send(HttpMethod.Patch, Api + $"agents/{agent}/sdk", new { enabled = true, kind = "sdk-echo" }));
+
+    /// <summary>Starts a shell terminal for the agent through the composer's launch route.</summary>
+    private string Launch(string agent, string script)
+    {
+        var launched = Ok(D.Post(Api + $"agents/{agent}/launch", new { kind = "codex", command = new[] { "bash", "-c", script }, workdir = Path.GetTempPath() }));
+        var id = launched.GetProperty("id").GetString()!;
+        Assert.Equal(id, launched.GetProperty("transportBinding").GetProperty("terminalId").GetString());
+        return id;
+    }
+
+    private string Tui(string terminalId) => Ok(D.Get($"/api/ai/terminal/{terminalId}/tui")).GetProperty("tui").GetString()!;
+
+    [Fact]
+    public void StateAgentsAndSettingsAnswerOnBothPorts()
+    {
+        var state = Ok(D.Get(Api + "state"));
+        Assert.True(state.TryGetProperty("loops", out _));
+        Assert.True(state.TryGetProperty("agentTypes", out _));
+        Assert.True(Ok(D.Get(Api + "agents")).TryGetProperty("agents", out _));
+        Assert.True(Ok(D.Get(Api + "settings")).TryGetProperty("messageTemplate", out _));
+
+        var web = AspGet(Api + "state");
+        Assert.True(web.TryGetProperty("chatSummaries", out _));
+        Assert.True(AspGet(Api + "agents").TryGetProperty("agents", out _));
+        Assert.Equal("codex", AspGet(Api + "settings").GetProperty("settings").GetProperty("defaultAgent").GetProperty("kind").GetString());
+        Assert.Equal(HttpStatusCode.Unauthorized, new HttpClient().GetAsync(D.Url(Api + "state")).Result.StatusCode);
+    }
+
+    [Fact]
+    public void EchoSdkAgentAnswersChatAndTalkAndTheChatExportsAsMarkdown()
+    {
+        UseEcho("echo-a");
+        var sdk = Ok(D.Get(Api + "agents/echo-a/sdk"));
+        Assert.Contains("sdk-echo", sdk.ToString());
+
+        var posted = Ok(D.Post(Api + "agents/echo-a/chat/messages", new { text = "hello composer" }));
+        Assert.True(posted.GetProperty("delivery").GetProperty("success").GetBoolean());
+
+        var messages = Ok(D.Get(Api + "agents/echo-a/chat")).GetProperty("thread").GetProperty("messages").EnumerateArray().ToList();
+        Assert.Equal(new[] { "user", "assistant" }, messages.Select(m => m.GetProperty("role").GetString()));
+        Assert.Equal("KEBAB_AGENT_COMPOSER_ECHO\nhello composer\nattachments=", messages[1].GetProperty("text").GetString());
+
+        var talk = Ok(D.Post(Api + "agents/talk", new { agentName = "echo-a", message = "talking" }));
+        Assert.StartsWith("KEBAB_AGENT_COMPOSER_ECHO\ntalking", talk.GetProperty("delivery").GetProperty("response").GetString());
+
+        // The ASP.NET port's chat route reads the same thread.
+        Assert.Equal(2, AspGet(Api + "agents/echo-a/chat").GetProperty("thread").GetProperty("messages").GetArrayLength());
+
+        var export = D.Get(Api + "agents/echo-a/chat/export");
+        Assert.Equal("text/markdown", export.Content.Headers.ContentType!.MediaType);
+        var md = export.Content.ReadAsStringAsync().Result;
+        Assert.Contains("# Agent conversation — echo-a", md);
+        Assert.Contains("hello composer", md);
+    }
+
+    [Fact]
+    public void AMessageWithoutTextIsRefused()
+    {
+        UseEcho("echo-empty");
+        Assert.Equal(HttpStatusCode.BadRequest, D.Post(Api + "agents/echo-empty/chat/messages", new { text = "" }).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, D.Post(Api + "agents/talk", new { agentName = "echo-empty", message = "" }).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, AspPost(Api + "agents/echo-empty/chat/messages", new { text = "" }).StatusCode);
+        Assert.False(Ok(D.Get(Api + "agents/echo-empty/chat")).GetProperty("thread").GetProperty("messages").EnumerateArray().Any());
+    }
+
+    [Fact]
+    public void SdkConfigRefusesUnknownKindsAndNeverEchoesTheKey()
+    {
+        Assert.Equal(HttpStatusCode.BadRequest,
+            D.Send(HttpMethod.Patch, Api + "agents/sdk-x/sdk", new { enabled = true, kind = "sdk-nosuch" }).StatusCode);
+        var set = D.Send(HttpMethod.Patch, Api + "agents/sdk-x/sdk", new { enabled = true, kind = "sdk-echo", apiKey = "secret-key-1234" });
+        var text = set.Content.ReadAsStringAsync().Result;
+        Assert.Equal(HttpStatusCode.OK, set.StatusCode);
+        Assert.DoesNotContain("secret-key-1234", text);
+        Assert.True(Ok(D.Get(Api + "agents/sdk-x/sdk")).GetProperty("sdk").GetProperty("apiKeyConfigured").GetBoolean());
+        Assert.True(Ok(D.Send(HttpMethod.Delete, Api + "agents/sdk-x/sdk")).GetProperty("removed").GetBoolean());
+        Assert.False(Ok(D.Send(HttpMethod.Delete, Api + "agents/sdk-x/sdk")).GetProperty("removed").GetBoolean());
+    }
+
+    [Fact]
+    public void AFocusedAgentHearsOnlyItsContact()
+    {
+        UseEcho("focused");
+        Ok(D.Send(HttpMethod.Patch, Api + "agents/focused/focus", new { enabled = true, contactAgentName = "boss" }));
+        var blocked = Ok(D.Post(Api + "agents/talk", new { agentName = "focused", senderName = "other", message = "psst" })).GetProperty("delivery");
+        Assert.Equal("blocked_focus", blocked.GetProperty("verdict").GetString());
+        Assert.Equal("boss", blocked.GetProperty("contactAgentName").GetString());
+        var heard = Ok(D.Post(Api + "agents/talk", new { agentName = "focused", senderName = "boss", message = "go" })).GetProperty("delivery");
+        Assert.True(heard.GetProperty("success").GetBoolean());
+    }
+
+    [Fact]
+    public void LaunchOpensABrokerTerminalBoundToTheAgentAndClassifyStateReadsIt()
+    {
+        var id = Launch("shell-agent", "echo launched-$((6*7)); exec sleep 120");
+        var terminal = Ok(D.Get(Api + "agents/shell-agent/terminal")).GetProperty("terminal");
+        Assert.Equal(id, terminal.GetProperty("id").GetString());
+        Assert.True(WaitUntil(() => Tui(id).Contains("launched-42")), Tui(id));
+
+        var state = Ok(D.Post(Api + "classify-state", new { tailText = Tui(id), agentKind = "codex" }));
+        Assert.Equal("unknown", state.GetProperty("state").GetString());
+        Assert.False(state.GetProperty("bufferOccupied").GetBoolean());
+
+        // agents/ensure finds the launched terminal and binds it as a runtime agent.
+        var ensured = Ok(AspPost(Api + "agents/ensure", new { name = "shell-agent" }));
+        Assert.False(ensured.GetProperty("created").GetBoolean());
+        Assert.Contains(AspGet(Api + "state").GetProperty("agents").EnumerateArray(),
+            a => a.GetProperty("name").GetString() == "shell-agent" && a.GetProperty("href").GetString() == "/?terminalId=" + id);
+    }
+
+    [Fact]
+    public void AwaitingSendQueueIsFilledFlushedIntoTheTerminalAndLeavesAnEvent()
+    {
+        var id = Launch("queue-agent", "exec cat");
+        var queued = Ok(D.Send(HttpMethod.Patch, Api + "agents/queue-agent/awaiting-send", new { queue = new[] { new { message = "queued-line" } } }));
+        Assert.Equal(id, queued.GetProperty("messages")[0].GetProperty("terminalId").GetString());
+        Assert.Equal(1, Ok(D.Get(Api + "agents/queue-agent/awaiting-send")).GetProperty("pending").GetInt32());
+        // Server-owned fields cannot be written by a client.
+        Assert.Equal(HttpStatusCode.BadRequest,
+            D.Send(HttpMethod.Patch, Api + "agents/queue-agent/awaiting-send", new { state = "inflight" }).StatusCode);
+
+        var flushed = Ok(D.Post(Api + "agents/queue-agent/awaiting-send/flush", new { }));
+        Assert.Equal(1, flushed.GetProperty("flushed").GetInt32());
+        Assert.Equal(0, flushed.GetProperty("queued").GetInt32());
+        Assert.True(WaitUntil(() => Tui(id).Contains("queued-line")), Tui(id));
+
+        var events = Ok(D.Get(Api + "agents/queue-agent/events")).GetProperty("events");
+        Assert.Contains(events.EnumerateArray(), e => e.GetProperty("type").GetString() == "delivery" && e.GetProperty("reason").GetString() == "delivered");
+        Ok(D.Send(HttpMethod.Delete, Api + "agents/queue-agent/events"));
+        Assert.Equal(0, Ok(D.Get(Api + "agents/queue-agent/events")).GetProperty("count").GetInt32());
+    }
+
+    [Fact]
+    public void LoopsIipJobsAndScheduledMessagesAreCreatedToggledAndDeleted()
+    {
+        var loop = Ok(D.Post(Api + "loops", new { id = "loop-1", targetAgentName = "x", message = "keep going" })).GetProperty("loop");
+        Assert.False(loop.GetProperty("enabled").GetBoolean());
+        Assert.True(Ok(D.Post(Api + "loops/loop-1/toggle", new { enabled = true })).GetProperty("loop").GetProperty("enabled").GetBoolean());
+        Assert.Contains(Ok(D.Get(Api + "state")).GetProperty("loops").EnumerateArray(), l => l.GetProperty("id").GetString() == "loop-1");
+        // An AI caller may not close a loop that is not AI-closable.
+        Ok(D.Send(HttpMethod.Patch, Api + "loops/loop-1", new { aiClosable = false }));
+        Assert.Equal(HttpStatusCode.Forbidden, D.Send(HttpMethod.Delete, Api + "ai/loops/loop-1", new { senderName = "a", reason = "r" }).StatusCode);
+        Ok(D.Send(HttpMethod.Delete, Api + "loops/loop-1"));
+        Assert.Equal(HttpStatusCode.NotFound, D.Post(Api + "loops/loop-1/toggle", new { enabled = false }).StatusCode);
+
+        Ok(D.Post(Api + "iip", new { id = "iip-1", agentName = "x", customPrompt = "status?" }));
+        Assert.Equal("status!", Ok(D.Send(HttpMethod.Patch, Api + "iip/iip-1", new { prompt = "status!" })).GetProperty("iip").GetProperty("customPrompt").GetString());
+        Assert.Equal("status!", Ok(D.Post(Api + "iip/iip-1/preview", new { })).GetProperty("preview").GetString());
+        Ok(D.Send(HttpMethod.Delete, Api + "iip/iip-1"));
+
+        Ok(D.Post(Api + "scheduled-messages", new { id = "sched-1", message = "later", sendAt = "2030-01-01T00:00:00Z", agentNames = new[] { "x" } }));
+        Assert.Equal("sooner", Ok(D.Send(HttpMethod.Patch, Api + "scheduled-messages/sched-1", new { message = "sooner" })).GetProperty("scheduled").GetProperty("message").GetString());
+        Assert.Contains(Ok(D.Get(Api + "state")).GetProperty("scheduledMessages").EnumerateArray(), s => s.GetProperty("id").GetString() == "sched-1");
+        Ok(D.Send(HttpMethod.Delete, Api + "scheduled-messages/sched-1"));
+        Assert.DoesNotContain(Ok(D.Get(Api + "state")).GetProperty("scheduledMessages").EnumerateArray(), s => s.GetProperty("id").GetString() == "sched-1");
+    }
+
+    [Fact]
+    public void AnAutomataBindingRunsItsScriptOnceAgainstTheAgentsTerminal()
+    {
+        var id = Launch("auto-agent", "echo auto-screen; exec sleep 120");
+        Assert.True(WaitUntil(() => Tui(id).Contains("auto-screen")));
+        var dir = Path.Combine(D.Home, "plugins", "automata", "probe");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "main.js"),
+            "exports.look = function (arg) { var st = kebab.state(); kebab.log('seen'); " +
+            "return { agent: arg.agent, found: st.found, terminal: st.terminalId, screen: kebab.readTui().indexOf('auto-screen') >= 0, word: arg.config.word }; };");
+
+        Ok(D.Post(Api + "automata/bindings", new { id = "bind-1", agentName = "auto-agent", plugin = "probe", func = "look", enabled = false, config = new { word = "hi" } }));
+        var run = Ok(D.Post(Api + "automata/bindings/bind-1/run", new { }));
+        var result = JsonDocument.Parse(run.GetProperty("result").GetString()!).RootElement;
+        Assert.Equal("auto-agent", result.GetProperty("agent").GetString());
+        Assert.True(result.GetProperty("found").GetBoolean());
+        Assert.Equal(id, result.GetProperty("terminal").GetString());
+        Assert.True(result.GetProperty("screen").GetBoolean());
+        Assert.Equal("hi", result.GetProperty("word").GetString());
+
+        // An export that does not exist fails the run instead of answering.
+        Assert.False(D.Post(Api + "automata/run", new { plugin = "probe", func = "nosuch", agentName = "auto-agent" }).IsSuccessStatusCode);
+        Ok(D.Send(HttpMethod.Delete, Api + "automata/bindings/bind-1"));
+        Assert.DoesNotContain(Ok(D.Get(Api + "automata/state")).GetProperty("bindings").EnumerateArray(), b => b.GetProperty("id").GetString() == "bind-1");
+    }
+
+    [Fact]
+    public void AgentApiScriptIsCreatedStartedRunDispatchedAndStopped()
+    {
+        const string P = "/api/plugins/agent-api/";
+        var script = Ok(D.Post(P + "scripts", new { name = "pet", code = "console.log('booted'); api.use('ping', function (req) { return { pong: 1 + 1 }; });" })).GetProperty("script");
+        var sid = script.GetProperty("id").GetString()!;
+        Assert.Equal("running", Ok(D.Post(P + $"scripts/{sid}/start", new { })).GetProperty("script").GetProperty("status").GetString());
+        var run = Ok(D.Post(P + $"run/{sid}", new { }));
+        Assert.Equal("booted", run.GetProperty("logs")[0].GetString());
+        Assert.Equal(2, Ok(D.Post(P + $"run/{sid}/dispatch/ping", new { })).GetProperty("handlerResult").GetProperty("pong").GetInt32());
+        Assert.Equal("stopped", Ok(D.Post(P + $"scripts/{sid}/stop", new { })).GetProperty("script").GetProperty("status").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, D.Post(P + "run/nosuch", new { }).StatusCode);
+    }
+
+    [Fact]
+    public void SendLogAndOperationHistoryRecordAndRead()
+    {
+        const string L = "/api/plugins/agent-send-log/";
+        Ok(D.Post(L + "append", new { entry = new { agentName = "log-a", senderName = "me", text = "one" } }));
+        Ok(D.Post(L + "append", new { entry = new { agentName = "log-b", senderName = "me", text = "two" } }));
+        var history = Ok(D.Get(L + "history?agentName=log-a")).GetProperty("log");
+        Assert.Equal("one", Assert.Single(history.EnumerateArray()).GetProperty("text").GetString());
+        Assert.Equal(HttpStatusCode.BadRequest, D.Post(L + "append", new { text = "no entry" }).StatusCode);
+
+        const string O = "/api/plugins/agent-operation-history/";
+        Ok(D.Post(O + "record", new { scope = "terminal", terminalId = "term-h", action = "input", source = "test" }));
+        Assert.Equal("term-h", Assert.Single(Ok(D.Get(O + "terminal/term-h")).GetProperty("log").EnumerateArray()).GetProperty("terminalId").GetString());
+        Assert.Equal(1, Ok(D.Get(O + "terminal/term-h/count")).GetProperty("count").GetInt32());
+        Assert.Equal(HttpStatusCode.BadRequest, D.Post(O + "record", new { scope = "terminal" }).StatusCode);
+    }
+}
