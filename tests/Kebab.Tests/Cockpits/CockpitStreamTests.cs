@@ -35,6 +35,13 @@ public class CockpitStreamTests
         Assert.Equal(HttpStatusCode.OK, remote.StatusCode);
         Assert.True(CockpitStreamWire.TryParseFrame(remote.Content.ReadAsByteArrayAsync().Result, out var remoteFrame));
         Assert.Equal("diagnostic", remoteFrame!.Metadata.Source);
+        using (var ws = WsReader.Connect(server.Port, $"/ws/cockpit-stream/remote/{session.GetProperty("id").GetString()}?token={server.Token}"))
+        {
+            Assert.Equal("remote-diagnostic", JsonDocument.Parse(ws.NextText()).RootElement.GetProperty("source").GetString());
+            var proxied = ws.Next();
+            while (proxied is { Type: WebSocketMessageType.Text }) proxied = ws.Next();
+            Assert.True(CockpitStreamWire.TryParseFrame(proxied!.Value.Data, out _));
+        }
 
         var bad = server.Post("/api/core/streams/remote-sessions", new { baseUrl = "ftp://127.0.0.1/", remoteToken = "x" });
         Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
