@@ -205,6 +205,9 @@ public sealed class PluginDispatchTests : IClassFixture<PluginServer>
         Assert.True(RunningProgram.Json(viaGateway).GetProperty("ok").GetBoolean());
         var list = RunningProgram.Json(_server.AspNetGet("/api/plugins", Dalnolor.Token));
         Assert.Contains(list.GetProperty("plugins").EnumerateArray(), p => p.GetProperty("id").GetString() == "hello-runtime");
+        // The skills index is public on the ASP.NET port and built from the same docs.
+        var skills = _server.AspNetGet("/api/skills", "");
+        Assert.Contains("GET /api/plugins/reports/skills", Text(skills));
     }
 }
 
