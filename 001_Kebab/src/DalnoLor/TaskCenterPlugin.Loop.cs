@@ -386,12 +386,16 @@ internal static partial class TaskCenterPlugin
 
     private static bool IsTaskLoopSendAllowed(TaskList l) => l.LoopOkSend;
 
-    /// <summary>Moves DoNotCallBeforeAt forward to the monitor's usage-limit quiet time.</summary>
+    /// <summary>
+    /// Moves DoNotCallBeforeAt out to the monitor's usage-limit quiet time. A wait with an unknown reset
+    /// (now plus the recheck interval) does not push out a quiet time that is still running.
+    /// </summary>
     private static bool SyncTaskLoopUsageLimitDoNotCallBefore(TaskList l, LoopMonitor monitor, long nowMs)
     {
         var quietUntil = monitor.UsageLimitQuietUntilMs;
-        if (quietUntil <= nowMs) return false;
-        if (ParseTimestampMs(l.DoNotCallBeforeAt) >= quietUntil) return false;
+        var stored = ParseTimestampMs(l.DoNotCallBeforeAt);
+        if (quietUntil <= nowMs || stored >= quietUntil) return false;
+        if (stored > nowMs && quietUntil == nowMs + TaskLoopUsageLimitUnknownResetRecheckMs) return false;
         l.DoNotCallBeforeAt = IsoFromMs(quietUntil);
         return true;
     }
