@@ -8,8 +8,9 @@ using Kebab.Shared.Protocol;
 
 namespace Kebab.Broker;
 
-/// <summary>A screencast frame handed from the CDP read loop to the ack worker.</summary>
-internal sealed record PendingScreencastFrame(string CdpSessionId, int ScreencastSessionId, string Data, string TargetId);
+/// <summary>A screencast frame handed from the CDP read loop to the ack worker; the size is the
+/// frame metadata's CSS size of the page.</summary>
+internal sealed record PendingScreencastFrame(string CdpSessionId, int ScreencastSessionId, string Data, string TargetId, double DeviceWidth, double DeviceHeight);
 
 internal static partial class Program
 {
@@ -267,7 +268,9 @@ internal static partial class Program
             cdpSessionId,
             payload["sessionId"]?.GetValue<int>() ?? 0,
             payload["data"]?.GetValue<string>() ?? "",
-            targetId ?? "");
+            targetId ?? "",
+            payload["metadata"]?["deviceWidth"]?.GetValue<double>() ?? 0,
+            payload["metadata"]?["deviceHeight"]?.GetValue<double>() ?? 0);
         var previous = Interlocked.Exchange(ref _pendingScreencastFrame, frame);
         if (previous != null)
             _ = AckScreencastFrame(previous);
@@ -292,8 +295,10 @@ internal static partial class Program
                 continue;
             try
             {
-                // Frames of any other target are stale after a switch and never reach the ring.
-                if (frame.Data.Length > 0 && string.Equals(frame.TargetId, _activeTargetId, StringComparison.Ordinal))
+                // Frames of any other target are stale after a switch, and frames of another size
+                // were painted before the display override took hold: neither reaches the ring.
+                if (frame.Data.Length > 0 && string.Equals(frame.TargetId, _activeTargetId, StringComparison.Ordinal)
+                    && MatchesDisplay(frame))
                 {
                     _lastScreencastFrameAt = DateTime.UtcNow;
                     WriteSharedFrame(Convert.FromBase64String(frame.Data), frame.TargetId);
@@ -306,6 +311,10 @@ internal static partial class Program
             await AckScreencastFrame(frame);
         }
     }
+
+    private static bool MatchesDisplay(PendingScreencastFrame frame) =>
+        frame.DeviceWidth <= 0
+        || (Math.Abs(frame.DeviceWidth - _browserDisplay.Width) < 1 && Math.Abs(frame.DeviceHeight - _browserDisplay.Height) < 1);
 
     /// <summary>Chrome stops sending after a couple of unacknowledged frames, so every frame is acked.</summary>
     private static async Task AckScreencastFrame(PendingScreencastFrame frame)

@@ -169,7 +169,7 @@ public class BrowserCockpitTests
         using var env = new BrowserCockpitServer();
         var pid = env.Start();
 
-        var restarted = env.Ok(env.Server.Post(env.Path_("/proxy"), new { url = "http://127.0.0.1:9", bypassList = "127.0.0.1", restartCockpit = true }));
+        var restarted = env.Ok(env.Server.Post(env.Path_("/proxy"), new { enabled = true, url = "http://127.0.0.1:9", bypassList = "127.0.0.1", restartCockpit = true }));
         Assert.True(restarted.GetProperty("restartedBrowserCockpits").GetBoolean());
         WaitFor(() => !BrowserCockpitServer.Alive(pid));
         var state = JsonDocument.Parse(File.ReadAllText(Path.Combine(env.DataDir, "cockpits-browser.json"))).RootElement;

@@ -590,14 +590,16 @@ public sealed class BrowserCockpitRegistry : IBrowserCockpitRegistry
     /// <summary>Only fatal codes are returned; otherwise an empty string.</summary>
     private static string BrowserRuntimeErrorCode(BrowserCockpitInfo? info)
     {
-        // Order matters. A stored fatal code wins over any probe, stopped entries are never
-        // probed, and a running entry with no PID counts as broker_died. A non-fatal answer from
+        // Order matters. A stored fatal code wins over any probe, stopped and remote entries are
+        // never probed, and a running local entry with no PID counts as broker_died. A non-fatal answer from
         // the error hook falls through to the PID check, while the hook throwing counts as
         // broker_died.
         if (info == null) return "";
         if (IsFatalRuntimeErrorCode(info.LastErrorCode))
             return NormalizeRuntimeErrorCode(info.LastErrorCode);
         if (!info.IsRunning)
+            return "";
+        if (string.Equals(info.Mode, "remote", StringComparison.OrdinalIgnoreCase))
             return "";
         if (info.BrokerPid <= 0)
             return "broker_died";
