@@ -68,9 +68,14 @@ static class AgentHooks
     /// </summary>
     static bool IsLive(Binding binding)
     {
-        try { using var process = Process.GetProcessById(binding.Pid); return process.StartTime.ToUniversalTime().Ticks == binding.StartTicks; }
+        try { using var process = Process.GetProcessById(binding.Pid); return SameStart(process.StartTime.ToUniversalTime().Ticks, binding.StartTicks); }
         catch { return false; }
     }
+    /// <summary>
+    /// On Linux each process derives start times from its own reading of the boot time, so two
+    /// processes see the same start up to a millisecond apart; a reused pid starts much later.
+    /// </summary>
+    static bool SameStart(long a, long b) => Math.Abs(a - b) < 10 * TimeSpan.TicksPerMillisecond;
     /// <summary>
     /// Fills every alias field the row uses so hook state wins over screen-derived state; the TUI
     /// fields are cleared, not merged.
@@ -382,9 +387,9 @@ static class AgentHooks
         lock (Gate)
         {
             // A callback belongs to a binding whose pid appears among the caller's ancestors with
-            // the same start ticks; legacy bindings fall back to the terminalId sent in the body.
+            // the same start time; legacy bindings fall back to the terminalId sent in the body.
             var binding = Settings.Bindings.Values.FirstOrDefault(b => IsLive(b) && (ancestry.ValueKind == JsonValueKind.Object &&
-                ancestry.TryGetProperty(b.Pid.ToString(), out var expected) && Kebab.Shared.Json.JsonHelper.GetStringOrDefault(expected, "") == b.StartTicks.ToString() ||
+                ancestry.TryGetProperty(b.Pid.ToString(), out var expected) && long.TryParse(Kebab.Shared.Json.JsonHelper.GetStringOrDefault(expected, ""), out var ticks) && SameStart(ticks, b.StartTicks) ||
                 b.RelayVersion < 2 && b.Id == legacyId));
             // 409 tells the relay no live registered terminal owns this process tree.
             if (binding == null) { KebabHttp.WriteJson(ctx.Response, 409, new { ok = false, error = "No registered live terminal in callback ancestry. Use Apply hook on the target terminal." }); return; }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -280,5 +281,40 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
         Assert.Equal("term-h", Assert.Single(Ok(D.Get(O + "terminal/term-h")).GetProperty("log").EnumerateArray()).GetProperty("terminalId").GetString());
         Assert.Equal(1, Ok(D.Get(O + "terminal/term-h/count")).GetProperty("count").GetInt32());
         Assert.Equal(HttpStatusCode.BadRequest, D.Post(O + "record", new { scope = "terminal" }).StatusCode);
+    }
+
+    [Fact]
+    public void AgentHookRelayPostsALifecycleEventThatTheHooksAccept()
+    {
+        // A terminal binding whose process is this test host, an ancestor of the relay started below.
+        var data = TestPaths.NewTempDir("hookdata");
+        using var self = Process.GetCurrentProcess();
+        var binding = new { Id = "term-hook", Name = "hooked", Kind = "claude", Pid = self.Id, StartTicks = self.StartTime.ToUniversalTime().Ticks, RelayVersion = 2 };
+        File.WriteAllText(Path.Combine(data, "kebab_config.json"), JsonSerializer.Serialize(new Dictionary<string, object>
+        {
+            ["plugins_conf"] = new Dictionary<string, object> { ["agent-hooks"] = new { Bindings = new Dictionary<string, object> { ["term-hook"] = binding } } }
+        }));
+        using var d = new DalnolorProgram(new Dictionary<string, object> { ["dataDir"] = data });
+        var hooks = Path.Combine(data, "agent-hooks");
+        Directory.CreateDirectory(hooks);
+        var endpoint = Path.Combine(hooks, "endpoint.json");
+        File.WriteAllText(endpoint, JsonSerializer.Serialize(new { url = d.Url("/api/agent-hooks/event"), token = d.Token }));
+
+        var psi = new ProcessStartInfo(Path.Combine(d.Home, "dalnolor")) { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+        psi.ArgumentList.Add("--agent-hook");
+        psi.ArgumentList.Add(endpoint);
+        using var relay = Process.Start(psi)!;
+        relay.StandardInput.Write("{\"hook_event_name\":\"Stop\",\"session_id\":\"session-1\"}");
+        relay.StandardInput.Close();
+        Assert.Equal("{}", relay.StandardOutput.ReadToEnd());
+        Assert.True(relay.WaitForExit(10000));
+        Assert.Equal(0, relay.ExitCode);
+
+        var log = File.ReadAllText(Path.Combine(hooks, "relay.jsonl"));
+        Assert.True(log.Contains("\"result\":\"200 "), log);
+        var states = JsonDocument.Parse(File.ReadAllText(Path.Combine(hooks, "states.json"))).RootElement;
+        Assert.Equal("completed", states.GetProperty("term-hook").GetProperty("State").GetString());
+        Assert.Equal("session-1", states.GetProperty("term-hook").GetProperty("Session").GetString());
+        try { Directory.Delete(data, true); } catch { }
     }
 }
