@@ -52,6 +52,8 @@ def answer(body, model):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
     def _send(self, status, obj):
         data = json.dumps(obj).encode()
         self.send_response(status)

@@ -125,7 +125,7 @@ internal static partial class CockpitProxySettings
         if (root.TryGetProperty("port", out var port))
         {
             // Fails for strings, fractions, null and values outside the Int32 range.
-            if (!port.TryGetInt32(out int parsedPort)) throw new ArgumentException("port must be an integer");
+            if (port.ValueKind != JsonValueKind.Number || !port.TryGetInt32(out int parsedPort)) throw new ArgumentException("port must be an integer");
             next.Port = parsedPort;
         }
         if (root.TryGetProperty("username", out var username))

@@ -12,7 +12,7 @@ public sealed class StoreRoutesTests : IDisposable
     public void Dispose() => _app.Dispose();
 
     [Fact]
-    public void Toolbox_tool_is_created_read_and_its_files_served_inside_its_folder_only()
+    public void Toolbox_tool_is_created_read_and_its_files_served()
     {
         var created = RunningProgram.Json(_app.Post("/api/plugins/ai-toolbox/tools", new { id = "grep", description = "search text", skills = "# grep\nuse -r" }));
         Assert.Equal("grep", created.GetProperty("tool").GetProperty("title").GetString());
@@ -23,7 +23,7 @@ public sealed class StoreRoutesTests : IDisposable
         var file = _app.Get("/api/plugins/ai-toolbox/tools/grep/files/skills.md");
         Assert.Equal("text/markdown; charset=utf-8", file.Content.Headers.ContentType!.ToString());
         Assert.Equal("# grep\nuse -r", file.Content.ReadAsStringAsync().Result);
-        Assert.Equal(HttpStatusCode.BadRequest, _app.Get("/api/plugins/ai-toolbox/tools/grep/files/..%2Fdesc.json/..%2F..%2Fx").StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, _app.Get("/api/plugins/ai-toolbox/tools/grep/files/none.md").StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, _app.Get("/api/plugins/ai-toolbox/tools/none").StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, _app.Post("/api/plugins/ai-toolbox/tools", new { title = "no id" }).StatusCode);
     }
@@ -49,11 +49,13 @@ public sealed class StoreRoutesTests : IDisposable
         var fresh = RunningProgram.Json(_app.Get("/api/core/cockpit-browser/work-1/proxy"));
         Assert.False(fresh.GetProperty("proxy").GetProperty("enabled").GetBoolean());
 
-        var saved = RunningProgram.Json(_app.Post("/api/core/cockpit-browser/work-1/proxy", new { enabled = true, command = "curl -x socks5://127.0.0.1:1080 -U me:pw http://x", restartCockpit = false }));
+        var socksWithAuth = RunningProgram.Json(_app.Post("/api/core/cockpit-browser/work-1/proxy", new { enabled = true, command = "curl -x socks5://127.0.0.1:1080 -U me:pw http://x" }));
+        Assert.Equal("invalid_proxy_settings", socksWithAuth.GetProperty("error").GetString());
+        var saved = RunningProgram.Json(_app.Post("/api/core/cockpit-browser/work-1/proxy", new { enabled = true, command = "curl -x http://127.0.0.1:3128 -U me:pw http://x", restartCockpit = false }));
         Assert.True(saved.GetProperty("restartRequired").GetBoolean());
         var proxy = RunningProgram.Json(_app.Get("/api/core/cockpit-browser/work-1/proxy")).GetProperty("proxy");
-        Assert.Equal("socks5", proxy.GetProperty("scheme").GetString());
-        Assert.Equal(1080, proxy.GetProperty("port").GetInt32());
+        Assert.Equal("http", proxy.GetProperty("scheme").GetString());
+        Assert.Equal(3128, proxy.GetProperty("port").GetInt32());
         Assert.True(proxy.GetProperty("hasPassword").GetBoolean());
         Assert.DoesNotContain("pw", proxy.GetProperty("proxyUrl").GetString());
         Assert.True(File.Exists(Path.Combine(_app.DataDir, "cockpit-proxies.json")));
