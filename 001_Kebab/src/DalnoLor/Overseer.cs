@@ -913,6 +913,7 @@ public sealed class Overseer
             if (_pendingEscalations.ContainsKey(agentName)) return;
             _pendingEscalations[agentName] = (note ?? "", kind, terminalId ?? "", DateTime.UtcNow);
         }
+        _ = OverseerNotifications.NotifyOwnerAsync("Overseer escalation: " + agentName, note ?? "");
     }
 
     private void CheckPendingEscalationTimeouts()
