@@ -59,18 +59,12 @@ internal static partial class Program
                 ProxyBypassList = BrowserProxyEnv("BYPASS"),
             }, ct);
             Log($"[browser] chrome pid {_browserLaunch.Process.Id} at {_browserLaunch.WebSocketDebuggerUrl}");
-            // Chrome is not a job object child: a broker told to exit (SIGTERM) takes it along.
+            // Whatever way the broker leaves, Chrome (closed gracefully on a stop request) and the
+            // channel files go with it.
             AppDomain.CurrentDomain.ProcessExit += (_, _) =>
             {
-                try
-                {
-                    if (!_browserLaunch.Process.HasExited && !CloseBrowserGracefully().Wait(TimeSpan.FromSeconds(5)))
-                        _browserLaunch.Process.Kill(entireProcessTree: true);
-                }
-                catch
-                {
-                    try { _browserLaunch.Process.Kill(entireProcessTree: true); } catch { }
-                }
+                try { if (!_browserLaunch.Process.HasExited) _browserLaunch.Process.Kill(entireProcessTree: true); }
+                catch { }
                 DisposeBrowserChannels();
                 if (!_browserStartFailed)
                     try { File.Delete(IpcChannels.BrowserStatusPath(pid)); } catch { }

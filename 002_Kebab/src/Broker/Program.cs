@@ -78,17 +78,17 @@ internal static partial class Program
 
     /// <summary>Browser broker: true when an HTTP/HTTPS upstream proxy is configured
     /// (KEBAB_COCKPIT_PROXY_*, written by dalnolor); false means the proxy env vars are absent (legacy/non-browser).</summary>
-    private static readonly bool BrowserProxyEnabled;
+    private static readonly bool BrowserProxyEnabled = BrowserProxyEnv("ENABLED") == "1" && BrowserProxyEnv("HOST").Trim().Length > 0;
 
-    /// <summary>Browser broker: upstream proxy protocol — http or https.
+    /// <summary>Browser broker: upstream proxy protocol — http, https or socks5 (unauthenticated).
     /// Only consulted when <see cref="BrowserProxyEnabled"/> is true.</summary>
-    private static readonly string BrowserProxyScheme;
+    private static readonly string BrowserProxyScheme = BrowserProxyEnv("SCHEME").Trim().ToLowerInvariant() is "https" or "socks5" ? BrowserProxyEnv("SCHEME").Trim().ToLowerInvariant() : "http";
 
     /// <summary>Browser broker: optional upstream proxy username (may be empty = no auth).</summary>
-    private static readonly string BrowserProxyUsername;
+    private static readonly string BrowserProxyUsername = BrowserProxyEnv("USERNAME");
 
     /// <summary>Browser broker: optional upstream proxy password (may be empty = no auth).</summary>
-    private static readonly string BrowserProxyPassword;
+    private static readonly string BrowserProxyPassword = BrowserProxyEnv("PASSWORD");
 
     /// <summary>Browser broker: root (non-session) CDP connection, used for the
     /// Target and Browser domains.</summary>
