@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using Kebab.Tests.Support;
@@ -316,5 +317,92 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
         Assert.Equal("completed", states.GetProperty("term-hook").GetProperty("State").GetString());
         Assert.Equal("session-1", states.GetProperty("term-hook").GetProperty("Session").GetString());
         try { Directory.Delete(data, true); } catch { }
+    }
+
+    [Fact]
+    public void ThePageRendersInHeadlessChromiumWithTheAgentsAndAChat()
+    {
+        // A runtime agent (a launched terminal that agents/ensure binds) which answers through the echo SDK.
+        Launch("page-agent", "echo page-screen; exec sleep 120");
+        Ok(AspPost(Api + "agents/ensure", new { name = "page-agent" }));
+        UseEcho("page-agent");
+        Ok(D.Post(Api + "agents/page-agent/chat/messages", new { text = "shown on the page" }));
+
+        using var chromium = new HeadlessChromium();
+        chromium.Navigate($"http://127.0.0.1:{_host.AspNetPort}/plugins/agent-composer?token={D.Token}");
+        Assert.True(WaitUntil(() => chromium.Text().Contains("page-agent"), 20000), chromium.Text());
+        Assert.Contains("chat threads", chromium.Text());
+        // The Chat button of the agent's row opens its conversation through the live circuit.
+        Assert.True(WaitUntil(() => chromium.Eval(
+            "(() => { const row = [...document.querySelectorAll('tr')].find(r => r.innerText.includes('page-agent'));" +
+            " const b = row && [...row.querySelectorAll('button')].find(x => x.innerText.trim() === 'Chat'); if (b) b.click();" +
+            " return document.body.innerText.includes('KEBAB_AGENT_COMPOSER_ECHO'); })()") == "true", 20000), chromium.Text());
+        Assert.Contains("shown on the page", chromium.Text());
+    }
+}
+
+/// <summary>Debian's chromium, headless, driven over the DevTools protocol.</summary>
+internal sealed class HeadlessChromium : IDisposable
+{
+    private readonly Process _process;
+    private readonly string _profile = TestPaths.NewTempDir("chromium");
+    private readonly ClientWebSocket _socket = new();
+    private int _nextId;
+
+    public HeadlessChromium()
+    {
+        var port = TestPaths.FreePort();
+        var psi = new ProcessStartInfo("chromium") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+        foreach (var a in new[] { "--headless", "--no-sandbox", "--disable-gpu", "--disable-dev-shm-usage", $"--remote-debugging-port={port}", $"--user-data-dir={_profile}", "about:blank" })
+            psi.ArgumentList.Add(a);
+        _process = Process.Start(psi)!;
+        _process.BeginErrorReadLine();
+        _process.BeginOutputReadLine();
+        using var http = new HttpClient();
+        string? ws = null;
+        Assert.True(AgentComposerTests.WaitUntil(() =>
+        {
+            var pages = JsonDocument.Parse(http.GetStringAsync($"http://127.0.0.1:{port}/json/list").Result).RootElement;
+            ws = pages.EnumerateArray().FirstOrDefault(p => p.GetProperty("type").GetString() == "page").GetProperty("webSocketDebuggerUrl").GetString();
+            return ws != null;
+        }, 20000), "chromium did not start");
+        _socket.ConnectAsync(new Uri(ws!), CancellationToken.None).Wait();
+    }
+
+    private JsonElement Call(string method, object parameters)
+    {
+        var id = ++_nextId;
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(new { id, method, @params = parameters });
+        _socket.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+        var buffer = new byte[1 << 20];
+        while (true)
+        {
+            using var message = new MemoryStream();
+            WebSocketReceiveResult r;
+            do
+            {
+                r = _socket.ReceiveAsync(buffer, CancellationToken.None).Result;
+                message.Write(buffer, 0, r.Count);
+            } while (!r.EndOfMessage);
+            var reply = JsonDocument.Parse(message.ToArray()).RootElement;
+            if (reply.TryGetProperty("id", out var rid) && rid.GetInt32() == id) return reply.Clone();
+        }
+    }
+
+    public void Navigate(string url) => Call("Page.navigate", new { url });
+
+    public string Eval(string expression)
+    {
+        var result = Call("Runtime.evaluate", new { expression, returnByValue = true }).GetProperty("result").GetProperty("result");
+        return result.TryGetProperty("value", out var v) ? (v.ValueKind == JsonValueKind.String ? v.GetString()! : v.GetRawText()) : "";
+    }
+
+    public string Text() => Eval("document.body ? document.body.innerText : ''");
+
+    public void Dispose()
+    {
+        try { _socket.Dispose(); } catch { }
+        try { _process.Kill(entireProcessTree: true); _process.WaitForExit(5000); } catch { }
+        try { Directory.Delete(_profile, true); } catch { }
     }
 }
