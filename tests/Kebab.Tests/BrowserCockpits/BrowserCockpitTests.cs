@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Kebab.Shared.Cockpits.Browser;
@@ -169,15 +170,24 @@ public class BrowserCockpitTests
         using var env = new BrowserCockpitServer();
         var pid = env.Start();
 
-        var restarted = env.Ok(env.Server.Post(env.Path_("/proxy"), new { enabled = true, url = "http://127.0.0.1:9", bypassList = "127.0.0.1", restartCockpit = true }));
+        // An upstream proxy that answers every request itself; <-loopback> sends 127.0.0.1 through it too.
+        using var proxy = new TcpListener(IPAddress.Loopback, 0);
+        proxy.Start();
+        var proxied = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        _ = Task.Run(() => ServeAsProxy(proxy, proxied));
+        var restarted = env.Ok(env.Server.Post(env.Path_("/proxy"), new
+        {
+            enabled = true, host = "127.0.0.1", port = ((IPEndPoint)proxy.LocalEndpoint).Port, bypassList = "<-loopback>", restartCockpit = true,
+        }));
         Assert.True(restarted.GetProperty("restartedBrowserCockpits").GetBoolean());
-        WaitFor(() => !BrowserCockpitServer.Alive(pid));
+        Assert.False(BrowserCockpitServer.Alive(pid));
         var state = JsonDocument.Parse(File.ReadAllText(Path.Combine(env.DataDir, "cockpits-browser.json"))).RootElement;
         var newPid = state.GetProperty("entries")[0].GetProperty("brokerPid").GetInt32();
         Assert.NotEqual(pid, newPid);
         Assert.True(BrowserCockpitServer.Alive(newPid));
-        // The page stays reachable: 127.0.0.1 bypasses the (unreachable) proxy.
-        Assert.Equal(BrowserCockpitServer.Title, env.Evaluate("document.title"));
+        env.Ok(env.Server.Post(env.Path_("/navigate"), new { url = env.PageUrl }));
+        WaitFor(() => env.Evaluate("document.title") == "via proxy");
+        Assert.Contains("GET " + env.PageUrl + " HTTP/1.1", proxied);
 
         var stopped = env.Ok(env.Server.Post(env.Path_("/stop"))).GetProperty("cockpit");
         Assert.False(stopped.GetProperty("isRunning").GetBoolean());
@@ -219,6 +229,21 @@ public class BrowserCockpitTests
         Assert.Equal(HttpStatusCode.NotFound, env.Server.Post("/api/core/cockpit-browser/br-missing/start").StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, env.Server.Get(env.Path_("/tabs")).StatusCode);
         Assert.Equal(HttpStatusCode.MethodNotAllowed, env.Server.Get(env.Path_("/start")).StatusCode);
+    }
+
+    private static async Task ServeAsProxy(TcpListener proxy, System.Collections.Concurrent.ConcurrentQueue<string> requestLines)
+    {
+        while (true)
+        {
+            using var client = await proxy.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var reader = new StreamReader(stream, Encoding.ASCII);
+            requestLines.Enqueue(await reader.ReadLineAsync() ?? "");
+            while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
+            const string body = "<html><head><title>via proxy</title></head></html>";
+            await stream.WriteAsync(Encoding.ASCII.GetBytes(
+                $"HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n{body}"));
+        }
     }
 
     private static JsonElement[] Tabs(BrowserCockpitServer env) =>
