@@ -49,7 +49,7 @@ namespace Kebab.DalnoLor
                     saved = existing;
                     if (existing.Delivery != null && existing.Delivery.Success)
                     {
-                        Json(ctx.Response, 200, new { ok = true, agentName, duplicate = true, alreadyDelivered = false, message = existing, delivery = existing.Delivery, programPayload = BuildAgentChatPayload(agentName) });
+                        Json(ctx.Response, 200, new { ok = true, agentName, duplicate = true, alreadyDelivered = true, message = existing, delivery = existing.Delivery, programPayload = BuildAgentChatPayload(agentName) });
                         return true;
                     }
                 }

@@ -126,6 +126,18 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
     }
 
     [Fact]
+    public void ARepostedClientMessageIdIsNotDeliveredTwice()
+    {
+        UseEcho("echo-dup");
+        var first = Ok(D.Post(Api + "agents/echo-dup/chat/messages", new { text = "once", clientMessageId = "c-1" }));
+        Assert.False(first.GetProperty("duplicate").GetBoolean());
+        var again = Ok(D.Post(Api + "agents/echo-dup/chat/messages", new { text = "once", clientMessageId = "c-1" }));
+        Assert.True(again.GetProperty("duplicate").GetBoolean());
+        Assert.True(again.GetProperty("alreadyDelivered").GetBoolean());
+        Assert.Equal(2, Ok(D.Get(Api + "agents/echo-dup/chat")).GetProperty("thread").GetProperty("messages").GetArrayLength());
+    }
+
+    [Fact]
     public void AMessageWithoutTextIsRefused()
     {
         UseEcho("echo-empty");
