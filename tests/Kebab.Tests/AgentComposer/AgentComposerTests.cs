@@ -138,6 +138,19 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
     }
 
     [Fact]
+    public void AnAgentRepliesIntoItsChatAndAiCallersMustNameThemselves()
+    {
+        var reply = new { senderName = "replier", reason = "answer", markdown = "done!", source = new { pluginId = "agent", function = "reply" } };
+        Assert.Equal(HttpStatusCode.BadRequest, D.Post(Api + "ai/agents/replier/chat/reply", new { markdown = "done!" }).StatusCode);
+        Ok(D.Post(Api + "ai/agents/replier/chat/reply", reply));
+        Ok(D.Post(Api + "ai/agents/replier/chat/progress", new { senderName = "replier", reason = "busy", markdown = "doing X" }));
+        var chat = Ok(D.Get(Api + "agents/replier/chat"));
+        var message = Assert.Single(chat.GetProperty("thread").GetProperty("messages").EnumerateArray());
+        Assert.Equal(("assistant", "done!"), (message.GetProperty("role").GetString(), message.GetProperty("text").GetString()));
+        Assert.Equal("doing X", chat.GetProperty("progress")[0].GetProperty("text").GetString());
+    }
+
+    [Fact]
     public void AMessageWithoutTextIsRefused()
     {
         UseEcho("echo-empty");
