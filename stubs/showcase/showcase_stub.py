@@ -6,16 +6,17 @@ and EdgeWs point here).
                                              one given with --password, else 401
   POST /api/showcase {name}               -> {host, edgeToken} for a logged-in session, else 401
   GET  /showcase/ws?role=edge&token=T     -> WebSocket for the edge: takes "bind" frames, answers
-                                             "ping" with "pong", and carries http_req/http_res
+                                             "ping" with "pong", and carries the frames below
   any other request whose Host is a registered showcase host is the public side: it is sent to
-  the bound edge as an http_req frame (body base64) and answered with the edge's http_res.
+  the bound edge as an http_req frame (body base64) and answered with the edge's http_res; a
+  WebSocket upgrade there becomes ws_open, its messages ws_msg both ways, and either end's close
+  ws_close.
 Usage: python3 showcase_stub.py --port N [--password PW] [--domain showcase.localhost]
 """
 import argparse
 import base64
 import hashlib
 import json
-import os
 import struct
 import sys
 import threading
@@ -26,35 +27,19 @@ from urllib.parse import urlparse, parse_qs
 WS_GUID = "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"
 
 
-class Edge:
-    def __init__(self, handler):
-        self.handler = handler
-        self.lock = threading.Lock()
-        self.pending = {}  # reqId -> (event, [response])
-
-    def send(self, obj):
-        data = json.dumps(obj).encode()
-        header = bytearray([0x81])
-        if len(data) < 126:
-            header.append(len(data))
-        elif len(data) < 65536:
-            header.append(126)
-            header += struct.pack(">H", len(data))
-        else:
-            header.append(127)
-            header += struct.pack(">Q", len(data))
-        with self.lock:
-            self.handler.wfile.write(bytes(header) + data)
-            self.handler.wfile.flush()
-
-
-class State:
-    def __init__(self, password, domain):
-        self.password, self.domain = password, domain
-        self.sessions = set()
-        self.showcases = {}  # host -> edgeToken
-        self.edges = {}      # host -> Edge
-        self.lock = threading.Lock()
+def write_frame(wfile, lock, opcode, data):
+    header = bytearray([0x80 | opcode])
+    if len(data) < 126:
+        header.append(len(data))
+    elif len(data) < 65536:
+        header.append(126)
+        header += struct.pack(">H", len(data))
+    else:
+        header.append(127)
+        header += struct.pack(">Q", len(data))
+    with lock:
+        wfile.write(bytes(header) + data)
+        wfile.flush()
 
 
 def read_frame(rfile):
@@ -72,6 +57,36 @@ def read_frame(rfile):
     for i in range(len(payload)):
         payload[i] ^= mask[i % 4]
     return opcode, bytes(payload)
+
+
+class Socket:
+    """One accepted WebSocket (the edge, or a public client)."""
+
+    def __init__(self, handler):
+        self.handler = handler
+        self.lock = threading.Lock()
+
+    def send(self, opcode, data):
+        write_frame(self.handler.wfile, self.lock, opcode, data)
+
+    def send_json(self, obj):
+        self.send(0x1, json.dumps(obj).encode())
+
+
+class Edge(Socket):
+    def __init__(self, handler):
+        super().__init__(handler)
+        self.pending = {}  # reqId -> (event, [http_res])
+        self.conns = {}    # connId -> public client Socket
+
+
+class State:
+    def __init__(self, password, domain):
+        self.password, self.domain = password, domain
+        self.sessions = set()
+        self.showcases = {}  # host -> edgeToken
+        self.edges = {}      # host -> Edge
+        self.lock = threading.Lock()
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -95,31 +110,57 @@ class Handler(BaseHTTPRequestHandler):
         length = int(self.headers.get("Content-Length") or 0)
         return self.rfile.read(length) if length else b""
 
-    def _host(self):
-        return (self.headers.get("Host") or "").split(":")[0].lower()
+    def _accept_websocket(self):
+        key = self.headers.get("Sec-WebSocket-Key", "")
+        accept = base64.b64encode(hashlib.sha1((key + WS_GUID).encode()).digest()).decode()
+        self.send_response(101)
+        self.send_header("Upgrade", "websocket")
+        self.send_header("Connection", "Upgrade")
+        self.send_header("Sec-WebSocket-Accept", accept)
+        self.end_headers()
+        self.wfile.flush()
+        self.close_connection = True
 
     def _public(self, method):
-        host = self._host()
-        edge = self.state.edges.get(host)
+        edge = self.state.edges.get((self.headers.get("Host") or "").split(":")[0].lower())
         if edge is None:
             return False
-        body = self._body()
-        req_id = uuid.uuid4().hex[:12]
-        done = threading.Event()
-        slot = []
-        edge.pending[req_id] = (done, slot)
         headers = {k: v for k, v in self.headers.items()}
-        edge.send({"type": "http_req", "reqId": req_id, "method": method, "url": self.path,
-                   "headers": headers, "body": base64.b64encode(body).decode()})
+        if self.headers.get("Upgrade", "").lower() == "websocket":
+            self._public_websocket(edge, headers)
+            return True
+        req_id = uuid.uuid4().hex[:12]
+        done, slot = threading.Event(), []
+        edge.pending[req_id] = (done, slot)
+        edge.send_json({"type": "http_req", "reqId": req_id, "method": method, "url": self.path,
+                        "headers": headers, "body": base64.b64encode(self._body()).decode()})
         if not done.wait(30) or not slot:
             self._send(504, {"error": "edge did not answer"})
             return True
         res = slot[0]
-        out = base64.b64decode(res.get("body") or "")
         hdrs = res.get("headers") or {}
         ctype = next((v for k, v in hdrs.items() if k.lower() == "content-type"), "application/octet-stream")
-        self._send(int(res.get("status") or 502), out, ctype)
+        self._send(int(res.get("status") or 502), base64.b64decode(res.get("body") or ""), ctype)
         return True
+
+    def _public_websocket(self, edge, headers):
+        self._accept_websocket()
+        conn_id = uuid.uuid4().hex[:12]
+        client = Socket(self)
+        edge.conns[conn_id] = client
+        edge.send_json({"type": "ws_open", "connId": conn_id, "url": self.path, "headers": headers})
+        try:
+            while True:
+                opcode, payload = read_frame(self.rfile)
+                if opcode is None or opcode == 0x8:
+                    break
+                if opcode in (0x1, 0x2):
+                    binary = opcode == 0x2
+                    edge.send_json({"type": "ws_msg", "connId": conn_id, "binary": binary,
+                                    "data": base64.b64encode(payload).decode() if binary else payload.decode()})
+        finally:
+            if edge.conns.pop(conn_id, None) is not None:
+                edge.send_json({"type": "ws_close", "connId": conn_id})
 
     def do_GET(self):
         if self._public("GET"):
@@ -167,14 +208,7 @@ class Handler(BaseHTTPRequestHandler):
         token = (query.get("token") or [""])[0]
         if (query.get("role") or [""])[0] != "edge" or token not in self.state.showcases.values():
             return self._send(403, {"error": "bad edge token"})
-        key = self.headers.get("Sec-WebSocket-Key", "")
-        accept = base64.b64encode(hashlib.sha1((key + WS_GUID).encode()).digest()).decode()
-        self.send_response(101)
-        self.send_header("Upgrade", "websocket")
-        self.send_header("Connection", "Upgrade")
-        self.send_header("Sec-WebSocket-Accept", accept)
-        self.end_headers()
-        self.wfile.flush()
+        self._accept_websocket()
         edge = Edge(self)
         bound = []
         try:
@@ -183,8 +217,7 @@ class Handler(BaseHTTPRequestHandler):
                 if opcode is None or opcode == 0x8:
                     break
                 if opcode == 0x9:
-                    with edge.lock:
-                        self.wfile.write(bytes([0x8A, len(payload)]) + payload)
+                    edge.send(0xA, payload)
                     continue
                 if opcode != 0x1:
                     continue
@@ -197,17 +230,27 @@ class Handler(BaseHTTPRequestHandler):
                         bound.append(host)
                         print("showcase-stub: bound %s -> edge port %s" % (host, msg.get("port")), flush=True)
                 elif kind == "ping":
-                    edge.send({"type": "pong"})
+                    edge.send_json({"type": "pong"})
                 elif kind == "http_res":
                     entry = edge.pending.pop(msg.get("reqId"), None)
                     if entry:
                         entry[1].append(msg)
                         entry[0].set()
+                elif kind in ("ws_msg", "ws_close"):
+                    client = edge.conns.get(msg.get("connId"))
+                    if client is None:
+                        continue
+                    if kind == "ws_close":
+                        edge.conns.pop(msg.get("connId"), None)
+                        client.send(0x8, b"")
+                    elif msg.get("binary"):
+                        client.send(0x2, base64.b64decode(msg.get("data") or ""))
+                    else:
+                        client.send(0x1, str(msg.get("data") or "").encode())
         finally:
             for host in bound:
                 if self.state.edges.get(host) is edge:
                     del self.state.edges[host]
-            self.close_connection = True
 
     def log_message(self, fmt, *args):
         sys.stderr.write("showcase-stub: " + (fmt % args) + "\n")

@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.WebSockets;
+using System.Text;
 using System.Text.Json;
 using Kebab.Tests.Support;
 using Xunit;
@@ -64,5 +66,35 @@ public sealed class ShowcaseTests : IDisposable
         Assert.Equal("stopped", RunningProgram.Json(_app.Post($"/api/plugins/showcase/tunnels/{id}/stop")).GetProperty("tunnels")[0].GetProperty("status").GetString());
         Assert.True(RunningProgram.Json(_app.Send(HttpMethod.Delete, $"/api/plugins/showcase/tunnels/{id}")).GetProperty("ok").GetBoolean());
         Assert.Empty(RunningProgram.Json(_app.Get("/api/plugins/showcase/state")).GetProperty("tunnels").EnumerateArray());
+    }
+    [Fact]
+    public void The_demo_served_through_a_tunnel_echoes_a_public_websocket()
+    {
+        var demoPort = TestPaths.FreePort();
+        Assert.True(RunningProgram.Json(_app.Post("/api/plugins/showcase/demo/start", new { port = demoPort })).GetProperty("running").GetBoolean());
+        Assert.Equal(HttpStatusCode.OK, _app.Post("/api/plugins/showcase/register", new { name = "demo", port = demoPort, password = "pw1" }).StatusCode);
+
+        ClientWebSocket ws;
+        var deadline = DateTime.UtcNow.AddSeconds(15);
+        while (true)
+        {
+            ws = new ClientWebSocket();
+            ws.Options.SetRequestHeader("Host", "demo.showcase.localhost");
+            try { ws.ConnectAsync(new Uri($"ws://127.0.0.1:{_service.Port}/ws"), CancellationToken.None).Wait(); break; }
+            catch (AggregateException) when (DateTime.UtcNow < deadline) { ws.Dispose(); Thread.Sleep(200); }
+        }
+        using var _ = ws;
+        string Receive()
+        {
+            var buf = new byte[4096];
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            var r = ws.ReceiveAsync(buf, cts.Token).Result;
+            return Encoding.UTF8.GetString(buf, 0, r.Count);
+        }
+        Assert.Equal("hello from kebab showcase demo /ws echo", Receive());
+        ws.SendAsync(Encoding.UTF8.GetBytes("hi"), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+        Assert.Equal("echo: hi", Receive());
+        Assert.Equal(1, RunningProgram.Json(_app.Get("/api/plugins/showcase/state")).GetProperty("tunnels")[0].GetProperty("wsCount").GetInt64());
+        Assert.False(RunningProgram.Json(_app.Post("/api/plugins/showcase/demo/stop")).GetProperty("running").GetBoolean());
     }
 }
