@@ -34,8 +34,11 @@ public static class ExternalPluginBuilder
         }
         """;
 
-    /// <summary>Writes &lt;root&gt;/&lt;id&gt;/Hello.dll, with a manifest.json naming it when withManifestAssembly.</summary>
-    public static void Write(string pluginsRoot, string id, bool withManifestAssembly)
+    /// <summary>
+    /// Writes &lt;root&gt;/&lt;id&gt;/Hello.dll, with a manifest.json naming it when withManifestAssembly.
+    /// The plugin calls itself descriptorId (default: the folder's id).
+    /// </summary>
+    public static void Write(string pluginsRoot, string id, bool withManifestAssembly, string? descriptorId = null)
     {
         var dir = Path.Combine(pluginsRoot, id);
         Directory.CreateDirectory(dir);
@@ -44,7 +47,7 @@ public static class ExternalPluginBuilder
             .Append(Path.Combine(TestPaths.Bin, "dalnolor.dll"))
             .Select(p => MetadataReference.CreateFromFile(p));
         var compilation = CSharpCompilation.Create("Hello" + id.Replace("-", ""),
-            new[] { CSharpSyntaxTree.ParseText(Source.Replace("ID", id)) }, references,
+            new[] { CSharpSyntaxTree.ParseText(Source.Replace("ID", descriptorId ?? id)) }, references,
             new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
         var result = compilation.Emit(Path.Combine(dir, "Hello.dll"));
         if (!result.Success)

@@ -17,6 +17,7 @@ public sealed class PluginServer : IDisposable
     {
         ExternalPluginBuilder.Write(PluginsRoot, "hello-runtime", withManifestAssembly: true);
         ExternalPluginBuilder.Write(PluginsRoot, "hello-dynamic", withManifestAssembly: false);
+        ExternalPluginBuilder.Write(PluginsRoot, "takes-reports", withManifestAssembly: false, descriptorId: "reports");
         Program = new DalnolorProgram(new()
         {
             ["pluginsRoot"] = PluginsRoot,
@@ -68,7 +69,8 @@ public sealed class PluginDispatchTests : IClassFixture<PluginServer>
     public void PluginListNamesTheBuiltInsAndEachHasHelpAndSkills()
     {
         var list = RunningProgram.Json(Dalnolor.Get("/api/plugins"));
-        var reports = list.GetProperty("plugins").EnumerateArray().Single(p => p.GetProperty("id").GetString() == "reports");
+        var reports = list.GetProperty("plugins").EnumerateArray()
+            .Single(p => p.GetProperty("id").GetString() == "reports" && p.GetProperty("builtIn").GetBoolean());
         Assert.Equal("Reports", reports.GetProperty("name").GetString());
         Assert.Equal("Markdown reports with comment/reply sidecars.", reports.GetProperty("description").GetString());
         Assert.True(reports.GetProperty("builtIn").GetBoolean());
@@ -101,6 +103,16 @@ public sealed class PluginDispatchTests : IClassFixture<PluginServer>
         var row = Assert.Single(rows);
         Assert.Equal("loaded", row.GetProperty("status").GetString());
         Assert.False(row.GetProperty("builtIn").GetBoolean());
+    }
+
+    [Fact]
+    public void AnExternalPluginCannotTakeABuiltInsId()
+    {
+        var refused = RunningProgram.Json(Dalnolor.Get("/api/plugins")).GetProperty("plugins").EnumerateArray()
+            .Single(p => p.GetProperty("id").GetString() == "reports" && !p.GetProperty("builtIn").GetBoolean());
+        Assert.Equal("refused-duplicate-id", refused.GetProperty("status").GetString());
+        Assert.True(RunningProgram.Json(Dalnolor.Get("/api/plugins/reports/state")).TryGetProperty("reports", out _));
+        Assert.Equal(HttpStatusCode.NotFound, Dalnolor.Get("/api/plugins/reports/hello").StatusCode);
     }
 
     [Fact]
