@@ -555,7 +555,7 @@ internal static partial class AgentComposerPlugin
             {
                 Name = name,
                 Kind = JsonString(agent, "agentKind"),
-                TerminalId = JsonString(agent, "terminalId"),
+                TerminalId = JsonString(JsonHelper.GetPropertyOrDefault(agent, "tui"), "terminalId"),
                 State = JsonString(agent, "state"),
                 Reason = FirstNonEmptyProcessorText(new[] { JsonString(agent, "reason"), JsonString(agent, "rawReason"), JsonString(agent, "lastLine") }),
                 Recent = BuildAgentTailText(agent),
