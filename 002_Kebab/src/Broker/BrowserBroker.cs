@@ -8,9 +8,8 @@ using Kebab.Shared.Protocol;
 
 namespace Kebab.Broker;
 
-/// <summary>A screencast frame handed from the CDP read loop to the ack worker; the size is the
-/// frame metadata's CSS size of the page.</summary>
-internal sealed record PendingScreencastFrame(string CdpSessionId, int ScreencastSessionId, string Data, string TargetId, double DeviceWidth, double DeviceHeight);
+/// <summary>A screencast frame handed from the CDP read loop to the ack worker.</summary>
+internal sealed record PendingScreencastFrame(string CdpSessionId, int ScreencastSessionId, string Data, string TargetId);
 
 internal static partial class Program
 {
@@ -262,9 +261,7 @@ internal static partial class Program
             cdpSessionId,
             payload["sessionId"]?.GetValue<int>() ?? 0,
             payload["data"]?.GetValue<string>() ?? "",
-            targetId ?? "",
-            payload["metadata"]?["deviceWidth"]?.GetValue<double>() ?? 0,
-            payload["metadata"]?["deviceHeight"]?.GetValue<double>() ?? 0);
+            targetId ?? "");
         var previous = Interlocked.Exchange(ref _pendingScreencastFrame, frame);
         if (previous != null)
             _ = AckScreencastFrame(previous);
@@ -289,13 +286,16 @@ internal static partial class Program
                 continue;
             try
             {
-                // Frames of any other target are stale after a switch, and frames of another size
+                // Frames of any other target are stale after a switch, and frames of another shape
                 // were painted before the display override took hold: neither reaches the ring.
-                if (frame.Data.Length > 0 && string.Equals(frame.TargetId, _activeTargetId, StringComparison.Ordinal)
-                    && MatchesDisplay(frame))
+                if (frame.Data.Length > 0 && string.Equals(frame.TargetId, _activeTargetId, StringComparison.Ordinal))
                 {
-                    _lastScreencastFrameAt = DateTime.UtcNow;
-                    WriteSharedFrame(Convert.FromBase64String(frame.Data), frame.TargetId);
+                    var jpeg = Convert.FromBase64String(frame.Data);
+                    if (MatchesDisplay(jpeg))
+                    {
+                        _lastScreencastFrameAt = DateTime.UtcNow;
+                        WriteSharedFrame(jpeg, frame.TargetId);
+                    }
                 }
             }
             catch (Exception ex)
@@ -306,9 +306,14 @@ internal static partial class Program
         }
     }
 
-    private static bool MatchesDisplay(PendingScreencastFrame frame) =>
-        frame.DeviceWidth <= 0
-        || (Math.Abs(frame.DeviceWidth - _browserDisplay.Width) < 1 && Math.Abs(frame.DeviceHeight - _browserDisplay.Height) < 1);
+    /// <summary>Same aspect as the display (within 2%); the screencast may scale the size down.</summary>
+    private static bool MatchesDisplay(byte[] jpeg)
+    {
+        if (!JpegFrameDimensions.TryRead(jpeg, out var width, out var height))
+            return true;
+        var expected = (double)_browserDisplay.Width / _browserDisplay.Height;
+        return Math.Abs((double)width / height - expected) <= expected * 0.02;
+    }
 
     /// <summary>Chrome stops sending after a couple of unacknowledged frames, so every frame is acked.</summary>
     private static async Task AckScreencastFrame(PendingScreencastFrame frame)

@@ -105,7 +105,8 @@ public class BrowserCockpitTests
         using (var broker = Process.GetProcessById(pid))
             Assert.Equal("kebab_broker", broker.ProcessName);
 
-        env.Ok(env.Server.Post(env.Path_("/navigate"), new { url = env.PageUrl }));
+        env.Ok(env.Server.Post(env.Path_("/navigate"), new { url = env.PageUrl + "?navigated" }));
+        WaitFor(() => env.Evaluate("location.search + ' ' + document.readyState") == "?navigated complete");
         Assert.Equal(BrowserCockpitServer.Title, env.Evaluate("document.title"));
 
         var shot = env.Server.Post(env.Path_("/screenshot"), new { format = "png" });
@@ -209,11 +210,12 @@ public class BrowserCockpitTests
         Assert.Equal(BrowserCockpitMode.Remote, remote.Mode);
         Assert.True(registry.Get(entry.Id)!.IsRunning);
 
-        remote.NavigateAsync(env.PageUrl, CancellationToken.None).Wait();
+        remote.NavigateAsync(env.PageUrl + "?remote", CancellationToken.None).Wait();
+        WaitFor(() => remote.EvaluateAsync("location.search + ' ' + document.readyState", CancellationToken.None).Result == "\"?remote complete\"");
         Assert.Equal("\"" + BrowserCockpitServer.Title + "\"", remote.EvaluateAsync("document.title", CancellationToken.None).Result);
         var tab = remote.ListTabsAsync(CancellationToken.None).Result.Single();
         Assert.True(tab.IsActive);
-        Assert.Equal(env.PageUrl, tab.Url);
+        Assert.Equal(env.PageUrl + "?remote", tab.Url);
         var shot = remote.CaptureScreenshotAsync(new ScreenshotOptions { Format = "jpeg", Quality = 60 }, CancellationToken.None).Result;
         using (var image = SKBitmap.Decode(shot.Bytes))
             Assert.Equal(800, image.Width);
