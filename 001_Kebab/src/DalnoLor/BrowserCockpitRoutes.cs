@@ -72,7 +72,7 @@ public static class BrowserCockpitRoutes
     /// Starts kebab_broker (beside dalnolor) for one cockpit and waits until its Chrome page is
     /// bound. Returns the broker pid, Chrome's DevTools WebSocket URL and the broker's stop.
     /// </summary>
-    private static async Task<(int pid, string port, Action removeWorkEnv)> SpawnBrokerAsync(
+    private static async Task<(int pid, string devToolsWsUrl, Action killBroker)> SpawnBrokerAsync(
         string cockpitId, string name, string profileDirName, string startUrl, int width, int height, CancellationToken ct)
     {
         var exe = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? BrokerLaunch.ProcessName + ".exe" : BrokerLaunch.ProcessName);

@@ -13,7 +13,7 @@ public sealed class BrowserCockpitRegistry : IBrowserCockpitRegistry
     /// Hooks supplied by the host. Local starts fail with broker_spawner_unavailable when
     /// SpawnBrokerForCockpit is not set.
     /// </summary>
-    public static Func<string, string, string, string, int, int, CancellationToken, System.Threading.Tasks.Task<(int pid, string port, Action removeWorkEnv)>>? SpawnBrokerForCockpit { get; set; }
+    public static Func<string, string, string, string, int, int, CancellationToken, System.Threading.Tasks.Task<(int pid, string devToolsWsUrl, Action killBroker)>>? SpawnBrokerForCockpit { get; set; }
     public static Func<string, int, bool>? IsBrokerPidAlive { get; set; }
     public static Func<string, int, string?>? GetBrokerRuntimeError { get; set; }
     public static Func<string, int>? FindBrokerPidForCockpit { get; set; }
@@ -488,13 +488,13 @@ public sealed class BrowserCockpitRegistry : IBrowserCockpitRegistry
             var display = info.Display ?? new BrowserDisplaySettings();
             // The broker is spawned outside _sync; the start gate alone keeps this id from
             // spawning twice.
-            var (brokerPid, brokerPort, removeWorkEnv) = await SpawnBrokerForCockpit(
+            var (brokerPid, devToolsWsUrl, killBroker) = await SpawnBrokerForCockpit(
                     info.Id, info.Name, info.ProfileDirName, startUrl, display.Width, display.Height, ct)
                 .ConfigureAwait(false);
             var infoForLive = Clone(info);
             infoForLive.BrokerPid = brokerPid;
             infoForLive.UseBroker = true;
-            cockpit = new BrokerBackedBrowserCockpit(infoForLive, brokerPid, removeWorkEnv, brokerPort);
+            cockpit = new BrokerBackedBrowserCockpit(infoForLive, brokerPid, killBroker, devToolsWsUrl);
         }
         else
         {
