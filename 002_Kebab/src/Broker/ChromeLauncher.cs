@@ -68,7 +68,7 @@ internal static class ChromeLauncher
         };
         args.AddRange(BrowserChromeResourcePolicy.HeadlessGpuArguments(RuntimeInformation.IsOSPlatform(OSPlatform.Windows)));
         // Chrome's sandbox refuses to start as root.
-        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows) && Environment.UserName == "root")
+        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows) && Environment.IsPrivilegedProcess)
             args.Add("--no-sandbox");
         if (!string.IsNullOrEmpty(options.ProxyServer))
         {
