@@ -24,7 +24,7 @@ public sealed class BrowserCockpitServer : IDisposable
     public string DataDir { get; }
     public DalnolorProgram Server { get; }
 
-    public BrowserCockpitServer()
+    public BrowserCockpitServer(string? chromeExecutablePath = null)
     {
         var port = TestPaths.FreePort();
         PageUrl = $"http://127.0.0.1:{port}/";
@@ -40,7 +40,7 @@ public sealed class BrowserCockpitServer : IDisposable
                 new
                 {
                     id = CockpitId, name = "Test browser", mode = "local", createdAt = DateTime.UtcNow.ToString("O"),
-                    profileDirName = "profile-test", currentUrl = PageUrl, useBroker = true,
+                    profileDirName = "profile-test", currentUrl = PageUrl, useBroker = true, chromeExecutablePath,
                     display = new { width = 800, height = 600, deviceScaleFactor = 1.0, mobile = false },
                 },
             },
@@ -221,6 +221,17 @@ public class BrowserCockpitTests
             Assert.Equal(800, image.Width);
 
         remote.StopAsync(CancellationToken.None).Wait();
+        Assert.Equal(HttpStatusCode.Conflict, env.Server.Get(env.Path_("/tabs")).StatusCode);
+    }
+
+    [Fact]
+    public void A_chrome_that_does_not_start_fails_the_start_and_leaves_no_broker()
+    {
+        using var env = new BrowserCockpitServer(chromeExecutablePath: "/bin/false");
+        var start = env.Server.Post(env.Path_("/start"));
+        Assert.Equal(HttpStatusCode.Conflict, start.StatusCode);
+        Assert.StartsWith("chrome_devtools_unreachable: chrome exited with code 1", RunningProgram.Json(start).GetProperty("error").GetString());
+        Assert.Empty(Process.GetProcessesByName("kebab_broker").Where(p => p.MainModule?.FileName?.StartsWith(env.Server.Home) == true));
         Assert.Equal(HttpStatusCode.Conflict, env.Server.Get(env.Path_("/tabs")).StatusCode);
     }
 
