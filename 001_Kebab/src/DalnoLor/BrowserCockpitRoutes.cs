@@ -157,11 +157,11 @@ public static class BrowserCockpitRoutes
         }
     }
 
-    /// <summary>Chrome failures the broker reported; "" while it runs normally.</summary>
+    /// <summary>The Chrome failure the broker reported; "" while it runs normally.</summary>
     private static string BrokerRuntimeError(int pid)
     {
         var state = ReadStatus(pid)?["state"]?.GetValue<string>() ?? "";
-        return state is "chrome_died" or "chrome_devtools_unreachable" ? state : "";
+        return state == "chrome_devtools_unreachable" ? state : "";
     }
 
     /// <summary>The broker this dalnolor started for the cockpit, else the one its sidecar names.</summary>

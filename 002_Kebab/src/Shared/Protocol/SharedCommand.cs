@@ -14,7 +14,8 @@ public static class IpcChannels
 
     /// <summary>
     /// The browser broker's start report: JSON {state, devToolsWsUrl, targetId, error}, state
-    /// "starting", "ready", "chrome_devtools_unreachable" or "chrome_died".
+    /// "starting", "ready" or "chrome_devtools_unreachable" (then error says why). The broker
+    /// removes it when it ends after a start that went well.
     /// </summary>
     public static string BrowserStatusPath(int brokerPid) =>
         Path.Combine(Path.GetTempPath(), $"kebab-broker-pid{brokerPid}-browser.json");
