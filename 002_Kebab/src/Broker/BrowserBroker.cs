@@ -182,9 +182,9 @@ internal static partial class Program
             return;
         ForgetPageSession(targetId);
         lock (_tabCacheLock) _lastJpegByTarget.Remove(targetId);
-        if (!string.Equals(targetId, _activeTargetId, StringComparison.Ordinal))
+        // Destroyed and detached both arrive for a closed tab; the first one re-binds.
+        if (!string.Equals(targetId, _activeTargetId, StringComparison.Ordinal) || Interlocked.Exchange(ref _pageCdp, null) == null)
             return;
-        _pageCdp = null;
         MarkPageLost(reason);
         _ = Task.Run(() =>
         {
