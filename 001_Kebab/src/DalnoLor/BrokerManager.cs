@@ -134,6 +134,8 @@ internal static class BrokerManager
             if (kv.Value == pid) OwnerById.TryRemove(kv.Key, out _);
     }
 
+    public static void ForgetTerminal(string id) => OwnerById.TryRemove(id, out _);
+
     /// <summary>One HTTP call to a broker on 127.0.0.1 with its token.</summary>
     public static BrokerProxyResult Call(BrokerInfo broker, string method, string path, string? query, byte[]? body, string? contentType)
     {

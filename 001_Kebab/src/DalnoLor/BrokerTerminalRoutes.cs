@@ -113,7 +113,14 @@ internal static class BrokerTerminalRoutes
         var owner = BrokerManager.OwnerOf(id);
         if (owner is null) return Json(404, new { ok = false, error = "not found", id });
         if (action == "vistui.jpg" && method == "GET") return VisTui(owner, id);
-        return BrokerManager.Call(owner, method, path, query, body, contentType);
+        var result = BrokerManager.Call(owner, method, path, query, body, contentType);
+        if (method == "POST" && action is ("kill" or "delete") && result.StatusCode is >= 200 and < 300)
+        {
+            // The broker holds this one terminal, so its output ring has no reader left to feed.
+            TerminalOutputHub.StopFor(owner.Pid);
+            if (action == "delete") BrokerManager.ForgetTerminal(id);
+        }
+        return result;
     }
 
     private static BrokerProxyResult Brokers(string method, string path, byte[]? body)

@@ -254,3 +254,46 @@ public sealed class TerminalTests : IClassFixture<TerminalHost>
         Assert.Equal(HttpStatusCode.OK, browser.PostAsync("/_blazor/negotiate?negotiateVersion=1", null).Result.StatusCode);
     }
 }
+
+public sealed class BrokerRediscoveryTests
+{
+    [Fact]
+    public void ARestartedDalnolorFindsTheLiveBrokerAndItsTerminal()
+    {
+        using var first = new DalnolorProgram();
+        var id = RunningProgram.Json(first.Post("/api/terminal/create", new { name = "survivor", command = new[] { "bash", "--noprofile", "--norc" } }))
+            .GetProperty("id").GetString();
+        first.Process.Kill(entireProcessTree: false); // the broker lives on, as after a crash or an update
+        first.Process.WaitForExit(5000);
+
+        var psi = new System.Diagnostics.ProcessStartInfo(Path.Combine(first.Home, "dalnolor"))
+        {
+            WorkingDirectory = first.Home,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        using var second = System.Diagnostics.Process.Start(psi)!;
+        second.OutputDataReceived += (_, _) => { };
+        second.ErrorDataReceived += (_, _) => { };
+        second.BeginOutputReadLine();
+        second.BeginErrorReadLine();
+        try
+        {
+            HttpResponseMessage? list = null;
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (DateTime.UtcNow < deadline)
+            {
+                try { list = first.Get("/api/terminals"); if (list.IsSuccessStatusCode) break; }
+                catch (AggregateException) { }
+                Thread.Sleep(200);
+            }
+            Assert.Contains(RunningProgram.Json(list!).EnumerateArray(), t => t.GetProperty("id").GetString() == id);
+            Assert.Equal(HttpStatusCode.OK, first.Post($"/api/terminal/{id}/input", new { text = "true\r" }).StatusCode);
+        }
+        finally
+        {
+            try { second.Kill(entireProcessTree: true); } catch { }
+            second.WaitForExit(5000);
+        }
+    }
+}
