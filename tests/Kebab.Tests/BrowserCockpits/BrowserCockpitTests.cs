@@ -89,6 +89,8 @@ public sealed class BrowserCockpitServer : IDisposable
 
     public void Dispose()
     {
+        // A stopped broker takes its Chrome and its channel files in the temp folder along.
+        try { Server.Post(Path_("/stop")).Dispose(); } catch { }
         Server.Dispose();
         _pages.Stop();
         try { Directory.Delete(DataDir, true); } catch { }
