@@ -11,30 +11,11 @@ namespace Kebab.Tests.AgentComposer;
 /// <summary>One dalnolor with the ASP.NET port on, shared by the agent composer tests.</summary>
 public sealed class AgentComposerHost : IDisposable
 {
-    public DalnolorProgram Dalnolor { get; }
-    public int AspNetPort { get; }
-    public HttpClient AspNet { get; }
+    public DalnolorProgram Dalnolor { get; } = DalnolorProgram.WithAspNet(new() { ["brokerEmptyExitMs"] = 1000 });
+    public int AspNetPort => Dalnolor.AspNetPort;
+    public HttpClient AspNet => Dalnolor.AspNet;
 
-    public AgentComposerHost()
-    {
-        AspNetPort = TestPaths.FreePort();
-        Dalnolor = new DalnolorProgram(new Dictionary<string, object>
-        {
-            ["aspNetEnabled"] = true,
-            ["aspNetPort"] = AspNetPort,
-            ["brokerEmptyExitMs"] = 1000,
-        });
-        AspNet = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{AspNetPort}"), Timeout = TimeSpan.FromSeconds(30) };
-        AspNet.DefaultRequestHeaders.Add("X-Kebab-Token", Dalnolor.Token);
-        Assert.True(AgentComposerTests.WaitUntil(() => AspNet.GetAsync("/app/health").Result.IsSuccessStatusCode, 30000),
-            "no ASP.NET port: " + Dalnolor.Output);
-    }
-
-    public void Dispose()
-    {
-        AspNet.Dispose();
-        Dalnolor.Dispose();
-    }
+    public void Dispose() => Dalnolor.Dispose();
 }
 
 public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
@@ -44,17 +25,6 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
     private DalnolorProgram D => _host.Dalnolor;
 
     public AgentComposerTests(AgentComposerHost host) => _host = host;
-
-    internal static bool WaitUntil(Func<bool> done, int timeoutMs = 15000)
-    {
-        var deadline = Environment.TickCount64 + timeoutMs;
-        while (Environment.TickCount64 < deadline)
-        {
-            try { if (done()) return true; } catch (AggregateException) { } catch (HttpRequestException) { }
-            Thread.Sleep(100);
-        }
-        return false;
-    }
 
     private static JsonElement Ok(HttpResponseMessage res)
     {
@@ -192,7 +162,7 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
         var id = Launch("shell-agent", "echo launched-$((6*7)); exec sleep 120");
         var terminal = Ok(D.Get(Api + "agents/shell-agent/terminal")).GetProperty("terminal");
         Assert.Equal(id, terminal.GetProperty("id").GetString());
-        Assert.True(WaitUntil(() => Tui(id).Contains("launched-42")), Tui(id));
+        Assert.True(Wait.Until(() => Tui(id).Contains("launched-42")), Tui(id));
 
         var state = Ok(D.Post(Api + "classify-state", new { tailText = Tui(id), agentKind = "codex" }));
         Assert.Equal("unknown", state.GetProperty("state").GetString());
@@ -219,7 +189,7 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
         var flushed = Ok(D.Post(Api + "agents/queue-agent/awaiting-send/flush", new { }));
         Assert.Equal(1, flushed.GetProperty("flushed").GetInt32());
         Assert.Equal(0, flushed.GetProperty("queued").GetInt32());
-        Assert.True(WaitUntil(() => Tui(id).Contains("queued-line")), Tui(id));
+        Assert.True(Wait.Until(() => Tui(id).Contains("queued-line")), Tui(id));
 
         var events = Ok(D.Get(Api + "agents/queue-agent/events")).GetProperty("events");
         Assert.Contains(events.EnumerateArray(), e => e.GetProperty("type").GetString() == "delivery" && e.GetProperty("reason").GetString() == "delivered");
@@ -256,7 +226,7 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
     public void AnAutomataBindingRunsItsScriptOnceAgainstTheAgentsTerminal()
     {
         var id = Launch("auto-agent", "echo auto-screen; exec sleep 120");
-        Assert.True(WaitUntil(() => Tui(id).Contains("auto-screen")));
+        Assert.True(Wait.Until(() => Tui(id).Contains("auto-screen")));
         var dir = Path.Combine(D.Home, "plugins", "automata", "probe");
         Directory.CreateDirectory(dir);
         File.WriteAllText(Path.Combine(dir, "main.js"),
@@ -355,10 +325,10 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
 
         using var chromium = new HeadlessChromium();
         chromium.Navigate($"http://127.0.0.1:{_host.AspNetPort}/plugins/agent-composer?token={D.Token}");
-        Assert.True(WaitUntil(() => chromium.Text().Contains("page-agent"), 20000), chromium.Text());
+        Assert.True(Wait.Until(() => chromium.Text().Contains("page-agent"), 20000), chromium.Text());
         Assert.Contains("chat threads", chromium.Text());
         // The Chat button of the agent's row opens its conversation through the live circuit.
-        Assert.True(WaitUntil(() => chromium.Eval(
+        Assert.True(Wait.Until(() => chromium.Eval(
             "(() => { const row = [...document.querySelectorAll('tr')].find(r => r.innerText.includes('page-agent'));" +
             " const b = row && [...row.querySelectorAll('button')].find(x => x.innerText.trim() === 'Chat'); if (b) b.click();" +
             " return document.body.innerText.includes('KEBAB_AGENT_COMPOSER_ECHO'); })()") == "true", 20000), chromium.Text());
@@ -385,7 +355,7 @@ internal sealed class HeadlessChromium : IDisposable
         _process.BeginOutputReadLine();
         using var http = new HttpClient();
         string? ws = null;
-        Assert.True(AgentComposerTests.WaitUntil(() =>
+        Assert.True(Wait.Until(() =>
         {
             var pages = JsonDocument.Parse(http.GetStringAsync($"http://127.0.0.1:{port}/json/list").Result).RootElement;
             ws = pages.EnumerateArray().FirstOrDefault(p => p.GetProperty("type").GetString() == "page").GetProperty("webSocketDebuggerUrl").GetString();

@@ -31,23 +31,12 @@ public sealed class BrokerTests : IClassFixture<BrokerHost>
         return JsonDocument.Parse(text).RootElement.Clone();
     }
 
-    internal static bool WaitUntil(Func<bool> done, int timeoutMs = 10000)
-    {
-        var deadline = Environment.TickCount64 + timeoutMs;
-        while (Environment.TickCount64 < deadline)
-        {
-            if (done()) return true;
-            Thread.Sleep(50);
-        }
-        return false;
-    }
-
     internal static string CreateBash(RunningProgram broker, string id, object? extra = null)
     {
         var body = new Dictionary<string, object> { ["id"] = id, ["name"] = id, ["command"] = new[] { "bash", "--noprofile", "--norc" }, ["cols"] = 80, ["rows"] = 24 };
         foreach (var p in extra?.GetType().GetProperties() ?? Array.Empty<System.Reflection.PropertyInfo>()) body[p.Name] = p.GetValue(extra)!;
         Ok(broker.Post("/api/terminal/create", body));
-        Assert.True(WaitUntil(() => Tui(broker, id).GetProperty("tui").GetString()!.Contains('#') || Tui(broker, id).GetProperty("tui").GetString()!.Contains('$')), "no prompt");
+        Assert.True(Wait.Until(() => Tui(broker, id).GetProperty("tui").GetString()!.Contains('#') || Tui(broker, id).GetProperty("tui").GetString()!.Contains('$')), "no prompt");
         return id;
     }
 
@@ -61,7 +50,7 @@ public sealed class BrokerTests : IClassFixture<BrokerHost>
     {
         var id = CreateBash(B, "hello");
         Ok(B.Post($"/api/terminal/{id}/input", new { text = "echo hello-$((6*7))", submit = true, submitDelayMs = 0 }));
-        Assert.True(WaitUntil(() => Output(id).Contains("\nhello-42")), Output(id));
+        Assert.True(Wait.Until(() => Output(id).Contains("\nhello-42")), Output(id));
 
         var tui = Tui(B, id);
         var lines = tui.GetProperty("lines").EnumerateArray().Select(l => l.GetString()!).ToList();
@@ -80,7 +69,7 @@ public sealed class BrokerTests : IClassFixture<BrokerHost>
         var id = CreateBash(B, "hash");
         var stale = Tui(B, id).GetProperty("tui").GetString()!;
         Ok(B.Post($"/api/terminal/{id}/input", new { text = "echo changed\r" }));
-        Assert.True(WaitUntil(() => Tui(B, id).GetProperty("tui").GetString()!.Contains("\nchanged")));
+        Assert.True(Wait.Until(() => Tui(B, id).GetProperty("tui").GetString()!.Contains("\nchanged")));
 
         var res = B.Post($"/api/ai/terminal/{id}/key", new { key = "x", expectedTuiHash = Hash(stale), senderName = "t", reason = "r" });
         Assert.Equal(HttpStatusCode.Conflict, res.StatusCode);
@@ -88,7 +77,7 @@ public sealed class BrokerTests : IClassFixture<BrokerHost>
         Assert.Equal(Hash(current), RunningProgram.Json(res).GetProperty("currentTuiHash").GetString());
 
         Assert.Equal("78", Ok(B.Post($"/api/ai/terminal/{id}/key", new { key = "x", expectedTuiHash = Hash(current), senderName = "t", reason = "r" })).GetProperty("seqHex").GetString());
-        Assert.True(WaitUntil(() => Tui(B, id).GetProperty("tui").GetString()!.EndsWith("# x") || Tui(B, id).GetProperty("tui").GetString()!.EndsWith("$ x")));
+        Assert.True(Wait.Until(() => Tui(B, id).GetProperty("tui").GetString()!.EndsWith("# x") || Tui(B, id).GetProperty("tui").GetString()!.EndsWith("$ x")));
     }
 
     private static string Hash(string tui) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(tui))).ToLowerInvariant();
@@ -99,7 +88,7 @@ public sealed class BrokerTests : IClassFixture<BrokerHost>
         var id = CreateBash(B, "manage");
         Ok(B.Post($"/api/terminal/{id}/resize", new { cols = 100, rows = 30 }));
         Ok(B.Post($"/api/terminal/{id}/input", new { text = "stty size\r" }));
-        Assert.True(WaitUntil(() => Output(id).Contains("30 100")), Output(id));
+        Assert.True(Wait.Until(() => Output(id).Contains("30 100")), Output(id));
 
         Assert.Equal("renamed", Ok(B.Post($"/api/terminal/{id}/rename", new { name = " renamed " })).GetProperty("name").GetString());
         Assert.Equal(HttpStatusCode.BadRequest, B.Post($"/api/terminal/{id}/rename", new { name = " " }).StatusCode);
@@ -121,7 +110,7 @@ public sealed class BrokerTests : IClassFixture<BrokerHost>
         var after = Ok(B.Get($"/api/terminal/{id}"));
         Assert.NotEqual(pid, after.GetProperty("pid").GetInt32());
         Assert.Equal("renamed", after.GetProperty("name").GetString());
-        Assert.True(WaitUntil(() => !Output(id).Contains("30 100") && Tui(B, id).GetProperty("lines").GetArrayLength() == 1));
+        Assert.True(Wait.Until(() => !Output(id).Contains("30 100") && Tui(B, id).GetProperty("lines").GetArrayLength() == 1));
     }
 
     [Fact]
@@ -135,8 +124,8 @@ public sealed class BrokerTests : IClassFixture<BrokerHost>
         ws.Send(frame);
         ws.Send(frame);
         var seen = new StringBuilder();
-        Assert.True(WaitUntil(() => { seen.Append(ws.NextText(2000)); return seen.ToString().Contains("ws-25"); }), seen.ToString());
-        Assert.True(WaitUntil(() => Output(id).Contains("\nws-25")));
+        Assert.True(Wait.Until(() => { seen.Append(ws.NextText(2000)); return seen.ToString().Contains("ws-25"); }), seen.ToString());
+        Assert.True(Wait.Until(() => Output(id).Contains("\nws-25")));
         Assert.Single(Output(id).Split('\n'), l => l == "ws-25");
 
         ws.Send(JsonSerializer.Serialize(new { type = "resize", cols = 90, rows = 20 }));
@@ -199,7 +188,7 @@ public sealed class BrokerTests : IClassFixture<BrokerHost>
         var id = CreateBash(B, "ring");
         Ok(B.Post($"/api/terminal/{id}/input", new { text = "echo ring-$((8*8))\r" }));
         var got = new StringBuilder();
-        Assert.True(WaitUntil(() =>
+        Assert.True(Wait.Until(() =>
         {
             var n = ring.TryRead(buffer);
             got.Append(Encoding.UTF8.GetString(buffer, 0, n));
@@ -259,7 +248,7 @@ public sealed class BrokerLifetimeTests
         });
         BrokerTests.CreateBash(broker, "temp", new { temporary = true });
         BrokerTests.CreateBash(broker, "keep");
-        Assert.True(BrokerTests.WaitUntil(() => broker.Get("/api/terminal/temp").StatusCode == HttpStatusCode.NotFound, 8000));
+        Assert.True(Wait.Until(() => broker.Get("/api/terminal/temp").StatusCode == HttpStatusCode.NotFound, 8000));
         Assert.Equal("running", BrokerTests.Ok(broker.Get("/api/terminal/keep")).GetProperty("status").GetString());
         Assert.Contains("terminal/reap", File.ReadAllText(Path.Combine(broker.DataDir, "logs", "terminal-activity.jsonl")));
     }
@@ -277,7 +266,7 @@ public sealed class BrokerLifetimeTests
         using var process = System.Diagnostics.Process.Start(psi)!;
         try
         {
-            Assert.True(BrokerTests.WaitUntil(() => File.Exists(sidecar)), "no sidecar");
+            Assert.True(Wait.Until(() => File.Exists(sidecar)), "no sidecar");
             using var doc = JsonDocument.Parse(File.ReadAllText(sidecar));
             var port = doc.RootElement.GetProperty("port").GetInt32();
             Assert.Equal(process.Id, doc.RootElement.GetProperty("pid").GetInt32());

@@ -10,7 +10,7 @@ namespace Kebab.Tests.Plugins;
 public sealed class PluginServer : IDisposable
 {
     public string PluginsRoot { get; } = TestPaths.NewTempDir("plugins");
-    public int AspNetPort { get; } = TestPaths.FreePort();
+    public int AspNetPort => Program.AspNetPort;
     public DalnolorProgram Program { get; }
 
     public PluginServer()
@@ -18,27 +18,7 @@ public sealed class PluginServer : IDisposable
         ExternalPluginBuilder.Write(PluginsRoot, "hello-runtime", withManifestAssembly: true);
         ExternalPluginBuilder.Write(PluginsRoot, "hello-dynamic", withManifestAssembly: false);
         ExternalPluginBuilder.Write(PluginsRoot, "takes-reports", withManifestAssembly: false, descriptorId: "reports");
-        Program = new DalnolorProgram(new()
-        {
-            ["pluginsRoot"] = PluginsRoot,
-            ["aspNetEnabled"] = true,
-            ["aspNetPort"] = AspNetPort,
-        });
-        WaitForAspNet(AspNetPort);
-    }
-
-    /// <summary>The ASP.NET port starts after the KebabHttp one that DalnolorProgram waits for.</summary>
-    public static void WaitForAspNet(int port)
-    {
-        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (DateTime.UtcNow < deadline)
-        {
-            try { if (http.GetAsync($"http://127.0.0.1:{port}/app/health").Result.IsSuccessStatusCode) return; }
-            catch (AggregateException) { }
-            Thread.Sleep(200);
-        }
-        throw new TimeoutException("no ASP.NET port on " + port);
+        Program = DalnolorProgram.WithAspNet(new() { ["pluginsRoot"] = PluginsRoot });
     }
 
     public HttpResponseMessage AspNetGet(string path, string token)
@@ -228,9 +208,8 @@ public sealed class AuthTokenTests
     [Fact]
     public void ResetTokenChangesTheTokenBothPortsAccept()
     {
-        var aspNetPort = TestPaths.FreePort();
-        using var dalnolor = new DalnolorProgram(new() { ["aspNetEnabled"] = true, ["aspNetPort"] = aspNetPort });
-        PluginServer.WaitForAspNet(aspNetPort);
+        using var dalnolor = DalnolorProgram.WithAspNet();
+        var aspNetPort = dalnolor.AspNetPort;
         HttpStatusCode Get(int port, string path, string token)
         {
             using var http = new HttpClient();

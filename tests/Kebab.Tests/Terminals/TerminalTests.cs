@@ -11,36 +11,11 @@ namespace Kebab.Tests.Terminals;
 /// <summary>One dalnolor with the ASP.NET port on, shared by the terminal tests (they run one after another).</summary>
 public sealed class TerminalHost : IDisposable
 {
-    public DalnolorProgram Dalnolor { get; }
-    public int AspNetPort { get; }
-    public HttpClient AspNet { get; }
+    public DalnolorProgram Dalnolor { get; } = DalnolorProgram.WithAspNet(new() { ["brokerEmptyExitMs"] = 1000 });
+    public int AspNetPort => Dalnolor.AspNetPort;
+    public HttpClient AspNet => Dalnolor.AspNet;
 
-    public TerminalHost()
-    {
-        AspNetPort = TestPaths.FreePort();
-        Dalnolor = new DalnolorProgram(new Dictionary<string, object>
-        {
-            ["aspNetEnabled"] = true,
-            ["aspNetPort"] = AspNetPort,
-            ["brokerEmptyExitMs"] = 1000,
-        });
-        AspNet = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{AspNetPort}"), Timeout = TimeSpan.FromSeconds(30) };
-        AspNet.DefaultRequestHeaders.Add("X-Kebab-Token", Dalnolor.Token);
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (true)
-        {
-            try { if (AspNet.GetAsync("/app/health").Result.IsSuccessStatusCode) break; }
-            catch (AggregateException) { }
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("no ASP.NET port: " + Dalnolor.Output);
-            Thread.Sleep(200);
-        }
-    }
-
-    public void Dispose()
-    {
-        AspNet.Dispose();
-        Dalnolor.Dispose();
-    }
+    public void Dispose() => Dalnolor.Dispose();
 }
 
 public sealed class TerminalTests : IClassFixture<TerminalHost>
@@ -59,17 +34,6 @@ public sealed class TerminalTests : IClassFixture<TerminalHost>
         return JsonDocument.Parse(text).RootElement.Clone();
     }
 
-    private static bool WaitUntil(Func<bool> done, int timeoutMs = 15000)
-    {
-        var deadline = Environment.TickCount64 + timeoutMs;
-        while (Environment.TickCount64 < deadline)
-        {
-            try { if (done()) return true; } catch (AggregateException) { } catch (HttpRequestException) { }
-            Thread.Sleep(100);
-        }
-        return false;
-    }
-
     private string CreateOnKebabPort(string name) =>
         Json(D.Post("/api/terminal/create", new { name, command = new[] { "bash", "--noprofile", "--norc" }, cols = 80, rows = 24 }))
             .GetProperty("id").GetString()!;
@@ -84,8 +48,8 @@ public sealed class TerminalTests : IClassFixture<TerminalHost>
         Assert.Contains(Json(D.Get("/api/terminals")).EnumerateArray(), t => t.GetProperty("id").GetString() == id);
 
         Json(D.Post($"/api/terminal/{id}/input", new { text = "echo out-$((6*7))\r" }));
-        Assert.True(WaitUntil(() => OutputText(id).Contains("out-42")), "output: " + OutputText(id));
-        Assert.True(WaitUntil(() => Json(D.Get($"/api/ai/terminal/{id}/tui")).GetProperty("tui").GetString()!.Contains("out-42")));
+        Assert.True(Wait.Until(() => OutputText(id).Contains("out-42")), "output: " + OutputText(id));
+        Assert.True(Wait.Until(() => Json(D.Get($"/api/ai/terminal/{id}/tui")).GetProperty("tui").GetString()!.Contains("out-42")));
 
         Json(D.Post($"/api/terminal/{id}/key", new { key = "enter" }));
         Json(D.Post($"/api/terminal/{id}/resize", new { cols = 100, rows = 30 }));
@@ -113,7 +77,7 @@ public sealed class TerminalTests : IClassFixture<TerminalHost>
             _host.AspNet.PostAsync($"/api/terminal/{id}/input", JsonBody(new { text = "x" })).Result.StatusCode);
         Json(_host.AspNet.PostAsync($"/api/terminal/{id}/input",
             JsonBody(new { text = "echo asp-$((7*7))\r", sourcePlugin = "tests", sourceFunction = "input" })).Result);
-        Assert.True(WaitUntil(() => Json(_host.AspNet.GetAsync($"/api/terminal/{id}/output").Result)
+        Assert.True(Wait.Until(() => Json(_host.AspNet.GetAsync($"/api/terminal/{id}/output").Result)
             .GetProperty("lines").EnumerateArray().Any(l => l.GetString()!.Contains("asp-49"))));
 
         Json(_host.AspNet.PostAsync($"/api/terminal/{id}/delete", JsonBody(new { })).Result);
@@ -132,7 +96,7 @@ public sealed class TerminalTests : IClassFixture<TerminalHost>
 
         var killed = Json(_host.AspNet.PostAsync("/api/brokers/kill-all", null).Result);
         Assert.Contains(killed.GetProperty("results").EnumerateArray(), r => r.GetProperty("pid").GetInt32() == pid && r.GetProperty("ok").GetBoolean());
-        Assert.True(WaitUntil(() => System.Diagnostics.Process.GetProcesses().All(p => p.Id != pid), 5000));
+        Assert.True(Wait.Until(() => System.Diagnostics.Process.GetProcesses().All(p => p.Id != pid), 5000));
         Assert.Equal(0, Json(D.Get("/api/brokers/inventory")).GetProperty("count").GetInt32());
         Assert.Equal(HttpStatusCode.NotFound, D.Get($"/api/terminal/{id}").StatusCode);
     }
@@ -184,7 +148,7 @@ public sealed class TerminalTests : IClassFixture<TerminalHost>
         try
         {
             Json(D.Post($"/api/terminal/{id}/input", new { text = "echo picture\r" }));
-            Assert.True(WaitUntil(() => OutputText(id).Contains("picture")));
+            Assert.True(Wait.Until(() => OutputText(id).Contains("picture")));
             foreach (var get in new Func<string, HttpResponseMessage>[] { p => D.Get(p), p => _host.AspNet.GetAsync(p).Result })
             {
                 var res = get($"/api/ai/terminal/{id}/vistui.jpg");
