@@ -73,11 +73,15 @@ class Handler(BaseHTTPRequestHandler):
         return self.rfile.read(length) if length else b""
 
     def bot_call(self):
-        """(token, method) for /bot<token>/<method>, else None."""
+        """(token, method) for /bot<token>/<method>; else None, with the 404 or 401 already sent."""
         parts = urlparse(self.path).path.split("/")
-        if len(parts) == 3 and parts[1].startswith("bot"):
-            return parts[1][3:], parts[2]
-        return None
+        if len(parts) != 3 or not parts[1].startswith("bot"):
+            self.reply(404, {"ok": False, "error_code": 404, "description": "Not Found"})
+            return None
+        if parts[1][3:].startswith("bad"):
+            self.reply(401, {"ok": False, "error_code": 401, "description": "Unauthorized"})
+            return None
+        return parts[1][3:], parts[2]
 
     def do_GET(self):
         url = urlparse(self.path)
@@ -93,10 +97,8 @@ class Handler(BaseHTTPRequestHandler):
             return self.reply(404, {"ok": False, "error_code": 404, "description": "Not Found"})
         call = self.bot_call()
         if call is None:
-            return self.reply(404, {"ok": False, "error_code": 404, "description": "Not Found"})
+            return
         token, method = call
-        if token.startswith("bad"):
-            return self.reply(401, {"ok": False, "error_code": 401, "description": "Unauthorized"})
         if method == "getMe":
             return self.reply(200, {"ok": True, "result": {"id": 4242, "is_bot": True, "first_name": "Stub", "username": "stub_bot"}})
         if method == "getUpdates":
@@ -126,10 +128,8 @@ class Handler(BaseHTTPRequestHandler):
             return self.reply(200, {"ok": True, "update": queue_update(json.loads(raw or b"{}"))})
         call = self.bot_call()
         if call is None:
-            return self.reply(404, {"ok": False, "error_code": 404, "description": "Not Found"})
+            return
         token, method = call
-        if token.startswith("bad"):
-            return self.reply(401, {"ok": False, "error_code": 401, "description": "Unauthorized"})
         if method == "sendMessage":
             body = json.loads(raw or b"{}")
             if not body.get("chat_id") or not body.get("text"):
