@@ -26,12 +26,7 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
 
     public AgentComposerTests(AgentComposerHost host) => _host = host;
 
-    private static JsonElement Ok(HttpResponseMessage res)
-    {
-        var text = res.Content.ReadAsStringAsync().Result;
-        Assert.True(res.IsSuccessStatusCode, $"{(int)res.StatusCode}: {text}");
-        return JsonDocument.Parse(text).RootElement.Clone();
-    }
+    private static JsonElement Ok(HttpResponseMessage res) => RunningProgram.Ok(res);
 
     private JsonElement AspGet(string path) => Ok(_host.AspNet.GetAsync(path).Result);
 

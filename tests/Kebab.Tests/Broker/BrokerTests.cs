@@ -24,12 +24,7 @@ public sealed class BrokerTests : IClassFixture<BrokerHost>
 
     public BrokerTests(BrokerHost host) => _host = host;
 
-    internal static JsonElement Ok(HttpResponseMessage res)
-    {
-        var text = res.Content.ReadAsStringAsync().Result;
-        Assert.True(res.IsSuccessStatusCode, $"{(int)res.StatusCode}: {text}");
-        return JsonDocument.Parse(text).RootElement.Clone();
-    }
+    internal static JsonElement Ok(HttpResponseMessage res) => RunningProgram.Ok(res);
 
     internal static string CreateBash(RunningProgram broker, string id, object? extra = null)
     {

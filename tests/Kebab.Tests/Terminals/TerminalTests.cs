@@ -27,12 +27,7 @@ public sealed class TerminalTests : IClassFixture<TerminalHost>
 
     private static StringContent JsonBody(object body) => new(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
 
-    private static JsonElement Json(HttpResponseMessage res)
-    {
-        var text = res.Content.ReadAsStringAsync().Result;
-        Assert.True(res.IsSuccessStatusCode, $"{(int)res.StatusCode}: {text}");
-        return JsonDocument.Parse(text).RootElement.Clone();
-    }
+    private static JsonElement Json(HttpResponseMessage res) => RunningProgram.Ok(res);
 
     private string CreateOnKebabPort(string name) =>
         Json(D.Post("/api/terminal/create", new { name, command = new[] { "bash", "--noprofile", "--norc" }, cols = 80, rows = 24 }))
