@@ -111,7 +111,7 @@ internal static class AiToolboxPlugin
         KebabHttp.WriteJson(ctx.Response, 200, new
         {
             ok = true,
-            tools = rows,
+            tools = rows.Select(t => new { id = t.Id, title = t.Title, description = t.Description, hasSkills = t.SkillsPath != null }).ToList(),
         });
         return true;
     }

@@ -19,6 +19,10 @@ public sealed class StoreRoutesTests : IDisposable
         var tool = RunningProgram.Json(_app.Get("/api/plugins/ai-toolbox/tools/grep"));
         Assert.Equal("# grep\nuse -r", tool.GetProperty("skill").GetString());
         Assert.Contains(tool.GetProperty("files").EnumerateArray(), f => f.GetString() == "skills.md");
+        _app.Post("/api/plugins/ai-toolbox/tools", new { id = "jq", title = "JSON query" });
+        var listed = RunningProgram.Json(_app.Get("/api/plugins/ai-toolbox/tools")).GetProperty("tools").EnumerateArray().ToList();
+        Assert.Contains(listed, t => t.GetProperty("id").GetString() == "grep" && t.GetProperty("description").GetString() == "search text" && t.GetProperty("hasSkills").GetBoolean());
+        Assert.Contains(listed, t => t.GetProperty("title").GetString() == "JSON query" && !t.GetProperty("hasSkills").GetBoolean());
 
         var file = _app.Get("/api/plugins/ai-toolbox/tools/grep/files/skills.md");
         Assert.Equal("text/markdown; charset=utf-8", file.Content.Headers.ContentType!.ToString());
