@@ -322,6 +322,7 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
         chromium.Navigate($"http://127.0.0.1:{_host.AspNetPort}/plugins/agent-composer?token={D.Token}");
         Assert.True(Wait.Until(() => chromium.Text().Contains("page-agent"), 20000), chromium.Text());
         Assert.Contains("chat threads", chromium.Text());
+        Assert.Matches(@"Agents observed at\s+\d{4}-\d\d-\d\dT", chromium.Text());
         // The Chat button of the agent's row opens its conversation through the live circuit.
         Assert.True(Wait.Until(() => chromium.Eval(
             "(() => { const row = [...document.querySelectorAll('tr')].find(r => r.innerText.includes('page-agent'));" +

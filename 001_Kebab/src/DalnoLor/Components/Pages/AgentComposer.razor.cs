@@ -648,7 +648,7 @@ public class AgentComposer : ComponentBase, IDisposable
         builder.OpenElement(3, "div");
         builder.AddAttribute(4, "class", "ac-list");
         RenderStatusItem(builder, 5, "Loaded", FirstNonEmpty(_loadedAt, "not loaded"));
-        RenderStatusItem(builder, 6, "Agents observed at", RootValue("agentsObservedAt"));
+        RenderStatusItem(builder, 6, "Agents observed at", RootValue("generatedAt"));
         RenderStatusItem(builder, 7, "Endpoint", "/api/plugins/agent-composer/state");
         builder.CloseElement();
         builder.CloseElement();
