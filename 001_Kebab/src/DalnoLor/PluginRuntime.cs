@@ -19,10 +19,10 @@ internal static class PluginRuntime {
   private static string PluginsRoot = "";
   private static string DataDir = "";
 
-  public static void Init(string pluginsRoot, string dataDir) {
+  public static void Init(string pluginsRoot, string dataDir, IEnumerable<string> reservedIds) {
     PluginsRoot = pluginsRoot ?? "";
     DataDir = dataDir ?? "";
-    LoadAll();
+    LoadAll(new HashSet<string>(reservedIds, StringComparer.OrdinalIgnoreCase));
   }
 
   public static bool TryHandle(HTTPCtx ctx) {
@@ -50,14 +50,19 @@ internal static class PluginRuntime {
   /// <summary>
   /// Each manifest loads on its own: one failure is recorded as "failed" and the loop goes on.
   /// Routes are added only after Initialize returns, so a plugin that throws there adds no routes.
+  /// A manifest whose id is reserved (a built-in's) is refused as DynamicPluginRegistry refuses it.
   /// </summary>
-  private static void LoadAll() {
+  private static void LoadAll(HashSet<string> reserved) {
     lock (Gate) {
       NativeRoutes.Clear();
       LoadedPlugins.Clear();
     }
     foreach (var manifest in PluginRegistry.All()) {
       if (string.IsNullOrWhiteSpace(manifest.Assembly)) continue;
+      if (reserved.Contains(manifest.Id)) {
+        PluginRegistry.MarkRuntimeStatus(manifest.Id, "refused-duplicate-id", "plugin id '" + manifest.Id + "' is already registered");
+        continue;
+      }
       try {
         var assemblyPath = PluginRegistry.ResolvePluginFile(manifest, manifest.Assembly)
                            ?? Path.GetFullPath(Path.Combine(manifest.PluginDir ?? PluginsRoot, manifest.Assembly));

@@ -91,11 +91,10 @@ public static partial class Program
 
         // Both scan the plugins folder: PluginRuntime takes the folders whose manifest.json names an
         // assembly, DynamicPluginRegistry the others, and neither takes an id already in use.
-        PluginRuntime.Init(pluginsRoot, dataDir);
-        var reserved = BuiltInPlugins.SelectMany(p => p.Aliases.Prepend(p.Id))
-            .Concat(UndocumentedBuiltInIds)
-            .Concat(PluginRegistry.All().Where(m => !string.IsNullOrWhiteSpace(m.Assembly)).SelectMany(m => m.Aliases.Prepend(m.Id)));
-        DynamicPluginRegistry.Init(pluginsRoot, dataDir, Version, reserved);
+        var reserved = BuiltInPlugins.SelectMany(p => p.Aliases.Prepend(p.Id)).Concat(UndocumentedBuiltInIds).ToList();
+        PluginRuntime.Init(pluginsRoot, dataDir, reserved);
+        DynamicPluginRegistry.Init(pluginsRoot, dataDir, Version, reserved
+            .Concat(PluginRegistry.All().Where(m => !string.IsNullOrWhiteSpace(m.Assembly)).SelectMany(m => m.Aliases.Prepend(m.Id))));
 
         McpBridge.SkillsMarkdownProvider = SkillsMarkdown;
         McpBridge.FileRead = McpFileRead;

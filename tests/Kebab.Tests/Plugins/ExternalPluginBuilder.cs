@@ -36,7 +36,7 @@ public static class ExternalPluginBuilder
 
     /// <summary>
     /// Writes &lt;root&gt;/&lt;id&gt;/Hello.dll, with a manifest.json naming it when withManifestAssembly.
-    /// The plugin calls itself descriptorId (default: the folder's id).
+    /// The plugin (and its manifest) calls itself descriptorId (default: the folder's id).
     /// </summary>
     public static void Write(string pluginsRoot, string id, bool withManifestAssembly, string? descriptorId = null)
     {
@@ -54,6 +54,6 @@ public static class ExternalPluginBuilder
             throw new InvalidOperationException(string.Join("\n", result.Diagnostics.Where(d => d.Severity == DiagnosticSeverity.Error)));
         if (withManifestAssembly)
             File.WriteAllText(Path.Combine(dir, "manifest.json"),
-                $$"""{"id":"{{id}}","name":"Hello {{id}}","description":"Says hello.","assembly":"Hello.dll"}""");
+                $$"""{"id":"{{descriptorId ?? id}}","name":"Hello {{id}}","description":"Says hello.","assembly":"Hello.dll"}""");
     }
 }

@@ -18,6 +18,7 @@ public sealed class PluginServer : IDisposable
         ExternalPluginBuilder.Write(PluginsRoot, "hello-runtime", withManifestAssembly: true);
         ExternalPluginBuilder.Write(PluginsRoot, "hello-dynamic", withManifestAssembly: false);
         ExternalPluginBuilder.Write(PluginsRoot, "takes-reports", withManifestAssembly: false, descriptorId: "reports");
+        ExternalPluginBuilder.Write(PluginsRoot, "takes-notify", withManifestAssembly: true, descriptorId: "notify");
         Program = DalnolorProgram.WithAspNet(new() { ["pluginsRoot"] = PluginsRoot });
     }
 
@@ -85,14 +86,16 @@ public sealed class PluginDispatchTests : IClassFixture<PluginServer>
         Assert.False(row.GetProperty("builtIn").GetBoolean());
     }
 
-    [Fact]
-    public void AnExternalPluginCannotTakeABuiltInsId()
+    [Theory]
+    [InlineData("reports", "reports")]   // a DLL alone: DynamicPluginRegistry
+    [InlineData("notify", "settings")]   // manifest.json names the DLL: PluginRuntime
+    public void AnExternalPluginCannotTakeABuiltInsId(string id, string stateField)
     {
         var refused = RunningProgram.Json(Dalnolor.Get("/api/plugins")).GetProperty("plugins").EnumerateArray()
-            .Single(p => p.GetProperty("id").GetString() == "reports" && !p.GetProperty("builtIn").GetBoolean());
+            .Single(p => p.GetProperty("id").GetString() == id && !p.GetProperty("builtIn").GetBoolean());
         Assert.Equal("refused-duplicate-id", refused.GetProperty("status").GetString());
-        Assert.True(RunningProgram.Json(Dalnolor.Get("/api/plugins/reports/state")).TryGetProperty("reports", out _));
-        Assert.Equal(HttpStatusCode.NotFound, Dalnolor.Get("/api/plugins/reports/hello").StatusCode);
+        Assert.True(RunningProgram.Json(Dalnolor.Get($"/api/plugins/{id}/state")).TryGetProperty(stateField, out _));
+        Assert.Equal(HttpStatusCode.NotFound, Dalnolor.Get($"/api/plugins/{id}/hello").StatusCode);
     }
 
     [Fact]
