@@ -30,6 +30,28 @@ internal static class BrokerTerminalRoutes
         || path.StartsWith("/api/ai/history/", StringComparison.Ordinal);
 
     /// <summary>KebabHttp entry: answers the routes of <see cref="Claims"/>, false for any other path.</summary>
+    [KebabSkillDoc("terminal", "GET", "/api/terminals", "List the terminals of every broker (/api/ai/terminals: the agents' view of the same list).")]
+    [KebabSkillDoc("terminal", "POST", "/api/terminal/create", "Start a terminal in a new broker; the answer carries its id and brokerPid.", Body = "{name?, command?:[...], workdir?, cols?, rows?, env?:{}, id?, temporary?}")]
+    [KebabSkillDoc("terminal", "GET", "/api/terminal/{id}", "Read one terminal's info.")]
+    [KebabSkillDoc("terminal", "GET", "/api/terminal/{id}/output", "Read the last output lines.", Notes = "?n=200")]
+    [KebabSkillDoc("terminal", "GET", "/api/ai/terminal/{id}/tui", "Read the screen: lines, cursor, status, size and the pending delivery.", Notes = "?n=")]
+    [KebabSkillDoc("terminal", "POST", "/api/terminal/{id}/input", "Type text into the terminal.", Body = "{text|base64, submit?, bracketed?, submitDelayMs?}", Notes = "On /api/ai/terminal/{id}/input, and on the ASP.NET port, also senderName, reason, sourcePlugin, sourceFunction.")]
+    [KebabSkillDoc("terminal", "POST", "/api/terminal/{id}/key", "Send one named key (enter, tab, escape, up, ctrl+c, f1, ...).", Body = "{key, expectedTuiHash?}", Notes = "On /api/ai/terminal/{id}/key also senderName, reason.")]
+    [KebabSkillDoc("terminal", "POST", "/api/terminal/{id}/resize", "Resize the terminal.", Body = "{cols, rows}")]
+    [KebabSkillDoc("terminal", "POST", "/api/terminal/{id}/rename", "Rename the terminal.", Body = "{name}")]
+    [KebabSkillDoc("terminal", "POST", "/api/terminal/{id}/temporary", "Mark the terminal temporary or permanent.", Body = "{temporary:true|false}")]
+    [KebabSkillDoc("terminal", "POST", "/api/terminal/{id}/kill", "Kill the terminal's program; the terminal stays listed and can be reset.")]
+    [KebabSkillDoc("terminal", "POST", "/api/terminal/{id}/reset", "Start the terminal's program again.")]
+    [KebabSkillDoc("terminal", "POST", "/api/terminal/{id}/delete", "Kill the terminal and drop it from the list.")]
+    [KebabSkillDoc("terminal", "GET", "/api/terminal/{id}/pending-delivery", "Read the delivery queued for the terminal (POST sets it, DELETE clears it).", Body = "POST: {messageText, senderName?, reason?, mode?, waitingFor?, deliveryId?}")]
+    [KebabSkillDoc("terminal", "GET", "/api/terminal/{id}/history", "Read the terminal's operation history.")]
+    [KebabSkillDoc("terminal", "GET", "/api/terminal/{id}/vistui.jpg", "The terminal's screen as a JPEG.")]
+    [KebabSkillDoc("terminal", "GET", "/api/history/kebab", "Read the terminal operation history of all terminals.", Notes = "?limit=200&aiOnly=true")]
+    [KebabSkillDoc("terminal", "GET", "/api/brokers/inventory", "List the live brokers with their terminals.")]
+    [KebabSkillDoc("terminal", "GET", "/api/brokers/watch", "Check each live broker's health.")]
+    [KebabSkillDoc("terminal", "POST", "/api/brokers/kill/{pid}", "Kill one broker and its terminals (also POST /api/brokers/kill {pid}).")]
+    [KebabSkillDoc("terminal", "POST", "/api/brokers/kill-all", "Kill every live broker.")]
+    [KebabSkillDoc("terminal", "GET", "/api/latency", "Measure the round trip to each live broker.")]
     public static bool TryHandle(KebabHttp.HTTPCtx ctx)
     {
         var path = ctx.Request.LocalPath;

@@ -59,6 +59,14 @@ public sealed class TerminalTests : IClassFixture<TerminalHost>
     }
 
     [Fact]
+    public void TerminalSkillsNameTheTerminalRoutes()
+    {
+        var skills = D.Get("/api/skills/terminal").Content.ReadAsStringAsync().Result;
+        Assert.Contains("`POST /api/terminal/create`", skills);
+        Assert.Contains("`POST /api/terminal/{id}/input`", skills);
+    }
+
+    [Fact]
     public void TerminalCreatedOnTheAspNetPortIsListedOnBothPortsAndTakesInputWithASource()
     {
         var created = Json(_host.AspNet.PostAsync("/api/ai/terminal/create",
