@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Kebab.Shared.Terminal;
 
 namespace Kebab.DalnoLor;
 
@@ -21,17 +22,43 @@ public static partial class Program
     public static Dictionary<string, string> HookAncestors()
     {
         var ancestors = new Dictionary<string, string>();
-        var pid = AgentComposerPlugin.ParentPid(Environment.ProcessId);
+        // ParentPid reads /proc; on Windows parents and start times come from the WMI process list.
+        var windows = OperatingSystem.IsWindows() ? WindowsProcesses() : null;
+        int Parent(int pid) => windows == null ? AgentComposerPlugin.ParentPid(pid) : windows.GetValueOrDefault(pid)?.ParentPid ?? 0;
+        var pid = Parent(Environment.ProcessId);
         for (var depth = 0; pid > 0 && depth < 64 && !ancestors.ContainsKey(pid.ToString()); depth++)
         {
             try
             {
-                using var process = Process.GetProcessById(pid);
-                ancestors[pid.ToString()] = process.StartTime.ToUniversalTime().Ticks.ToString();
+                if (windows != null)
+                    ancestors[pid.ToString()] = DateTimeOffset.FromUnixTimeMilliseconds(windows[pid].CreatedAtMs!.Value).UtcTicks.ToString();
+                else
+                {
+                    using var process = Process.GetProcessById(pid);
+                    ancestors[pid.ToString()] = process.StartTime.ToUniversalTime().Ticks.ToString();
+                }
             }
             catch { break; }
-            pid = AgentComposerPlugin.ParentPid(pid);
+            pid = Parent(pid);
         }
         return ancestors;
+    }
+
+    /// <summary>
+    /// The Windows process list by pid: Win32_Process through Windows PowerShell's Get-WmiObject,
+    /// whose CSV quotes command lines and keeps CreationDate in the WMI form ProcessGraph reads.
+    /// </summary>
+    static Dictionary<int, ProcessEntry> WindowsProcesses()
+    {
+        var info = new ProcessStartInfo("powershell.exe") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true };
+        foreach (var argument in new[] { "-NoLogo", "-NoProfile", "-NonInteractive", "-Command",
+            "Get-WmiObject Win32_Process | Select-Object ProcessId,ParentProcessId,Name,CommandLine,CreationDate | ConvertTo-Csv -NoTypeInformation" })
+            info.ArgumentList.Add(argument);
+        using var process = Process.Start(info)!;
+        // Closed at once: PowerShell with a redirected input that stays open waits on it.
+        process.StandardInput.Close();
+        var csv = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return ProcessGraph.ParseWindowsWmicProcessCsv(csv).DistinctBy(entry => entry.Pid).ToDictionary(entry => entry.Pid);
     }
 }
