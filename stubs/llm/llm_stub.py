@@ -80,11 +80,12 @@ class Handler(BaseHTTPRequestHandler):
             self._send(404, {"error": {"message": "not found"}})
 
     def do_POST(self):
+        # The body is read before any answer, so a refused request leaves the kept-alive connection clean.
+        raw = self.rfile.read(int(self.headers.get("Content-Length") or 0))
         if not self._authorized():
             return
-        length = int(self.headers.get("Content-Length") or 0)
         try:
-            body = json.loads(self.rfile.read(length) or b"{}")
+            body = json.loads(raw or b"{}")
         except ValueError:
             self._send(400, {"error": {"message": "invalid json"}})
             return
