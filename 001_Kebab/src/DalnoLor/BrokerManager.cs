@@ -308,6 +308,8 @@ internal static class BrokerManager
         }
         TerminalOutputHub.StopFor(pid);
         BrokerDescriptor.RemoveStale(pid);
+        // Killed, the broker can't remove its output ring's temp file as its own shutdown does.
+        try { File.Delete(Path.Combine(Path.GetTempPath(), $"kebab-broker-pid{pid}-out")); } catch { }
         Forget(pid);
         KebabAspNetHost.NudgeBroadcast();
         return new { ok = true, pid, killed = true };

@@ -96,11 +96,14 @@ public sealed class TerminalTests : IClassFixture<TerminalHost>
             .Single(b => b.GetProperty("terminals").EnumerateArray().Any(t => t.GetString() == id));
         var pid = broker.GetProperty("pid").GetInt32();
         Assert.Equal("kebab_broker", System.Diagnostics.Process.GetProcessById(pid).ProcessName);
+        var ring = Path.Combine(Path.GetTempPath(), $"kebab-broker-pid{pid}-out");
+        Assert.True(File.Exists(ring));
 
         var killed = Json(_host.AspNet.PostAsync("/api/brokers/kill-all", null).Result);
         Assert.Contains(killed.GetProperty("results").EnumerateArray(), r => r.GetProperty("pid").GetInt32() == pid && r.GetProperty("ok").GetBoolean());
         Assert.True(Wait.Until(() => System.Diagnostics.Process.GetProcesses().All(p => p.Id != pid), 5000));
         Assert.Equal(0, Json(D.Get("/api/brokers/inventory")).GetProperty("count").GetInt32());
+        Assert.False(File.Exists(ring)); // the killed broker's output ring goes with it
         Assert.Equal(HttpStatusCode.NotFound, D.Get($"/api/terminal/{id}").StatusCode);
     }
 
