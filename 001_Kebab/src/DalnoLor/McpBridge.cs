@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Kebab.Shared.Json;
 
 namespace Kebab.DalnoLor;
@@ -277,7 +278,11 @@ internal static class McpBridge
             {
                 // A missing id leaves an empty path segment, e.g. /api/ai/terminal//input.
                 var sid = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(args, "id"), "");
-                var (code, body) = BrokerHttp!($"/api/ai/terminal/{sid}/input", "POST", "", JsonSerializer.SerializeToUtf8Bytes(args));
+                // The AI input route also wants the sending plugin and function.
+                var input = JsonSerializer.SerializeToNode(args)!.AsObject();
+                input["sourcePlugin"] = "mcp";
+                input["sourceFunction"] = "terminal_input";
+                var (code, body) = BrokerHttp!($"/api/ai/terminal/{sid}/input", "POST", "", JsonSerializer.SerializeToUtf8Bytes(input));
                 return Reply(id, TextContent(body));
             }
 

@@ -98,6 +98,10 @@ public sealed class PluginDispatchTests : IClassFixture<PluginServer>
         Assert.Equal(HttpStatusCode.NotFound, Dalnolor.Get($"/api/plugins/{id}/hello").StatusCode);
     }
 
+    private string ToolText(string name, object arguments) =>
+        RunningProgram.Json(Dalnolor.Post("/api/mcp", new { jsonrpc = "2.0", id = 3, method = "tools/call", @params = new { name, arguments } }))
+            .GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString()!;
+
     [Fact]
     public void McpInitializeListsToolsAndRoundTripsFiles()
     {
@@ -105,9 +109,6 @@ public sealed class PluginDispatchTests : IClassFixture<PluginServer>
         try
         {
             JsonElement Call(object request) => RunningProgram.Json(Dalnolor.Post("/api/mcp", request));
-            string ToolText(string name, object arguments) =>
-                Call(new { jsonrpc = "2.0", id = 3, method = "tools/call", @params = new { name, arguments } })
-                    .GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString()!;
 
             var init = Call(new { jsonrpc = "2.0", id = 1, method = "initialize" });
             Assert.Equal(1, init.GetProperty("id").GetInt32());
@@ -127,6 +128,16 @@ public sealed class PluginDispatchTests : IClassFixture<PluginServer>
             Assert.Equal("file not found", missing.GetProperty("error").GetString());
         }
         finally { Directory.Delete(scratch, true); }
+    }
+
+    [Fact]
+    public void McpTerminalInputWithItsSchemasArgumentsTypesIntoTheTerminal()
+    {
+        var id = JsonDocument.Parse(ToolText("terminal_create", new { name = "mcp", command = new[] { "bash", "--noprofile", "--norc" } }))
+            .RootElement.GetProperty("id").GetString();
+        var sent = ToolText("terminal_input", new { id, text = "echo mcp-$((6*7))\r", senderName = "tests", reason = "mcp input" });
+        Assert.True(JsonDocument.Parse(sent).RootElement.GetProperty("ok").GetBoolean(), sent);
+        Assert.True(Wait.Until(() => ToolText("terminal_output", new { id }).Contains("mcp-42")));
     }
 
     [Fact]
