@@ -5,9 +5,9 @@ using Kebab.Shared.Models;
 namespace Kebab.Broker;
 
 /// <summary>
-/// One terminal: a program running on a pseudo-terminal (UnixPty), the screen it draws
-/// (TerminalScreen), and the bookkeeping the routes report (status, exit, idle time, pending AI
-/// delivery, what a person is typing).
+/// One terminal: a program running on a pseudo-terminal (UnixPty; WindowsPty on Windows), the
+/// screen it draws (TerminalScreen), and the bookkeeping the routes report (status, exit, idle
+/// time, pending AI delivery, what a person is typing).
 /// </summary>
 internal sealed class PtySession : IDisposable
 {
@@ -21,7 +21,7 @@ internal sealed class PtySession : IDisposable
     private readonly object _sync = new();
     private readonly Dictionary<string, string>? _env;
     private TerminalScreen _screen;
-    private UnixPty? _pty;
+    private IPty? _pty;
     private int _generation;
     private string _exitHint = "";
     private PendingAiDelivery? _pendingAiDelivery;
@@ -34,7 +34,7 @@ internal sealed class PtySession : IDisposable
         Workdir = workdir ?? "";
         Cols = Math.Max(20, cols);
         Rows = Math.Max(5, rows);
-        Command = command is { Count: > 0 } ? command : new List<string> { "/bin/bash" };
+        Command = command is { Count: > 0 } ? command : new List<string> { OperatingSystem.IsWindows() ? "cmd.exe" : "/bin/bash" };
         _env = env;
         _screen = new TerminalScreen(Cols, Rows);
         CreatedUtc = DateTime.UtcNow;
@@ -93,13 +93,15 @@ internal sealed class PtySession : IDisposable
     /// <summary>Starts the program; throws when the terminal can't be made.</summary>
     public void Start()
     {
-        UnixPty pty;
+        IPty pty;
         int generation;
         lock (_sync)
         {
             if (_disposed) throw new ObjectDisposedException(nameof(PtySession));
             _screen = new TerminalScreen(Cols, Rows) { Reply = s => { try { Write(s); } catch { } } };
-            pty = new UnixPty(Cols, Rows, Workdir, Command[0], Command.Skip(1).ToList(), _env);
+            pty = OperatingSystem.IsWindows()
+                ? new WindowsPty(Cols, Rows, Workdir, Command[0], Command.Skip(1).ToList(), _env)
+                : new UnixPty(Cols, Rows, Workdir, Command[0], Command.Skip(1).ToList(), _env);
             _pty = pty;
             generation = ++_generation;
             Pid = pty.ProcessId;
@@ -110,10 +112,11 @@ internal sealed class PtySession : IDisposable
             _exitHint = "";
         }
         new Thread(() => Pump(pty, generation)) { IsBackground = true, Name = "pty-" + Id }.Start();
-        new Thread(() => DrainErrors(pty)) { IsBackground = true, Name = "pty-err-" + Id }.Start();
+        if (pty is UnixPty unixPty)
+            new Thread(() => DrainErrors(unixPty)) { IsBackground = true, Name = "pty-err-" + Id }.Start();
     }
 
-    private void Pump(UnixPty pty, int generation)
+    private void Pump(IPty pty, int generation)
     {
         var buffer = new byte[65536];
         var decoder = Encoding.UTF8.GetDecoder();
@@ -238,7 +241,7 @@ internal sealed class PtySession : IDisposable
     /// <summary>Ends the program (hang-up, then kill); the session stays, exited.</summary>
     public void Kill(string reason)
     {
-        UnixPty? pty;
+        IPty? pty;
         int generation;
         lock (_sync)
         {
@@ -270,4 +273,14 @@ internal sealed class PtySession : IDisposable
             if (Status == "running") Status = "exited";
         }
     }
+}
+
+/// <summary>What PtySession uses of a pseudo-terminal: UnixPty on Linux, WindowsPty on Windows.</summary>
+internal interface IPty : IDisposable
+{
+    Stream InputStream { get; }
+    Stream OutputStream { get; }
+    int ProcessId { get; }
+    void Resize(int cols, int rows);
+    int? TryGetExitCode(bool block = false);
 }

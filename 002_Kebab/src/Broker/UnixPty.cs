@@ -12,7 +12,7 @@ using System.IO.MemoryMappedFiles;
 namespace Kebab.Broker;
 
 // Linux PTY session backed by a small native helper (kebab_pty_bridge).
-internal sealed class UnixPty : IDisposable
+internal sealed class UnixPty : IPty
 {
     private const int MinCols = 20;
     private const int MinRows = 5;

@@ -9,6 +9,7 @@ internal static class WindowsConPty
     const int PROC_THREAD_ATTRIBUTE_PSEUDOCONSOLE = 0x00020016;
     const uint EXTENDED_STARTUPINFO_PRESENT = 0x00080000;
     const uint CREATE_UNICODE_ENVIRONMENT = 0x00000400;
+    const int STARTF_USESTDHANDLES = 0x00000100;
 
     [StructLayout(LayoutKind.Sequential)]
     struct STARTUPINFO
@@ -91,6 +92,8 @@ internal static class WindowsConPty
 
         var si = new STARTUPINFOEX();
         si.StartupInfo.cb = Marshal.SizeOf<STARTUPINFOEX>();
+        // Null standard handles: the child takes the pseudo console's, not copies of the broker's.
+        si.StartupInfo.dwFlags = STARTF_USESTDHANDLES;
         var lpSize = IntPtr.Zero;
         InitializeProcThreadAttributeList(IntPtr.Zero, 1, 0, ref lpSize);
         si.lpAttributeList = Marshal.AllocHGlobal(lpSize);
@@ -177,6 +180,7 @@ internal static class WindowsConPty
         Program.Log($"[broker] CreateProcess success pid={pi.dwProcessId} cmd={cmdLine}");
         CloseHandle(pi.hThread);
         var process = Process.GetProcessById(pi.dwProcessId);
+        _ = process.Handle; // opened while ours holds the process, so its exit code stays readable
         CloseHandle(pi.hProcess);
         return process;
     }
