@@ -9,7 +9,6 @@ using System.Threading;
 using Microsoft.Extensions.Primitives;
 using Kebab.DalnoLor.Plugins;
 using Kebab.Shared.Streaming;
-using HTTPServer = Kebab.DalnoLor.KebabHttp;
 using static Kebab.DalnoLor.KebabHttp;
 
 namespace Kebab.DalnoLor
