@@ -1648,10 +1648,7 @@ namespace Kebab.DalnoLor
                 var lines    = new List<string>();
                 int? already = null;
                 int? columns = null;
-                // The broker's /tui answer carries lines and cursor at the top level.
-                var screen = root.TryGetProperty("screen", out var nested) && nested.ValueKind == JsonValueKind.Object
-                    ? nested
-                    : root;
+                if (root.TryGetProperty("screen", out var screen) && screen.ValueKind == JsonValueKind.Object)
                 {
                     if (screen.TryGetProperty("lines", out var ls) && ls.ValueKind == JsonValueKind.Array)
                     {
