@@ -209,13 +209,16 @@ public sealed class TerminalTests : IClassFixture<TerminalHost>
     }
 
     [Fact]
-    public void BlazorScriptIsServedAndThePageTokenLetsTheCircuitNegotiate()
+    public void BlazorScriptAndIconAreServedAndThePageTokenLetsTheCircuitNegotiate()
     {
         var handler = new HttpClientHandler { CookieContainer = new CookieContainer() };
         using var browser = new HttpClient(handler) { BaseAddress = new Uri($"http://127.0.0.1:{_host.AspNetPort}") };
         var script = browser.GetAsync("/_framework/blazor.web.js").Result;
         Assert.Equal(HttpStatusCode.OK, script.StatusCode);
         Assert.True(script.Content.ReadAsByteArrayAsync().Result.Length > 10000);
+        var icon = browser.GetAsync("/favicon.ico").Result;
+        Assert.Equal("image/x-icon", icon.Content.Headers.ContentType?.MediaType);
+        Assert.Equal(new byte[] { 0, 0, 1, 0 }, icon.Content.ReadAsByteArrayAsync().Result[..4]);
 
         Assert.Equal(HttpStatusCode.Unauthorized, browser.PostAsync("/_blazor/negotiate?negotiateVersion=1", null).Result.StatusCode);
         var page = browser.GetAsync("/plugins/agent-composer?token=" + D.Token).Result;
