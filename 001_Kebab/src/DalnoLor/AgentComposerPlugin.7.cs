@@ -600,7 +600,7 @@ internal static partial class AgentComposerPlugin
         var senderName = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "senderName"), "");
         var reason = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "reason"), "");
         var agentName = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "agentName"), "");
-        var message = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "message"), "");
+        var message = ReadMessageMarkdown(body);
         var mode = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "mode"), "queue");
         var source = ReadMessageSource(body, ai, "human-talk");
         var attachments = ReadAttachments(body);

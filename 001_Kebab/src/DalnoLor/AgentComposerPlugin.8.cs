@@ -27,7 +27,7 @@ internal static partial class AgentComposerPlugin
         var body = ParseBody(ctx);
         var senderName = body.GetPropertyOrDefault("senderName").GetStringOrDefault("");
         var reason = body.GetPropertyOrDefault("reason").GetStringOrDefault("");
-        var message = body.GetPropertyOrDefault("message").GetStringOrDefault("");
+        var message = ReadMessageMarkdown(body);
         var source = ReadMessageSource(body, ai, "human-broadcast");
         var attachments = ReadAttachments(body);
         // AI callers must identify themselves and give a reason. Human broadcasts may leave both

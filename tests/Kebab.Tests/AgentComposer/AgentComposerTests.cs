@@ -77,7 +77,8 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
         Assert.Equal(new[] { "user", "assistant" }, messages.Select(m => m.GetProperty("role").GetString()));
         Assert.Equal("KEBAB_AGENT_COMPOSER_ECHO\nhello composer\nattachments=", messages[1].GetProperty("text").GetString());
 
-        var talk = Ok(D.Post(Api + "agents/talk", new { agentName = "echo-a", message = "talking" }));
+        // text, as agent-api's api.sendMessage posts it (message and md are read too).
+        var talk = Ok(D.Post(Api + "agents/talk", new { agentName = "echo-a", text = "talking" }));
         Assert.StartsWith("KEBAB_AGENT_COMPOSER_ECHO\ntalking", talk.GetProperty("delivery").GetProperty("response").GetString());
 
         // The ASP.NET port's chat route reads the same thread.
@@ -190,6 +191,15 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
         Assert.Contains(events.EnumerateArray(), e => e.GetProperty("type").GetString() == "delivery" && e.GetProperty("reason").GetString() == "delivered");
         Ok(D.Send(HttpMethod.Delete, Api + "agents/queue-agent/events"));
         Assert.Equal(0, Ok(D.Get(Api + "agents/queue-agent/events")).GetProperty("count").GetInt32());
+    }
+
+    [Fact]
+    public void ABroadcastReachesTheAgentsTerminal()
+    {
+        var id = Launch("cast-agent", "exec cat");
+        var sent = Ok(D.Post(Api + "agents/broadcast", new { md = "broadcast-line", senderName = "tests", reason = "all" })).GetProperty("deliveries");
+        Assert.Contains(sent.EnumerateArray(), d => d.GetProperty("debug").GetProperty("terminalId").GetString() == id && d.GetProperty("success").GetBoolean());
+        Assert.True(Wait.Until(() => Tui(id).Contains("broadcast-line")), Tui(id));
     }
 
     [Fact]
