@@ -8,17 +8,32 @@ Not a language model: it answers by plain rules so the overseer and /api/llm cod
       user's text, else the first tool offered), arguments {}
     * last message is a tool result: a text reply quoting that result
     * a system prompt asking for STRICT JSON (the patrol verdict): a verdict object whose note is
-      the last non-empty line of the TUI text it was given
+      the last non-empty line of the TUI text it was given, and whose status / broken_type / action
+      follow the patrol prompt's guidance for the first of VERDICT_RULES that the TUI text matches:
+        login required (/login, please log in, not logged in, sign in) -> broken / need_login / escalate
+        usage limit or rate limit                                     -> broken / usage_limit / escalate
+        server busy or overloaded                                     -> broken / server_busy / send_continue
+        network or connection error                                   -> broken / bad_network / send_continue
+      and idle / none / none when none matches
     * otherwise: "stub reply: " + the last user text
 A request without "Authorization: Bearer <key>" (when --key is given) gets 401.
 Usage: python3 llm_stub.py --port N [--model NAME] [--key KEY]
 """
 import argparse
 import json
+import re
 import sys
 import time
 import uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+
+
+VERDICT_RULES = [
+    (r"/login|please log ?in|not logged in|sign in", "broken", "need_login", "escalate"),
+    (r"usage limit|rate limit", "broken", "usage_limit", "escalate"),
+    (r"server (is )?busy|overloaded", "broken", "server_busy", "send_continue"),
+    (r"network error|connection (error|refused|reset|lost)", "broken", "bad_network", "send_continue"),
+]
 
 
 def text_of(content):
@@ -46,7 +61,8 @@ def answer(body, model):
         tui = user_text.split("TUI text (tail):", 1)[-1]
         lines = [l.strip() for l in tui.splitlines() if l.strip()]
         note = (lines[-1] if lines else "no screen text")[:120]
-        verdict = {"status": "idle", "broken_type": "none", "action": "none", "action_arg": "", "note": note}
+        status, broken, action = next((r[1:] for r in VERDICT_RULES if re.search(r[0], tui, re.I)), ("idle", "none", "none"))
+        verdict = {"status": status, "broken_type": broken, "action": action, "action_arg": "", "note": note}
         return {"role": "assistant", "content": json.dumps(verdict)}, "stop"
     return {"role": "assistant", "content": "stub reply: " + user_text}, "stop"
 
