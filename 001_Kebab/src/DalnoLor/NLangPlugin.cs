@@ -268,13 +268,13 @@ internal static class NLangPlugin
             return new NLangAgentOpenResult { Success = false, Verdict = "create-terminal-missing", Error = "Agent Composer terminal create hook missing" };
         var agentKind = string.IsNullOrWhiteSpace(request.AgentKind) ? "codex" : request.AgentKind.Trim();
         var workdir = string.IsNullOrWhiteSpace(request.Workdir) ? Environment.CurrentDirectory : request.Workdir;
-        var (status, body) = AgentComposerPlugin.CreateTerminal(request.AgentName, workdir, DefaultAgentCommand(agentKind), 120, 30);
+        var result = AgentComposerPlugin.CreateTerminal(request.AgentName, workdir, DefaultAgentCommand(agentKind), 120, 30);
         return new NLangAgentOpenResult
         {
-            Success = status >= 200 && status < 300,
-            Verdict = status >= 200 && status < 300 ? "opened" : "open-failed",
-            Error = status >= 200 && status < 300 ? "" : body,
-            TerminalId = ExtractTerminalId(body)
+            Success = result.status >= 200 && result.status < 300,
+            Verdict = result.status >= 200 && result.status < 300 ? "opened" : "open-failed",
+            Error = result.status >= 200 && result.status < 300 ? "" : result.body,
+            TerminalId = ExtractTerminalId(result.body)
         };
     }
 
@@ -295,11 +295,11 @@ internal static class NLangPlugin
         var submitBody = body ?? "";
         if (status >= 200 && status < 300)
         {
-            var (keyStatus, keyBody) = AgentComposerPlugin.SendAiKey != null
+            var submit = AgentComposerPlugin.SendAiKey != null
                 ? AgentComposerPlugin.SendAiKey(id, "enter", senderName, reason)
                 : AgentComposerPlugin.SendAiInput(id, "\r\n", senderName, reason, "nlang", "dispatch.submit");
-            submitStatus = keyStatus;
-            submitBody = keyBody ?? submitBody;
+            submitStatus = submit.status;
+            submitBody = submit.body ?? submitBody;
         }
         return new NLangAgentDispatchResult
         {
