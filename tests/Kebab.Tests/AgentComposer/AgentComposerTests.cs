@@ -276,6 +276,10 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
         var history = Ok(D.Get(L + "history?agentName=log-a")).GetProperty("log");
         Assert.Equal("one", Assert.Single(history.EnumerateArray()).GetProperty("text").GetString());
         Assert.Equal(HttpStatusCode.BadRequest, D.Post(L + "append", new { text = "no entry" }).StatusCode);
+        // The composer's own deliveries are found by their sender too.
+        UseEcho("log-echo");
+        Ok(D.Post(Api + "agents/talk", new { agentName = "log-echo", senderName = "talker", message = "three" }));
+        Assert.Equal("log-echo", Assert.Single(Ok(D.Get(L + "history?senderName=talker")).GetProperty("log").EnumerateArray()).GetProperty("agentName").GetString());
 
         const string O = "/api/plugins/agent-operation-history/";
         Ok(D.Post(O + "record", new { scope = "terminal", terminalId = "term-h", action = "input", source = "test" }));
