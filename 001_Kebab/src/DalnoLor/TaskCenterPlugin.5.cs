@@ -181,8 +181,8 @@ internal static partial class TaskCenterPlugin {
 
   static WorkLogMutationResult AppendTaskWorkLogCore(string name, string text, string createdBy) {
     var safeName = EnsureExistingContentListName(name);
-    // Line endings are unified to "\n" before trimming and sanitizing. Protocol records are
-    // allowed in the text but not in the creator name.
+    // Line endings are unified to "\n" before trimming and sanitizing. Line breaks are kept in
+    // the text; in the creator name they are escaped like other control characters.
     var normalizedText = PersistenceTextSafety.Sanitize((text ?? "").Replace("\r\n", "\n").Replace("\r", "\n").Trim(), preserveLineBreaks: true);
     if (string.IsNullOrEmpty(normalizedText)) throw new Exception("text is required");
     var now = DateTime.UtcNow.ToString("O");
