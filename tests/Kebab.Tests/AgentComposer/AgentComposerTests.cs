@@ -196,8 +196,9 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
     [Fact]
     public void ABroadcastReachesTheAgentsTerminal()
     {
+        // A human broadcast may leave senderName and reason empty.
         var id = Launch("cast-agent", "exec cat");
-        var sent = Ok(D.Post(Api + "agents/broadcast", new { md = "broadcast-line", senderName = "tests", reason = "all" })).GetProperty("deliveries");
+        var sent = Ok(D.Post(Api + "agents/broadcast", new { md = "broadcast-line" })).GetProperty("deliveries");
         Assert.Contains(sent.EnumerateArray(), d => d.GetProperty("debug").GetProperty("terminalId").GetString() == id && d.GetProperty("success").GetBoolean());
         Assert.True(Wait.Until(() => Tui(id).Contains("broadcast-line")), Tui(id));
     }
