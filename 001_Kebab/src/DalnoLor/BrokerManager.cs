@@ -42,7 +42,7 @@ internal static class BrokerManager
         var sidecarDir = Path.Combine(Config.DataDir, "brokers");
         Directory.CreateDirectory(sidecarDir);
         var sidecar = Path.Combine(sidecarDir, "broker-" + Guid.NewGuid().ToString("N") + ".json");
-        var psi = new ProcessStartInfo(BrokerPath) { UseShellExecute = false, WorkingDirectory = AppContext.BaseDirectory };
+        var psi = new ProcessStartInfo(BrokerPath) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = AppContext.BaseDirectory };
         psi.Environment[BrokerLaunch.PortEnv] = "0";
         psi.Environment[BrokerLaunch.TokenEnv] = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
         psi.Environment[BrokerLaunch.SidecarEnv] = sidecar;

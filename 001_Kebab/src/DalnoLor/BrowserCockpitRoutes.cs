@@ -85,7 +85,7 @@ public static class BrowserCockpitRoutes
         var sidecar = SidecarPath(cockpitId);
         Directory.CreateDirectory(Path.GetDirectoryName(sidecar)!);
         try { File.Delete(sidecar); } catch { }
-        var psi = new ProcessStartInfo(exe) { UseShellExecute = false, WorkingDirectory = AppContext.BaseDirectory };
+        var psi = new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = AppContext.BaseDirectory };
         var env = psi.Environment;
         env.Remove(BrokerLaunch.PortEnv);
         env[BrokerLaunch.KindEnv] = "browser";
