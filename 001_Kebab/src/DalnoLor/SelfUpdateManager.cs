@@ -291,6 +291,7 @@ if [ -n ""$UNIT"" ]; then
 else
   cd ""$(dirname ""$TARGET"")""
   nohup ""$TARGET"" >> ""$LOG"" 2>&1 < /dev/null &
+  NEXT_PID=$!
 fi
 
 for _ in $(seq 1 80); do
@@ -306,6 +307,7 @@ for _ in $(seq 1 80); do
 done
 
 log 'candidate health check failed; rolling back'
+if [ -n ""${{NEXT_PID:-}}"" ]; then kill ""$NEXT_PID"" 2>/dev/null; for _ in $(seq 1 50); do kill -0 ""$NEXT_PID"" 2>/dev/null || break; sleep 0.1; done; fi
 ROLLBACK_TMP=""$TARGET.rollback.$$""
 if cp -p -- ""$BACKUP"" ""$ROLLBACK_TMP"" && mv -f -- ""$ROLLBACK_TMP"" ""$TARGET""; then
   chmod 0755 ""$TARGET"" 2>/dev/null || true

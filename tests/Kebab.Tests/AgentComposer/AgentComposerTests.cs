@@ -266,6 +266,12 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
         Assert.Equal(2, Ok(D.Post(P + $"run/{sid}/dispatch/ping", new { })).GetProperty("handlerResult").GetProperty("pong").GetInt32());
         Assert.Equal("stopped", Ok(D.Post(P + $"scripts/{sid}/stop", new { })).GetProperty("script").GetProperty("status").GetString());
         Assert.Equal(HttpStatusCode.NotFound, D.Post(P + "run/nosuch", new { }).StatusCode);
+
+        // api.sendMessage with its two documented arguments (sender and reason take their defaults).
+        UseEcho("api-echo");
+        var sender = Ok(D.Post(P + "scripts", new { name = "sender", code = "console.log(api.sendMessage('api-echo', 'two args').body);" })).GetProperty("script");
+        var sent = Ok(D.Post(P + $"run/{sender.GetProperty("id").GetString()}", new { })).GetProperty("logs")[0].GetString()!;
+        Assert.Contains("KEBAB_AGENT_COMPOSER_ECHO\\ntwo args", sent);
     }
 
     [Fact]
