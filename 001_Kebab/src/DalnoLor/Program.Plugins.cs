@@ -20,7 +20,7 @@ public static partial class Program
     /// </summary>
     private static readonly string[] UndocumentedBuiltInIds =
     {
-        "task-center", "checklists", "nlang", "coaching", "showcase", "delivery",
+        "nlang", "coaching", "showcase", "delivery",
         "agent-operation-history", "agent-send-log", "agent-state-switch-log",
     };
 

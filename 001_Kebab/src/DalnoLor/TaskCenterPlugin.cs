@@ -115,6 +115,25 @@ internal static partial class TaskCenterPlugin
     /// matched case-insensitively, but everything after them is compared case-sensitively,
     /// including the HTTP method.
     /// </summary>
+    [KebabPluginDoc("task-center", "Task Center", "Task lists run by a head agent: status, checklist items, whiteboard, dos and don'ts, work log, task chat and the task loop.",
+        Aliases = "checklists")]
+    [KebabSkillDoc("plugin:task-center", "GET", "/api/plugins/task-center/state", "Read every task list with its status, agents and item counts.")]
+    [KebabSkillDoc("plugin:task-center", "GET", "/api/plugins/task-center/lists/{name}", "Read one task: status, checklist items, whiteboard lines, dos and don'ts and work log.")]
+    [KebabSkillDoc("plugin:task-center", "GET", "/api/plugins/task-center/lists/{name}/items", "Read the checklist items.", Body = "query: ?includeRemoved=true")]
+    [KebabSkillDoc("plugin:task-center", "POST", "/api/plugins/task-center/ai/lists/{name}/status", "Set the task status as an agent: running while you work, finished with evidence when done, stuck with the real blocker.", Body = "{senderName, status: running|finished|stuck, evidence?, note|reason?, doNotCallBeforeAt?}", Notes = "finished needs evidence and every checklist item done; stuck needs a reason. Without ai/ only a human resume (running) is taken.")]
+    [KebabSkillDoc("plugin:task-center", "POST", "/api/plugins/task-center/lists/{name}/items/{itemId}/finish", "Mark a checklist item done.", Body = "{evidence, completionDetail?}", Notes = "evidence is required: a screenshot, TUI result or log file link.")]
+    [KebabSkillDoc("plugin:task-center", "POST", "/api/plugins/task-center/lists/{name}/items/{itemId}/reopen", "Reopen a checklist item (clears its evidence).")]
+    [KebabSkillDoc("plugin:task-center", "POST", "/api/plugins/task-center/lists/{name}/whiteboard/lines", "Add a whiteboard line (or update the line with that lineId).", Body = "{content, lineId?, senderName?}")]
+    [KebabSkillDoc("plugin:task-center", "PUT", "/api/plugins/task-center/lists/{name}/whiteboard/lines/{lineId}", "Write a whiteboard line.", Body = "{content, senderName?}")]
+    [KebabSkillDoc("plugin:task-center", "DELETE", "/api/plugins/task-center/lists/{name}/whiteboard/lines/{lineId}", "Remove a whiteboard line.")]
+    [KebabSkillDoc("plugin:task-center", "GET", "/api/plugins/task-center/ai/lists/{name}/dos-and-donts", "Read the task's dos and don'ts.", Body = "query: ?senderName=<a task agent>")]
+    [KebabSkillDoc("plugin:task-center", "POST", "/api/plugins/task-center/ai/lists/{name}/dos-and-donts", "Add a do or a don't.", Body = "{senderName, kind: do|dont, text}")]
+    [KebabSkillDoc("plugin:task-center", "DELETE", "/api/plugins/task-center/ai/lists/{name}/dos-and-donts/{id}", "Remove a do or a don't.", Body = "{senderName} or ?senderName=<a task agent>")]
+    [KebabSkillDoc("plugin:task-center", "GET", "/api/plugins/task-center/ai/lists/{name}/work-log", "Read the work log.", Body = "query: ?senderName=<a task agent>&query=&limit=")]
+    [KebabSkillDoc("plugin:task-center", "POST", "/api/plugins/task-center/ai/lists/{name}/work-log", "Append to the work log.", Body = "{senderName, text|message}")]
+    [KebabSkillDoc("plugin:task-center", "GET", "/api/plugins/task-center/lists/{name}/chat", "Read the task chat.", Body = "query: ?limit=&from=&to=&beforeChatNumber=&aroundChatNumber=")]
+    [KebabSkillDoc("plugin:task-center", "GET", "/api/plugins/task-center/lists/{name}/chat/members", "List the task chat's members.")]
+    [KebabSkillDoc("plugin:task-center", "POST", "/api/plugins/task-center/lists/{name}/chat/messages", "Post to the task chat.", Body = "{speaker|senderName?, text|message, imagePath?|imagePaths?|imageUrl?|imageUrls?}")]
     public static bool TryHandle(KebabHttp.HTTPCtx ctx)
     {
         var path = ctx.Request.LocalPath ?? "";

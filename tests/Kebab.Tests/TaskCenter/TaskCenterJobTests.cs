@@ -66,6 +66,13 @@ public sealed class TaskCenterJobTests : IClassFixture<TaskCenterApp>
         var prompt = chat.EnumerateArray().Last(m => m.GetProperty("sourcePlugin").GetString() == "task-center").GetProperty("text").GetString()!;
         Assert.Contains("1. write hello.txt", prompt);
         Assert.Contains("Your Kebab API token is: " + _app.Token, prompt);
+
+        // "Forget about Task Center? Read <link>." leads to the task center's routes.
+        var link = System.Text.RegularExpressions.Regex.Match(prompt, @"Forget about Task Center\? Read (\S+)\.").Groups[1].Value;
+        Assert.StartsWith(_app.Url("/"), link);
+        var skills = _app.Get(new Uri(link).PathAndQuery);
+        Assert.Equal(HttpStatusCode.OK, skills.StatusCode);
+        Assert.Contains("/api/plugins/task-center/ai/lists/{name}/status", skills.Content.ReadAsStringAsync().Result);
     }
 
     [Fact]
