@@ -484,7 +484,7 @@ internal static class AgentApiPlugin
         /// senderName defaults to "agent-api-script"; reason defaults to
         /// "script-initiated".
         /// </summary>
-        public PostResult SendMessage(string agentName, string text, string? senderName = "agent-api-script", string? reason = "script-initiated")
+        public PostResult SendMessage(string agentName, string text, string? senderName = null, string? reason = null)
         {
             if (string.IsNullOrWhiteSpace(agentName)) return new PostResult { ok = false, error = "agentName required" };
             if (string.IsNullOrWhiteSpace(text)) return new PostResult { ok = false, error = "text required" };
@@ -520,7 +520,7 @@ internal static class AgentApiPlugin
         /// terminal. Without it, the send result is returned with an empty reply.
         /// Default timeoutMs = 10000 (caller may override; capped at 60000).
         /// </summary>
-        public SendAndWaitResult SendMessageAndWait(string agentName, string text, string? senderName = "agent-api-script", string? reason = "script-initiated", int timeoutMs = 10_000)
+        public SendAndWaitResult SendMessageAndWait(string agentName, string text, string? senderName = null, string? reason = null, int timeoutMs = 0)
         {
             if (timeoutMs <= 0) timeoutMs = 10_000;
             if (timeoutMs > 60_000) timeoutMs = 60_000;
