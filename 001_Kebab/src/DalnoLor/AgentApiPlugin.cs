@@ -575,7 +575,7 @@ internal static class AgentApiPlugin
             var responseLines = new List<string>();
             var anchorFound = false;
 
-            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
+            using var http = NewLoopbackClient(3);
 
             while (sw.ElapsedMilliseconds < timeoutMs)
             {
@@ -778,6 +778,8 @@ internal static class AgentApiPlugin
         {
             var cfg = LoadConfig();
             var count = cfg.Scripts.RemoveAll(x => x.Id == id);
+            lock (_enginesLock)
+                _scriptEngines.Remove(id);
             SaveConfig(cfg);
             Json(ctx.Response, 200, new { ok = count > 0, deleted = count });
         }

@@ -265,6 +265,9 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
         Assert.Equal("booted", run.GetProperty("logs")[0].GetString());
         Assert.Equal(2, Ok(D.Post(P + $"run/{sid}/dispatch/ping", new { })).GetProperty("handlerResult").GetProperty("pong").GetInt32());
         Assert.Equal("stopped", Ok(D.Post(P + $"scripts/{sid}/stop", new { })).GetProperty("script").GetProperty("status").GetString());
+        // A deleted script's routes are gone with it.
+        D.Send(HttpMethod.Delete, P + $"scripts/{sid}");
+        Assert.Equal(HttpStatusCode.NotFound, D.Post(P + $"run/{sid}/dispatch/ping", new { }).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, D.Post(P + "run/nosuch", new { }).StatusCode);
 
         // api.sendMessage with its two documented arguments (sender and reason take their defaults).
@@ -272,6 +275,12 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
         var sender = Ok(D.Post(P + "scripts", new { name = "sender", code = "console.log(api.sendMessage('api-echo', 'two args').body);" })).GetProperty("script");
         var sent = Ok(D.Post(P + $"run/{sender.GetProperty("id").GetString()}", new { })).GetProperty("logs")[0].GetString()!;
         Assert.Contains("KEBAB_AGENT_COMPOSER_ECHO\\ntwo args", sent);
+
+        // api.sendMessageAndWait reads the agent's terminal through the token-guarded routes.
+        Launch("wait-agent", "exec cat");
+        var waiter = Ok(D.Post(P + "scripts", new { name = "waiter", code = "console.log(JSON.stringify(api.sendMessageAndWait('wait-agent', 'wait-line', null, null, 3000).reply));" })).GetProperty("script");
+        var reply = JsonDocument.Parse(Ok(D.Post(P + $"run/{waiter.GetProperty("id").GetString()}", new { })).GetProperty("logs")[0].GetString()!).RootElement;
+        Assert.True(reply.GetProperty("anchorFound").GetBoolean(), reply.ToString());
     }
 
     [Fact]
