@@ -44,6 +44,7 @@ internal static partial class AgentComposerPlugin
             // Upsert by id inside Sync: the whole config is loaded, changed and saved under one
             // lock, so concurrent requests don't overwrite each other's edits. A replaced entry
             // moves to the end of the list.
+            if (ai && c.Loops.Any(x => x.Id == loop.Id && !x.AiClosable)) { Json(ctx.Response, 403, new { ok = false, reason = "aiClosable=false" }); return true; }
             c.Loops.RemoveAll(x => x.Id == loop.Id);
             c.Loops.Add(loop);
             SaveConfig(c);
@@ -78,7 +79,7 @@ internal static partial class AgentComposerPlugin
                     loop.Message = body.GetProperty("message").GetString()!;
                 if (JsonHelper.GetPropertyOrDefault(body, "intervalSeconds").ValueKind == JsonValueKind.Number)
                     loop.IntervalSeconds = body.GetProperty("intervalSeconds").GetInt32();
-                if (JsonHelper.GetPropertyOrDefault(body, "aiClosable").ValueKind == JsonValueKind.True)
+                if (!ai && JsonHelper.GetPropertyOrDefault(body, "aiClosable").ValueKind == JsonValueKind.True)
                     loop.AiClosable = true;
                 if (JsonHelper.GetPropertyOrDefault(body, "aiClosable").ValueKind == JsonValueKind.False)
                     loop.AiClosable = false;

@@ -213,6 +213,10 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
         // An AI caller may not close a loop that is not AI-closable.
         Ok(D.Send(HttpMethod.Patch, Api + "loops/loop-1", new { aiClosable = false }));
         Assert.Equal(HttpStatusCode.Forbidden, D.Send(HttpMethod.Delete, Api + "ai/loops/loop-1", new { senderName = "a", reason = "r" }).StatusCode);
+        // Nor may it first make the loop AI-closable, or replace it.
+        D.Send(HttpMethod.Patch, Api + "ai/loops/loop-1", new { senderName = "a", reason = "r", aiClosable = true });
+        Assert.Equal(HttpStatusCode.Forbidden, D.Send(HttpMethod.Delete, Api + "ai/loops/loop-1", new { senderName = "a", reason = "r" }).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, D.Post(Api + "ai/loops", new { id = "loop-1", senderName = "a", reason = "r" }).StatusCode);
         Ok(D.Send(HttpMethod.Delete, Api + "loops/loop-1"));
         Assert.Equal(HttpStatusCode.NotFound, D.Post(Api + "loops/loop-1/toggle", new { enabled = false }).StatusCode);
 
