@@ -356,7 +356,9 @@ namespace Kebab.DalnoLor
                     throw new TimeoutException(
                         "delivery pump generation '" + _threadName + "' did not stop");
             }
-            cancellation.Dispose();
+            // The loop thread still waits on the token's handle after stopping itself, so the
+            // source is only disposed once that thread has been joined.
+            if (!ReferenceEquals(Thread.CurrentThread, thread)) cancellation.Dispose();
             _cancellation = null;
             _thread = null;
         }
