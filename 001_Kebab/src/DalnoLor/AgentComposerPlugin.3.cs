@@ -285,9 +285,9 @@ internal static partial class AgentComposerPlugin
         var readiness = EvaluateTuiDeliveryReadiness(ai_t, liveKind, Id);
         stages.Add(new { stage = "readiness_gate", start_ms = sw.ElapsedMilliseconds, ready = readiness.Ready, verdict = readiness.Verdict, state = readiness.State, reason = readiness.Reason });
         var interrupt = string.Equals(mode, "interrupt", StringComparison.OrdinalIgnoreCase);
-        // Interrupt mode skips this gate and types even when the agent is not ready. A blocked
+        // Interrupt mode skips this gate only when InterruptBypassAllowed permits it. A blocked
         // send is logged with code 409.
-        if (!readiness.Ready && !interrupt)
+        if (!readiness.Ready && !(interrupt && InterruptBypassAllowed(readiness)))
         {
             stages.Add(new { stage = "final_delivery_decision", start_ms = sw.ElapsedMilliseconds, success = false, verdict = readiness.Verdict, debug = readiness.Debug });
             LogPtyDelivery(agentName, Id, sender, reason, message, mode, ai, 409, screenBefore, screenBefore, stages, sourcePlugin, sourceFunction);
