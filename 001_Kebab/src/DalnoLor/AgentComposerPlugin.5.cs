@@ -47,6 +47,7 @@ internal static partial class AgentComposerPlugin
     /// </summary>
     private static string ExtensionForMime(string mime) => (mime ?? "").ToLowerInvariant() switch
     {
+        "image/png" => ".png",
         "image/jpeg" => ".jpg",
         "image/gif" => ".gif",
         "image/webp" => ".webp",
