@@ -206,7 +206,12 @@ internal static class AgentSendStateLogPlugin
         if (!File.Exists(filePath)) return outList;
         // Each file is read fully into memory. Blank lines and lines that fail to parse are
         // skipped, so they are never returned or counted.
-        foreach (var raw in File.ReadAllLines(filePath, Encoding.UTF8))
+        string[] rawLines;
+        lock (Sync)
+        {
+            rawLines = File.ReadAllLines(filePath, Encoding.UTF8);
+        }
+        foreach (var raw in rawLines)
         {
             var line = raw.Trim();
             if (line.Length == 0) continue;
