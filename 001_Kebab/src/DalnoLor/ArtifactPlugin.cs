@@ -438,7 +438,9 @@ internal static class ArtifactPlugin
                 { KebabHttp.WriteJson(ctx.Response, 200, new { ok = true, topic = TopicSummary(topic) }); return true; }
                 if (!string.IsNullOrWhiteSpace(topic.StartCommand))
                 {
-                    RunLifecycleCommand(topic.StartCommand, topic.FolderPath);
+                    var started = StartLifecycleProcess(topic.StartCommand, topic.FolderPath);
+                    Servers[topic.Id] = started;
+                    topic.ProcessId = started.Id;
                     topic.ServerStatus = "running";
                     topic.ServerUrl = topic.Port > 0 ? $"http://127.0.0.1:{topic.Port}/" : "";
                     topic.UpdatedAt = DateTime.UtcNow.ToString("O");
@@ -513,6 +515,17 @@ internal static class ArtifactPlugin
         }
     }
 
+    private static Process StartLifecycleProcess(string command, string workingDir)
+    {
+        var psi = OperatingSystem.IsWindows()
+            ? new ProcessStartInfo("cmd.exe", "/c " + command)
+            : new ProcessStartInfo("/bin/sh", "-c \"" + command.Replace("\"", "\\\"") + "\"");
+        psi.UseShellExecute = false;
+        psi.CreateNoWindow = true;
+        if (!string.IsNullOrWhiteSpace(workingDir) && Directory.Exists(workingDir)) psi.WorkingDirectory = workingDir;
+        return Process.Start(psi) ?? throw new InvalidOperationException("start command did not start");
+    }
+
     private static bool StopServer(KebabHttp.HTTPCtx ctx, string topicId)
     {
         try
@@ -529,7 +542,8 @@ internal static class ArtifactPlugin
                     try { existing.Dispose(); } catch { }
                     Servers.Remove(topic.Id);
                 }
-                else if (!string.IsNullOrWhiteSpace(topic.StopCommand))
+                // A start command's process is killed, and its stop command still runs for what it started.
+                if ((existing == null || !string.IsNullOrWhiteSpace(topic.StartCommand)) && !string.IsNullOrWhiteSpace(topic.StopCommand))
                 {
                     RunLifecycleCommand(topic.StopCommand, topic.FolderPath);
                 }

@@ -172,6 +172,17 @@ public sealed class NeighbourPluginTests : IClassFixture<NeighbourApp>
             Assert.Contains("<h1>Web</h1>", page.GetString());
         }
         finally { _app.Post($"{A}/topics/{webId}/server/stop"); }
+
+        // A page with its own start command runs it and is served through the proxy too.
+        var port = TestPaths.FreePort();
+        var own = Json(_app.Post(A + "/register-webpage", new { title = "Own", type = "page", port, startCommand = $"python3 -m http.server {port} --bind 127.0.0.1" })).GetProperty("topic");
+        var ownId = own.GetProperty("id").GetString();
+        Assert.Equal("startCommand", Json(_app.Post($"{A}/topics/{ownId}/server/start")).GetProperty("mode").GetString());
+        try
+        {
+            WaitFor(() => _app.Get($"{A}/topics/{ownId}/server/proxy/").StatusCode == HttpStatusCode.OK ? JsonSerializer.SerializeToElement(ownId) : null);
+        }
+        finally { _app.Post($"{A}/topics/{ownId}/server/stop"); }
     }
 
     [Fact]
