@@ -122,8 +122,8 @@ namespace Kebab.DalnoLor
                 entry.PayloadLen = 0;
                 entry.PayloadOrigLen = 0;
                 entry.PayloadCrc = 0;
-                // _dirtyCount is incremented only on the clean-to-dirty transition, so it equals
-                // the number of dirty entries.
+                // _dirtyCount is incremented only on the clean-to-dirty transition, so it counts
+                // each dirty entry once.
                 if (!entry.Dirty)
                 {
                     entry.Dirty = true;
@@ -143,8 +143,8 @@ namespace Kebab.DalnoLor
                 if (_entries.TryGetValue(key, out var entry))
                 {
                     _entries.Remove(key);
-                    // Math.Max keeps the count from going negative.
-                    if (entry.Dirty) _dirtyCount = Math.Max(0, _dirtyCount - 1);
+                    // A removal must still reach the file, so it stays counted as a pending change.
+                    if (!entry.Dirty) _dirtyCount++;
                     ScheduleFlush_NoLock();
                 }
             }
