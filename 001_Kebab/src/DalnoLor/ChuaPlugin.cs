@@ -59,6 +59,7 @@ internal static class ChuaPlugin
     private static readonly Dictionary<string, ChuaFileLineIndex> FileLineIndexCache = new Dictionary<string, ChuaFileLineIndex>(StringComparer.OrdinalIgnoreCase);
     private static readonly object FileEpochLock = new object();
     private static readonly Dictionary<string, long> FileEditEpochs = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+    private static readonly ConcurrentDictionary<string, object> FileEditLocks = new ConcurrentDictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
     public static void Init(string dataDir)
     {
@@ -1405,74 +1406,76 @@ internal static class ChuaPlugin
                 Json(ctx.Response, 404, new { ok = false, error = "file not found", path });
                 return;
             }
-            long expectedEpoch = body.TryGetProperty("expectedEpoch", out JsonElement eev) && eev.TryGetInt64(out long ee)
-                ? ee
-                : CurrentFileEpoch(path);
-            long currentEpoch = CurrentFileEpoch(path);
-            if (expectedEpoch != currentEpoch) {
-                Json(ctx.Response, 409, new { ok = false, error = "edit epoch mismatch", path, expectedEpoch, currentEpoch });
-                return;
-            }
-            if (!body.TryGetProperty("edits", out JsonElement editsEl)
-                || editsEl.ValueKind != JsonValueKind.Array
-                || editsEl.GetArrayLength() != 1) {
-                Json(ctx.Response, 400, new { ok = false, error = "body.edits must contain exactly one line-range edit in this phase" });
-                return;
-            }
-            JsonElement edit = editsEl.EnumerateArray().First();
-            int lineStart = edit.TryGetProperty("lineStart", out JsonElement lsv) && lsv.TryGetInt32(out int ls) ? Math.Max(1, ls) : 0;
-            int lineEnd = edit.TryGetProperty("lineEnd", out JsonElement lev) && lev.TryGetInt32(out int le) ? Math.Max(lineStart, le) : lineStart;
-            string text = JsonStringProp(edit, "text");
-            if (lineStart <= 0 || lineEnd < lineStart) {
-                Json(ctx.Response, 400, new { ok = false, error = "edit lineStart/lineEnd invalid" });
-                return;
-            }
-
-            ChuaFileLineIndex index = GetFileLineIndex(path, out _);
-            var scan = EnsureIndexedThroughLine(index, lineEnd + 1);
-            List<long> lineStarts;
-            long fileLength;
-            lock (index) {
-                lineStarts = index.LineStarts.ToList();
-                fileLength = index.Length;
-            }
-            if (lineStarts.Count < lineStart) {
-                Json(ctx.Response, 416, new { ok = false, error = "lineStart outside indexed file", lineStart, indexedThroughLine = lineStarts.Count });
-                return;
-            }
-            long byteStart = lineStarts[lineStart - 1];
-            long byteEnd = lineStarts.Count > lineEnd ? lineStarts[lineEnd] : fileLength;
-            string lineEnding = ReadLineEndingHint(path);
-            string replacement = text;
-            if (!string.IsNullOrEmpty(replacement) && !replacement.EndsWith("\n", StringComparison.Ordinal) && byteEnd < fileLength) {
-                replacement += lineEnding;
-            }
-            byte[] replacementBytes = Encoding.UTF8.GetBytes(replacement);
-            string tmp = path + ".chuade-edit.tmp";
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            using (FileStream input = new FileStream(path, FileMode.Open, FileAccess.Read,
-                FileShare.ReadWrite | FileShare.Delete, FileIndexChunkBytes, FileOptions.SequentialScan)) {
-                using (FileStream output = new FileStream(tmp, FileMode.Create, FileAccess.Write,
-                    FileShare.None, FileIndexChunkBytes, FileOptions.SequentialScan)) {
-                    CopyBytes(input, output, 0, byteStart);
-                    output.Write(replacementBytes, 0, replacementBytes.Length);
-                    CopyBytes(input, output, byteEnd, fileLength - byteEnd);
+            lock (FileEditLocks.GetOrAdd(path, _ => new object())) {
+                long expectedEpoch = body.TryGetProperty("expectedEpoch", out JsonElement eev) && eev.TryGetInt64(out long ee)
+                    ? ee
+                    : CurrentFileEpoch(path);
+                long currentEpoch = CurrentFileEpoch(path);
+                if (expectedEpoch != currentEpoch) {
+                    Json(ctx.Response, 409, new { ok = false, error = "edit epoch mismatch", path, expectedEpoch, currentEpoch });
+                    return;
                 }
+                if (!body.TryGetProperty("edits", out JsonElement editsEl)
+                    || editsEl.ValueKind != JsonValueKind.Array
+                    || editsEl.GetArrayLength() != 1) {
+                    Json(ctx.Response, 400, new { ok = false, error = "body.edits must contain exactly one line-range edit in this phase" });
+                    return;
+                }
+                JsonElement edit = editsEl.EnumerateArray().First();
+                int lineStart = edit.TryGetProperty("lineStart", out JsonElement lsv) && lsv.TryGetInt32(out int ls) ? Math.Max(1, ls) : 0;
+                int lineEnd = edit.TryGetProperty("lineEnd", out JsonElement lev) && lev.TryGetInt32(out int le) ? Math.Max(lineStart, le) : lineStart;
+                string text = JsonStringProp(edit, "text");
+                if (lineStart <= 0 || lineEnd < lineStart) {
+                    Json(ctx.Response, 400, new { ok = false, error = "edit lineStart/lineEnd invalid" });
+                    return;
+                }
+
+                ChuaFileLineIndex index = GetFileLineIndex(path, out _);
+                var scan = EnsureIndexedThroughLine(index, lineEnd + 1);
+                List<long> lineStarts;
+                long fileLength;
+                lock (index) {
+                    lineStarts = index.LineStarts.ToList();
+                    fileLength = index.Length;
+                }
+                if (lineStarts.Count < lineStart) {
+                    Json(ctx.Response, 416, new { ok = false, error = "lineStart outside indexed file", lineStart, indexedThroughLine = lineStarts.Count });
+                    return;
+                }
+                long byteStart = lineStarts[lineStart - 1];
+                long byteEnd = lineStarts.Count > lineEnd ? lineStarts[lineEnd] : fileLength;
+                string lineEnding = ReadLineEndingHint(path);
+                string replacement = text;
+                if (!string.IsNullOrEmpty(replacement) && !replacement.EndsWith("\n", StringComparison.Ordinal) && byteEnd < fileLength) {
+                    replacement += lineEnding;
+                }
+                byte[] replacementBytes = Encoding.UTF8.GetBytes(replacement);
+                string tmp = path + ".chuade-edit.tmp";
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                using (FileStream input = new FileStream(path, FileMode.Open, FileAccess.Read,
+                    FileShare.ReadWrite | FileShare.Delete, FileIndexChunkBytes, FileOptions.SequentialScan)) {
+                    using (FileStream output = new FileStream(tmp, FileMode.Create, FileAccess.Write,
+                        FileShare.None, FileIndexChunkBytes, FileOptions.SequentialScan)) {
+                        CopyBytes(input, output, 0, byteStart);
+                        output.Write(replacementBytes, 0, replacementBytes.Length);
+                        CopyBytes(input, output, byteEnd, fileLength - byteEnd);
+                    }
+                }
+                File.Move(tmp, path, true);
+                FileInfo info = new FileInfo(path);
+                long nextEpoch = BumpFileEpochAndInvalidate(path);
+                Json(ctx.Response, 200, new {
+                    ok = true,
+                    path,
+                    fileEpoch = nextEpoch,
+                    previousEpoch = currentEpoch,
+                    sizeBytes = info.Length,
+                    modifiedUtc = info.LastWriteTimeUtc.ToString("O"),
+                    range = new { lineStart, lineEnd, byteStart, byteEnd },
+                    applied = new { lineStart, lineEnd, insertedBytes = replacementBytes.Length, removedBytes = byteEnd - byteStart },
+                    indexScan = new { scannedBytes = scan.scannedBytes, scanMs = Math.Round(scan.scanMs, 1) }
+                });
             }
-            File.Move(tmp, path, true);
-            FileInfo info = new FileInfo(path);
-            long nextEpoch = BumpFileEpochAndInvalidate(path);
-            Json(ctx.Response, 200, new {
-                ok = true,
-                path,
-                fileEpoch = nextEpoch,
-                previousEpoch = currentEpoch,
-                sizeBytes = info.Length,
-                modifiedUtc = info.LastWriteTimeUtc.ToString("O"),
-                range = new { lineStart, lineEnd, byteStart, byteEnd },
-                applied = new { lineStart, lineEnd, insertedBytes = replacementBytes.Length, removedBytes = byteEnd - byteStart },
-                indexScan = new { scannedBytes = scan.scannedBytes, scanMs = Math.Round(scan.scanMs, 1) }
-            });
         } catch (JsonException jex) {
             Json(ctx.Response, 400, new { ok = false, error = "body JSON parse failed: " + jex.Message });
         } catch (Exception ex) {
