@@ -228,7 +228,7 @@ public sealed class ClaudeCodeTUIAgent : AbstractTUIAgent
     {
         var text = value ?? "";
         // OSC sequences (ESC ] up to BEL or ESC \) are stripped first, then CSI sequences.
-        text = Regex.Replace(text, @"\x1B\][^\x07]*(?:\x07|\x1B\\)", "");
+        text = Regex.Replace(text, @"\x1B\][^\x07\x1B]*(?:\x07|\x1B\\)", "");
         text = Regex.Replace(text, @"\x1B\[[0-?]*[ -/]*[@-~]", "");
         // No-break spaces become spaces. The text is lowercased so the Contains checks can use
         // lowercase literals.
