@@ -117,12 +117,8 @@ internal static class CoachingPlugin
         JsonElement body, string? routeId)
     {
         BookRequest? req = null;
-        try
-        {
-            if (body.ValueKind == JsonValueKind.Object)
-                req = JsonSerializer.Deserialize<BookRequest>(body.GetRawText());
-        }
-        catch { }
+        if (body.ValueKind == JsonValueKind.Object)
+            req = JsonSerializer.Deserialize<BookRequest>(body.GetRawText());
         req ??= new BookRequest();
         var id = routeId ?? req.Id ?? "";
         // Content stays null rather than "", so PutBook can tell an absent field from an empty
@@ -165,6 +161,7 @@ internal static class CoachingPlugin
             if (content != null) File.WriteAllText(Path.Combine(dir, "book.md"), content);
             KebabHttp.WriteJson(ctx.Response, 200, new { ok = true, book = meta });
         }
+        catch (JsonException ex) { KebabHttp.WriteJson(ctx.Response, 400, new { ok = false, error = ex.Message }); }
         catch (Exception ex) { KebabHttp.WriteJson(ctx.Response, 500, new { ok = false, error = ex.Message }); }
         return true;
     }
@@ -230,12 +227,8 @@ internal static class CoachingPlugin
         JsonElement body, string? routeId)
     {
         CoachRequest? req = null;
-        try
-        {
-            if (body.ValueKind == JsonValueKind.Object)
-                req = JsonSerializer.Deserialize<CoachRequest>(body.GetRawText());
-        }
-        catch { }
+        if (body.ValueKind == JsonValueKind.Object)
+            req = JsonSerializer.Deserialize<CoachRequest>(body.GetRawText());
         req ??= new CoachRequest();
         // Only a null id produces a new one. An empty body id is kept as "".
         var id = routeId ?? req.Id ?? Ids.NewShort();
@@ -276,6 +269,7 @@ internal static class CoachingPlugin
                 KebabHttp.WriteJson(ctx.Response, 200, new { ok = true, coach = existing });
             }
         }
+        catch (JsonException ex) { KebabHttp.WriteJson(ctx.Response, 400, new { ok = false, error = ex.Message }); }
         catch (Exception ex) { KebabHttp.WriteJson(ctx.Response, 500, new { ok = false, error = ex.Message }); }
         return true;
     }

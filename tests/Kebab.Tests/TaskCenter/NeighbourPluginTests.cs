@@ -193,6 +193,8 @@ public sealed class NeighbourPluginTests : IClassFixture<NeighbourApp>
         _app.Post(C + "/books", new { id = "tdd", title = "TDD", content = "# Red, green" });
         Assert.Equal("# Red, green", Json(_app.Get(C + "/books/tdd")).GetProperty("markdown").GetString());
         _app.Post(C + "/coaches", new { id = "c1", name = "Kent", bookIds = new[] { "tdd" } });
+        // A body of the wrong shape is refused and leaves the coach as it was.
+        Assert.Equal(HttpStatusCode.BadRequest, _app.Post(C + "/coaches/c1", new { name = 5 }).StatusCode);
 
         var prompt = Json(_app.Post(C + "/coaches/c1/prompt-preview")).GetProperty("prompt").GetString();
         Assert.Equal("Coach: Kent\nBooks:\n  - tdd\n", prompt);
