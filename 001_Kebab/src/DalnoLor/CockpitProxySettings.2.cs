@@ -19,8 +19,8 @@ internal static partial class CockpitProxySettings
     /// Ids are case-insensitive, so "Work" and "work" share one entry. Init replaces the whole map.
     /// </summary>
     private static Dictionary<string, CockpitProxyConfig> _byCockpit = new(StringComparer.OrdinalIgnoreCase);
-    private static readonly Regex ProxyFlagPattern = new(@"(?:^|\s)(?:-x|--proxy|--preproxy)(?:[=\s]+)(""[^""]*""|'[^']*'|\S+)", RegexOptions.IgnoreCase);
-    private static readonly Regex ProxyUserFlagPattern = new(@"(?:^|\s)(?:-U|--proxy-user)(?:[=\s]+)(""[^""]*""|'[^']*'|\S+)", RegexOptions.IgnoreCase);
+    private static readonly Regex ProxyFlagPattern = new(@"(?:^|\s)(?:-x|--proxy|--preproxy)(?:[=\s]+)(""[^""]*""|'[^']*'|\S+)");
+    private static readonly Regex ProxyUserFlagPattern = new(@"(?:^|\s)(?:-U|--proxy-user)(?:[=\s]+)(""[^""]*""|'[^']*'|\S+)");
 
     public static void Init(string dataDir)
     {

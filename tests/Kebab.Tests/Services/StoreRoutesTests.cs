@@ -71,5 +71,11 @@ public sealed class StoreRoutesTests : IDisposable
 
         var audit = RunningProgram.Json(_app.Get("/api/audit"));
         Assert.Contains("cockpit-browser/work-1/proxy", audit.GetRawText());
+
+        // -X (the request's method) and -u (the server's login) are not the proxy's.
+        _app.Post("/api/core/cockpit-browser/work-1/proxy", new { enabled = true, command = "curl -X POST -u srv:pw -x http://127.0.0.1:3129 http://x", restartCockpit = false });
+        proxy = RunningProgram.Json(_app.Get("/api/core/cockpit-browser/work-1/proxy")).GetProperty("proxy");
+        Assert.Equal("127.0.0.1", proxy.GetProperty("host").GetString());
+        Assert.Equal("", proxy.GetProperty("username").GetString());
     }
 }
