@@ -855,23 +855,30 @@ public class AgentComposer : ComponentBase, IDisposable
     {
         if (string.IsNullOrWhiteSpace(_selectedAgentName)) return;
         _chatStatus = "loading chat";
-        // The agent name is escaped as one path segment, so "my agent" becomes "my%20agent" and a
-        // slash in a name cannot add a segment.
-        using var req = new HttpRequestMessage(HttpMethod.Get, AbsoluteUrl("/api/plugins/agent-composer/agents/" + Uri.EscapeDataString(_selectedAgentName) + "/chat"));
-        AddToken(req);
-        using var rsp = await HttpClientFactory.CreateClient().SendAsync(req);
-        var text = await rsp.Content.ReadAsStringAsync();
-        if (!rsp.IsSuccessStatusCode)
+        try
         {
-            // Chat failures go to the conversation status line, not the page alert, with the body
-            // capped at 300 characters. The previous _chat is kept.
-            _chatStatus = $"{(int)rsp.StatusCode} {Trim(text, 300)}";
-            return;
+            // The agent name is escaped as one path segment, so "my agent" becomes "my%20agent" and a
+            // slash in a name cannot add a segment.
+            using var req = new HttpRequestMessage(HttpMethod.Get, AbsoluteUrl("/api/plugins/agent-composer/agents/" + Uri.EscapeDataString(_selectedAgentName) + "/chat"));
+            AddToken(req);
+            using var rsp = await HttpClientFactory.CreateClient().SendAsync(req);
+            var text = await rsp.Content.ReadAsStringAsync();
+            if (!rsp.IsSuccessStatusCode)
+            {
+                // Chat failures go to the conversation status line, not the page alert, with the body
+                // capped at 300 characters. The previous _chat is kept.
+                _chatStatus = $"{(int)rsp.StatusCode} {Trim(text, 300)}";
+                return;
+            }
+            var doc = JsonDocument.Parse(text);
+            _chat?.Dispose();
+            _chat = doc;
+            _chatStatus = "chat ready";
         }
-        var doc = JsonDocument.Parse(text);
-        _chat?.Dispose();
-        _chat = doc;
-        _chatStatus = "chat ready";
+        catch (Exception ex)
+        {
+            _chatStatus = ex.Message;
+        }
     }
 
     private async Task SendChatAsync()
@@ -900,27 +907,47 @@ public class AgentComposer : ComponentBase, IDisposable
             skills = SplitCsv(_composeSkills),
             attachments = attachments.Select(a => new { a.Kind, a.Name, a.Path, a.Url, a.MimeType, a.Size, a.Base64 }).ToArray()
         };
-        var (ok, text) = await PostJsonAsync("/api/plugins/agent-composer/agents/" + Uri.EscapeDataString(_selectedAgentName) + "/chat/messages", payload);
-        _chatStatus = ok ? "sent" : Trim(text, 300);
-        // After a successful send, text, URL, path and uploads are cleared but skills are kept.
-        // The chat is reloaded first, then the state, so the thread count in the rail catches up.
-        if (ok)
+        try
         {
-            _composeText = "";
-            _composeImageUrl = "";
-            _composeFilePath = "";
-            _pendingAttachments.Clear();
-            await LoadChatAsync();
-            await LoadAsync();
+            var (ok, text) = await PostJsonAsync("/api/plugins/agent-composer/agents/" + Uri.EscapeDataString(_selectedAgentName) + "/chat/messages", payload);
+            _chatStatus = ok ? "sent" : Trim(text, 300);
+            // After a successful send, text, URL, path and uploads are cleared but skills are kept.
+            // The chat is reloaded first, then the state, so the thread count in the rail catches up.
+            if (ok)
+            {
+                _composeText = "";
+                _composeImageUrl = "";
+                _composeFilePath = "";
+                _pendingAttachments.Clear();
+                await LoadChatAsync();
+                await LoadAsync();
+            }
         }
-        _sending = false;
+        catch (Exception ex)
+        {
+            _chatStatus = ex.Message;
+        }
+        finally
+        {
+            _sending = false;
+        }
     }
 
     private async Task OnFilesSelected(InputFileChangeEventArgs e)
     {
         // Reads at most 8 files per pick. InputFile throws when the browser hands over more than
         // that.
-        foreach (var file in e.GetMultipleFiles(8))
+        IReadOnlyList<IBrowserFile> files;
+        try
+        {
+            files = e.GetMultipleFiles(8);
+        }
+        catch (InvalidOperationException ex)
+        {
+            _chatStatus = ex.Message;
+            return;
+        }
+        foreach (var file in files)
         {
             var attachment = new PendingAttachment
             {
