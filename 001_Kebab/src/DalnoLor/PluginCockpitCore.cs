@@ -109,7 +109,9 @@ namespace Kebab.DalnoLor
             }
             var instanceId = parts[0];
             var action = parts.Length > 1 ? parts[1] : "";
-            if (!Instances.TryGetValue(instanceId, out var instance))
+            InstanceRegistration instance;
+            lock (Sync) Instances.TryGetValue(instanceId, out instance);
+            if (instance == null)
             {
                 HTTPServer.WriteJson(ctx.Response, 404, new { ok = false, error = "plugin cockpit instance not found", instanceId });
                 return true;
@@ -157,7 +159,9 @@ namespace Kebab.DalnoLor
             var instanceId = path.StartsWith("/ws/cockpit-stream/plugin/", StringComparison.OrdinalIgnoreCase)
                 ? path.Substring("/ws/cockpit-stream/plugin/".Length).Split(new[] { '?' }, 2)[0].Trim('/')
                 : "";
-            if (string.IsNullOrEmpty(instanceId) || !Instances.TryGetValue(instanceId, out var instance))
+            InstanceRegistration instance = null;
+            if (!string.IsNullOrEmpty(instanceId)) lock (Sync) Instances.TryGetValue(instanceId, out instance);
+            if (instance == null)
             {
                 try
                 {
@@ -320,6 +324,8 @@ namespace Kebab.DalnoLor
         /// </summary>
         private static object PublicInstance(InstanceRegistration i, bool includeToken)
         {
+            if (includeToken && (!ScopedTokens.TryGetValue(i.ScopedToken, out var st) || st.ExpiresUtc <= DateTime.UtcNow))
+                i.ScopedToken = IssueScopedToken(i.PluginId, i.InstanceId);
             var t = includeToken ? i.ScopedToken : "";
             return new
             {
