@@ -79,10 +79,10 @@ internal static class ReportsPlugin {
   private static bool CreateOrUpdate(HTTPCtx ctx, string idHint) {
     try {
       var root = KebabHttp.ParseJsonBody(ctx);
-      // Without an id, one is made from UTC time to the second, shaped like
-      // "yyyyMMdd-HHmmss-report".
+      // Without an id, one is made from UTC time to the second plus a short unique part, shaped like
+      // "yyyyMMdd-HHmmss-{short}-report".
       var id = idHint ?? JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(root, "id"),
-        DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-report");
+        DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Ids.NewShort() + "-report");
       var content = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(root, "content"), "");
       // The path is checked before the lock, so an invalid id returns 400 without touching the
       // disk.

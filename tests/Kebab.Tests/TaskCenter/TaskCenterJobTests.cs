@@ -181,5 +181,11 @@ public sealed class TaskCenterJobTests : IClassFixture<TaskCenterApp>
         var report = Get("/reports/weekly-1").GetProperty("report");
         Assert.Equal("nice", report.GetProperty("comments")[0].GetProperty("content").GetString());
         Assert.Contains("All good.", report.GetProperty("content").GetString());
+
+        // Two reports without an id, in the same second, are kept apart.
+        var first = RunningProgram.Json(_app.Post("/api/plugins/reports/reports", new { content = "first" })).GetProperty("id").GetString();
+        var second = RunningProgram.Json(_app.Post("/api/plugins/reports/reports", new { content = "second" })).GetProperty("id").GetString();
+        Assert.NotEqual(first, second);
+        Assert.Equal("first", RunningProgram.Json(_app.Get("/api/plugins/reports/reports/" + first)).GetProperty("content").GetString());
     }
 }
