@@ -128,6 +128,8 @@ internal static class ReverseProxyPlugin
     internal static void ApplyUpdate(Mapping m, JsonElement body)
     {
         if (JsonHelper.GetPropertyOrDefault(body, "name").ValueKind == JsonValueKind.String) m.Name = body.GetProperty("name").GetString() ?? "";
+        if (JsonHelper.GetPropertyOrDefault(body, "applicant").ValueKind == JsonValueKind.String) m.Applicant = body.GetProperty("applicant").GetString() ?? "";
+        if (JsonHelper.GetPropertyOrDefault(body, "updatedBy").ValueKind == JsonValueKind.String) m.UpdatedBy = body.GetProperty("updatedBy").GetString() ?? "";
         if (JsonHelper.GetPropertyOrDefault(body, "mountPath").ValueKind == JsonValueKind.String) m.MountPath = body.GetProperty("mountPath").GetString() ?? "";
         if (JsonHelper.GetPropertyOrDefault(body, "targetUrl").ValueKind == JsonValueKind.String) m.TargetUrl = body.GetProperty("targetUrl").GetString() ?? "";
         if (JsonHelper.GetPropertyOrDefault(body, "accessMode").ValueKind == JsonValueKind.String) m.AccessMode = body.GetProperty("accessMode").GetString() ?? "public";
