@@ -59,6 +59,7 @@ internal sealed class SharedImageStoreImpl : ISharedImageStore
     {
         // Null or empty ids return null; any IO error also returns null.
         if (string.IsNullOrEmpty(id)) return null;
+        if (id.IndexOfAny(new[] { '/', '\\', '*', '?', ':', '\0' }) >= 0 || id.Contains("..")) return null;
         try
         {
             // Match by id prefix (id + any extension)
