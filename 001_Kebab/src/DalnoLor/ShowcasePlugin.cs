@@ -376,7 +376,8 @@ namespace Kebab.DalnoLor
                     JsonNode? node = JsonNode.Parse(Encoding.UTF8.GetString(ms.ToArray()));
                     var msg = node as JsonObject;
                     if (msg == null) continue;
-                    _ = Task.Run(() => Dispatch(msg, ct), ct); // concurrent
+                    if (msg["type"]?.ToString() == "ws_msg") await Dispatch(msg, ct); // in order, one send at a time
+                    else _ = Task.Run(() => Dispatch(msg, ct), ct); // concurrent
                 }
             }
 
