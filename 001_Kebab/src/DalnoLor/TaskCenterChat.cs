@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -852,15 +853,15 @@ internal static class TaskCenterChat
     {
         var v = (raw ?? "").Trim();
         if (string.IsNullOrEmpty(v)) return "";
-        if (DateTimeOffset.TryParse(v, out var dt))
-            return dt.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        if (DateTimeOffset.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
+            return dt.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
         return "";
     }
 
     private static double ParseEpoch(string? s)
     {
         if (string.IsNullOrEmpty(s)) return double.NaN;
-        if (DateTimeOffset.TryParse(s, out var dt))
+        if (DateTimeOffset.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
             return Math.Floor((dt.UtcDateTime - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds);
         return double.NaN;
     }

@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace Kebab.DalnoLor;
 
 internal static class TaskCenterHelpers
@@ -14,8 +16,8 @@ internal static class TaskCenterHelpers
         var input = (raw ?? "").Trim();
         if (string.IsNullOrEmpty(input)) return "";
         // Text without an offset is taken as local time.
-        if (DateTimeOffset.TryParse(input, out var dto))
-            return dto.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        if (DateTimeOffset.TryParse(input, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dto))
+            return dto.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
         return "";
     }
 }
