@@ -303,17 +303,20 @@ internal static partial class TaskCenterPlugin
         var body = ParseBody(ctx);
         if (isAi && string.IsNullOrEmpty(Kebab.Shared.Json.JsonHelper.GetStringOrDefault(Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(body, "senderName"), ""))) { Json(ctx.Response, 400, new { ok = false, error = "senderName required" }); return true; }
         if (!File.Exists(ListPath(name))) { Json(ctx.Response, 404, new { ok = false, error = "list not found" }); return true; }
-        var l = LoadList(name);
-        var onlyId = Kebab.Shared.Json.JsonHelper.GetStringOrDefault(Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(body, "id"), "");
-        var priorCount = l.DeliveryQueue?.Count ?? 0;
-        if (l.DeliveryQueue != null)
+        lock (Sync)
         {
-            if (!string.IsNullOrEmpty(onlyId)) l.DeliveryQueue.RemoveAll(e => e is Dictionary<string, object?> d && DictString(d, "id") == onlyId);
-            else l.DeliveryQueue.Clear();
+            var l = LoadList(name);
+            var onlyId = Kebab.Shared.Json.JsonHelper.GetStringOrDefault(Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(body, "id"), "");
+            var priorCount = l.DeliveryQueue?.Count ?? 0;
+            if (l.DeliveryQueue != null)
+            {
+                if (!string.IsNullOrEmpty(onlyId)) l.DeliveryQueue.RemoveAll(e => e is Dictionary<string, object?> d && DictString(d, "id") == onlyId);
+                else l.DeliveryQueue.Clear();
+            }
+            SaveList(l);
+            Json(ctx.Response, 200, new { ok = true, name, removed = priorCount - (l.DeliveryQueue?.Count ?? 0), remaining = l.DeliveryQueue?.Count ?? 0 });
+            return true;
         }
-        SaveList(l);
-        Json(ctx.Response, 200, new { ok = true, name, removed = priorCount - (l.DeliveryQueue?.Count ?? 0), remaining = l.DeliveryQueue?.Count ?? 0 });
-        return true;
     }
 
     private static bool FlushDeliveryQueue(KebabHttp.HTTPCtx ctx, string name, bool isAi)
@@ -322,88 +325,91 @@ internal static partial class TaskCenterPlugin
         var senderName = Kebab.Shared.Json.JsonHelper.GetStringOrDefault(Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(body, "senderName"), isAi ? "" : "human");
         if (isAi && string.IsNullOrEmpty(senderName)) { Json(ctx.Response, 400, new { ok = false, error = "senderName required" }); return true; }
         if (!File.Exists(ListPath(name))) { Json(ctx.Response, 404, new { ok = false, error = "list not found" }); return true; }
-        var l = LoadList(name);
-        var onlyId = Kebab.Shared.Json.JsonHelper.GetStringOrDefault(Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(body, "id"), "");
-        var force = Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(body, "force").ValueKind == JsonValueKind.True;
-        if (l.DeliveryQueue == null || l.DeliveryQueue.Count == 0)
+        lock (Sync)
         {
-            Json(ctx.Response, 200, new { ok = true, name, flushed = 0, remaining = 0, message = "delivery queue is empty" });
-            return true;
-        }
-        var candidates = TaskCenterPrompts.BuildTaskDeliveryCandidates(l, "", false);
-        var byAgent = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var candidate in candidates)
-        {
-            if (candidate.AgentKnown && !string.IsNullOrWhiteSpace(candidate.AgentName) && !byAgent.ContainsKey(candidate.AgentName))
+            var l = LoadList(name);
+            var onlyId = Kebab.Shared.Json.JsonHelper.GetStringOrDefault(Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(body, "id"), "");
+            var force = Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(body, "force").ValueKind == JsonValueKind.True;
+            if (l.DeliveryQueue == null || l.DeliveryQueue.Count == 0)
             {
-                byAgent[candidate.AgentName] = candidate.TerminalId;
+                Json(ctx.Response, 200, new { ok = true, name, flushed = 0, remaining = 0, message = "delivery queue is empty" });
+                return true;
             }
-        }
-
-        var now = System.DateTime.UtcNow.ToString("O");
-        var nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        var flushedCount = 0;
-        var resultsList = new System.Collections.Generic.List<object>();
-        var remaining = new System.Collections.Generic.List<object>();
-        foreach (var raw in l.DeliveryQueue)
-        {
-            if (raw is not Dictionary<string, object?> entry) { remaining.Add(raw); continue; }
-            var entryId = DictString(entry, "id");
-            if (!string.IsNullOrEmpty(onlyId) && entryId != onlyId) { remaining.Add(entry); continue; }
-            if (!force && !DeliveryRetryDue(DictString(entry, "retryAfterAt"), nowMs)) { remaining.Add(entry); continue; }
-            var targetAgentName = DictString(entry, "targetAgentName");
-            var prompt = DictString(entry, "prompt");
-            if (string.IsNullOrEmpty(prompt)) prompt = DictString(entry, "message");
-            Dictionary<string, object?> delivery;
-            if (!byAgent.TryGetValue(targetAgentName, out var terminalId))
+            var candidates = TaskCenterPrompts.BuildTaskDeliveryCandidates(l, "", false);
+            var byAgent = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var candidate in candidates)
             {
-                delivery = new Dictionary<string, object?>
+                if (candidate.AgentKnown && !string.IsNullOrWhiteSpace(candidate.AgentName) && !byAgent.ContainsKey(candidate.AgentName))
                 {
-                    ["success"] = false,
-                    ["verdict"] = "target_missing",
-                    ["reason"] = "unknown agent: " + targetAgentName,
-                };
-            }
-            else
-            {
-                try
-                {
-                    var result = TaskCenterPrompts.AgentDeliveryHandler == null
-                        ? new TaskCenterPrompts.DeliveryResult { Success = false, Verdict = "send_unavailable", Reason = "sendAgentMessage is unavailable" }
-                        : TaskCenterPrompts.AgentDeliveryHandler(targetAgentName, terminalId, prompt, senderName, "Task Center delivery-queue flush for " + l.Name, "task-center.deliveryFlush", false);
-                    delivery = DeliveryResultToDictionary(result);
+                    byAgent[candidate.AgentName] = candidate.TerminalId;
                 }
-                catch (Exception ex)
+            }
+
+            var now = System.DateTime.UtcNow.ToString("O");
+            var nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var flushedCount = 0;
+            var resultsList = new System.Collections.Generic.List<object>();
+            var remaining = new System.Collections.Generic.List<object>();
+            foreach (var raw in l.DeliveryQueue)
+            {
+                if (raw is not Dictionary<string, object?> entry) { remaining.Add(raw); continue; }
+                var entryId = DictString(entry, "id");
+                if (!string.IsNullOrEmpty(onlyId) && entryId != onlyId) { remaining.Add(entry); continue; }
+                if (!force && !DeliveryRetryDue(DictString(entry, "retryAfterAt"), nowMs)) { remaining.Add(entry); continue; }
+                var targetAgentName = DictString(entry, "targetAgentName");
+                var prompt = DictString(entry, "prompt");
+                if (string.IsNullOrEmpty(prompt)) prompt = DictString(entry, "message");
+                Dictionary<string, object?> delivery;
+                if (!byAgent.TryGetValue(targetAgentName, out var terminalId))
                 {
                     delivery = new Dictionary<string, object?>
                     {
                         ["success"] = false,
-                        ["verdict"] = "send_error",
-                        ["reason"] = ex.Message ?? ex.ToString(),
+                        ["verdict"] = "target_missing",
+                        ["reason"] = "unknown agent: " + targetAgentName,
                     };
                 }
+                else
+                {
+                    try
+                    {
+                        var result = TaskCenterPrompts.AgentDeliveryHandler == null
+                            ? new TaskCenterPrompts.DeliveryResult { Success = false, Verdict = "send_unavailable", Reason = "sendAgentMessage is unavailable" }
+                            : TaskCenterPrompts.AgentDeliveryHandler(targetAgentName, terminalId, prompt, senderName, "Task Center delivery-queue flush for " + l.Name, "task-center.deliveryFlush", false);
+                        delivery = DeliveryResultToDictionary(result);
+                    }
+                    catch (Exception ex)
+                    {
+                        delivery = new Dictionary<string, object?>
+                        {
+                            ["success"] = false,
+                            ["verdict"] = "send_error",
+                            ["reason"] = ex.Message ?? ex.ToString(),
+                        };
+                    }
+                }
+                if (DeliverySucceeded(delivery))
+                {
+                    flushedCount++;
+                    resultsList.Add(new { id = entryId, ok = true, verdict = DictString(delivery, "verdict") });
+                }
+                else
+                {
+                    entry["verdict"] = DictString(delivery, "verdict");
+                    entry["reason"] = DictString(delivery, "reason");
+                    entry["retryAfterAt"] = ComputeIssueRetryAfter(DictString(delivery, "verdict"), delivery, now);
+                    entry["attempts"] = (entry.TryGetValue("attempts", out var a) && a is int i ? i : 1) + 1;
+                    entry["updatedAt"] = now;
+                    remaining.Add(entry);
+                    resultsList.Add(new { id = entryId, ok = false, verdict = DictString(delivery, "verdict") });
+                }
             }
-            if (DeliverySucceeded(delivery))
-            {
-                flushedCount++;
-                resultsList.Add(new { id = entryId, ok = true, verdict = DictString(delivery, "verdict") });
-            }
-            else
-            {
-                entry["verdict"] = DictString(delivery, "verdict");
-                entry["reason"] = DictString(delivery, "reason");
-                entry["retryAfterAt"] = ComputeIssueRetryAfter(DictString(delivery, "verdict"), delivery, now);
-                entry["attempts"] = (entry.TryGetValue("attempts", out var a) && a is int i ? i : 1) + 1;
-                entry["updatedAt"] = now;
-                remaining.Add(entry);
-                resultsList.Add(new { id = entryId, ok = false, verdict = DictString(delivery, "verdict") });
-            }
+            l.DeliveryQueue = remaining;
+            l.UpdatedAt = now;
+            SaveList(l);
+            Json(ctx.Response, 200, new { ok = true, name, flushed = flushedCount, remaining = remaining.Count, results = resultsList });
+            return true;
         }
-        l.DeliveryQueue = remaining;
-        l.UpdatedAt = now;
-        SaveList(l);
-        Json(ctx.Response, 200, new { ok = true, name, flushed = flushedCount, remaining = remaining.Count, results = resultsList });
-        return true;
     }
 
     private static bool DeliveryRetryDue(string? retryAfterAt, long nowMs)
