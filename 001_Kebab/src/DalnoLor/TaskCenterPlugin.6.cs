@@ -137,7 +137,7 @@ internal static partial class TaskCenterPlugin
                 return list;
             }
         }
-        catch { }
+        catch when (!File.Exists(path)) { }
         var fresh = new TaskList { Name = SanitizeName(name) };
         NormalizeTaskList(fresh);
         return fresh;

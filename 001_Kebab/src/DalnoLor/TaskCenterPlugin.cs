@@ -491,8 +491,10 @@ internal static partial class TaskCenterPlugin
         var lists = new List<object>();
         foreach (var p in Directory.EnumerateFiles(Root, "*.json").Where(p => !Path.GetFileName(p).StartsWith("_")))
         {
-            // The list name passed to LoadList is the file name without ".json".
-            var l = LoadList(Path.GetFileNameWithoutExtension(p));
+            // The list name passed to LoadList is the file name without ".json". An unreadable or
+            // malformed list file is skipped rather than failing the whole listing.
+            TaskList l;
+            try { l = LoadList(Path.GetFileNameWithoutExtension(p)); } catch { continue; }
             var open = l.Items.Count(i => i.Status == "open");
             var done = l.Items.Count(i => i.Status == "done");
             // Only "open" and "done" are counted, so total can exceed open + done when items carry

@@ -188,4 +188,15 @@ public sealed class TaskCenterJobTests : IClassFixture<TaskCenterApp>
         Assert.NotEqual(first, second);
         Assert.Equal("first", RunningProgram.Json(_app.Get("/api/plugins/reports/reports/" + first)).GetProperty("content").GetString());
     }
+
+    [Fact]
+    public void A_list_file_that_cannot_be_read_is_not_overwritten_and_the_other_lists_still_show()
+    {
+        NewList("broken1", "echo1", "x");
+        var file = Path.Combine(_app.DataDir, "checklists", "broken1.json");
+        File.WriteAllText(file, "{oops");
+        Assert.NotEqual(HttpStatusCode.OK, _app.Post(Tc + "/lists/broken1/items", new { text = "y" }).StatusCode);
+        Assert.Equal("{oops", File.ReadAllText(file));
+        Assert.True(Get("/state").GetProperty("ok").GetBoolean());
+    }
 }
