@@ -145,7 +145,7 @@ internal static class TaskCenterReports {
               r.status,
               r.taskName,
               r.contentPreview,
-              string.Join("\n", r.comments.Select(c => c.author + "\n" + SummarizeMarkdown(c.content)))
+              string.Join("\n", ReadThread(r.id).comments.Select(c => c.author + "\n" + SummarizeMarkdown(c.content)))
             }).ToLowerInvariant();
             return haystack.Contains(nQuery);
           }).ToList();

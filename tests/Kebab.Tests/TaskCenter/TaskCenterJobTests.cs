@@ -178,6 +178,8 @@ public sealed class TaskCenterJobTests : IClassFixture<TaskCenterApp>
 
         var found = Get("/reports/state?query=weekly").GetProperty("reports");
         Assert.Equal("Weekly", found[0].GetProperty("title").GetString());
+        // The search reads the comment thread too.
+        Assert.Equal("weekly-1", Get("/reports/state?query=nice").GetProperty("reports")[0].GetProperty("id").GetString());
         var report = Get("/reports/weekly-1").GetProperty("report");
         Assert.Equal("nice", report.GetProperty("comments")[0].GetProperty("content").GetString());
         Assert.Contains("All good.", report.GetProperty("content").GetString());
