@@ -416,7 +416,7 @@ public static class AgentTuiClassifier
     {
         // OSC and CSI sequences are removed first, because the heading pattern is anchored to
         // whole lines.
-        string text = Regex.Replace(tailText ?? "", @"\x1b\][^\x07]*(?:\x07|\x1b\\)", "");
+        string text = Regex.Replace(tailText ?? "", @"\x1b\][^\x07\x1b]*(?:\x07|\x1b\\)", "");
         text = Regex.Replace(text, @"\x1b\[[0-?]*[ -/]*[@-~]", "");
         var prompts = Regex.Matches(text, @"do you want to proceed\?", RegexOptions.IgnoreCase);
         if (prompts.Count == 0)
@@ -672,7 +672,7 @@ public static class AgentTuiClassifier
         // Every fault pattern is written in lower case and relies on this lowering. Non-breaking
         // spaces become plain spaces so Contains with ordinary spaces matches.
         string text = value ?? "";
-        text = Regex.Replace(text, @"\x1b\][^\x07]*(?:\x07|\x1b\\)", "");
+        text = Regex.Replace(text, @"\x1b\][^\x07\x1b]*(?:\x07|\x1b\\)", "");
         text = Regex.Replace(text, @"\x1b\[[0-?]*[ -/]*[@-~]", "");
         return text.Replace('\u00A0', ' ').ToLowerInvariant();
     }
