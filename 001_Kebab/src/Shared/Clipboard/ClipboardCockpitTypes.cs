@@ -174,7 +174,7 @@ public sealed class ClipboardImageService
         var inferredImport = explicitMime.Length > 0
             ? explicitMime
             : (!contentType.StartsWith("image/")
-                ? (MimeType.FromPath(parsed.AbsolutePath) ?? "image/png")
+                ? (MimeType.FromPath(parsed.AbsolutePath) ?? (contentType.Length == 0 || contentType == "application/octet-stream" ? "image/png" : contentType))
                 : contentType);
         if (!inferredImport.StartsWith("image/"))
             throw new InvalidOperationException($"remote source is not an image: {parsed}");
