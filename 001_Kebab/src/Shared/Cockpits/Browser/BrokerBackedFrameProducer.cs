@@ -133,7 +133,8 @@ namespace Kebab.Shared.Cockpits.Browser
                 {
                     // The consumer is opened lazily on first use and reused until Dispose. Slot
                     // count and capacity must match the writer's layout for the same named ring.
-                    _ring = SharedFrameRing.OpenConsumer(_ringName, FrameRingSlotCount, FrameRingSlotCapacityBytes);
+                    try { _ring = SharedFrameRing.OpenConsumer(_ringName, FrameRingSlotCount, FrameRingSlotCapacityBytes); }
+                    catch { count = 0; sequence = 0; return true; }
                 }
                 count = _ring.TryRead(buffer);
                 // A sequence is queried only when bytes were read. A zero count reports sequence
