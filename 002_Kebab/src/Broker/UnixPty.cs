@@ -58,11 +58,11 @@ internal sealed class UnixPty : IPty
                 return beside;
             }
 
-            // Prefer KEBAB_DATA_DIR; fall back to a directory under the temp path.
+            // Prefer KEBAB_DATA_DIR; fall back to a per-user local application data directory.
             var dataDir = Environment.GetEnvironmentVariable("KEBAB_DATA_DIR");
             if (string.IsNullOrWhiteSpace(dataDir))
             {
-                dataDir = Path.Combine(Path.GetTempPath(), "kebab-broker");
+                dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "kebab-broker");
             }
             var nativeDir = Path.Combine(dataDir, "native");
             Directory.CreateDirectory(nativeDir);
@@ -114,12 +114,13 @@ internal sealed class UnixPty : IPty
                     ArgumentList = { "--cols", "2", "--rows", "2", "--", "/bin/true" }
                 });
                 if (probe is null) return false;
-                var stderr = probe.StandardError.ReadToEnd();
+                var stderrTask = probe.StandardError.ReadToEndAsync();
                 if (!probe.WaitForExit(5000))
                 {
                     try { probe.Kill(entireProcessTree: true); } catch { }
                     return true; // still running after 5s: it started
                 }
+                var stderr = stderrTask.Result;
                 return !stderr.Contains("GLIBC_", StringComparison.Ordinal)
                     && !stderr.Contains("error while loading shared libraries", StringComparison.Ordinal)
                     && !stderr.Contains("cannot execute binary file", StringComparison.Ordinal);
