@@ -165,6 +165,11 @@ public class BrowserCockpitTests
         env.Ok(env.Server.Post(env.Path_("/key"), new { kind = "press", text = "bc" }));
         env.Ok(env.Server.Post(env.Path_("/key"), new { kind = "press", key = "Backspace", code = "Backspace" }));
         Assert.Equal("ab", env.Evaluate("document.getElementById('box').value"));
+
+        // A shifted key reaches the page as the key that was sent.
+        env.Evaluate("window.keys = []; document.getElementById('box').addEventListener('keydown', e => keys.push(e.key)); ''");
+        env.Ok(env.Server.Post(env.Path_("/key"), new { kind = "press", key = "A", code = "KeyA", text = "A" }));
+        Assert.Equal("A", env.Evaluate("keys.join()"));
     }
 
     [Fact]

@@ -102,7 +102,7 @@ public static class CdpKeyMap
         var def = Lookup(code, key);
         // When no entry matches, the caller's own key and code pass through unchanged and no
         // virtual key codes are sent.
-        var resolvedKey = def?.Key ?? key ?? "";
+        var resolvedKey = !string.IsNullOrEmpty(key) ? key : def?.Key ?? "";
         var resolvedCode = def?.Code ?? code ?? "";
         var resolvedKeyCode = def?.KeyCode;
         var hasText = !string.IsNullOrEmpty(text);
