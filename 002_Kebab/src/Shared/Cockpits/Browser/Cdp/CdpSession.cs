@@ -132,9 +132,14 @@ public sealed class CdpSession : IAsyncDisposable
                 do
                 {
                     r = await _ws.ReceiveAsync(buf, ct).ConfigureAwait(false);
-                    // If a Close frame arrives partway through, the loop returns without failing
-                    // Pending, so requests still in flight stay unresolved.
-                    if (r.MessageType == WebSocketMessageType.Close) return;
+                    // If a Close frame arrives partway through, every pending request is failed
+                    // and the loop returns.
+                    if (r.MessageType == WebSocketMessageType.Close)
+                    {
+                        foreach (var kv in _routing.Pending)
+                            kv.Value.TrySetException(new CdpRpcException("CDP socket closed unexpectedly"));
+                        return;
+                    }
                     ms.Write(buf, 0, r.Count);
                 }
                 while (!r.EndOfMessage);
