@@ -123,6 +123,12 @@ public sealed class BrokerTests : IClassFixture<BrokerHost>
         Assert.True(Wait.Until(() => Output(id).Contains("\nws-25")));
         Assert.Single(Output(id).Split('\n'), l => l == "ws-25");
 
+        // A size that is not a number is a resize of 0, not text typed into the shell.
+        ws.Send("""{"type":"resize","cols":"90","rows":null}""");
+        ws.Send(JsonSerializer.Serialize(new { type = "terminal-input", text = "echo after-$((2*3))\r" }));
+        Assert.True(Wait.Until(() => Output(id).Contains("\nafter-6")), Output(id));
+        Assert.DoesNotContain("resize", Output(id));
+
         ws.Send(JsonSerializer.Serialize(new { type = "resize", cols = 90, rows = 20 }));
         // The other client hears of the new size as a binary control message.
         (WebSocketMessageType Type, byte[] Data)? m;

@@ -64,8 +64,8 @@ public sealed class WebSocketFrame
             if (kind == "resize")
             {
                 // A missing or non-integer dimension becomes 0; callers must treat 0 as unset.
-                var cols = root.TryGetProperty("cols", out var c) && c.TryGetInt32(out var i) ? i : 0;
-                var rows = root.TryGetProperty("rows", out var r) && r.TryGetInt32(out var j) ? j : 0;
+                var cols = root.TryGetProperty("cols", out var c) && c.ValueKind == JsonValueKind.Number && c.TryGetInt32(out var i) ? i : 0;
+                var rows = root.TryGetProperty("rows", out var r) && r.ValueKind == JsonValueKind.Number && r.TryGetInt32(out var j) ? j : 0;
                 return new WebSocketFrame
                 {
                     Kind = WsFrameKind.Control,
