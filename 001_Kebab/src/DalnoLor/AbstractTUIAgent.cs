@@ -142,7 +142,7 @@ public abstract class AbstractTUIAgent : AbstractAgent
         // reported.
         try { AgentMaintainLogic(); } catch { } // ~ 读取就等于维护本身: 现在的状态真的未知
         var ready = State == AgentState.Stopped && Reason == StoppedReason.Idle;
-        var r = new AgentReadiness
+        return new AgentReadiness
         {
             Ready = ready,
             Verdict = ready ? "ready" : ReadinessVerdict(),
@@ -157,7 +157,6 @@ public abstract class AbstractTUIAgent : AbstractAgent
                 brokenAdditionalReason = BrokenAdditionalReason
             }
         };
-        return r;
     }
 
 

@@ -88,13 +88,13 @@ internal static class AgentApiPlugin
 
             // POST|GET /run/{id}/dispatch/{route} — invoke a registered route handler
             {
-                var slash2 = sub.IndexOf('/');
-                if (slash2 < 0) return false;
-                var scriptId2  = sub[..slash2];
-                var rest        = sub[(slash2 + 1)..];   // "dispatch/pet/agent-101/state"
+                var slash = sub.IndexOf('/');
+                if (slash < 0) return false;
+                var scriptId  = sub[..slash];
+                var rest        = sub[(slash + 1)..];   // "dispatch/pet/agent-101/state"
                 if (!rest.StartsWith("dispatch/", StringComparison.OrdinalIgnoreCase)) return false;
                 var routeName  = rest["dispatch/".Length..];  // "pet/agent-101/state"
-                return DispatchScriptRoute(ctx, scriptId2, routeName, method);
+                return DispatchScriptRoute(ctx, scriptId, routeName, method);
             }
         }
         return false;
@@ -222,13 +222,13 @@ internal static class AgentApiPlugin
             JsValue result;
             lock (held.lk)
             {
-                var responseBody = body.ValueKind == JsonValueKind.Undefined
+                var jsBody = body.ValueKind == JsonValueKind.Undefined
                     ? JsValue.Undefined
                     : JsValue.FromObject(held.engine, JsonElementToNetObject(body));
                 // Call the JS handler with the parsed request body
                 result = held.engine.Invoke(
                     jsHandler,
-                    responseBody);
+                    jsBody);
             }
 
             Json(ctx.Response, 200, new
@@ -438,8 +438,8 @@ internal static class AgentApiPlugin
             // function, register it as the POST handler instead of firing a request.
             if (arg != null && arg.Type == Jint.Runtime.Types.Object)
             {
-                var inner = arg.GetType().Name;
-                if (inner.Contains("Function") || inner.EndsWith("Function"))
+                var typeName = arg.GetType().Name;
+                if (typeName.Contains("Function") || typeName.EndsWith("Function"))
                 {
                     RegisterRoute("post", route, arg);
                     return new PostResult { ok = true, status = 0, body = $"registered POST handler for {route}" };

@@ -414,13 +414,13 @@ internal static partial class AgentComposerPlugin
             // GetProcessById throws when no process has this id, and the catch turns that into 0,
             // which ends the ancestor walk.
             var proc = Process.GetProcessById(pid);
-            return ActiveProgramParentLookup(pid);
+            return LookupParentPid(pid);
         }
         catch { return 0; }
     }
 
     /// <summary>Platform-specific parent-PID lookup. Best-effort; returns 0 on unsupported platform.</summary>
-    private static int ActiveProgramParentLookup(int pid)
+    private static int LookupParentPid(int pid)
     {
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
         {

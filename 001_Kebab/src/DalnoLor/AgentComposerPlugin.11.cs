@@ -213,14 +213,14 @@ static partial class AgentComposerPlugin
         if (args.Length == 0) args = new[] { def.Kind };
         var workdir = ResolveDefaultAgentWorkdir(def, request.Workdir, name);
         var created = AgentRuntime.CreateTerminal(name, workdir, args, def.Cols, def.Rows);
-        var create = ParseTerminalCreateResponse(created.Item2);
+        var create = ParseTerminalCreateResponse(created.body);
         // Creation fails on a status outside 2xx or when the body carries "ok": false.
-        if (created.Item1 < 200 || created.Item1 >= 300 || TerminalCreateResponseIsFailure(create))
+        if (created.status < 200 || created.status >= 300 || TerminalCreateResponseIsFailure(create))
         {
             // A failure with a status below 400, such as a 2xx with ok false, is reported as 502.
             // The raw status stays in the body.
-            var status = created.Item1 >= 400 ? created.Item1 : 502;
-            return new ApiResponse(status, new { ok = false, msg = "terminal create failed", status = created.Item1, create, settings });
+            var status = created.status >= 400 ? created.status : 502;
+            return new ApiResponse(status, new { ok = false, msg = "terminal create failed", status = created.status, create, settings });
         }
 
         AgentRuntime.Keep();

@@ -316,11 +316,11 @@ internal static partial class AgentComposerPlugin
 
             // serve the plugin's own htdocs assets
             if (!tail.StartsWith("htdocs/", StringComparison.OrdinalIgnoreCase)) return false;
-            var base2 = Path.GetFullPath(Path.Combine(AutomataRoot(), name, "htdocs"));
+            var htdocsRoot = Path.GetFullPath(Path.Combine(AutomataRoot(), name, "htdocs"));
             // GetFullPath resolves any ".." segments before the prefix check, so the comparison
             // runs against the final path. The tail already begins with "htdocs/".
             var full = Path.GetFullPath(Path.Combine(AutomataRoot(), name, tail.Replace('/', Path.DirectorySeparatorChar)));
-            if (!full.StartsWith(base2, StringComparison.OrdinalIgnoreCase) || !File.Exists(full))
+            if (!full.StartsWith(htdocsRoot, StringComparison.OrdinalIgnoreCase) || !File.Exists(full))
             {
                 Json(ctx.Response, 404, new { ok = false, error = "not found" });
                 return true;

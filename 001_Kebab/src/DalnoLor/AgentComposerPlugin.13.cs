@@ -575,7 +575,7 @@ the wrong answer for a context overflow, an Opus-only limit, or an expired login
     /// Keys differing only in case share one verdict.
     /// </summary>
     static readonly ConcurrentDictionary<string, OverseerVerdictOverlay> OverseerVerdicts = new(StringComparer.OrdinalIgnoreCase);
-    static readonly AgentEventEngine EventEngine = new(100, null);
+    static readonly AgentEventEngine EventEngine = new(AgentEventRingSize, null);
 
     static readonly object AutomataSync = new();
     // binding store + run results are in-memory only: restarting kebab resets them.

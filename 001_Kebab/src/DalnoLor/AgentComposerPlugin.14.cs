@@ -153,7 +153,7 @@ internal static partial class AgentComposerPlugin
                 ? (503, "")
                 : sendInput(terminalId, "\u001B[200~" + text + "\u001B[201~", "automata:" + _pluginName,
                     "automata " + _bindingId, "automata", "type:" + _pluginName + ":" + _bindingId);
-            return status >= AutomataRunLogCap && status < 300;
+            return status >= 200 && status < 300;
         }
 
         public bool Key(string name)
@@ -165,7 +165,7 @@ internal static partial class AgentComposerPlugin
             (int status, _) = sendKey is null
                 ? (503, "")
                 : sendKey(terminalId, name, "automata:" + _pluginName, "automata " + _bindingId);
-            return status >= AutomataRunLogCap && status < 300;
+            return status >= 200 && status < 300;
         }
 
         public string GetStoreJson()

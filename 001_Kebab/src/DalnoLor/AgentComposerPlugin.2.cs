@@ -102,9 +102,9 @@ namespace Kebab.DalnoLor
             if (string.IsNullOrWhiteSpace(clientMessageId)) return null;
             var thr = EnsureThread(c, agentName);
             var msgs = thr.Messages;
-            // Scans newest first and looks at no more than AutomataRunLogCap messages. A repeat
+            // Scans newest first and looks at no more than 200 messages. A repeat
             // older than that window is treated as a new message.
-            for (int i = msgs.Count - 1, seen = 0; i >= 0 && seen < AutomataRunLogCap; i--, seen++)
+            for (int i = msgs.Count - 1, seen = 0; i >= 0 && seen < 200; i--, seen++)
                 if (string.Equals(msgs[i].ClientMessageId, clientMessageId, StringComparison.Ordinal)) return msgs[i];
             return null;
         }

@@ -206,19 +206,19 @@ internal static partial class AgentComposerPlugin
         bool TerminalNameMatches(JsonElement t) =>
             string.Equals(GetName(t), agentName, StringComparison.Ordinal);
         var candidates = terminals.Where(TerminalNameMatches).ToList();
-        JsonElement ai_t;
+        JsonElement targetTerminal;
         // With a bound terminal id, the terminal must match both name and id. A bound id that is
         // missing is not replaced by another same-named terminal.
         if (!string.IsNullOrWhiteSpace(targetTerminalId))
         {
-            ai_t = terminals.FirstOrDefault(t => string.Equals(GetName(t), agentName, StringComparison.Ordinal)
+            targetTerminal = terminals.FirstOrDefault(t => string.Equals(GetName(t), agentName, StringComparison.Ordinal)
                                               && string.Equals(GetId(t), targetTerminalId, StringComparison.Ordinal));
-            if (ai_t.ValueKind != JsonValueKind.Object)
+            if (targetTerminal.ValueKind != JsonValueKind.Object)
             {
                 BufferUndelivered(agentName, "", targetTerminalId, sender, reason, message, mode, "terminal_not_found", "bound terminal not found", bufferOnFailure, bufferedFailureConfigOverride, sourcePlugin, sourceFunction);
                 return new AgentSendResult { Success = false, Verdict = "terminal_not_found", AgentName = agentName };
             }
-            var liveName = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(ai_t, "name"), "");
+            var liveName = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(targetTerminal, "name"), "");
             // A forced TUI send with no explicit expected name expects the agent's own name. This
             // comparison ignores case, unlike the ordinal name match above.
             var expectedName = FirstNonEmpty(expectedTerminalName, forceTui ? agentName : "");
@@ -238,7 +238,7 @@ internal static partial class AgentComposerPlugin
         else
         {
             // Without a bound id, duplicate names are refused rather than picking one. With zero
-            // candidates, ai_t stays default and the not_found branch below handles it.
+            // candidates, targetTerminal stays default and the not_found branch below handles it.
             if (candidates.Count > 1)
             {
                 BufferUndelivered(agentName, "", "", sender, reason, message, mode, "ambiguous_target", $"{candidates.Count} terminals share this name", bufferOnFailure, bufferedFailureConfigOverride, sourcePlugin, sourceFunction);
@@ -251,24 +251,24 @@ internal static partial class AgentComposerPlugin
                     Debug = new { requestedName = agentName, candidateIds = candidates.Select(t => JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(t, "id"), "")).ToArray() }
                 };
             }
-            ai_t = candidates.FirstOrDefault();
+            targetTerminal = candidates.FirstOrDefault();
         }
         static bool StillPasted(string tui) =>
             !string.IsNullOrEmpty(tui) && Regex.IsMatch(tui, @"\[pasted content\b", RegexOptions.IgnoreCase);
-        if (ai_t.ValueKind != JsonValueKind.Object)
+        if (targetTerminal.ValueKind != JsonValueKind.Object)
         {
             BufferUndelivered(agentName, "", "", sender, reason, message, mode, "not_found", "agent terminal not found", bufferOnFailure, bufferedFailureConfigOverride, sourcePlugin, sourceFunction);
             return new AgentSendResult { Success = false, Verdict = "not_found", AgentName = agentName };
         }
         // The id must be a JSON string; a numeric or null id is treated as missing.
-        string Id = ai_t.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.String ? idEl.GetString() : null;
+        string Id = targetTerminal.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.String ? idEl.GetString() : null;
         if (string.IsNullOrEmpty(Id))
         {
             BufferUndelivered(agentName, "", "", sender, reason, message, mode, "no_terminal_id", "agent terminal has no id", bufferOnFailure, bufferedFailureConfigOverride, sourcePlugin, sourceFunction);
             return new AgentSendResult { Success = false, Verdict = "no_terminal_id" };
         }
         // An empty kind means no agent was detected in the terminal, so nothing is typed.
-        var liveKind = ResolveLiveTerminalAgentKind(ai_t);
+        var liveKind = ResolveLiveTerminalAgentKind(targetTerminal);
         if (string.IsNullOrWhiteSpace(liveKind))
         {
             BufferUndelivered(agentName, "", Id, sender, reason, message, mode, "agent_not_ready", "no live agent process or TUI signature", bufferOnFailure, bufferedFailureConfigOverride, sourcePlugin, sourceFunction);
@@ -282,7 +282,7 @@ internal static partial class AgentComposerPlugin
         var t0 = sw.ElapsedMilliseconds;
         var screenBefore = KebabAspNetHost.TryFetchTuiSnapshot(Id);
         stages.Add(new { stage = "read_before_tui", start_ms = t0, duration_ms = sw.ElapsedMilliseconds - t0, error = (object)null });
-        var readiness = EvaluateTuiDeliveryReadiness(ai_t, liveKind, Id);
+        var readiness = EvaluateTuiDeliveryReadiness(targetTerminal, liveKind, Id);
         stages.Add(new { stage = "readiness_gate", start_ms = sw.ElapsedMilliseconds, ready = readiness.Ready, verdict = readiness.Verdict, state = readiness.State, reason = readiness.Reason });
         var interrupt = string.Equals(mode, "interrupt", StringComparison.OrdinalIgnoreCase);
         // Interrupt mode skips this gate only when InterruptBypassAllowed permits it. A blocked

@@ -334,7 +334,7 @@ internal static partial class AgentComposerPlugin
         if (rest == "settings" && method == "POST") return UpdateSettings(ctx, self);
         if (rest == "ai/history" && method == "GET")
         {
-            Json(ctx.Response, AutomataRunLogCap, new { ok = true, history = Array.Empty<object>(), note = "agent-composer history is not yet persisted" });
+            Json(ctx.Response, 200, new { ok = true, history = Array.Empty<object>(), note = "agent-composer history is not yet persisted" });
             return true;
         }
         if (rest == "classify" && method == "POST")
@@ -343,7 +343,7 @@ internal static partial class AgentComposerPlugin
             var text = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(input, "tailText"), "");
             var primary = Kebab.Shared.AgentTui.AgentTuiClassifier.ClassifyByTui(text);
             var all = Kebab.Shared.AgentTui.AgentTuiClassifier.AllMatches(text);
-            Json(ctx.Response, AutomataRunLogCap, new { ok = true, kind = primary, allMatches = all });
+            Json(ctx.Response, 200, new { ok = true, kind = primary, allMatches = all });
             return true;
         }
         if (rest == "classify-state" && method == "POST")
@@ -364,7 +364,7 @@ internal static partial class AgentComposerPlugin
             string resolved;
             string humanState;
             resolved = ApplyHumanOrBufferState(output, buffer, "idle", 0, out humanState);
-            Json(ctx.Response, AutomataRunLogCap, BuildClassifyStatePayload(kindHint, output, buffer, resolved, humanState));
+            Json(ctx.Response, 200, BuildClassifyStatePayload(kindHint, output, buffer, resolved, humanState));
             return true;
         }
         if (rest == "launch-template" && method == "POST")

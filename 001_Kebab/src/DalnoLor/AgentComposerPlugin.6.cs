@@ -29,7 +29,7 @@ namespace Kebab.DalnoLor
                 var kind = DetectAgentKind(t, snap);
                 var name = t.GetPropertyOrDefault("name").GetStringOrDefault("");
                 c.Agents.TryGetValue(name, out var meta);
-                // supervisor 017 L9: surface arrival-time delivery metrics beside liveness/input signals.
+                // Surface arrival-time delivery metrics beside liveness/input signals.
                 var tuimetrics = AwaitingMetrics(meta?.AwaitingDeliveries, meta?.DeliveryQueueAudit);
                 // Offline TUI sync: when the terminal is not buffer-backed but config holds an
                 // explicit tui binding for this row, classify from config + serialized lines,
@@ -121,7 +121,7 @@ namespace Kebab.DalnoLor
                 rows.Add(new
                 {
                     observedAt = stateChangedAt,
-                    // supervisor 030 L5: agent-composer contract is name-keyed.
+                    // The agent-composer contract is name-keyed.
                     // id is the runtime terminal ref; name is the contract key.
                     id = id,
                     contractId = id,
@@ -137,7 +137,7 @@ namespace Kebab.DalnoLor
                     agentKind = kind,
                     outputState = string.IsNullOrWhiteSpace(output.RawState) ? output.State : output.RawState,
                     outputReason = string.IsNullOrWhiteSpace(output.RawReason) ? output.Reason : output.RawReason,
-                    // supervisor 003 STEP-3: out-protocol v2 fields.
+                    // Out-protocol v2 fields.
                     outputCompleted,
                     processorId,
                     state,
@@ -166,7 +166,7 @@ namespace Kebab.DalnoLor
                     listedState,
                     stateReason,
                     reason = stateReason,
-                    // supervisor 011 L9: activeProgram = latest non-overwritten
+                    // activeProgram = latest non-overwritten
                     // <progress> value (the keep-run-marker handle). null when none.
                     activeProgram = ClonePropertyOrNull(t, "activeProgram"),
                     bufferOccupied = buffer.BufferOccupied,
@@ -198,7 +198,7 @@ namespace Kebab.DalnoLor
                     lineCount = snap.LineCount,
                     // null when no per-agent pad is configured.
                     resourcesPad = meta?.ResourcesPad,
-                    // supervisor 020 L13: declared throughput focus rides on the
+                    // Declared throughput focus rides on the
                     // agent envelope next to resources pad.
                     focus = meta?.Focus,
                     sdk = meta?.Sdk?.Enabled == true ? RedactSdk(meta.Sdk) : null,
@@ -312,13 +312,13 @@ namespace Kebab.DalnoLor
                     ,pendingAiDelivery = (object?)null
                     // SDK-only registry rows still carry declared long-run signal bindings.
                     ,awaitingAiDeliveries = meta.AwaitingDeliveries ?? new List<AwaitingDelivery>()
-                    // supervisor 014 L5 STEP-3.C: scalar counts cached beside the array.
+                    // Scalar counts cached beside the array.
                     ,awaitingPendingCount = sdkAwaitingMetrics.Pending + sdkAwaitingMetrics.Inflight
                     ,awaitingQueuedCount = sdkAwaitingMetrics.Pending
                     ,awaitingInflightCount = sdkAwaitingMetrics.Inflight
                     ,awaitingDeadLetterCount = sdkAwaitingMetrics.DeadLetter
                     ,awaitingOverflowed = sdkAwaitingMetrics.Overflowed
-                    // supervisor 017 L9: arrival-delivery queue audit.
+                    // Arrival-delivery queue audit.
                     ,awaitingDeadLettersPruned = sdkAwaitingMetrics.DeadLettersPruned
                     ,awaitingOldestQueuedAt = sdkAwaitingMetrics.OldestQueuedAt
                     ,awaitingTerminalIds = sdkAwaitingMetrics.TerminalIds

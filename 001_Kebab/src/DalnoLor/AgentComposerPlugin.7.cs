@@ -445,7 +445,7 @@ internal static partial class AgentComposerPlugin
         var id = Uri.UnescapeDataString(rest.Substring(0, rest.Length - "/toggle".Length)).Trim();
         // The unknown-id check runs before the body is read, so it answers 400 even when an AI
         // caller also lacks senderName.
-        if (!ProcessorDescriptors.Any(descriptor => string.Equals(descriptor.Item1, id, StringComparison.OrdinalIgnoreCase)))
+        if (!ProcessorDescriptors.Any(descriptor => string.Equals(descriptor.Id, id, StringComparison.OrdinalIgnoreCase)))
         {
             Err400(ctx, "unknown processor id");
             return true;
@@ -614,7 +614,7 @@ internal static partial class AgentComposerPlugin
             Err400(ctx, "reason required");
             return true;
         }
-        if (ai && !ValidMessageSource(source.Item1, source.Item2))
+        if (ai && !ValidMessageSource(source.PluginId, source.Function))
         {
             Err400(ctx, "source.pluginId + source.function required");
             return true;
@@ -630,7 +630,7 @@ internal static partial class AgentComposerPlugin
             return true;
         }
         var delivery = DeliverAgentMessage(LoadConfig(), agentName, senderName, reason, message, mode, ai, attachments,
-            true, "", null, null, null, 1500, "", "", null, 150, source.Item1, source.Item2);
+            true, "", null, null, null, 1500, "", "", null, 150, source.PluginId, source.Function);
         // Status 200 is written for every request that passes validation. The delivery result is
         // carried in the body.
         Json(ctx.Response, 200, new { ok = true, delivery });

@@ -95,7 +95,7 @@ static partial class AgentComposerPlugin
         {
             cfg.Agents.TryGetValue(agentName,out var metaAfter);
             var metricsAfter=AwaitingMetrics(metaAfter?.AwaitingDeliveries,metaAfter?.DeliveryQueueAudit);
-            Json(ctx.Response,AutomataRunLogCap,new{ok=true,agentName,flushed=0,queued=metricsAfter.Pending+metricsAfter.Inflight,skippedEntries=skipped,note=skipped.Count==0?"delivery queue is empty":"no delivery was due"});
+            Json(ctx.Response,200,new{ok=true,agentName,flushed=0,queued=metricsAfter.Pending+metricsAfter.Inflight,skippedEntries=skipped,note=skipped.Count==0?"delivery queue is empty":"no delivery was due"});
             return true;
         }
         var delivered=new HashSet<string>();
@@ -116,7 +116,7 @@ static partial class AgentComposerPlugin
             // This is counted after every per-row update has been saved.
             var saved=LoadConfig();saved.Agents.TryGetValue(agentName,out var savedMeta);var savedMetrics=AwaitingMetrics(savedMeta?.AwaitingDeliveries,savedMeta?.DeliveryQueueAudit);remaining=savedMetrics.Pending+savedMetrics.Inflight;
         }
-        Json(ctx.Response,AutomataRunLogCap,new{ok=true,agentName,flushed=delivered.Count,queued=remaining,results=skipped});
+        Json(ctx.Response,200,new{ok=true,agentName,flushed=delivered.Count,queued=remaining,results=skipped});
         return true;
     }
     /// <summary>
@@ -206,7 +206,7 @@ static partial class AgentComposerPlugin
     static bool GetAgentEvents(HTTPCtx ctx, string agentName)
     {
         var events = Enumerable.Reverse(EventEngine.AllEvents(agentName)).ToArray();
-        Json(ctx.Response, AutomataRunLogCap, new { ok = true, agentName, count = events.Length, events });
+        Json(ctx.Response, 200, new { ok = true, agentName, count = events.Length, events });
         return true;
     }
 
@@ -220,7 +220,7 @@ static partial class AgentComposerPlugin
             if (string.IsNullOrEmpty(sender)) { Err400(ctx, "senderName required"); return true; }
         }
         var removed = EventEngine.ClearEvents(agentName);
-        Json(ctx.Response, AutomataRunLogCap, new { ok = true, agentName, removed });
+        Json(ctx.Response, 200, new { ok = true, agentName, removed });
         return true;
     }
     static void AppendAwaitingDelivery(string agentName,string terminalId,string sender,string reason,string message,string mode,string verdict,string verdictReason,string sourcePlugin,string sourceFunction)
@@ -355,7 +355,7 @@ static partial class AgentComposerPlugin
         var changed=false;
         meta.DeliveryQueueAudit??=new AgentComposerPlugin.DeliveryQueueAudit();
         var active=meta.AwaitingDeliveries.Where(entry=>entry!=null&&!IsDeadLetter(entry)).ToList();
-        var activeOverflow=Math.Max(0,active.Count-128);
+        var activeOverflow=Math.Max(0,active.Count-MaxActiveAwaitingPerAgent);
         // A QueuedAt that will not parse sorts as DateTime.MaxValue, so such rows count as newest
         // and are rejected first.
         foreach(var overflow in active.Where(entry=>!string.Equals(entry.State,"inflight",StringComparison.OrdinalIgnoreCase)).OrderByDescending(entry=>ParseAwaitingTimestamp(entry.QueuedAt)??DateTime.MaxValue).Take(activeOverflow))
@@ -369,7 +369,7 @@ static partial class AgentComposerPlugin
         // This runs after the overflow step, so rows just rejected are counted against the
         // dead-letter cap. Unparseable timestamps sort as DateTime.MinValue and are pruned first.
         var deadLetters=meta.AwaitingDeliveries.Where(IsDeadLetter).OrderBy(entry=>ParseAwaitingTimestamp(entry.DeadLetterAt)??ParseAwaitingTimestamp(entry.QueuedAt)??DateTime.MinValue).ToList();
-        var deadOverflow=Math.Max(0,deadLetters.Count-128);
+        var deadOverflow=Math.Max(0,deadLetters.Count-MaxDeadLetterAwaitingPerAgent);
         foreach(var old in deadLetters.Take(deadOverflow))
         {
             if(meta.AwaitingDeliveries.Remove(old))

@@ -181,10 +181,7 @@ internal static class AiToolboxPlugin
         try
         {
             // Missing fields fall back to defaults.
-            var (id0, title0, description0, skillsText) = ResolveTool(KebabHttp.ParseJsonBody(ctx), id);
-            var toolId = id0;
-            var title = title0;
-            var description = description0;
+            var (toolId, title, description, skillsText) = ResolveTool(KebabHttp.ParseJsonBody(ctx), id);
             if (string.IsNullOrEmpty(toolId))
             {
                 KebabHttp.WriteJson(ctx.Response, 400, new { ok = false, error = "id required" });

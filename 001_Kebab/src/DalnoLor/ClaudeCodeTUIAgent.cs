@@ -80,11 +80,11 @@ public sealed class ClaudeCodeTUIAgent : AbstractTUIAgent
     {
         foreach (var line in processLines ?? Array.Empty<string>())
         {
-            var lower = (line ?? "");
-            if (!Regex.IsMatch(lower, "\\b(?:sleep|timeout|curl|wget|python|python3|py|pwsh|powershell|bash|cmd|git|npm|npx)\\b", RegexOptions.IgnoreCase))
+            var text = (line ?? "");
+            if (!Regex.IsMatch(text, "\\b(?:sleep|timeout|curl|wget|python|python3|py|pwsh|powershell|bash|cmd|git|npm|npx)\\b", RegexOptions.IgnoreCase))
                 continue;
             // Claude Code's own runtime process is not blocking work by itself.
-            if (Regex.IsMatch(lower, "\\bclaude(?:\\.exe)?\\b", RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(text, "\\bclaude(?:\\.exe)?\\b", RegexOptions.IgnoreCase))
                 continue;
             return true;
         }

@@ -15,11 +15,11 @@ internal sealed class AwaitingDeliveryMetrics
     /// <summary>
     /// Both limits start at 128; TerminalIds starts as an empty array, not null.
     /// </summary>
-    public int ActiveLimit = 128;
+    public int ActiveLimit = AgentComposerPlugin.MaxActiveAwaitingPerAgent;
     public int Pending;
     public int Inflight;
     public int DeadLetter;
-    public int DeadLetterLimit = 128;
+    public int DeadLetterLimit = AgentComposerPlugin.MaxDeadLetterAwaitingPerAgent;
     public long Overflowed;
     public long DeadLettersPruned;
     public string OldestQueuedAt = "";
