@@ -832,8 +832,7 @@ internal static class TaskCenterChat
     private static Dictionary<string, AgentInfo> BuildAgentMap()
     {
         var map = new Dictionary<string, AgentInfo>(StringComparer.Ordinal);
-        var snaps = AgentRuntime.TerminalSnapshots();
-        foreach (var t in snaps)
+        foreach (var t in AgentRuntime.TerminalSnapshots())
         {
             if (t.ValueKind != JsonValueKind.Object) continue;
             var name = t.TryGetProperty("name", out var np) && np.ValueKind == JsonValueKind.String ? np.GetString() : "";

@@ -249,12 +249,12 @@ internal static partial class TaskCenterPlugin
         var settings = LoadSettings();
         var candidates = TaskCenterPrompts.BuildTaskDeliveryCandidates(l, "", emergencyOnBrokenHead);
         if (candidates.Count == 0) throw new Exception("headAgentName or emergencyAgentName is required");
-        LoopAttempt? terminal = null;
+        LoopAttempt? lastAttempt = null;
         foreach (var candidate in candidates)
         {
             if (!candidate.AgentKnown)
             {
-                terminal = new()
+                lastAttempt = new()
                 {
                     TargetAgentName = candidate.AgentName,
                     Role = candidate.Role,
@@ -285,7 +285,7 @@ internal static partial class TaskCenterPlugin
                     ("verdict", "send_error"),
                     ("reason", ex.Message ?? ex.ToString()));
             }
-            terminal = new()
+            lastAttempt = new()
             {
                 TargetAgentName = candidate.AgentName,
                 Role = candidate.Role,
@@ -295,7 +295,7 @@ internal static partial class TaskCenterPlugin
             if (DeliverySucceeded(delivery))
                 break;
         }
-        return terminal ?? new LoopAttempt
+        return lastAttempt ?? new LoopAttempt
         {
             TargetAgentName = candidates[0].AgentName,
             Role = candidates[0].Role,

@@ -60,10 +60,9 @@ internal static partial class TaskCenterPlugin
                     });
                     return true;
                 }
-                var resolvedMessage = string.IsNullOrEmpty(directMessage) ? (string.IsNullOrEmpty(text) ? (l.IssueMessage ?? "") : text) : directMessage;
-                message = resolvedMessage;
-                var ns = (message ?? "").Trim();
-                if (string.IsNullOrEmpty(ns) && (l.Items == null || l.Items.Count == 0))
+                message = string.IsNullOrEmpty(directMessage) ? (string.IsNullOrEmpty(text) ? (l.IssueMessage ?? "") : text) : directMessage;
+                var issueMessage = (message ?? "").Trim();
+                if (string.IsNullOrEmpty(issueMessage) && (l.Items == null || l.Items.Count == 0))
                 {
                     Json(ctx.Response, 400, new { ok = false, error = "message is required when the checklist is empty" });
                     return true;
@@ -96,13 +95,12 @@ internal static partial class TaskCenterPlugin
                 var candidates = TaskCenterPrompts.BuildTaskDeliveryCandidates(l, agentName, issueAgentsSnapshot, false);
                 if (candidates.Count == 0)
                 {
-                    var failure = new Dictionary<string, object?>
+                    l.LastIssueDelivery = new Dictionary<string, object?>
                     {
                         ["success"] = false,
                         ["verdict"] = "delivery_failed",
                         ["reason"] = "headAgentName or emergencyAgentName is required",
                     };
-                    l.LastIssueDelivery = failure;
                     SaveList(l);
                     Json(ctx.Response, 400, new { ok = false, error = "headAgentName or emergencyAgentName is required" });
                     return true;
@@ -129,7 +127,7 @@ internal static partial class TaskCenterPlugin
                         selected = deliveryAttempts[^1];
                         continue;
                     }
-                    var issuePrompt = TaskCenterPrompts.BuildTaskIssuePrompt(candidate.AgentName, candidate.TerminalId, l, ns, settings.IssuePromptInstructions);
+                    var issuePrompt = TaskCenterPrompts.BuildTaskIssuePrompt(candidate.AgentName, candidate.TerminalId, l, issueMessage, settings.IssuePromptInstructions);
                     Dictionary<string, object?> attemptDelivery;
                     try
                     {
@@ -184,7 +182,7 @@ internal static partial class TaskCenterPlugin
 
                 var now = DateTime.UtcNow.ToString("O");
                 l.IssueMode = "queue";
-                l.IssueMessage = ns;
+                l.IssueMessage = issueMessage;
                 l.Status = "running";
                 l.StatusNote = "";
                 l.StatusEvidence = "";
@@ -203,8 +201,8 @@ internal static partial class TaskCenterPlugin
                     ["createdAt"] = now,
                     ["senderName"] = senderName,
                     ["targetAgentName"] = targetName,
-                    ["summary"] = SummarizeTaskLogText(ns, prompt ?? ""),
-                    ["text"] = ns,
+                    ["summary"] = SummarizeTaskLogText(issueMessage, prompt ?? ""),
+                    ["text"] = issueMessage,
                     ["prompt"] = prompt ?? "",
                     ["delivery"] = delivery,
                 };
@@ -212,7 +210,7 @@ internal static partial class TaskCenterPlugin
                 l.IssueLog.Add(entry);
                 if (!DeliverySucceeded(delivery))
                 {
-                    EnqueueFailedDelivery(l, targetName, ns, prompt, delivery, now);
+                    EnqueueFailedDelivery(l, targetName, issueMessage, prompt, delivery, now);
                 }
                 l.UpdatedAt = now;
                 if (string.IsNullOrEmpty(l.CreatedAt)) l.CreatedAt = l.UpdatedAt;

@@ -25,7 +25,7 @@ internal static partial class TaskCenterPlugin {
       // Only non-AI callers fall back to "human".
       var addedBy = FirstNonEmpty(
         Kebab.Shared.Json.JsonHelper.GetStringOrDefault(Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(body, "senderName"), ""),
-        q.TryGetValue("senderName", out var bodySender) ? bodySender : "",
+        q.TryGetValue("senderName", out var querySender) ? querySender : "",
         Kebab.Shared.Json.JsonHelper.GetStringOrDefault(Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(body, "addedBy"), ""),
         Kebab.Shared.Json.JsonHelper.GetStringOrDefault(Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(body, "updatedBy"), ""),
         isAi ? "" : "human"
@@ -52,7 +52,7 @@ internal static partial class TaskCenterPlugin {
       var q = KebabHttp.ParseQuery(ctx.Request.Query, false, true);
       var removedBy = FirstNonEmpty(
         Kebab.Shared.Json.JsonHelper.GetStringOrDefault(Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(body, "senderName"), ""),
-        q.TryGetValue("senderName", out var bodySender) ? bodySender : "",
+        q.TryGetValue("senderName", out var querySender) ? querySender : "",
         Kebab.Shared.Json.JsonHelper.GetStringOrDefault(Kebab.Shared.Json.JsonHelper.GetPropertyOrDefault(body, "updatedBy"), ""),
         isAi ? "" : "human"
       );
@@ -186,14 +186,14 @@ internal static partial class TaskCenterPlugin {
     var normalizedText = PersistenceTextSafety.Sanitize((text ?? "").Replace("\r\n", "\n").Replace("\r", "\n").Trim(), preserveLineBreaks: true);
     if (string.IsNullOrEmpty(normalizedText)) throw new Exception("text is required");
     var now = DateTime.UtcNow.ToString("O");
-    var descriptor = string.IsNullOrWhiteSpace(createdBy) ? "human" : PersistenceTextSafety.Sanitize(createdBy.Trim(), preserveLineBreaks: false);
+    var creator = string.IsNullOrWhiteSpace(createdBy) ? "human" : PersistenceTextSafety.Sanitize(createdBy.Trim(), preserveLineBreaks: false);
     lock (Sync) {
       var list = LoadList(safeName);
-      var entry = new WorkLogEntry { Id = NewId(), CreatedAt = now, CreatedBy = descriptor, Text = normalizedText };
+      var entry = new WorkLogEntry { Id = NewId(), CreatedAt = now, CreatedBy = creator, Text = normalizedText };
       list.WorkLog = list.WorkLog ?? new List<WorkLogEntry>();
       list.WorkLog.Add(entry);
       list.WorkLogUpdatedAt = now;
-      list.WorkLogUpdatedBy = descriptor;
+      list.WorkLogUpdatedBy = creator;
       // The stored count is kept equal to the entry count after the append.
       list.WorkLogEntryCount = list.WorkLog.Count;
       list.UpdatedAt = now;

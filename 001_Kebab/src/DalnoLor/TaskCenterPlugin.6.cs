@@ -383,7 +383,7 @@ internal static partial class TaskCenterPlugin
         public string JobKeepingMessage { get; set; } = "";
 
         [JsonPropertyName("loopIntervalSeconds")]
-        public int LoopIntervalSeconds { get; set; } = 30;
+        public int LoopIntervalSeconds { get; set; } = DefaultTaskLoopIntervalSeconds;
 
         [JsonPropertyName("items")]
         public List<Item> Items { get; set; } = new();

@@ -436,7 +436,7 @@ internal static partial class TaskCenterPlugin
                     JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "updatedBy"), ""),
                     "human");
                 var result = CreateTaskDosAndDontCore(key, kind, txt, sender);
-                return KebabHttp.JsonResult(200, new { ok = true, task = BuildTaskClientShape(result.Task), entry = (object)result.Entry });
+                return KebabHttp.JsonResult(200, new { ok = true, task = BuildTaskClientShape(result.Task), entry = result.Entry });
             }
             if (method == "DELETE" && action.StartsWith("dos-and-donts/", StringComparison.Ordinal))
             {
@@ -449,7 +449,7 @@ internal static partial class TaskCenterPlugin
                     JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "updatedBy"), ""),
                     "human");
                 var result = DeleteTaskDosAndDontCore(key, entryId, sender);
-                return KebabHttp.JsonResult(200, new { ok = true, task = BuildTaskClientShape(result.Task), entry = (object)result.Entry });
+                return KebabHttp.JsonResult(200, new { ok = true, task = BuildTaskClientShape(result.Task), entry = result.Entry });
             }
         }
         catch (Exception ex)

@@ -469,7 +469,7 @@ internal static partial class TaskCenterPlugin
         }
 
         TaskList result;
-        bool anySpoken;
+        bool resumed;
         lock (Sync)
         {
             var l = LoadList(name);
@@ -492,9 +492,9 @@ internal static partial class TaskCenterPlugin
             SetHarnessState(l, "monitoring", by);
             SaveList(l);
             result = l;
-            anySpoken = true;
+            resumed = true;
         }
-        if (anySpoken)
+        if (resumed)
         {
             // The reminder sync runs after the lock is released. Its failure is swallowed because
             // the resumed state is already saved.
@@ -624,14 +624,14 @@ internal static partial class TaskCenterPlugin
         {
             // The terminal snapshot is taken before the lock so the provider call does not hold
             // Sync. A null provider gives an empty map.
-            var agentById = BuildAgentMap(AiTerminalsProvider?.Invoke() ?? new List<System.Text.Json.JsonElement>());
+            var agentsByName = BuildAgentMap(AiTerminalsProvider?.Invoke() ?? new List<System.Text.Json.JsonElement>());
             Dictionary<string, object?> outcome;
             lock (Sync)
             {
                 var list = LoadList(name);
                 // The evaluation runs while holding Sync, with the list loaded under that same
                 // lock.
-                outcome = EvaluateTaskLoopLocked(list, agentById, NowMs(), null);
+                outcome = EvaluateTaskLoopLocked(list, agentsByName, NowMs(), null);
             }
             var resp = new Dictionary<string, object?> { ["ok"] = true };
             // Outcome entries are copied after "ok", so an "ok" key in the outcome replaces it.

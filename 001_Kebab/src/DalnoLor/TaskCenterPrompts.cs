@@ -169,8 +169,8 @@ Continue the remaining checklist work, and update Task Center when you have prog
     // An item counts as ready when every dependency it names that resolves to a known item has
     // status exactly "done"; ids matching no item are ignored, so an item depending only on
     // unknown ids is ready.
-    var ready = open.Where(i => GetChecklistDependencyStatus(i, items).ready.Count == 0).ToList();
-    var blocked = open.Where(i => GetChecklistDependencyStatus(i, items).ready.Count > 0).ToList();
+    var ready = open.Where(i => GetChecklistDependencyStatus(i, items).waitingOn.Count == 0).ToList();
+    var blocked = open.Where(i => GetChecklistDependencyStatus(i, items).waitingOn.Count > 0).ToList();
     var lines = new System.Collections.Generic.List<string>();
     if (ready.Count > 0)
     {
@@ -190,7 +190,7 @@ Continue the remaining checklist work, and update Task Center when you have prog
       lines.Add("Blocked until predecessors are done:");
       foreach (var item in blocked)
       {
-        var (ready2, waitingOn) = GetChecklistDependencyStatus(item, items);
+        var (_, waitingOn) = GetChecklistDependencyStatus(item, items);
         string waitingLabel = string.Join(", ", waitingOn.Select(GetChecklistItemDisplayName));
         lines.Add($"- {SummarizeChecklistItemForPrompt(item)} (waiting for: {waitingLabel})");
       }
@@ -198,7 +198,7 @@ Continue the remaining checklist work, and update Task Center when you have prog
     return string.Join("\n", lines);
   }
 
-  private static (System.Collections.Generic.List<TaskCenterPlugin.Item> dependencies, System.Collections.Generic.List<TaskCenterPlugin.Item> ready)
+  private static (System.Collections.Generic.List<TaskCenterPlugin.Item> dependencies, System.Collections.Generic.List<TaskCenterPlugin.Item> waitingOn)
       GetChecklistDependencyStatus(TaskCenterPlugin.Item item, System.Collections.Generic.List<TaskCenterPlugin.Item> items)
   {
     // Items with null or blank ids are skipped, and for duplicate ids the first item wins.
@@ -212,8 +212,8 @@ Continue the remaining checklist work, and update Task Center when you have prog
         .ToList();
     // This second element holds the resolved dependencies whose status is not "done", so a
     // non-empty list means the item is blocked.
-    var ready = dependencies.Where(dependency => dependency.Status != "done").ToList();
-    return (dependencies, ready);
+    var waitingOn = dependencies.Where(dependency => dependency.Status != "done").ToList();
+    return (dependencies, waitingOn);
   }
 
   private static string SummarizeChecklistItemForPrompt(TaskCenterPlugin.Item item)
@@ -389,7 +389,7 @@ Continue the remaining checklist work, and update Task Center when you have prog
     string identityLine = string.IsNullOrEmpty((terminalId ?? "").Trim()) ? "" :
         "Your terminal ID is: " + terminalId.Trim() + ". Remember this — Kebab uses it to authenticate your API calls.";
     string skillsUrl = (kebabSkillsUrl ?? "").Trim();
-    string rawSkillsUrl = "Your Kebab skills URL is: " + (string.IsNullOrEmpty(skillsUrl) ? "(missing Kebab skills URL)" : skillsUrl) + ".";
+    string skillsUrlLine = "Your Kebab skills URL is: " + (string.IsNullOrEmpty(skillsUrl) ? "(missing Kebab skills URL)" : skillsUrl) + ".";
     string resolvedApiToken = (apiToken ?? "").Trim();
     if (string.IsNullOrEmpty(resolvedApiToken))
         resolvedApiToken = ExtractApiToken(skillsUrl);
@@ -407,7 +407,7 @@ Continue the remaining checklist work, and update Task Center when you have prog
         identityLine,
         "Your AI senderName is: \"" + registeredName + "\". Use this exact value on AI routes that require `senderName`.",
         apiTokenLine,
-        rawSkillsUrl,
+        skillsUrlLine,
         sendChannelLine,
         baseInstruction,
         persistInstruction,

@@ -243,7 +243,7 @@ internal static class TaskCenterReports {
   static ReportRecord BuildReportRecord(string reportPath, bool includeContent) {
     var doc = ReadReportDocument(reportPath);
     var state = ReadThread(doc.id);
-    var records = new ReportRecord {
+    return new ReportRecord {
       id = doc.id,
       title = doc.title,
       createdAt = doc.createdAt,
@@ -259,7 +259,6 @@ internal static class TaskCenterReports {
       comments = includeContent ? state.comments : new List<CommentRecord>(),
       content = includeContent ? doc.body : ""
     };
-    return records;
   }
 
   static ReportDocument ReadReportDocument(string reportPath) {
@@ -275,7 +274,7 @@ internal static class TaskCenterReports {
     var mdTitle = meta.TryGetValue("title", out var mt) ? mt : id;
     var title = ExtractMarkdownTitle(body, mdTitle);
 
-    var doc = new ReportDocument {
+    return new ReportDocument {
       id = id,
       meta = meta,
       body = body,
@@ -288,7 +287,6 @@ internal static class TaskCenterReports {
       status = NormalizeText(meta.TryGetValue("status", out var rs) ? rs : ""),
       taskName = NormalizeTaskName(meta.TryGetValue("taskName", out var tn) ? tn : "")
     };
-    return doc;
   }
 
   static ThreadState ReadThread(string id) {
@@ -380,7 +378,7 @@ internal static class TaskCenterReports {
 
   static string SummarizeMarkdown(string value) {
     var raw = value ?? "";
-    var obj = new StringBuilder();
+    var sb = new StringBuilder();
     foreach (var line in raw.Split('\n')) {
       var processed = line;
       // drop leading heading hash markers
@@ -390,10 +388,10 @@ internal static class TaskCenterReports {
       // but "#tag" stays as written. Markers are stripped from every line, not just headings at
       // the top.
       if (i > 0 && i < processed.Length && processed[i] == ' ') processed = processed.Substring(i + 1);
-      obj.Append(processed);
-      obj.Append('\n');
+      sb.Append(processed);
+      sb.Append('\n');
     }
-    var text = obj.ToString();
+    var text = sb.ToString();
     // Images are stripped before links on purpose: the link pattern would otherwise turn
     // "![alt](src)" into "!alt". After that, "[text](url)" keeps only "text".
     text = System.Text.RegularExpressions.Regex.Replace(text, @"!\[[^\]]*\]\([^)]+\)", "");
