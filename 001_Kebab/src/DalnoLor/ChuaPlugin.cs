@@ -331,15 +331,14 @@ internal static class ChuaPlugin
             if (doc.RootElement.ValueKind == JsonValueKind.Object
                 && doc.RootElement.TryGetProperty("links", out JsonElement linksElem)
                 && linksElem.ValueKind == JsonValueKind.Array) {
-                int legacyIdx = 0;
+                int linkIdx = 0;
                 foreach (JsonElement l in linksElem.EnumerateArray()) {
                     if (l.ValueKind != JsonValueKind.Object) {
-                        legacyIdx++;
+                        linkIdx++;
                         continue;
                     }
-                    ChuaLinkRecord rec = ChuaLinkRecord.FromJsonLink(l, legacyIdx);
-                    AddRecord(rec);
-                    legacyIdx++;
+                    AddRecord(ChuaLinkRecord.FromJsonLink(l, linkIdx));
+                    linkIdx++;
                 }
             }
             // Legacy sidecars may have empty owner line/col and only context +
@@ -733,16 +732,16 @@ internal static class ChuaPlugin
                     using (FileStream ofs = new FileStream(owner, FileMode.Open, FileAccess.Read,
                         FileShare.ReadWrite, 64 * 1024, FileOptions.SequentialScan)) {
                         byte[] buf = new byte[64 * 1024];
-                        int obr;
+                        int read;
                         bool lastByteNewline = false;
-                        while ((obr = ofs.Read(buf, 0, buf.Length)) > 0) {
-                            for (int i = 0; i < obr; i++) {
+                        while ((read = ofs.Read(buf, 0, buf.Length)) > 0) {
+                            for (int i = 0; i < read; i++) {
                                 if (buf[i] == (byte)'\n') {
                                     ownerLines++;
                                 }
                             }
-                            if (obr > 0) {
-                                lastByteNewline = buf[obr - 1] == (byte)'\n';
+                            if (read > 0) {
+                                lastByteNewline = buf[read - 1] == (byte)'\n';
                             }
                         }
                         if (ownerSize > 0 && !lastByteNewline) {
@@ -973,14 +972,14 @@ internal static class ChuaPlugin
                                                      FileOptions.SequentialScan);
                 using var sha = System.Security.Cryptography.SHA1.Create();
                 byte[] buf = new byte[64 * 1024];
-                int br;
+                int read;
                 bool lastByteNewline = false;
-                while ((br = fs.Read(buf, 0, buf.Length)) > 0) {
-                    sha.TransformBlock(buf, 0, br, null, 0);
-                    for (int i = 0; i < br; i++) {
+                while ((read = fs.Read(buf, 0, buf.Length)) > 0) {
+                    sha.TransformBlock(buf, 0, read, null, 0);
+                    for (int i = 0; i < read; i++) {
                         if (buf[i] == (byte)'\n') lines++;
                     }
-                    lastByteNewline = buf[br - 1] == (byte)'\n';
+                    lastByteNewline = buf[read - 1] == (byte)'\n';
                 }
                 sha.TransformFinalBlock(buf, 0, 0);
                 if (size > 0 && !lastByteNewline) {
@@ -1149,7 +1148,7 @@ internal static class ChuaPlugin
             string decoded = Encoding.UTF8.GetString(raw, 0, rawBytesRead);
             string[] parts = decoded.Split('\n');
             int requestedCount = effectiveEnd - lineStart + 1;
-            List<object> out0 = new List<object>();
+            List<object> lines = new List<object>();
             for (int i = 0; i < parts.Length && i < requestedCount; i++) {
                 int ln = lineStart + i;
                 if (ln < 1) {
@@ -1164,7 +1163,7 @@ internal static class ChuaPlugin
                 long byteEnd = (lineStarts.Count > ln)
                     ? lineStarts[ln]
                     : (indexComplete ? fileLength : byteStart + Encoding.UTF8.GetByteCount(text));
-                out0.Add(new {
+                lines.Add(new {
                     line = ln,
                     text,
                     byteStart,
@@ -1183,9 +1182,9 @@ internal static class ChuaPlugin
                 fileEpoch = CurrentFileEpoch(owner),
                 lineStartRequested = lineStart,
                 lineEndRequested = effectiveEnd,
-                lineStart = out0.Count > 0 ? lineStart : 0,
-                lineEnd = out0.Count > 0 ? lineStart + out0.Count - 1 : 0,
-                lines = out0,
+                lineStart = lines.Count > 0 ? lineStart : 0,
+                lineEnd = lines.Count > 0 ? lineStart + lines.Count - 1 : 0,
+                lines,
                 index = new {
                     indexCacheHit = cacheHit,
                     indexedThroughLine = lineStarts.Count,

@@ -90,10 +90,10 @@ internal static class RechualizeTool
             {
                 if (links[i] is not JsonObject link) continue;
                 res.LinksTotal++;
-                string lw0 = link["linkedwords"]?.GetValue<string>() ?? "";
+                string linkedWords = link["linkedwords"]?.GetValue<string>() ?? "";
                 // The words are cut only for display: a 75-character value shows its first 60
                 // characters plus an ellipsis.
-                var outcome = new LinkOutcome { SidecarPath = sc, LinkIndex = i, LinkedWords = lw0.Length > 60 ? lw0.Substring(0, 60) + "…" : lw0 };
+                var outcome = new LinkOutcome { SidecarPath = sc, LinkIndex = i, LinkedWords = linkedWords.Length > 60 ? linkedWords.Substring(0, 60) + "…" : linkedWords };
                 // A link with no matching resolver entry is counted as broken, the same as one
                 // whose words were not found.
                 if (!byIndex.TryGetValue(i, out JsonElement er))
@@ -118,13 +118,13 @@ internal static class RechualizeTool
 
                 // ownerLine-End takes the resolver's start-end range; it is left
                 // untouched when the resolver reports no start line.
-                string newOwner0 = st > 0 ? $"{st}-{en}" : "";
-                string prevOwner0 = link["ownerLine-End"]?.GetValue<string>() ?? "";
+                string newRange = st > 0 ? $"{st}-{en}" : "";
+                string storedRange = link["ownerLine-End"]?.GetValue<string>() ?? "";
                 // A write happens only when the new range is non-empty and differs from the stored
                 // text, so a second run over unchanged owners rewrites nothing.
-                if (newOwner0.Length > 0 && prevOwner0 != newOwner0)
+                if (newRange.Length > 0 && storedRange != newRange)
                 {
-                    link["ownerLine-End"] = newOwner0;
+                    link["ownerLine-End"] = newRange;
                     dirty = true;
                     res.LinksUpdated++;
                 }
