@@ -972,14 +972,14 @@ VALUES ($id, $kind, $target_id, $at, $payload_json)
             .FirstOrDefault(p => set.Contains(Path.GetFileName(p)));
     }
 
-    private static string ReadSmallText(string path, int maxBytes)
+    private static string ReadSmallText(string path, int maxChars)
     {
         try
         {
             var info = new FileInfo(path);
             if (!info.Exists) return "";
             var text = File.ReadAllText(path, Encoding.UTF8);
-            return text.Length <= maxBytes ? text : text[..maxBytes] + "\n\n...";
+            return text.Length <= maxChars ? text : text[..maxChars] + "\n\n...";
         }
         catch
         {

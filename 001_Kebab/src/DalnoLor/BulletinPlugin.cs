@@ -1021,17 +1021,17 @@ internal static class BulletinPlugin
     }
 
     /// <summary>
-    /// maxBytes is applied to characters of the decoded text. Longer text is cut and gets a "..."
+    /// maxChars counts characters of the decoded text, not bytes. Longer text is cut and gets a "..."
     /// marker. A missing or unreadable file yields an empty string.
     /// </summary>
-    private static string ReadSmallText(string path, int maxBytes)
+    private static string ReadSmallText(string path, int maxChars)
     {
         try
         {
             var fi = new FileInfo(path);
             if (!fi.Exists) return "";
             var text = File.ReadAllText(path, Encoding.UTF8);
-            return text.Length <= maxBytes ? text : text[..maxBytes] + "\n\n...";
+            return text.Length <= maxChars ? text : text[..maxChars] + "\n\n...";
         }
         catch { return ""; }
     }
@@ -1102,8 +1102,7 @@ internal static class BulletinPlugin
         // Keeps letters, digits, "-", "_" and "." only, then trims edge dots. For example,
         // "../tpl" becomes "tpl", and with no separators left the name resolves directly under
         // TemplatesDir.
-        var safe = new string(raw.Where(c => char.IsLetterOrDigit(c) || c == '-' || c == '_' || c == '.').ToArray()).Trim('.', ' ', '/', '\\');
-        return safe;
+        return new string(raw.Where(c => char.IsLetterOrDigit(c) || c == '-' || c == '_' || c == '.').ToArray()).Trim('.', ' ', '/', '\\');
     }
 
     private static string CleanOneLine(string value)

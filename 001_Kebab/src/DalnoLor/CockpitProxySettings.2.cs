@@ -217,12 +217,12 @@ internal static partial class CockpitProxySettings
         {
             // Splits at the first colon, e.g. "a:b:c" → user "a", password "b:c". With no colon,
             // the stored password is kept.
-            int colon2 = userValue.IndexOf(':');
-            string user = colon2 < 0 ? userValue : userValue[..colon2];
+            int userColon = userValue.IndexOf(':');
+            string user = userColon < 0 ? userValue : userValue[..userColon];
             next.Username = userEncoded ? Uri.UnescapeDataString(user) : user;
-            if (colon2 >= 0)
+            if (userColon >= 0)
             {
-                string pwd = userValue[(colon2 + 1)..];
+                string pwd = userValue[(userColon + 1)..];
                 next.Password = userEncoded ? Uri.UnescapeDataString(pwd) : pwd;
             }
         }

@@ -287,7 +287,7 @@ namespace Kebab.DalnoLor
             var flow = new CockpitStreamFlowControl();
             var producer = Task.Run(() => produce(slot, cts.Token), cts.Token);
             var reader = Task.Run(() => ReadFlowControlMessages(stream, flow, cts), cts.Token);
-            long lastSent = 0;
+            long sentCount = 0;
             try
             {
                 while (!cts.IsCancellationRequested)
@@ -309,8 +309,8 @@ namespace Kebab.DalnoLor
                         continue;
                     }
                     CockpitStreamWebSocket.SendBinary(stream, CockpitStreamWire.BuildFrame(frame));
-                    lastSent++;
-                    if (lastSent % 30 == 0) CockpitStreamWebSocket.SendJson(stream, metrics.Snapshot());
+                    sentCount++;
+                    if (sentCount % 30 == 0) CockpitStreamWebSocket.SendJson(stream, metrics.Snapshot());
                 }
                 if (producer.IsFaulted) producer.Wait();
             }

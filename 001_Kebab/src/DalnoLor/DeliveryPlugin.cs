@@ -457,11 +457,9 @@ internal static class DeliveryPlugin
     private static bool Pin(HTTPCtx ctx, string id)
     {
         var body = KebabHttp.ParseJsonBody(ctx);
-        bool pinned;
-        var p = body.GetPropertyOrDefault("pinned");
         // Only a JSON true pins. A missing field, false, the string "true" or the number 1 all
         // unpin.
-        pinned = p.ValueKind == JsonValueKind.True;
+        var pinned = body.GetPropertyOrDefault("pinned").ValueKind == JsonValueKind.True;
 
         lock (Sync)
         {

@@ -353,7 +353,7 @@ internal static class DynamicPluginRegistry
                     d.Ui ??= new KebabPluginUiDescriptor();
                     // The checks run in a fixed order: API version, then host version, then
                     // duplicate id. Only the first failure is reported.
-                    if (d.ApiVersion != 1)
+                    if (d.ApiVersion != KebabPlugins.CurrentApiVersion)
                     {
                         manifests.Add(FailedManifest(dir, d.Id, d.Name, "refused-by-api-version", $"plugin apiVersion {d.ApiVersion} != host 1", d));
                         return;

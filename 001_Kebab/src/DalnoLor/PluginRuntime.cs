@@ -64,9 +64,8 @@ internal static class PluginRuntime {
         continue;
       }
       try {
-        var assemblyPath = PluginRegistry.ResolvePluginFile(manifest, manifest.Assembly)
-                           ?? Path.GetFullPath(Path.Combine(manifest.PluginDir ?? PluginsRoot, manifest.Assembly));
-        var full = assemblyPath;
+        var full = PluginRegistry.ResolvePluginFile(manifest, manifest.Assembly)
+                   ?? Path.GetFullPath(Path.Combine(manifest.PluginDir ?? PluginsRoot, manifest.Assembly));
         if (!File.Exists(full)) throw new FileNotFoundException("plugin assembly not found", full);
         // Loading into the default context shares the host's IKebabPlugin type, so the cast below
         // can succeed.

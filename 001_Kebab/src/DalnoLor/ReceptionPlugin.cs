@@ -519,8 +519,8 @@ internal static class ReceptionPlugin
         if (photos.ValueKind == JsonValueKind.Array && photos.GetArrayLength() > 0)
         {
             var photoEl = photos.EnumerateArray().Last();
-            var photo = photoEl.GetPropertyOrDefault("file_id").GetStringOrDefault("");
-            var file = await TelegramDownloadFileAsync(ch.BotToken, photo, chatId, "photo.jpg");
+            var photoFileId = photoEl.GetPropertyOrDefault("file_id").GetStringOrDefault("");
+            var file = await TelegramDownloadFileAsync(ch.BotToken, photoFileId, chatId, "photoFileId.jpg");
             if (file.HasValue) attachments.Add(new AgentAttachment
             {
                 Kind = "image", Name = file.Value.name, Path = file.Value.path, MimeType = file.Value.mime
@@ -545,14 +545,14 @@ internal static class ReceptionPlugin
         if (document.ValueKind == JsonValueKind.Object)
         {
             var fileId = document.GetPropertyOrDefault("file_id").GetStringOrDefault("");
-            var mime = document.GetPropertyOrDefault("file_name").GetStringOrDefault("file");
+            var fileName = document.GetPropertyOrDefault("file_name").GetStringOrDefault("file");
             var docMime = document.GetPropertyOrDefault("mime_type").GetStringOrDefault("");
-            var file = await TelegramDownloadFileAsync(ch.BotToken, fileId, chatId, mime);
+            var file = await TelegramDownloadFileAsync(ch.BotToken, fileId, chatId, fileName);
             if (file.HasValue) attachments.Add(new AgentAttachment
             {
                 Kind = "file", Name = file.Value.name, Path = file.Value.path, MimeType = docMime
             });
-            if (string.IsNullOrWhiteSpace(text)) text = "(file: " + mime + ")";
+            if (string.IsNullOrWhiteSpace(text)) text = "(file: " + fileName + ")";
         }
 
         if (string.IsNullOrWhiteSpace(text) && attachments.Count == 0) return;
@@ -599,8 +599,7 @@ internal static class ReceptionPlugin
         var localPath = Path.Combine(dir, safeName);
         var bytes = await Http.GetByteArrayAsync($"{TelegramBotApi.BaseUrl}/file/bot{token}/{filePath}");
         await File.WriteAllBytesAsync(localPath, bytes);
-        var mime = GuessMime(name);
-        return (localPath, name, mime);
+        return (localPath, name, GuessMime(name));
     }
 
     private static async Task TelegramSendMessageAsync(string token, string chatId, string text)

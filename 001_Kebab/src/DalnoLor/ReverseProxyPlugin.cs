@@ -95,7 +95,7 @@ internal static class ReverseProxyPlugin
         }
         catch { }
         req ??= new CreateRequest();
-        Mapping m = new Mapping
+        return new Mapping
         {
             Id = req.Id ?? Ids.NewShort(),
             Name = req.Name ?? "",
@@ -106,7 +106,6 @@ internal static class ReverseProxyPlugin
             Enabled = req.Enabled != false,
             UpdatedBy = req.UpdatedBy ?? ""
         };
-        return m;
     }
 
     private static bool Update(KebabHttp.HTTPCtx ctx, string id)

@@ -381,8 +381,7 @@ try {{
                 UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
         }
         catch { }
-        var candidates = new[] { "/usr/bin/systemd-run", "/bin/systemd-run" };
-        var systemdRun = FirstExisting(candidates);
+        var systemdRun = FirstExisting("/usr/bin/systemd-run", "/bin/systemd-run");
         if (!String.IsNullOrEmpty(systemdRun))
         {
             var info = NewProcessInfo(systemdRun);

@@ -373,8 +373,7 @@ namespace Kebab.DalnoLor
                         if (r.MessageType == WebSocketMessageType.Close) return;
                         ms.Write(buf, 0, r.Count);
                     } while (!r.EndOfMessage);
-                    JsonNode? node = JsonNode.Parse(Encoding.UTF8.GetString(ms.ToArray()));
-                    var msg = node as JsonObject;
+                    var msg = JsonNode.Parse(Encoding.UTF8.GetString(ms.ToArray())) as JsonObject;
                     if (msg == null) continue;
                     if (msg["type"]?.ToString() == "ws_msg") await Dispatch(msg, ct); // in order, one send at a time
                     else _ = Task.Run(() => Dispatch(msg, ct), ct); // concurrent
