@@ -344,7 +344,7 @@ namespace Kebab.DalnoLor
             {
                 app.MapGet("/api/skills", (HttpContext ctx) =>
                 {
-                    using var __gate = KebabHttp.BeginRequestContext(ctx);
+                    using var requestContext = KebabHttp.BeginRequestContext(ctx);
                     return Results.Text(_skillsProvider(), "text/plain; charset=utf-8");
                 });
             }
@@ -352,7 +352,7 @@ namespace Kebab.DalnoLor
             {
                 app.MapGet("/api/skills/terminal", (HttpContext ctx) =>
                 {
-                    using var __gate = KebabHttp.BeginRequestContext(ctx);
+                    using var requestContext = KebabHttp.BeginRequestContext(ctx);
                     return Results.Text(_terminalSkillsProvider(), "text/plain; charset=utf-8");
                 });
             }
@@ -360,7 +360,7 @@ namespace Kebab.DalnoLor
             {
                 app.MapGet("/api/skills/http-guide", (HttpContext ctx) =>
                 {
-                    using var __gate = KebabHttp.BeginRequestContext(ctx);
+                    using var requestContext = KebabHttp.BeginRequestContext(ctx);
                     return Results.Text(_httpGuideProvider(), "text/plain; charset=utf-8");
                 });
             }
@@ -368,7 +368,7 @@ namespace Kebab.DalnoLor
             {
                 app.MapGet("/api/skills/cockpits", (HttpContext ctx) =>
                 {
-                    using var __gate = KebabHttp.BeginRequestContext(ctx);
+                    using var requestContext = KebabHttp.BeginRequestContext(ctx);
                     return Results.Text(_cockpitsSkillsProvider(), "text/plain; charset=utf-8");
                 });
             }
@@ -1646,8 +1646,8 @@ namespace Kebab.DalnoLor
                 if (root.ValueKind != JsonValueKind.Object) return null;
 
                 var lines    = new List<string>();
-                int? already = null;
-                int? columns = null;
+                int? cursorRow = null;
+                int? cursorCol = null;
                 if (root.TryGetProperty("screen", out var screen) && screen.ValueKind == JsonValueKind.Object)
                 {
                     if (screen.TryGetProperty("lines", out var ls) && ls.ValueKind == JsonValueKind.Array)
@@ -1659,11 +1659,11 @@ namespace Kebab.DalnoLor
                     {
                         if (cur.TryGetProperty("row", out var r) && r.TryGetInt32(out var ri))
                         {
-                            already = ri;
+                            cursorRow = ri;
                         }
                         if (cur.TryGetProperty("col", out var col) && col.TryGetInt32(out var ci))
                         {
-                            columns = ci;
+                            cursorCol = ci;
                         }
                     }
                 }
@@ -1682,7 +1682,7 @@ namespace Kebab.DalnoLor
                 return new
                 {
                     lineCount            = lines.Count,
-                    bufferCursor         = already is null && columns is null ? null : new { row = already, col = columns },
+                    bufferCursor         = cursorRow is null && cursorCol is null ? null : new { row = cursorRow, col = cursorCol },
                     preview              = lastNonEmpty,
                     lines                = lines,
                     raw                  = string.Join("\n", lines)

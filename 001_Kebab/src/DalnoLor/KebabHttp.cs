@@ -1031,7 +1031,7 @@ public static class KebabHttp
 
                 var baseName = sub.Replace('/', '.');
                 Stream? stream = null;
-                var stored = false;
+                var gzipped = false;
                 // Within each root the pre-compressed ".gz" resource is preferred over the plain
                 // one.
                 foreach (var embeddedPrefix in embeddedPrefixes)
@@ -1039,7 +1039,7 @@ public static class KebabHttp
                     stream = assembly.GetManifestResourceStream(embeddedPrefix + baseName + ".gz");
                     if (stream != null)
                     {
-                        stored = true;
+                        gzipped = true;
                         break;
                     }
                     stream = assembly.GetManifestResourceStream(embeddedPrefix + baseName);
@@ -1066,10 +1066,10 @@ public static class KebabHttp
                 // Stored gzip bytes are inflated when the Accept-Encoding header does not mention
                 // gzip. The ETag is then computed on the bytes actually sent, so the two encodings
                 // get different tags.
-                if (stored && !acceptsGzip)
+                if (gzipped && !acceptsGzip)
                 {
                     bytes = Gunzip(bytes);
-                    stored = false;
+                    gzipped = false;
                 }
                 if (PrepareStaticAssetResponse(httpCtx, bytes))
                     return;
@@ -1078,7 +1078,7 @@ public static class KebabHttp
                 // The response compression middleware leaves responses that already carry
                 // Content-Encoding alone, so pre-compressed bytes are not compressed a second
                 // time.
-                if (stored) httpCtx.Response.Headers["Content-Encoding"] = "gzip";
+                if (gzipped) httpCtx.Response.Headers["Content-Encoding"] = "gzip";
                 await httpCtx.Response.Body.WriteAsync(bytes, 0, bytes.Length);
             });
         });

@@ -29,7 +29,7 @@ namespace Kebab.DalnoLor
             // Read the volatile field once so the null check and the call use the same instance.
             var t = _tray;
             return t != null
-                ? (object)t.Status()
+                ? t.Status()
                 : new { added = false, reason = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "tray thread has not started yet" : "not Windows", sessionId = CurrentSessionId(), inInteractiveSession = CurrentSessionId() > 0 };
         }
 

@@ -429,17 +429,17 @@ public sealed class Overseer
             var awaitingOldestAt = agent.GetPropertyOrDefault("awaitingOldestAt").GetStringOrDefault("");
             string tuiText;
             List<string> tuiLines;
-            int cursorFromTail;
+            int cursorRow;
             int cursorCol;
             if (!string.IsNullOrWhiteSpace(snap.TerminalId))
             {
-                (tuiText, tuiLines, cursorFromTail, cursorCol) = ReadTui(snap.TerminalId);
+                (tuiText, tuiLines, cursorRow, cursorCol) = ReadTui(snap.TerminalId);
             }
             else
             {
                 tuiText = snap.Reason ?? "";
                 tuiLines = new List<string>();
-                cursorFromTail = -1;
+                cursorRow = -1;
                 cursorCol = -1;
             }
             if (string.IsNullOrWhiteSpace(tuiText)) tuiText = snap.Reason;
@@ -459,7 +459,7 @@ public sealed class Overseer
             byte[]? png = null;
             if (Config.UseVision && tuiLines.Count > 0)
             {
-                try { png = TuiPngRenderer.Render(tuiLines, cursorFromTail, cursorCol); } catch { }
+                try { png = TuiPngRenderer.Render(tuiLines, cursorRow, cursorCol); } catch { }
             }
 
             if (png != null)
@@ -626,7 +626,7 @@ public sealed class Overseer
         }).ToList();
     }
 
-    private (string Tui, List<string> Lines, int CursorFromTail, int CursorCol) ReadTui(string terminalId, int n = 60)
+    private (string Tui, List<string> Lines, int CursorRow, int CursorCol) ReadTui(string terminalId, int n = 60)
     {
         try
         {
@@ -771,15 +771,15 @@ public sealed class Overseer
 
         PatrolEvent(a.Name, "observe", $"classified={a.State} · {Cut(a.Reason, 100)}{(Config.UseVision && lines.Count > 0 ? " · +screenshot" : "")}\n{Cut(tailText, 500)}");
 
-        var permaKey = DeterministicClaudePermissionKeyForTui(tailText);
-        if (!string.IsNullOrWhiteSpace(permaKey))
+        var permissionKey = DeterministicClaudePermissionKeyForTui(tailText);
+        if (!string.IsNullOrWhiteSpace(permissionKey))
         {
             var safety = AgentTuiClassifier.ClassifyClaudePermissionSafety(tailText);
             var verdict = safety == ClaudePermissionSafety.SafeReadOnly
                 ? "accepted simple read-only Claude command"
                 : "cancelled unsafe Claude write/side-effect request";
             var result = Config.AutoActions
-                ? ExecuteDeterministicClaudePermissionAction(a.Name, a.TerminalId, permaKey)
+                ? ExecuteDeterministicClaudePermissionAction(a.Name, a.TerminalId, permissionKey)
                 : "suppressed (autoActions off)";
             PatrolEvent(a.Name, "action", verdict + " → " + result);
             return new OverseerReport
@@ -1156,10 +1156,10 @@ public sealed class Overseer
         }
         if (string.IsNullOrWhiteSpace(tui)) return "";
 
-        var permaKey = DeterministicClaudePermissionKeyForTui(tui);
-        if (!string.IsNullOrWhiteSpace(permaKey))
+        var permissionKey = DeterministicClaudePermissionKeyForTui(tui);
+        if (!string.IsNullOrWhiteSpace(permissionKey))
         {
-            ExecuteDeterministicClaudePermissionAction(agent.Name, agent.TerminalId, permaKey);
+            ExecuteDeterministicClaudePermissionAction(agent.Name, agent.TerminalId, permissionKey);
             return "";
         }
         var safety = AgentTuiClassifier.ClassifyClaudePermissionSafety(tui);
@@ -1593,8 +1593,8 @@ public sealed class Overseer
             {
                 try
                 {
-                    using var respReq = new HttpRequestMessage(HttpMethod.Get, Config.SkillsApiUrl);
-                    using var resp = Http.Send(respReq, HttpCompletionOption.ResponseHeadersRead);
+                    using var skillsReq = new HttpRequestMessage(HttpMethod.Get, Config.SkillsApiUrl);
+                    using var resp = Http.Send(skillsReq, HttpCompletionOption.ResponseHeadersRead);
                     return $"HTTP {(int)resp.StatusCode}\n" + Cut(new StreamReader(resp.Content.ReadAsStream(), Encoding.UTF8).ReadToEnd(), 6000);
                 }
                 catch (Exception ex) { return "[kebab_skills error: " + ex.Message + "]"; }

@@ -11,7 +11,7 @@ namespace Kebab.DalnoLor;
 
 /// <summary>
 /// Owner-facing notification channel (Telegram Bot API) for Overseer patrol
-/// escalations. Minimal v1: one global bot/chat, no-op when the channel is
+/// escalations. One global bot/chat, no-op when the channel is
 /// unconfigured.
 /// </summary>
 internal static class OverseerNotifications

@@ -336,7 +336,7 @@ internal static class TerminalOutputHub
 
             // This is the time of the last non-empty read. It drives the idle backoff even when
             // that output was discarded for lack of subscribers.
-            long lastForwardtick = Environment.TickCount64;
+            long lastOutputTick = Environment.TickCount64;
 
             try
             {
@@ -359,7 +359,7 @@ internal static class TerminalOutputHub
                     {
                         // Idle backoff: 1 ms while output is flowing, 4 ms through a lull, 15 ms
                         // once the terminal has been quiet for a few seconds.
-                        var idle = Environment.TickCount64 - lastForwardtick;
+                        var idle = Environment.TickCount64 - lastOutputTick;
                         try
                         {
                             // For example, 200 ms after the last output the pump sleeps 1 ms. At 1
@@ -375,7 +375,7 @@ internal static class TerminalOutputHub
                         continue;
                     }
 
-                    lastForwardtick = Environment.TickCount64;
+                    lastOutputTick = Environment.TickCount64;
 
                     Subscription[] snapshot;
                     lock (_lock)
