@@ -138,9 +138,9 @@ public static class AgentUtilities
         var recent = SplitLines(tail!).Select(CleanTuiLine).Where(line => !string.IsNullOrWhiteSpace(line)).ToList();
         // TakeLast returns all lines when fewer exist, so short tails repeat the same window.
         string Join(int n) => string.Join("\n", recent.TakeLast(n));
-        foreach (var lines in new[] { 3, 8, 15 })
+        foreach (var lineCount in new[] { 3, 8, 15 })
         {
-            var winner = DisambiguateTuiKinds(DetectAllTuiKinds(Join(lines)).ToList());
+            var winner = DisambiguateTuiKinds(DetectAllTuiKinds(Join(lineCount)).ToList());
             if (!string.IsNullOrEmpty(winner))
             {
                 return winner;

@@ -228,9 +228,9 @@ try
 using var doc = JsonDocument.Parse(rspText);
 var text = "";
 // Only the first text block is returned; the result is an empty string when there is none.
-if (doc.RootElement.TryGetProperty("content", out var content2) && content2.ValueKind == JsonValueKind.Array)
+if (doc.RootElement.TryGetProperty("content", out var responseContent) && responseContent.ValueKind == JsonValueKind.Array)
 {
-foreach (var c in content2.EnumerateArray())
+foreach (var c in responseContent.EnumerateArray())
 {
 if (c.TryGetProperty("type", out var t) && t.ValueKind == JsonValueKind.String && t.GetString() == "text" && c.TryGetProperty("text", out var txt) && txt.ValueKind == JsonValueKind.String)
 {

@@ -66,8 +66,7 @@ public static class CockpitStreamWebSocket
 
     public static void SendJson(Stream stream, object payload)
     {
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(payload);
-        SendFrame(stream, opcode: 0x1, bytes);
+        SendFrame(stream, opcode: 0x1, JsonSerializer.SerializeToUtf8Bytes(payload));
     }
 
     public static void SendText(Stream stream, string text)
@@ -146,7 +145,7 @@ public static class CockpitStreamWebSocket
         opcode = 0;
         payload = Array.Empty<byte>();
         if (stream == null) return false;
-        int first, second, fo;
+        int first, second, frameOpcode;
         bool masked;
         ulong len;
         byte[] mask, data;
@@ -156,8 +155,8 @@ public static class CockpitStreamWebSocket
             if (first < 0) return false;
             second = stream.ReadByte();
             if (second < 0) return false;
-            fo = first & 0x0F;
-            if (fo == 0x8) return false;
+            frameOpcode = first & 0x0F;
+            if (frameOpcode == 0x8) return false;
             masked = (second & 0x80) != 0;
             len = (ulong)(second & 0x7F);
             if (len == 126)
@@ -180,8 +179,8 @@ public static class CockpitStreamWebSocket
                 for (var i = 0; i < data.Length; i++)
                     data[i] ^= mask[i % 4];
             }
-        } while (fo == 0x9 || fo == 0xA);
-        opcode = fo;
+        } while (frameOpcode == 0x9 || frameOpcode == 0xA);
+        opcode = frameOpcode;
         payload = data;
         return true;
     }

@@ -209,7 +209,7 @@ public static class ProcessGraph
     /// <summary>Parses one CSV row with quote/comma semantics shared by terminal WMIC parsing.</summary>
     public static List<string> ParseDelimitedRow(string? line)
     {
-        var charsOut = new List<string>();
+        var fields = new List<string>();
         var current = new StringBuilder();
         bool quoted = false;
         string input = line ?? "";
@@ -225,15 +225,15 @@ public static class ProcessGraph
             }
             else if (ch == ',' && !quoted)
             {
-                charsOut.Add(current.ToString());
+                fields.Add(current.ToString());
                 current.Clear();
             }
             else current.Append(ch);
         }
         // The final field is always added, so an empty line gives one empty field and a trailing
         // comma gives a trailing empty field.
-        charsOut.Add(current.ToString());
-        return charsOut;
+        fields.Add(current.ToString());
+        return fields;
     }
 
     private static string ToBaseName(string? value)

@@ -88,8 +88,7 @@ public sealed class PythonSdkInvoker : ISdkInvoker
             // The 60-second limit covers only the wait for exit. Cancelling it throws
             // OperationCanceledException, and the handler below kills the whole process tree.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-            var waitTask = proc.WaitForExitAsync(cts.Token);
-            await waitTask.ConfigureAwait(false);
+            await proc.WaitForExitAsync(cts.Token).ConfigureAwait(false);
             stdout = await stdoutTask.ConfigureAwait(false);
             stderr = await stderrTask.ConfigureAwait(false);
         }

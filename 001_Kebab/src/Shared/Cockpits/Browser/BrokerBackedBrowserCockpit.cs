@@ -470,21 +470,20 @@ public sealed class BrokerBackedBrowserCockpit : IBrowserCockpit, IAsyncDisposab
 
     public async Task<JsonObject> GetPageHealthAsync(CancellationToken ct)
     {
-        var result = new JsonObject
+        var health = new JsonObject
         {
             ["ok"] = true,
             ["cockpitId"] = _info.Id,
             ["brokerPid"] = _brokerPid,
             ["brokerAlive"] = BrokerProcessAlive(_brokerPid),
         };
-        result["hostPageFault"] = _cdpClient.LastPageFault ?? "";
-        result["hostPageFaultAtUtc"] = _cdpClient.LastPageFaultUtc != default
+        health["hostPageFault"] = _cdpClient.LastPageFault ?? "";
+        health["hostPageFaultAtUtc"] = _cdpClient.LastPageFaultUtc != default
             ? _cdpClient.LastPageFaultUtc.ToString("O")
             : "";
-        result["hostLastPageOkUtc"] = _cdpClient.LastOkUtc != default
+        health["hostLastPageOkUtc"] = _cdpClient.LastOkUtc != default
             ? _cdpClient.LastOkUtc.ToString("O")
             : "";
-        var health = result;
         // The broker is not contacted here. When more than one condition holds, the reason given
         // is disposed first, then not started, then broker died.
         if (!_started || _disposed || !BrokerProcessAlive(_brokerPid))

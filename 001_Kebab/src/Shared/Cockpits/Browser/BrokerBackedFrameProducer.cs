@@ -26,8 +26,8 @@ namespace Kebab.Shared.Cockpits.Browser
         // viewer frame. A larger payload lane keeps one close-up JPEG
         // from vanishing while smaller page frames are flowing, while
         // the extra preallocated ring is still only about 16 MB.
-        private static int FrameRingSlotCount => 4;
-        private static int FrameRingSlotCapacityBytes => 4 * 1024 * 1024;
+        private static int FrameRingSlotCount => BrokerFrameRingGeometry.SlotCount;
+        private static int FrameRingSlotCapacityBytes => BrokerFrameRingGeometry.SlotCapacityBytes;
 
         private readonly string _cockpitId;
         private readonly int _brokerPid;
@@ -55,7 +55,7 @@ namespace Kebab.Shared.Cockpits.Browser
         /// is "focused on". When set to a non-empty value, frames
         /// arriving from the broker ring with a DIFFERENT TargetId are
         /// dropped at this layer (the broker tags every published frame
-        /// with the source target's id; see BrokerFrameEnvelope.Pack).
+        /// with the source target's id; see BrokerFrameRecord.Pack).
         /// Frames with an empty TargetId pass through unconditionally
         /// for backward compatibility with any pre-tagging producer.
         /// Empty viewing-target preserves the original single-cockpit

@@ -419,8 +419,8 @@ public sealed class BrowserCockpitRegistry : IBrowserCockpitRegistry
                 if (allowBrokerDiedRestart && _live.TryRemove(id, out var stale))
                 {
                     try { await stale.StopAsync(ct).ConfigureAwait(false); } catch { }
-                    if (stale is IAsyncDisposable ad0)
-                        try { await ad0.DisposeAsync(); } catch { }
+                    if (stale is IAsyncDisposable staleDisposable)
+                        try { await staleDisposable.DisposeAsync(); } catch { }
                 }
                 // Persist the fatal state so list and callers agree.
                 lock (_sync)
@@ -607,9 +607,9 @@ public sealed class BrowserCockpitRegistry : IBrowserCockpitRegistry
         {
             try
             {
-                var remote = NormalizeRuntimeErrorCode(GetBrokerRuntimeError(info.Id, info.BrokerPid));
-                if (IsFatalRuntimeErrorCode(remote))
-                    return remote;
+                var hookError = NormalizeRuntimeErrorCode(GetBrokerRuntimeError(info.Id, info.BrokerPid));
+                if (IsFatalRuntimeErrorCode(hookError))
+                    return hookError;
             }
             catch
             {

@@ -129,8 +129,8 @@ public sealed class CockpitDesktopSourceService
         {
             // Only ASCII letters and digits survive lowercasing, so non-ASCII letters are dropped
             // too.
-            var isAscii = (ch is >= 'a' and <= 'z') || (ch is >= '0' and <= '9');
-            if (isAscii)
+            var isAsciiLetterOrDigit = (ch is >= 'a' and <= 'z') || (ch is >= '0' and <= '9');
+            if (isAsciiLetterOrDigit)
             {
                 sb.Append(ch);
             }
