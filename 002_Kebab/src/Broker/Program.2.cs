@@ -487,17 +487,17 @@ static partial class Program
                         switch (method)
                         {
                             case "POST":
-                                var bodyP = await ReadJson(req);
+                                var body = await ReadJson(req);
                                 var payload = new PendingAiDelivery
                                 {
-                                    DeliveryId = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(bodyP, "deliveryId"), null),
-                                    SenderName = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(bodyP, "senderName"), ""),
-                                    Reason = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(bodyP, "reason"), ""),
-                                    Mode = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(bodyP, "mode"), "queue"),
-                                    WaitingFor = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(bodyP, "waitingFor"), ""),
-                                    RequestedAt = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(bodyP, "requestedAt"), DateTime.UtcNow.ToString("O")),
-                                    MessageText = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(bodyP, "messageText"), ""),
-                                    MessagePreview = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(bodyP, "messagePreview"), ""),
+                                    DeliveryId = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "deliveryId"), null),
+                                    SenderName = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "senderName"), ""),
+                                    Reason = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "reason"), ""),
+                                    Mode = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "mode"), "queue"),
+                                    WaitingFor = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "waitingFor"), ""),
+                                    RequestedAt = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "requestedAt"), DateTime.UtcNow.ToString("O")),
+                                    MessageText = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "messageText"), ""),
+                                    MessagePreview = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "messagePreview"), ""),
                                 };
                                 // Sanitize returns null for a delivery it treats as empty. A
                                 // delivery without an id gets a random 12-hex-character one.
@@ -511,8 +511,7 @@ static partial class Program
                                 await WriteJson(res, 200, new { ok = true, delivery = payload });
                                 return;
                             case "GET":
-                                var current = sess.PendingAiDelivery;
-                                await WriteJson(res, 200, new { ok = true, delivery = current });
+                                await WriteJson(res, 200, new { ok = true, delivery = sess.PendingAiDelivery });
                                 return;
                             case "DELETE":
                                 sess.ClearPendingAiDelivery();
@@ -550,8 +549,7 @@ static partial class Program
                         if (method == "POST")
                         {
                             var body = await ReadJson(req);
-                            var name = JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "name"), "") ?? "";
-                            var newName = name.Trim();
+                            var newName = (JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "name"), "") ?? "").Trim();
                             var renameSenderName = (JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "senderName"), "") ?? "").Trim();
                             var renameReason = (JsonHelper.GetStringOrDefault(JsonHelper.GetPropertyOrDefault(body, "reason"), "") ?? "").Trim();
                             if (newName.Length == 0) { await WriteJson(res, 400, new { ok = false, error = "name required" }); return; }

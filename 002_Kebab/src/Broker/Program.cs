@@ -167,7 +167,7 @@ internal static partial class Program
     /// <summary>CDP reply channel (<see cref="IpcChannels.CdpReplyRingName"/>) — the mechanism by which
     /// a managed cockpit/MCP caller learns the broker's answer to a command it tagged with a nonzero
     /// <c>SharedCommand.CorrelationId</c>.</summary>
-    private const int CdpReplyRingCapacityBytes = 256 * 1024;
+    private const int CdpReplyRingCapacityBytes = CdpReplyRingProtocol.RingCapacityBytes;
     private static SharedRingBuffer? _cdpReplyRing;
     private static readonly object CdpReplyWriteLock = new();
 
@@ -301,7 +301,7 @@ internal static partial class Program
             quality,
             maxWidth = ScreencastCap(_browserDisplay.Width),
             maxHeight = ScreencastCap(_browserDisplay.Height),
-            everyNthFrame = 1,
+            everyNthFrame = BrowserChromeResourcePolicy.ScreencastEveryNthFrame,
         };
 
     /// <summary>

@@ -40,7 +40,7 @@ internal static class BrokerDescriptor
             // payload change.
             _publishedView.Write(0, 0u);
             _publishedView.Write(4, payload.Length);
-            _publishedView.WriteArray(8, payload, 0, payload.Length);
+            _publishedView.WriteArray(HeaderBytes, payload, 0, payload.Length);
             _publishedView.Write(0, Magic); // magic last: readers treat it as the valid flag
             _publishedView.Flush();
         }

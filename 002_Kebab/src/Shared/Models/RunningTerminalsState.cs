@@ -48,10 +48,10 @@ public sealed class RunningTerminalsState
         var list = (sessions ?? Array.Empty<SessionSnapshot>()).ToList();
         // The stored broker is derived, so the caller's broker can be outranked by a session
         // broker that sorts ahead of it, or merged with one that has the same key.
-        var broadcast = DeriveBrokerSnapshot(list, broker);
+        var derivedBroker = DeriveBrokerSnapshot(list, broker);
         return new RunningTerminalsState
         {
-            Broker = broadcast,
+            Broker = derivedBroker,
             Sessions = list,
             CwdRecovery = BuildCwdRecovery(list)
         };
@@ -192,8 +192,8 @@ public sealed class RunningTerminalsState
         {
             // With no new broker, the previous one is cleared only when it is this owner; another
             // owner's broker survives.
-            var sticky = ownerKey != "" && BrokerOwnerKeyFromBroker(previous.Broker) == ownerKey;
-            broker = sticky ? null : previous.Broker;
+            var ownsPreviousBroker = ownerKey != "" && BrokerOwnerKeyFromBroker(previous.Broker) == ownerKey;
+            broker = ownsPreviousBroker ? null : previous.Broker;
         }
 
         // Build re-derives the broker from the combined sessions, so a broker cleared above can
@@ -221,9 +221,7 @@ public sealed class RunningTerminalsState
         // Sessions are matched by pid and start time first, then by host and port, so sessions
         // lacking a pid can still be discarded.
         var kept = previous.Sessions.Where(s => !MatchesBrokerRef(s, broker));
-        BrokerSnapshot outBroker;
-        outBroker = MatchesBrokerRef(previous.Broker, broker) ? null : previous.Broker;
-        return Build(outBroker, kept);
+        return Build(MatchesBrokerRef(previous.Broker, broker) ? null : previous.Broker, kept);
     }
 
     // ----------------------------------------------------------------
@@ -266,11 +264,11 @@ public sealed class RunningTerminalsState
 
     private static bool IsMoreRecentRecovery(CwdRecoveryEntry next, CwdRecoveryEntry current)
     {
-        var nextHasTime = TryParseDate(next?.LastStartedAt, out var nt);
-        var currentHasTime = TryParseDate(current?.LastStartedAt, out var ct);
+        var nextHasTime = TryParseDate(next?.LastStartedAt, out var nextTime);
+        var currentHasTime = TryParseDate(current?.LastStartedAt, out var currentTime);
         // A parseable time beats an unparseable one. When neither parses, the ordinal comparison
         // of the raw strings decides, and missing strings compare as empty.
-        if (nextHasTime && currentHasTime) return nt > ct;
+        if (nextHasTime && currentHasTime) return nextTime > currentTime;
         if (nextHasTime) return true;
         if (currentHasTime) return false;
         return string.CompareOrdinal(next?.LastStartedAt ?? "", current?.LastStartedAt ?? "") > 0;

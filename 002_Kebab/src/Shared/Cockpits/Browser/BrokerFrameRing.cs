@@ -40,8 +40,7 @@ public static class BrokerFrameRecord
         var id = Encoding.UTF8.GetBytes(targetId ?? "");
         var n = id.Length;
         // An id of 2 UTF-8 bytes and a 1000-byte JPEG make 8 + 2 + 1000 = 1010 bytes.
-        var outLen = 8 + n + jpeg.Length;
-        var buf = new byte[outLen];
+        var buf = new byte[8 + n + jpeg.Length];
         Buffer.BlockCopy(Magic, 0, buf, 0, Magic.Length);
         // The id length is stored little-endian, and TryUnpack reads it back in the same byte
         // order.
