@@ -8,7 +8,7 @@ using Kebab.Shared.Models;
 
 namespace Kebab.Broker;
 
-/// <summary>The helpers the router (Program.2.cs) calls for terminals.</summary>
+/// <summary>The helpers the router (Program.Routes.cs) calls for terminals.</summary>
 internal static partial class Program
 {
     /// <summary>Terminal broker: every session's output, in the order it came, for dalnolor's
