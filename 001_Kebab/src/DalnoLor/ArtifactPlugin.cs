@@ -500,14 +500,8 @@ internal static class ArtifactPlugin
         if (string.IsNullOrWhiteSpace(command)) return;
         try
         {
-            var psi = OperatingSystem.IsWindows()
-                ? new ProcessStartInfo("cmd.exe", "/c " + command)
-                : new ProcessStartInfo("/bin/sh", "-c \"" + command.Replace("\"", "\\\"") + "\"");
-            psi.UseShellExecute = false;
-            psi.CreateNoWindow = true;
-            if (!string.IsNullOrWhiteSpace(workingDir) && Directory.Exists(workingDir)) psi.WorkingDirectory = workingDir;
-            using var process = Process.Start(psi);
-            try { process?.WaitForExit(10000); } catch { }
+            using var process = StartLifecycleProcess(command, workingDir);
+            try { process.WaitForExit(10000); } catch { }
         }
         catch (Exception ex)
         {
