@@ -136,8 +136,7 @@ public sealed class CdpSession : IAsyncDisposable
                     // and the loop returns.
                     if (r.MessageType == WebSocketMessageType.Close)
                     {
-                        foreach (var kv in _routing.Pending)
-                            kv.Value.TrySetException(new CdpRpcException("CDP socket closed unexpectedly"));
+                        FailPending();
                         return;
                     }
                     ms.Write(buf, 0, r.Count);
@@ -209,9 +208,14 @@ public sealed class CdpSession : IAsyncDisposable
         catch (Exception)
         {
             // Socket died: fail every in-flight request and drop out.
-            foreach (var kv in _routing.Pending)
-                kv.Value.TrySetException(new CdpRpcException("CDP socket closed unexpectedly"));
+            FailPending();
         }
+    }
+
+    private void FailPending()
+    {
+        foreach (var kv in _routing.Pending)
+            kv.Value.TrySetException(new CdpRpcException("CDP socket closed unexpectedly"));
     }
 
     public async ValueTask DisposeAsync()
