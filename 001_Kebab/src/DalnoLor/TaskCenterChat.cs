@@ -153,8 +153,8 @@ internal static class TaskCenterChat
             var groupId = EnsureGroupAndSync(listName);
             var q = HTTPServer.ParseQuery(query ?? "", urlDecode: false);
             var limit = TaskCenterHelpers.ToPositiveInt(q.TryGetValue("limit", out var limitRaw) ? limitRaw : "", DefaultMessageLimit);
-            var fromRaw = NormalizeTimeValue(q.TryGetValue("from", out var fromValue) ? fromValue : "");
-            var toRaw = NormalizeTimeValue(q.TryGetValue("to", out var toValue) ? toValue : "");
+            var fromRaw = TaskCenterHelpers.NormalizeOptionalTimestamp(q.TryGetValue("from", out var fromValue) ? fromValue : "");
+            var toRaw = TaskCenterHelpers.NormalizeOptionalTimestamp(q.TryGetValue("to", out var toValue) ? toValue : "");
             var beforeChatNumber = TaskCenterHelpers.ToPositiveInt(q.TryGetValue("beforeChatNumber", out var beforeRaw) ? beforeRaw : "", 0);
             var aroundChatNumber = TaskCenterHelpers.ToPositiveInt(q.TryGetValue("aroundChatNumber", out var aroundRaw) ? aroundRaw : "", 0);
 
@@ -257,8 +257,8 @@ internal static class TaskCenterChat
             var groupId = EnsureGroupAndSync(listName);
             var q = HTTPServer.ParseQuery(ctx.Request.Query, urlDecode: false);
             var limit = TaskCenterHelpers.ToPositiveInt(q.TryGetValue("limit", out var limitRaw) ? limitRaw : "", DefaultMessageLimit);
-            var fromRaw = NormalizeTimeValue(q.TryGetValue("from", out var fromValue) ? fromValue : "");
-            var toRaw = NormalizeTimeValue(q.TryGetValue("to", out var toValue) ? toValue : "");
+            var fromRaw = TaskCenterHelpers.NormalizeOptionalTimestamp(q.TryGetValue("from", out var fromValue) ? fromValue : "");
+            var toRaw = TaskCenterHelpers.NormalizeOptionalTimestamp(q.TryGetValue("to", out var toValue) ? toValue : "");
             var beforeChatNumber = TaskCenterHelpers.ToPositiveInt(q.TryGetValue("beforeChatNumber", out var beforeRaw) ? beforeRaw : "", 0);
             var aroundChatNumber = TaskCenterHelpers.ToPositiveInt(q.TryGetValue("aroundChatNumber", out var aroundRaw) ? aroundRaw : "", 0);
 
@@ -848,15 +848,6 @@ internal static class TaskCenterChat
     }
 
     // ---- time ----
-    private static string NormalizeTimeValue(string raw)
-    {
-        var v = (raw ?? "").Trim();
-        if (string.IsNullOrEmpty(v)) return "";
-        if (DateTimeOffset.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
-            return dt.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
-        return "";
-    }
-
     private static double ParseEpoch(string? s)
     {
         if (string.IsNullOrEmpty(s)) return double.NaN;
