@@ -602,7 +602,9 @@ internal static class ArtifactPlugin
         var innerPath = action.Length > "server/proxy".Length ? action["server/proxy".Length..] : "/";
         if (string.IsNullOrEmpty(innerPath)) innerPath = "/";
         if (!innerPath.StartsWith("/", StringComparison.Ordinal)) innerPath = "/" + innerPath;
-        var query = ctx.Underlying?.Request?.QueryString.Value ?? "";
+        // The token query keys are the user's credential too, so they are not handed on.
+        var query = QueryString.Create(ctx.Underlying.Request.Query.Where(q => !q.Key.Equals("token", StringComparison.OrdinalIgnoreCase)
+            && !q.Key.Equals("access_token", StringComparison.OrdinalIgnoreCase))).Value ?? "";
         var target = $"http://127.0.0.1:{topic.Port}{innerPath}{query}";
         try
         {
@@ -614,6 +616,10 @@ internal static class ArtifactPlugin
                 if (key.Equals("Content-Length", StringComparison.OrdinalIgnoreCase)) continue;
                 if (key.Equals("Connection", StringComparison.OrdinalIgnoreCase)) continue;
                 if (key.Equals("Transfer-Encoding", StringComparison.OrdinalIgnoreCase)) continue;
+                // The user's session stays here, so the agent-written server gets no credentials.
+                if (key.Equals("Cookie", StringComparison.OrdinalIgnoreCase)) continue;
+                if (key.Equals("Authorization", StringComparison.OrdinalIgnoreCase)) continue;
+                if (key.Equals("X-Kebab-Token", StringComparison.OrdinalIgnoreCase)) continue;
                 request.Headers.TryAddWithoutValidation(key, header.Value.ToArray());
             }
             var body = ctx.Request.Body ?? Array.Empty<byte>();

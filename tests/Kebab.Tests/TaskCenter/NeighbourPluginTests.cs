@@ -173,14 +173,25 @@ public sealed class NeighbourPluginTests : IClassFixture<NeighbourApp>
         }
         finally { _app.Post($"{A}/topics/{webId}/server/stop"); }
 
-        // A page with its own start command runs it and is served through the proxy too.
+        // A page with its own start command runs it and is served through the proxy too, without
+        // the user's credentials (this server answers with the request it got).
         var port = TestPaths.FreePort();
-        var own = Json(_app.Post(A + "/register-webpage", new { title = "Own", type = "page", port, startCommand = $"python3 -m http.server {port} --bind 127.0.0.1" })).GetProperty("topic");
+        var echo = Path.Combine(_app.DataDir, "echo_request.py");
+        File.WriteAllText(echo, "import http.server, sys\nclass H(http.server.BaseHTTPRequestHandler):\n    def do_GET(self):\n"
+            + "        body = (self.requestline + '\\n' + str(self.headers)).encode()\n        self.send_response(200); self.end_headers(); self.wfile.write(body)\n"
+            + "http.server.HTTPServer(('127.0.0.1', int(sys.argv[1])), H).serve_forever()\n");
+        var own = Json(_app.Post(A + "/register-webpage", new { title = "Own", type = "page", port, startCommand = $"python3 {echo} {port}" })).GetProperty("topic");
         var ownId = own.GetProperty("id").GetString();
         Assert.Equal("startCommand", Json(_app.Post($"{A}/topics/{ownId}/server/start")).GetProperty("mode").GetString());
         try
         {
-            WaitFor(() => _app.Get($"{A}/topics/{ownId}/server/proxy/").StatusCode == HttpStatusCode.OK ? JsonSerializer.SerializeToElement(ownId) : null);
+            var request = WaitFor(() =>
+            {
+                var res = _app.Get($"{A}/topics/{ownId}/server/proxy/page?token={_app.Token}&q=1");
+                return res.StatusCode == HttpStatusCode.OK ? JsonSerializer.SerializeToElement(res.Content.ReadAsStringAsync().Result) : null;
+            }).GetString();
+            Assert.StartsWith("GET /page?q=1 ", request);
+            Assert.DoesNotContain(_app.Token, request);
         }
         finally { _app.Post($"{A}/topics/{ownId}/server/stop"); }
     }
