@@ -180,10 +180,10 @@ public static class AgentUtilities
     }
 
     /// <summary>
-    /// '-' and '.' handling split names: "cursor-agent" yields "cursor" and "agent", "trae-cli"
-    /// yields "trae" and "cli", so hyphenated binaries match only through their parts.
+    /// '-' does not split a name: "cursor-agent" stays whole and also yields its first part
+    /// "cursor", so "hermes-agent" or "ssh-agent" never yield the bare "agent" that names cursor.
     /// </summary>
-    private static readonly char[] ProcLineSeparators = [' ', '\t', '/', '\\', '#', '(', ')', '"', '\'', ':', '>', '<', '-', '—', '│', '└', '├', '─', '[', ']', ','];
+    private static readonly char[] ProcLineSeparators = [' ', '\t', '/', '\\', '#', '(', ')', '"', '\'', ':', '>', '<', '—', '│', '└', '├', '─', '[', ']', ','];
 
     /// <summary>
     /// Scans from the last line up, so later lines win; within a line the first profile in kind
@@ -210,7 +210,8 @@ public static class AgentUtilities
 
     /// <summary>
     /// Each token is cut at its first dot, e.g. "claude.exe" becomes "claude" and "1.2" becomes
-    /// "1"; a leading dot keeps the whole token.
+    /// "1"; a leading dot keeps the whole token. A hyphenated token adds the part before its first
+    /// hyphen, e.g. "gemini-cli" adds "gemini"; a leading hyphen (an option) adds nothing.
     /// </summary>
     private static HashSet<string> TokenizeProcessLine(string? line)
     {
@@ -222,6 +223,8 @@ public static class AgentUtilities
             var dot = token.IndexOf('.');
             if (dot > 0) token = token[..dot];
             if (token.Length > 0) tokens.Add(token);
+            var hyphen = token.IndexOf('-');
+            if (hyphen > 0) tokens.Add(token[..hyphen]);
         }
         return tokens;
     }
