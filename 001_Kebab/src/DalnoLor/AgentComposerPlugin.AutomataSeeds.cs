@@ -100,8 +100,9 @@ exports.loop = function (input) {
 }
 """);
         // This is a verbatim string, not a raw one. Each doubled quote inside is written as a
-        // single quote, and the regex backslashes reach the script unchanged. A match anywhere in
-        // the lower-cased screen, or "broken" in agentReason, types the message and Enter. The
+        // single quote, and the regex backslashes reach the script unchanged. A match in the last
+        // 15 non-blank lines of the lower-cased screen, or "broken" in agentReason, types the
+        // message and Enter, unless the agent is working. The
         // word boundaries keep 429 and the 5xx codes from matching inside longer numbers. The
         // script heals at most once per cooldownSeconds (default 300), and 0 removes the wait.
         Write("broken-process", "main.js", @"// Official automata: broken-process. Types `continue` (configurable) into agents whose
@@ -111,7 +112,10 @@ exports.heal = function (input) {
   var cfg = input.config || {};
   var st = kebab.state();
   if (!st.found) return { skipped: 'agent has no terminal' };
-  var tui = String(kebab.readTui() || '').toLowerCase();
+  if (st.agentState === 'working') return { skipped: 'working' };
+  // Only the last 15 non-blank lines count: a banner already healed stays in the scrollback.
+  var recent = String(kebab.readTui() || '').toLowerCase().split('\n').filter(function (l) { return l.trim().length > 0; });
+  var tui = recent.slice(Math.max(0, recent.length - 15)).join('\n');
   // ""usage limit"" alone matches codex's benign ""1 usage limit reset available"" banner —
   // require reached/exceeded phrasing.
   var faultRe = /usage limit (reached|exceeded)|(hit|reached) your usage limit|rate limit|too many requests|bad request|api error|connection (error|reset|refused|closed)|econnreset|etimedout|stream disconnected|overloaded|server (error|busy)|\b(429|500|502|503|529)\b/;
