@@ -42,7 +42,8 @@ namespace Kebab.DalnoLor
                 cfg = LoadConfig();
                 var existing = FindByClientMessageId(cfg, agentName, clientMessageId);
                 // A duplicate whose earlier delivery is missing or failed does not return here. It
-                // falls through and the stored message is delivered again.
+                // falls through and the stored message is delivered again, unless that earlier
+                // delivery is still running.
                 if (existing != null)
                 {
                     duplicate = true;
@@ -50,6 +51,11 @@ namespace Kebab.DalnoLor
                     if (existing.Delivery != null && existing.Delivery.Success)
                     {
                         Json(ctx.Response, 200, new { ok = true, agentName, duplicate = true, alreadyDelivered = true, message = existing, delivery = existing.Delivery, programPayload = BuildAgentChatPayload(agentName) });
+                        return true;
+                    }
+                    if (DeliveringChatMessageIds.Contains(existing.Id))
+                    {
+                        Json(ctx.Response, 200, new { ok = true, agentName, duplicate = true, alreadyDelivered = false, delivering = true, message = existing, programPayload = BuildAgentChatPayload(agentName) });
                         return true;
                     }
                 }
@@ -61,6 +67,7 @@ namespace Kebab.DalnoLor
                 sourcePlugin: source.PluginId, sourceFunction: source.Function);
             SaveConfig(cfg);
                 }
+                DeliveringChatMessageIds.Add(saved.Id);
             }
 
             // SDK transports receive the text only; local terminal transports get the
@@ -68,12 +75,17 @@ namespace Kebab.DalnoLor
                     var deliveryText = UsesSdkTransport(cfg, agentName) ? saved.Text : saved.FormattedText;
             // Delivery runs outside Sync, so a slow terminal never holds the config lock. Because
             // of that, the config has to be reloaded before the result is stored.
-            saved.Delivery = DeliverAgentMessage(cfg, agentName, sender, reason, deliveryText, mode, ai, attachments,
-                bufferOnFailure: bufferOnFailure,
-                sourcePlugin: source.PluginId, sourceFunction: source.Function);
+            try
+            {
+                saved.Delivery = DeliverAgentMessage(cfg, agentName, sender, reason, deliveryText, mode, ai, attachments,
+                    bufferOnFailure: bufferOnFailure,
+                    sourcePlugin: source.PluginId, sourceFunction: source.Function);
+            }
+            catch { lock (Sync) DeliveringChatMessageIds.Remove(saved.Id); throw; }
 
             lock (Sync)
             {
+                DeliveringChatMessageIds.Remove(saved.Id);
                 // Other requests may have saved since the first lock, so the fresh copy is loaded
                 // and the delivery is merged into it by message Id. If the message is no longer in
                 // the thread, the delivery appears only in the response.
@@ -94,6 +106,9 @@ namespace Kebab.DalnoLor
             Json(ctx.Response, 200, new { ok = true, agentName, duplicate, alreadyDelivered = duplicate, message = saved, delivery = saved.Delivery, programPayload = BuildAgentChatPayload(agentName) });
             return true;
         }
+
+        /// <summary>Ids of chat messages whose delivery is running outside Sync; read and changed under Sync.</summary>
+        static readonly HashSet<string> DeliveringChatMessageIds = new(StringComparer.Ordinal);
 
         static AgentChatMessage? FindByClientMessageId(Config c, string agentName, string clientMessageId)
         {
