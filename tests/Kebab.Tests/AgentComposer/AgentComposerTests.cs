@@ -3,6 +3,8 @@ using System.Net;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
+using Kebab.Shared.AgentComposer;
 using Kebab.Tests.Support;
 using Xunit;
 
@@ -101,6 +103,15 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
         Assert.True(again.GetProperty("duplicate").GetBoolean());
         Assert.True(again.GetProperty("alreadyDelivered").GetBoolean());
         Assert.Equal(2, Ok(D.Get(Api + "agents/echo-dup/chat")).GetProperty("thread").GetProperty("messages").GetArrayLength());
+
+        // A repost while the first delivery is still typing into a terminal is not delivered again.
+        var id = Launch("dup-term", "exec sleep 120");
+        var slow = Task.Run(() => Ok(D.Post(Api + "agents/dup-term/chat/messages", new { text = "typed-once", clientMessageId = "c-2" })));
+        Thread.Sleep(500);
+        Assert.True(Ok(D.Post(Api + "agents/dup-term/chat/messages", new { text = "typed-once", clientMessageId = "c-2" })).GetProperty("duplicate").GetBoolean());
+        Assert.False(slow.Result.GetProperty("duplicate").GetBoolean());
+        Thread.Sleep(2000);
+        Assert.Single(Regex.Matches(Tui(id), "typed-once"));
     }
 
     [Fact]
@@ -159,6 +170,10 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
         var terminal = Ok(D.Get(Api + "agents/shell-agent/terminal")).GetProperty("terminal");
         Assert.Equal(id, terminal.GetProperty("id").GetString());
         Assert.True(Wait.Until(() => Tui(id).Contains("launched-42")), Tui(id));
+
+        // A hyphenated binary is named by its own name, not by a part that names another agent.
+        Assert.Equal("hermes", AgentUtilities.DetectKindByProcessTree(["bash", "/usr/local/bin/hermes-agent --model x"]));
+        Assert.Equal("", AgentUtilities.DetectKindByProcessTree(["ssh-agent -s"]));
 
         var state = Ok(D.Post(Api + "classify-state", new { tailText = Tui(id), agentKind = "codex" }));
         Assert.Equal("unknown", state.GetProperty("state").GetString());
@@ -235,7 +250,7 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
     [Fact]
     public void AnAutomataBindingRunsItsScriptOnceAgainstTheAgentsTerminal()
     {
-        var id = Launch("auto-agent", "echo auto-screen; exec sleep 120");
+        var id = Launch("auto-agent", "echo 'API Error: 500'; seq 20; echo auto-screen; exec sleep 120");
         Assert.True(Wait.Until(() => Tui(id).Contains("auto-screen")));
         var dir = Path.Combine(D.Home, "plugins", "automata", "probe");
         Directory.CreateDirectory(dir);
@@ -251,6 +266,10 @@ public sealed class AgentComposerTests : IClassFixture<AgentComposerHost>
         Assert.Equal(id, result.GetProperty("terminal").GetString());
         Assert.True(result.GetProperty("screen").GetBoolean());
         Assert.Equal("hi", result.GetProperty("word").GetString());
+
+        // The official healer looks at the live lines only: a fault banner scrolled above them is left alone.
+        var heal = Ok(D.Post(Api + "automata/run", new { plugin = "broken-process", func = "heal", agentName = "auto-agent" }));
+        Assert.Contains("healthy", heal.GetProperty("result").GetString());
 
         // An export that does not exist fails the run instead of answering.
         Assert.False(D.Post(Api + "automata/run", new { plugin = "probe", func = "nosuch", agentName = "auto-agent" }).IsSuccessStatusCode);
