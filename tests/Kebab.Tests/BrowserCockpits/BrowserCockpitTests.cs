@@ -249,6 +249,11 @@ public class BrowserCockpitTests
         Assert.Equal(HttpStatusCode.NotFound, env.Server.Post("/api/core/cockpit-browser/br-missing/start").StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, env.Server.Get(env.Path_("/tabs")).StatusCode);
         Assert.Equal(HttpStatusCode.MethodNotAllowed, env.Server.Get(env.Path_("/start")).StatusCode);
+
+        // A state that cannot be read is not overwritten by the empty fallback.
+        var written = false;
+        _ = new BrowserCockpitRegistry(() => throw new IOException("read failed"), _ => written = true);
+        Assert.False(written);
     }
 
     private static async Task ServeAsProxy(TcpListener proxy, System.Collections.Concurrent.ConcurrentQueue<string> requestLines)

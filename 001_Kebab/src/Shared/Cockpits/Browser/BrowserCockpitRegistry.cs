@@ -30,10 +30,12 @@ public sealed class BrowserCockpitRegistry : IBrowserCockpitRegistry
         // exception.
         _read = read ?? (() => new BrowserCockpitState());
         _write = write ?? (_ => { });
-        try { _state = _read() ?? new BrowserCockpitState(); } catch { _state = new BrowserCockpitState(); }
+        var readFailed = false;
+        try { _state = _read() ?? new BrowserCockpitState(); } catch { _state = new BrowserCockpitState(); readFailed = true; }
 
         // One-time migration: every stored entry is unlocked, and the flag keeps this from running
-        // on later loads. A failed write is ignored, so it may run again on the next load.
+        // on later loads. A failed write is ignored, so it may run again on the next load. After a
+        // failed read nothing is written, so the empty fallback never replaces the stored entries.
         if (!_state.HumanInputUnlockMigrationApplied)
         {
             foreach (var e in _state.Entries)
@@ -41,7 +43,7 @@ public sealed class BrowserCockpitRegistry : IBrowserCockpitRegistry
                 e.HumanInputLocked = false;
             }
             _state.HumanInputUnlockMigrationApplied = true;
-            try { _write(_state); } catch { }
+            if (!readFailed) { try { _write(_state); } catch { } }
         }
 
         // Normalizes stored local entries on load. It fills a missing profile dir name, forces the
