@@ -407,8 +407,7 @@ namespace Kebab.Shared.AgentComposer
             var path = System.IO.Path.Combine(dir, "deepseek.config.yaml");
             var model = DeepSeekModel(config);
             // In this interpolated verbatim string, four braces emit two, so the file holds ${{
-            // secrets.DEEPSEEK_API_KEY }}. The key itself is never written to the file. The rules
-            // entry applies to every run that uses this file.
+            // secrets.DEEPSEEK_API_KEY }}. The key itself is never written to the file.
             System.IO.File.WriteAllText(path, $@"name: Kebab H337 DeepSeek
 version: 0.0.1
 schema: v1
@@ -420,8 +419,6 @@ models:
     roles:
       - chat
       - edit
-rules:
-  - Return only the deterministic marker requested by the user.
 ");
             return path;
         }
