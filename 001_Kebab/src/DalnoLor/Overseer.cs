@@ -581,7 +581,8 @@ public sealed class Overseer
 
         var lowered = actionResult!.ToLowerInvariant();
         return !(lowered.StartsWith("suppressed") || lowered.StartsWith("skipped") || lowered.StartsWith("failed")
-            || lowered.StartsWith("delivery error"));
+            || lowered.StartsWith("delivery error") || lowered.StartsWith("delivery unavailable") || lowered.StartsWith("not delivered")
+            || lowered.StartsWith("blocked") || lowered.StartsWith("type_text failed") || lowered.Contains("submit failed"));
     }
 
     private static string BuildTaskCenterAgentState(JsonElement agent)
