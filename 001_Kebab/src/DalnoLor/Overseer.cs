@@ -1033,8 +1033,12 @@ public sealed class Overseer
         if (string.IsNullOrWhiteSpace(key)) return "skipped: no deterministic permission action";
         var (currentTui, _, _, _) = ReadTui(terminalId!, 80);
         if (string.IsNullOrWhiteSpace(currentTui)) return "suppressed: no current terminal snapshot";
-        var currentKey = DeterministicClaudePermissionKeyForTui(currentTui);
-        if (!string.Equals(key, currentKey, StringComparison.Ordinal))
+        var currentSafety = AgentTuiClassifier.ClassifyClaudePermissionSafety(currentTui);
+        var currentKey = DeterministicClaudePermissionKey(currentSafety);
+        // An ambiguous prompt has no deterministic key, but cancelling it (esc) is still allowed:
+        // that is what an unanswered escalation of it defaults to.
+        if (!string.Equals(key, currentKey, StringComparison.Ordinal)
+            && !(key == "esc" && currentSafety == ClaudePermissionSafety.RequiresHuman))
             return "suppressed: permission screen no longer matches deterministic key policy";
         var currentHash = currentTui.GetHashCode();
         var actionKey = terminalId + "@" + key;
