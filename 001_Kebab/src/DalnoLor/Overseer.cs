@@ -1459,10 +1459,16 @@ public sealed class Overseer
             {
                 _chatSignal.WaitOne(TimeSpan.FromSeconds(5));
                 OverseerChatMessage? pending;
-                lock (_chatGate) pending = _chat.LastOrDefault(m => m.Role == "user" && !_answered.Contains(m.Id));
+                lock (_chatGate)
+                {
+                    pending = _chat.LastOrDefault(m => m.Role == "user" && !_answered.Contains(m.Id));
+                    // The answer reads the whole recent history, so every user message so far is
+                    // answered by it, not only the last.
+                    if (pending != null)
+                        foreach (var m in _chat.Where(m => m.Role == "user")) _answered.Add(m.Id);
+                }
                 if (pending != null)
                 {
-                    _answered.Add(pending.Id);
                     _chatBusy = true;
                     try { AnswerUser(); }
                     catch (Exception ex) { Append("assistant", Config.Name, "[overseer error: " + ex.Message + "]"); }
