@@ -1641,13 +1641,17 @@ public sealed class Overseer
         try
         {
             using var p = System.Diagnostics.Process.Start(psi)!;
-            var so = p.StandardOutput.ReadToEnd();
-            var se = p.StandardError.ReadToEnd();
+            // Both pipes are read while the timed wait runs, so a full pipe or a command that
+            // never exits cannot block the tool.
+            var soRead = p.StandardOutput.ReadToEndAsync();
+            var seRead = p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit(Math.Max(1, timeoutSeconds) * 1000))
             {
                 try { p.Kill(true); } catch { }
                 return "[exec_shell: timed out]";
             }
+            var so = soRead.GetAwaiter().GetResult();
+            var se = seRead.GetAwaiter().GetResult();
             var outText = (so + (se.Length > 0 ? "\n[stderr]\n" + se : "")).Trim();
             return outText.Length > 8000 ? outText[..8000] + "\n…[truncated]" : outText;
         }
