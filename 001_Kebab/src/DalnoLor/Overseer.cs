@@ -1465,7 +1465,7 @@ public sealed class Overseer
                     // The answer reads the whole recent history, so every user message so far is
                     // answered by it, not only the last.
                     if (pending != null)
-                        foreach (var m in _chat.Where(m => m.Role == "user")) _answered.Add(m.Id);
+                        foreach (var m in _chat) if (m.Role == "user") _answered.Add(m.Id);
                 }
                 if (pending != null)
                 {
